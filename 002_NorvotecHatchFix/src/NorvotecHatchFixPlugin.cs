@@ -19,6 +19,16 @@ namespace NorvotecHatchFix
         internal static NorvotecHatchFixPlugin Instance;
         internal static ConfigEntry<bool> Enabled;
 
+        private void Awake()
+        {
+            Instance = this;
+            Enabled = Config.Bind("General", "Enabled", true,
+                "Slim the Norvotec's cabin_hatch walk collider so the space beneath the hatch is clear.");
+            // The postfix runs after every trapdoor's Awake; it picks out the Norvotec's cabin_hatch itself.
+            new Harmony(Guid).Patch(AccessTools.Method(typeof(GPButtonTrapdoor), "Awake"),
+                postfix: new HarmonyMethod(typeof(NorvotecHatchFixPlugin), nameof(AwakePostfix)));
+        }
+
         // Reshapes the Norvotec's cabin_hatch walk collider into a flat plate whose top matches the
         // hatch, so it stays walkable from above while the space beneath it is clear.
         public static void AwakePostfix(GPButtonTrapdoor __instance)

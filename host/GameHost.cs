@@ -1,0 +1,94 @@
+// The example host: does the mod loader's part (loads every [BepInPlugin] class of the two plug-in
+// assemblies onto its own object) and the game's (builds the world, loads the scene, runs frames
+// and takes typed commands).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Host
+{
+    public static class GameHost
+    {
+        /// <summary>The plug-in assemblies the loader finds in its plugins folder.</summary>
+        public static readonly string[] PluginAssemblies = { "DangerousWaters", "NorvotecHatchFix" };
+
+        public static string Root { get; private set; }
+        public static World World { get; private set; }
+
+        /// <summary>The loader's part, once a process: the game folder laid out under <paramref name="root"/>,
+        /// each plug-in copied into BepInEx/plugins/NAME and loaded from there, each plug-in class
+        /// registered and woken on its own kept object.</summary>
+        public static void Boot(string root)
+        {
+            if (Root != null) return;
+            Root = Path.GetFullPath(root);
+            Paths.SetRoot(Path.Combine(Root, "BepInEx"));
+            Application.persistentDataPath = Path.Combine(Root, "save");
+            Directory.CreateDirectory(Application.persistentDataPath);
+            foreach (string name in PluginAssemblies)
+            {
+                string dir = Path.Combine(Paths.PluginPath, name);
+                Directory.CreateDirectory(dir);
+                string dll = Path.Combine(dir, name + ".dll");
+                File.Copy(Path.Combine(AppContext.BaseDirectory, name + ".dll"), dll, true);
+                Assembly asm = Assembly.LoadFrom(dll);
+                foreach (Type type in asm.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
+                {
+                    var meta = type.GetCustomAttribute<BepInPlugin>();
+                    if (meta == null) continue;
+                    var holder = new GameObject(meta.Name);
+                    UnityEngine.Object.DontDestroyOnLoad(holder);
+                    var plugin = (BaseUnityPlugin)holder.AddComponent(type);
+                    Chainloader.PluginInfos[meta.GUID] = plugin.Info;
+                    Console.Out.WriteLine("[Host] Loaded " + meta.Name + " " + meta.Version + " (" + meta.GUID + ")");
+                }
+            }
+        }
+
+        /// <summary>The game's part: a fresh world, then the scene loads.</summary>
+        public static World NewWorld()
+        {
+            EngineLoop.UnloadScene();
+            World = World.Build();
+            SceneManager.LoadScene("island");
+            EngineLoop.Frame(Time.fixedDeltaTime);
+            return World;
+        }
+
+        public static void Frames(int n)
+        {
+            for (int i = 0; i < n; i++) EngineLoop.Frame(Time.fixedDeltaTime);
+        }
+
+        /// <summary>Runs one typed command; false on "quit".</summary>
+        public static bool Command(string line)
+        {
+            string[] w = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (w.Length == 0 || w[0].StartsWith("#")) return true;
+            switch (w[0])
+            {
+                case "quit": return false;
+                case "frames": Frames(int.Parse(w[1])); break;
+                case "wait": Frames(Mathf.CeilToInt(float.Parse(w[1], CultureInfo.InvariantCulture) / Time.fixedDeltaTime)); break;
+                case "key":
+                    foreach (KeyCode k in Keys(w[1])) Input.Press(k, true);
+                    Frames(1);
+                    break;
+                case "hold": foreach (KeyCode k in Keys(w[1])) Input.Press(k, false); break;
+                case "release": foreach (KeyCode k in Keys(w[1])) Input.Release(k); break;
+                default: Console.Out.WriteLine("[Host] Unknown command: " + line); break;
+            }
+            return true;
+        }
+
+        private static IEnumerable<KeyCode> Keys(string combo) =>
+            combo.Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k.Trim(), true));
+    }
+}

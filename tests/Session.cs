@@ -1,0 +1,40 @@
+// One game session a test process, as the loader has it: the plug-ins load once into a game folder
+// under a temporary directory; each test builds a fresh world and reads what the plug-ins log.
+using System;
+using System.IO;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using Host;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    public static class Session
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "dw-tests-" + Environment.ProcessId);
+
+        /// <summary>Boots the plug-ins once, builds a fresh world and returns what was logged meanwhile.</summary>
+        public static string NewWorld(Action before = null) => Logged(() =>
+        {
+            GameHost.Boot(Root);
+            before?.Invoke();
+            GameHost.NewWorld();
+        });
+
+        /// <summary>What standard output received while <paramref name="act"/> ran.</summary>
+        public static string Logged(Action act)
+        {
+            TextWriter old = Console.Out;
+            var sw = new StringWriter();
+            Console.SetOut(sw);
+            try { act(); }
+            finally { Console.SetOut(old); }
+            return sw.ToString();
+        }
+
+        public static ConfigEntryBase Setting(string guid, string section, string key) =>
+            Chainloader.PluginInfos[guid].Instance.Config[new ConfigDefinition(section, key)];
+    }
+}
