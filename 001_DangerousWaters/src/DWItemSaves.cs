@@ -156,7 +156,7 @@ namespace DangerousWaters
         }
 
         // Prefers a rigid hull of that name directly under the shifting world.
-        private static Transform FindBoat(string cleanName)
+        internal static Transform FindBoat(string cleanName)
         {
             // A match under "_shifting world" returns at once. Otherwise the first rigid match is
             // used, or null, which carries the line.

@@ -556,7 +556,7 @@ namespace DangerousWaters
             }
         }
 
-        private static long Key(Vector3 v)
+        internal static long Key(Vector3 v)
         {
             // Positions are snapped to a 1/2000 grid before hashing. For example, x = 0.00124
             // becomes 2.48, which rounds to 2, so vertices within half a step of each other share
@@ -567,7 +567,7 @@ namespace DangerousWaters
             return x * 73856093L ^ y * 19349663L ^ z * 83492791L;
         }
 
-        private static int Find(int[] p, int i)
+        internal static int Find(int[] p, int i)
         {
             while (p[i] != i)
             {
@@ -579,13 +579,13 @@ namespace DangerousWaters
             return i;
         }
 
-        private static void Union(int[] p, int a, int b)
+        internal static void Union(int[] p, int a, int b)
         {
             // Links a's root under b's. Callers pass roots from Find, so the sets stay trees.
             if (a != b) p[a] = b;
         }
 
-        private static Mesh MakeTwoPart(Mesh src, Vector3[] verts, List<int> wood, List<int> iron, string suffix)
+        internal static Mesh MakeTwoPart(Mesh src, Vector3[] verts, List<int> wood, List<int> iron, string suffix)
         {
             Mesh m = new Mesh();
             m.name = src.name + suffix;

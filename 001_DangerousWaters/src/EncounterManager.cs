@@ -140,6 +140,7 @@ namespace DangerousWaters
             DWShotPath.Tick();
             DWShotPath.Forget();
             DWGunPort.Sweep();
+            DWDeckGun.Tick();
             // Serve the guns: point every adopted deck gun where the player aims.
             if (DWKeys.Pressed(DWConfig.KeyServeGuns))
             {
