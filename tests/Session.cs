@@ -15,11 +15,13 @@ namespace Tests
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "dw-tests-" + Environment.ProcessId);
 
+        /// <summary>What the plug-ins logged while the loader started them.</summary>
+        public static string BootLog { get; private set; }
+
         /// <summary>Boots the plug-ins once, builds a fresh world and returns what was logged meanwhile.</summary>
-        public static string NewWorld(Action before = null) => Logged(() =>
+        public static string NewWorld() => Logged(() =>
         {
-            GameHost.Boot(Root);
-            before?.Invoke();
+            if (BootLog == null) BootLog = Logged(() => GameHost.Boot(Root));
             GameHost.NewWorld();
         });
 

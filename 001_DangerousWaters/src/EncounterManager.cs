@@ -326,7 +326,7 @@ namespace DangerousWaters
                     if (m == null || m.sails == null) continue;
                     // An entry may be a Sail, a component or a GameObject. Each is resolved to a
                     // Sail on it or beneath it, and entries with none are skipped.
-                    foreach (var o in m.sails)
+                    foreach (object o in m.sails)
                     {
                         var s = o as Sail;
                         if (s == null) { var comp = o as Component; var go = o as GameObject;

@@ -24,6 +24,7 @@ namespace UnityEngine
         internal static void Register(GameObject go) => _objects.Add(go);
         internal static IEnumerable<GameObject> AllGameObjects() => _objects.Where(g => !g.destroyed).ToList();
         internal static IEnumerable<GameObject> Roots() => AllGameObjects().Where(g => g.transform.parent == null);
+        internal static IEnumerable<GameObject> SceneRoots() => Roots().Where(g => !g.asset && !g.dontDestroy);
 
         /// <summary>Marks a tree as an asset (a prefab): it runs no messages and only FindObjectsOfTypeAll sees it.</summary>
         public static void MarkAsset(GameObject go) => go.asset = true;

@@ -295,6 +295,9 @@ namespace UnityEngine
             M(1, 0) * v.x + M(1, 1) * v.y + M(1, 2) * v.z,
             M(2, 0) * v.x + M(2, 1) * v.y + M(2, 2) * v.z);
 
+        public float determinant =>
+            M(0, 0) * (M(1, 1) * M(2, 2) - M(1, 2) * M(2, 1)) - M(0, 1) * (M(1, 0) * M(2, 2) - M(1, 2) * M(2, 0)) + M(0, 2) * (M(1, 0) * M(2, 1) - M(1, 1) * M(2, 0));
+
         /// <summary>The inverse of an affine matrix.</summary>
         public Matrix4x4 inverse
         {

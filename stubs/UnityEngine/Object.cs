@@ -146,6 +146,7 @@ namespace UnityEngine
             }
             return EngineLoop.AllGameObjects().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
         }
+        public static GameObject CreatePrimitive(PrimitiveType type) => Mesh.CreatePrimitive(type);
         public static GameObject FindWithTag(string tag) => EngineLoop.AllGameObjects().FirstOrDefault(g => g.tag == tag && g.activeInHierarchy);
         public static GameObject[] FindGameObjectsWithTag(string tag) => EngineLoop.AllGameObjects().Where(g => g.tag == tag && g.activeInHierarchy).ToArray();
     }

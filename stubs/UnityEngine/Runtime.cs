@@ -108,6 +108,8 @@ namespace UnityEngine.SceneManagement
         public int buildIndex { get; internal set; }
         public bool isLoaded => name != null;
         public bool IsValid() => name != null;
+        public int rootCount => IsValid() ? GetRootGameObjects().Length : 0;
+        public GameObject[] GetRootGameObjects() => EngineLoop.SceneRoots().ToArray();
     }
 
     public static class SceneManager

@@ -1,0 +1,42 @@
+// Stand-in for the game's own classes: the sea's height. The stand-in sea is flat, its surface
+// at y = 0 in the shifting world; a sampler answers once it has been aimed at a place.
+using UnityEngine;
+
+namespace Crest
+{
+    /// <summary>Asks the sea its height at one place: Init aims it, Sample answers (false until
+    /// aimed).</summary>
+    public class SampleHeightHelper
+    {
+        private Vector3 _at;
+        private float _minLength;
+        private bool _aimed;
+
+        public void Init(Vector3 position, float minSpatialLength = 0f, bool allowMultipleCallsPerFrame = false, Object context = null)
+        {
+            _at = position;
+            _minLength = minSpatialLength;
+            _aimed = true;
+        }
+
+        public bool Sample(out float height)
+        {
+            height = OceanHeight.SeaLevel(_at);
+            return _aimed;
+        }
+    }
+}
+
+/// <summary>The game's way to the sea's height.</summary>
+public static class OceanHeight
+{
+    internal static float SeaLevel(Vector3 at) => 0f;
+
+    public static float GetHeight(Crest.SampleHeightHelper helper, Vector3 position, float minLength)
+    {
+        helper.Init(position, minLength);
+        return helper.Sample(out float h) ? h : 0f;
+    }
+
+    public static float GetHeight(Crest.SampleHeightHelper helper, Vector3 position) => GetHeight(helper, position, 0.2f);
+}
