@@ -83,10 +83,35 @@ namespace Host
                     break;
                 case "hold": foreach (KeyCode k in Keys(w[1])) Input.Press(k, false); break;
                 case "release": foreach (KeyCode k in Keys(w[1])) Input.Release(k); break;
+                case "time": Sun.sun.localTime = F(w[1]); break;
+                case "wind": Wind.currentWind = new Vector3(F(w[1]), 0f, 0f); break;
+                case "go": World.Boat.transform.position = new Vector3(F(w[1]), 0f, F(w[2])); Frames(1); break;
+                case "board":
+                    World.Player.transform.SetParent(World.Boat.transform, false);
+                    World.Player.transform.localPosition = new Vector3(0f, 1f, 0f);
+                    Frames(1);
+                    break;
+                case "leave":
+                    World.Player.transform.SetParent(null, false);
+                    World.Player.transform.position = new Vector3(0f, 1f, 50f);
+                    Frames(1);
+                    break;
+                case "save": SaveLoadManager.instance.SaveGame(); break;
+                case "load": SaveLoadManager.instance.LoadGame(); Frames(1); break;
+                case "gold": Console.Out.WriteLine("[Host] Gold: " + string.Join(", ", PlayerGold.currency)); break;
+                case "look":
+                    GameObject target = GameObject.Find(line.Trim().Substring(5));
+                    if (target == null) { Console.Out.WriteLine("[Host] Nothing named " + line.Trim().Substring(5)); break; }
+                    World.Camera.transform.LookAt(target.transform.position);
+                    Frames(1);
+                    break;
+                case "click": Input.Press(KeyCode.Mouse0, true); Frames(1); break;
                 default: Console.Out.WriteLine("[Host] Unknown command: " + line); break;
             }
             return true;
         }
+
+        private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
         private static IEnumerable<KeyCode> Keys(string combo) =>
             combo.Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k.Trim(), true));

@@ -1,4 +1,6 @@
-// The example host's small world, as the game has it.
+// The example host's small world, as the game has it: the floating origin, the game's managers,
+// the sun and the wind, a far port, the prefab directory with a boat prefab, the player with
+// camera, pointer and gold, and the player's Norvotec sloop.
 using UnityEngine;
 
 namespace Host
@@ -8,19 +10,108 @@ namespace Host
         public GameObject ShiftingWorld;
         public GameObject Boat;
         public GameObject CabinHatch;
+        public GameObject Player;
+        public GameObject Camera;
 
         public static World Build()
         {
             var w = new World();
             w.ShiftingWorld = new GameObject("_shifting world");
+            w.ShiftingWorld.AddComponent<FloatingOriginManager>();
+            var game = new GameObject("Game");
+            game.AddComponent<SaveLoadManager>();
+            game.AddComponent<Sun>().localTime = 12f;
+            game.AddComponent<Wind>();
+            Wind.currentWind = new Vector3(10f, 0f, 0f);
+            game.AddComponent<WeatherStorms>();
+            game.AddComponent<NotificationUi>();
+            game.AddComponent<CurrencyMarket>();
+            game.AddComponent<UISoundPlayer>();
+            game.AddComponent<MoneyNotification>();
+
+            // A port far off, in its region, on its island.
+            var island = Child(w.ShiftingWorld, "island Medi");
+            island.transform.position = new Vector3(6000f, 0f, 0f);
+            island.AddComponent<IslandHorizon>().economy = island.AddComponent<IslandEconomy>();
+            island.AddComponent<Region>().portRegion = PortRegion.Medi;
+            Refs.islands = new[] { island.transform };
+            var port = Child(island, "port Medi").AddComponent<Port>();
+            port.portName = "Medi port";
+            port.region = PortRegion.Medi;
+            port.island = island.GetComponent<IslandEconomy>();
+
+            // The directory the game makes boats and items from: a Norvotec prefab.
+            var prefabs = new GameObject("prefab directory");
+            prefabs.SetActive(false);
+            var directory = prefabs.AddComponent<PrefabsDirectory>();
+            var boatPrefab = new GameObject("BOAT NORVOTEC (prefab)");
+            EngineLoop.MarkAsset(boatPrefab);
+            BuildBoat(boatPrefab, 0);
+            directory.directory = new[] { boatPrefab };
+            prefabs.SetActive(true);
+
+            // The player's boat, built before it wakes so its parts see their fields.
             w.Boat = Child(w.ShiftingWorld, "BOAT NORVOTEC (sloop)");
-            // The walk collider stands before the hatch wakes, as in the loaded boat.
-            var walk = Child(Child(w.Boat, "walk cols"), "cabin_hatch").AddComponent<BoxCollider>();
+            w.Boat.SetActive(false);
+            BuildBoat(w.Boat, 1);
+            w.CabinHatch = w.Boat.transform.Find("cabin_hatch").gameObject;
+            w.Boat.SetActive(true);
+
+            // The player, his camera and pointer, and his purse.
+            w.Player = new GameObject("Player");
+            w.Player.AddComponent<PlayerControllerMirror>();
+            w.Player.AddComponent<SaveableObject>().sceneIndex = 0;
+            w.Camera = Child(w.Player, "Main Camera");
+            w.Camera.tag = "MainCamera";
+            w.Camera.transform.localPosition = new Vector3(0f, 1.7f, 0f);
+            w.Camera.AddComponent<Camera>();
+            w.Camera.AddComponent<GoPointer>();
+            PlayerGold.currency = new[] { 0, 0, 0, 5000 };
+            GameState.playing = true;
+            GameState.justStarted = GameState.sleeping = false;
+            GameState.currentBoat = null;
+            return w;
+        }
+
+        /// <summary>A Norvotec sloop: hull, deck, keel, mass, damage, a mast with its sail, the embark
+        /// trigger and its walk collider, and the cabin hatch with its walk collider.</summary>
+        private static void BuildBoat(GameObject boat, int sceneIndex)
+        {
+            var body = boat.AddComponent<Rigidbody>();
+            body.isKinematic = true;
+            body.useGravity = false;
+            body.mass = 4000f;
+            boat.AddComponent<SaveableObject>().sceneIndex = sceneIndex;
+            boat.AddComponent<BoatDamage>();
+            boat.AddComponent<BoatMass>();
+            boat.AddComponent<BoatKeel>();
+            var hull = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            hull.name = "hull";
+            hull.layer = 12;
+            hull.transform.SetParent(boat.transform, false);
+            hull.transform.localPosition = new Vector3(0f, 0.2f, 0f);
+            hull.transform.localScale = new Vector3(3f, 1.6f, 9f);
+            var walkCols = Child(boat, "walk cols");
+            var deck = Child(walkCols, "deck").AddComponent<BoxCollider>();
+            deck.center = new Vector3(0f, 0.9f, 0f);
+            deck.size = new Vector3(2.8f, 0.1f, 8.6f);
+            var walk = Child(walkCols, "cabin_hatch").AddComponent<BoxCollider>();
             walk.center = new Vector3(0f, -0.3f, 0f);
             walk.size = new Vector3(1.341f, 2.18f, 0.9f);
-            w.CabinHatch = Child(w.Boat, "cabin_hatch");
-            w.CabinHatch.AddComponent<GPButtonTrapdoor>();
-            return w;
+            var embark = Child(boat, "embark");
+            embark.layer = 2;
+            embark.tag = "EmbarkCol";
+            var trigger = embark.AddComponent<BoxCollider>();
+            trigger.isTrigger = true;
+            trigger.center = new Vector3(0f, 1.5f, 0f);
+            trigger.size = new Vector3(3.2f, 3f, 9.2f);
+            embark.AddComponent<BoatEmbarkCollider>().walkCollider = walkCols.transform;
+            var mast = Child(boat, "mast").AddComponent<Mast>();
+            mast.shipRigidbody = body;
+            boat.AddComponent<BoatRefs>().masts = new[] { mast };
+            var hatch = Child(boat, "cabin_hatch");
+            hatch.transform.localPosition = new Vector3(0f, 1f, -1.5f);
+            hatch.AddComponent<GPButtonTrapdoor>();
         }
 
         public static GameObject Child(GameObject parent, string name)
