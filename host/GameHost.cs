@@ -92,8 +92,9 @@ namespace Host
                     Frames(1);
                     break;
                 case "leave":
-                    World.Player.transform.SetParent(null, false);
-                    World.Player.transform.position = new Vector3(0f, 1f, 50f);
+                    // Ashore beside the boat: six metres off her starboard side.
+                    World.Player.transform.SetParent(null, true);
+                    World.Player.transform.position = World.Boat.transform.position + World.Boat.transform.right * 6f + Vector3.up;
                     Frames(1);
                     break;
                 case "save": SaveLoadManager.instance.SaveGame(); break;

@@ -1,5 +1,5 @@
 // The example host's small world, as the game has it: the floating origin, the game's managers,
-// the sun and the wind, a far port, the prefab directory with a boat prefab, the player with
+// the sun and the wind, a port with its shopkeeper and shop, the prefab directory with a boat prefab, the player with
 // camera, pointer and gold, and the player's Norvotec sloop.
 using UnityEngine;
 
@@ -12,6 +12,9 @@ namespace Host
         public GameObject CabinHatch;
         public GameObject Player;
         public GameObject Camera;
+
+        /// <summary>Fort Aestrin, in the game's real coordinates.</summary>
+        public static readonly Vector3 PortAt = new Vector3(5760f, 0f, 38900f);
 
         public static World Build()
         {
@@ -29,16 +32,32 @@ namespace Host
             game.AddComponent<UISoundPlayer>();
             game.AddComponent<MoneyNotification>();
 
-            // A port far off, in its region, on its island.
-            var island = Child(w.ShiftingWorld, "island Medi");
-            island.transform.position = new Vector3(6000f, 0f, 0f);
+            // A port in its region on its island, with its shopkeeper and shop.
+            var island = Child(w.ShiftingWorld, "Fort Aestrin island");
+            island.transform.position = PortAt;
             island.AddComponent<IslandHorizon>().economy = island.AddComponent<IslandEconomy>();
             island.AddComponent<Region>().portRegion = PortRegion.Medi;
             Refs.islands = new[] { island.transform };
-            var port = Child(island, "port Medi").AddComponent<Port>();
-            port.portName = "Medi port";
+            var port = Child(island, "port").AddComponent<Port>();
+            port.portName = "Fort Aestrin";
             port.region = PortRegion.Medi;
             port.island = island.GetComponent<IslandEconomy>();
+            var scenery = Child(island, "scenery");
+            scenery.AddComponent<IslandSceneryScene>().parentIslandIndex = 0;
+            var keeper = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
+            keeper.name = "shopkeeper";
+            keeper.transform.SetParent(scenery.transform, false);
+            keeper.transform.localPosition = new Vector3(0f, 1f, 10f);
+            keeper.AddComponent<Shopkeeper>();
+            var shop = Child(scenery, "shop area");
+            shop.layer = 2;
+            var shopBox = shop.AddComponent<BoxCollider>();
+            shopBox.isTrigger = true;
+            shopBox.center = new Vector3(0f, 1f, 8f);
+            shopBox.size = new Vector3(8f, 3f, 6f);
+            var area = shop.AddComponent<ShopArea>();
+            area.keeperRenderer = keeper.GetComponent<Renderer>();
+            keeper.GetComponent<Shopkeeper>().RegisterShop(area);
 
             // The directory the game makes boats and items from: a Norvotec prefab.
             var prefabs = new GameObject("prefab directory");
