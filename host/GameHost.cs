@@ -16,8 +16,9 @@ namespace Host
 {
     public static class GameHost
     {
-        /// <summary>The plug-in assemblies the loader finds in its plugins folder.</summary>
-        public static readonly string[] PluginAssemblies = { "DangerousWaters", "NorvotecHatchFix" };
+        /// <summary>The plug-in assemblies the loader finds in its plugins folder: the two plug-ins, then the
+        /// stand-ins for the other plug-ins they look up.</summary>
+        public static readonly string[] PluginAssemblies = { "DangerousWaters", "NorvotecHatchFix", "LeRequin", "AutoSails", "RandomEncounters" };
 
         public static string Root { get; private set; }
         public static World World { get; private set; }
@@ -25,14 +26,16 @@ namespace Host
         /// <summary>The loader's part, once a process: the game folder laid out under <paramref name="root"/>,
         /// each plug-in copied into BepInEx/plugins/NAME and loaded from there, each plug-in class
         /// registered and woken on its own kept object.</summary>
-        public static void Boot(string root)
+        public static void Boot(string root) => Boot(root, PluginAssemblies);
+
+        public static void Boot(string root, string[] plugins)
         {
             if (Root != null) return;
             Root = Path.GetFullPath(root);
             Paths.SetRoot(Path.Combine(Root, "BepInEx"));
             Application.persistentDataPath = Path.Combine(Root, "save");
             Directory.CreateDirectory(Application.persistentDataPath);
-            foreach (string name in PluginAssemblies)
+            foreach (string name in plugins)
             {
                 string dir = Path.Combine(Paths.PluginPath, name);
                 Directory.CreateDirectory(dir);
@@ -87,7 +90,8 @@ namespace Host
                 case "wind": Wind.currentWind = new Vector3(F(w[1]), 0f, 0f); break;
                 case "go": World.Boat.transform.position = new Vector3(F(w[1]), 0f, F(w[2])); Frames(1); break;
                 case "board":
-                    World.Player.transform.SetParent(World.Boat.transform, false);
+                    Transform boat = w.Length > 1 ? GameObject.Find(line.Trim().Substring(6)).transform : World.Boat.transform;
+                    World.Player.transform.SetParent(boat, false);
                     World.Player.transform.localPosition = new Vector3(0f, 1f, 0f);
                     Frames(1);
                     break;
