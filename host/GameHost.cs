@@ -40,7 +40,7 @@ namespace Host
                 string dir = Path.Combine(Paths.PluginPath, name);
                 Directory.CreateDirectory(dir);
                 string dll = Path.Combine(dir, name + ".dll");
-                File.Copy(Path.Combine(AppContext.BaseDirectory, name + ".dll"), dll, true);
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "plugins", name + ".dll"), dll, true);
                 Assembly asm = Assembly.LoadFrom(dll);
                 foreach (Type type in asm.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
                 {

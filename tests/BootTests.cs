@@ -17,6 +17,7 @@ namespace Tests
             Assert.Contains("Dangerous Waters v0.1.1 loaded successfully.", Session.BootLog);
             Assert.Contains("Force spawn:   LeftAlt + P", Session.BootLog);
             Assert.Contains("SaveGuard armed", Session.BootLog);
+            Assert.StartsWith(Paths.PluginPath, typeof(DangerousWatersPlugin).Assembly.Location);
 
             // The manager comes with the scene, and again when something destroys it.
             GameObject manager = GameObject.Find("DangerousWatersManager");

@@ -18,12 +18,13 @@ namespace Tests
         /// <summary>What the plug-ins logged while the loader started them.</summary>
         public static string BootLog { get; private set; }
 
-        /// <summary>Boots the plug-ins once, builds a fresh world and returns what was logged meanwhile.</summary>
-        public static string NewWorld() => Logged(() =>
-        {
-            if (BootLog == null) BootLog = Logged(() => GameHost.Boot(Root));
-            GameHost.NewWorld();
-        });
+        /// <summary>The loader runs before any test touches a plug-in's type, so the plug-ins are the
+        /// copies it loads from the game folder under the temporary directory.</summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Boot() => BootLog = Logged(() => GameHost.Boot(Root));
+
+        /// <summary>Builds a fresh world and returns what was logged meanwhile.</summary>
+        public static string NewWorld() => Logged(() => GameHost.NewWorld());
 
         /// <summary>What standard output received while <paramref name="act"/> ran.</summary>
         public static string Logged(Action act)
