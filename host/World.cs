@@ -110,6 +110,7 @@ namespace Host
             hull.transform.SetParent(boat.transform, false);
             hull.transform.localPosition = new Vector3(0f, 0.2f, 0f);
             hull.transform.localScale = new Vector3(3f, 1.6f, 9f);
+            hull.AddComponent<Crest.RegisterClipSurfaceInput>();
             var walkCols = Child(boat, "walk cols");
             var deck = Child(walkCols, "deck").AddComponent<BoxCollider>();
             deck.center = new Vector3(0f, 0.9f, 0f);

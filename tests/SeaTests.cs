@@ -35,6 +35,26 @@ namespace Tests
             finally { probe.BoxedValue = wasProbe; every.BoxedValue = wasEvery; }
         }
 
+        [Fact]
+        public void KeepingTheSeaOutHoldsTheHullsClipVolumeUpAndGivesItBackWhenTurnedOff()
+        {
+            Session.NewWorld();
+            var keep = Session.Setting(Guid, "Debug", "Keep the sea out of your hull");
+            var clip = GameHost.World.Boat.GetComponentInChildren<Crest.RegisterClipSurfaceInput>();
+            FieldInfo far = clip.GetType().GetField("_disableClipSurfaceWhenTooFarFromSurface", BindingFlags.Instance | BindingFlags.NonPublic);
+            try
+            {
+                keep.BoxedValue = true;
+                string log = Session.Logged(() => { GameHost.Command("board"); GameHost.Command("wait 2.5"); });
+                Assert.Contains("the sea is kept out of 'BOAT NORVOTEC (sloop)'", log);
+                Assert.False((bool)far.GetValue(clip));
+                keep.BoxedValue = false;
+                GameHost.Command("wait 2.5");
+                Assert.True((bool)far.GetValue(clip));
+            }
+            finally { keep.BoxedValue = false; }
+        }
+
         // A light shot falling into the sea: its splash asks for the "splash_light" recording
         // (DWSounds.Play, then GunSound.Play). Gives the log and the source playing that recording.
         private static string DropShot(out AudioSource played)

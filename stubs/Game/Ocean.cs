@@ -1,4 +1,4 @@
-// Stand-in for the game's own classes: the sea's height. The stand-in sea is flat, its surface
+// Stand-in for the game's own classes: the sea's height and the hulls' clip volumes. The stand-in sea is flat, its surface
 // at y = 0 in the shifting world; a sampler answers once it has been aimed at a place.
 using UnityEngine;
 
@@ -24,6 +24,18 @@ namespace Crest
             height = OceanHeight.SeaLevel(_at);
             return _aimed;
         }
+    }
+
+    /// <summary>A clip volume on a hull: while it is up the sea is not drawn inside the hull. With
+    /// its optimisation on, it switches itself off whenever it strays more than a metre from the
+    /// sea's surface.</summary>
+    public class RegisterClipSurfaceInput : MonoBehaviour
+    {
+        private bool _disableClipSurfaceWhenTooFarFromSurface = true;
+        internal bool clipping = true;
+
+        private void Update() => clipping = !_disableClipSurfaceWhenTooFarFromSurface
+            || Mathf.Abs(transform.position.y - OceanHeight.SeaLevel(transform.position)) < 1f;
     }
 }
 
