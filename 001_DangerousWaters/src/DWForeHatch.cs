@@ -101,7 +101,7 @@ namespace DangerousWaters
             for (int i = 0; i < n; i++)
             {
                 v[i] = new Vector3(BitConverter.ToSingle(pb, i * 12), BitConverter.ToSingle(pb, i * 12 + 4), BitConverter.ToSingle(pb, i * 12 + 8));
-                nn[i] = new Vector3(BitConverter.ToSingle(nb, i * 12), BitConverter.ToSingle(nb, i * 12 + 4), BitConverter.ToSingle(nb, i * 12 + 8));
+                nn[i] = i * 12 + 12 <= nb.Length ? new Vector3(BitConverter.ToSingle(nb, i * 12), BitConverter.ToSingle(nb, i * 12 + 4), BitConverter.ToSingle(nb, i * 12 + 8)) : nn[i - 1];
                 uv[i] = new Vector2(BitConverter.ToSingle(ub, i * 8), BitConverter.ToSingle(ub, i * 8 + 4));
             }
             // Indices are 16-bit, two bytes each, so no vertex past 65535 can be addressed.

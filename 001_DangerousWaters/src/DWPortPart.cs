@@ -42,7 +42,7 @@ namespace DangerousWaters
             try
             {
                 if (__instance == null) return;
-                var root = __instance.transform.root;
+                var root = DWGunSaves.BoatRootOf(__instance.transform);
                 if (root == null) return;
                 // Only boats whose root name starts with one of these two prefixes get the part;
                 // every other boat passes straight through.

@@ -398,7 +398,7 @@ public class CrateInventoryUI : MonoBehaviour
             case 0: return new Vector2(4, 3);
             case 1: return new Vector2(5, 4);
             case 3: return new Vector2(4, 2);
-            default: return new Vector2(6, 5);
+            default: return new Vector2(5, 4);
         }
     }
 }

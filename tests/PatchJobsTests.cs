@@ -1,0 +1,342 @@
+using System.Linq;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The jobs behind the game methods the main plug-in patches (saves, items, crates,
+    /// the embark collider) and the gun-port lids, fore hatch and trim they lead to.</summary>
+    public class PatchJobsTests
+    {
+        private const string Guid = "com.seafarer.dangerouswaters";
+
+        /// <summary>The host's hull is a cube with a box collider; the lid fitter measures a hull
+        /// by its mesh collider, so the test gives her one (the game's hulls have them).</summary>
+        private static void MeasuredHull(GameObject boat)
+        {
+            GameObject hull = boat.transform.Find("hull").gameObject;
+            hull.AddComponent<MeshCollider>().sharedMesh = hull.GetComponent<MeshFilter>().sharedMesh;
+        }
+
+        private static Transform[] Lids(Transform under, string side) =>
+            under.GetComponentsInChildren<Transform>(true).Where(t => t.name.StartsWith("DW_PORTLID_" + side + "_")).ToArray();
+
+        [Fact]
+        public void AChronianOffersGunPortLidsInTheShipyardGetsHerElevenASideHiddenUntilBoughtAndIsTrimmedAft()
+        {
+            Session.NewWorld();
+            // A Chronian with her shipyard parts, a measured hull, a keel, and the embark
+            // collider under her gun section; she wakes as the game loads her.
+            GameObject boat = World.Child(GameHost.World.ShiftingWorld, "BOAT CHRONIAN (brig)");
+            boat.SetActive(false);
+            boat.transform.position = new Vector3(200f, 0f, 0f);
+            var rb = boat.AddComponent<Rigidbody>();
+            rb.isKinematic = true;
+            var keel = boat.AddComponent<BoatKeel>();
+            var parts = boat.AddComponent<BoatCustomParts>();
+            GameObject hull = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            hull.name = "hull";
+            hull.transform.SetParent(boat.transform, false);
+            hull.transform.localScale = new Vector3(32f, 5f, 9f);
+            MeasuredHull(boat);
+            GameObject walk = World.Child(boat, "walk cols");
+            GameObject gun = World.Child(boat, "GUN'");
+            GameObject embark = World.Child(gun, "embark");
+            embark.tag = "EmbarkCol";
+            embark.AddComponent<BoxCollider>().isTrigger = true;
+            embark.AddComponent<BoatEmbarkCollider>().walkCollider = walk.transform;
+
+            string woke = Session.Logged(() => boat.SetActive(true));
+            Assert.Contains("Gun port lids: 'BOAT CHRONIAN (brig)' offers 'Gun Port Lids' in the shipyard (part 0); none fitted until bought.", woke);
+            BoatPart part = Assert.Single(parts.availableParts);
+            Assert.Equal(1, part.category);
+            Assert.Equal(0, part.activeOption);
+            Assert.Equal(new[] { "(No Gun Port Lids)", "Gun Port Lids" }, part.partOptions.Select(o => o.optionName));
+            BoatPartOption lids = part.partOptions[1];
+            Assert.Equal((760, 220, 22f), (lids.basePrice, lids.installCost, lids.mass));
+            Assert.False(gun.transform.Find("DW_GUNPORTS_OPTION").gameObject.activeSelf);
+            Assert.False(walk.transform.Find("WALK DW_GUNPORTS").gameObject.activeSelf);
+
+            // The fitter's next pass hangs eleven lids a side under the shipyard option.
+            string fitted = Session.Logged(() => GameHost.Command("wait 5"));
+            Assert.Contains("Gun port lids on 'BOAT CHRONIAN (brig)': 22 hung (11 a side)", fitted);
+            Assert.Contains("- in the shipyard as 'Gun Port Lids'.", fitted);
+            Transform holder = gun.transform.Find("DW_GUNPORTS_OPTION/DW_GUNPORTS");
+            Assert.NotNull(holder);
+            Assert.Equal(11, Lids(holder, "S").Length);
+            Assert.Equal(11, Lids(holder, "P").Length);
+
+            // Her fixed trim: the keel's centre of mass is moved aft (her bow is her hull's +X).
+            Assert.Contains("Trim leveller [fixed] on 'BOAT CHRONIAN (brig)'", fitted);
+            Assert.True(keel.centerOfMass.x < -0.1f, "keel centre of mass " + keel.centerOfMass);
+        }
+
+        [Fact]
+        public void TheSloopGetsFourLidsASideAndAClickSwingsHerWholeBatteryOpenAndShut()
+        {
+            Session.NewWorld();
+            GameObject boat = GameHost.World.Boat;
+            MeasuredHull(boat);
+            string fitted = Session.Logged(() => { GameHost.Command("board"); GameHost.Command("wait 5"); });
+            Assert.Contains("Port lids dressed in the ship's own trim:", fitted);
+            Assert.Contains("Gun port lids on 'BOAT NORVOTEC (sloop)': 8 hung (4 a side)", fitted);
+            Transform[] starboard = Lids(boat.transform, "S"), larboard = Lids(boat.transform, "P");
+            Assert.Equal(4, starboard.Length);
+            Assert.Equal(4, larboard.Length);
+            Quaternion[] shut = starboard.Select(l => l.localRotation).ToArray();
+            Quaternion[] shutP = larboard.Select(l => l.localRotation).ToArray();
+
+            // A click on one starboard lid swings the four of them open (about 1.4 s); the larboard
+            // battery stays shut.
+            string opening = Session.Logged(() =>
+            {
+                GameHost.Command("look DW_PORTLID_S_0.04");
+                GameHost.Command("click");
+                GameHost.Command("wait 2");
+            });
+            Assert.Contains("Gun ports: starboard battery opening (4 lids).", opening);
+            for (int i = 0; i < 4; i++) Assert.True(Quaternion.Angle(shut[i], starboard[i].localRotation) > 100f, starboard[i].name);
+            for (int i = 0; i < 4; i++) Assert.True(Quaternion.Angle(shutP[i], larboard[i].localRotation) < 1f, larboard[i].name);
+
+            string closing = Session.Logged(() => { GameHost.Command("click"); GameHost.Command("wait 2"); });
+            Assert.Contains("Gun ports: starboard battery closing (4 lids).", closing);
+            for (int i = 0; i < 4; i++) Assert.True(Quaternion.Angle(shut[i], starboard[i].localRotation) < 1f, starboard[i].name);
+        }
+
+        [Fact]
+        public void TheSloopGetsAForeHatchThatSlidesOpenTowardTheBowOnAClick()
+        {
+            Session.NewWorld();
+            GameObject boat = GameHost.World.Boat;
+            MeasuredHull(boat);
+            var cap = Session.Setting(Guid, "Fore hatch", "Cap height in metres");
+            object was = cap.BoxedValue;
+            cap.BoxedValue = 0.12f;
+            string fitted;
+            try { fitted = Session.Logged(() => { GameHost.Command("board"); GameHost.Command("wait 5"); }); }
+            finally { cap.BoxedValue = was; }
+            Assert.Contains("Fore hatch: seated TURNED end for end", fitted);
+            Assert.Contains("Fore hatch cap: fitted at the mesh", fitted);
+            Assert.Contains("height 0.120m", fitted);
+            Assert.Contains("Trapdoor census on 'BOAT NORVOTEC (sloop)': 1 trapdoor(s).", fitted);
+            Assert.Contains("Fore hatch baked onto 'BOAT NORVOTEC (sloop)'", fitted);
+            Transform lid = boat.transform.Find("DW_FOREHATCH/DW_FOREHATCH_LID");
+            Assert.NotNull(lid);
+            Assert.NotNull(lid.Find("DW_FOREHATCH_CAP"));
+            Vector3 closed = lid.localPosition;
+
+            // Walk forward to the bow and click the lid.
+            GameHost.World.Player.transform.localPosition = new Vector3(3.5f, 1f, 0f);
+            Session.Logged(() =>
+            {
+                GameHost.Command("look DW_FOREHATCH_LID");
+                GameHost.Command("click");
+                GameHost.Command("wait 2");
+            });
+            Assert.Equal(1.90f, (lid.localPosition - closed).x, 2);
+        }
+            private static PrefabsDirectory Directory => PrefabsDirectory.instance;
+
+        private static string SaveFile() =>
+            System.IO.File.ReadAllText(System.IO.Path.Combine(Application.persistentDataPath, "slot" + SaveSlots.currentSlot + ".save"));
+
+        /// <summary>A copy of a directory prefab, as the game makes one: active, at a point.</summary>
+        private static GameObject Copy(int index, string name, Vector3 at, bool sold)
+        {
+            GameObject go = Object.Instantiate(Directory.directory[index], at, Quaternion.identity);
+            go.name = name;
+            go.GetComponent<ShipItem>().sold = sold;
+            go.SetActive(true);
+            return go;
+        }
+
+        private static Vector3 Aboard(float z) => GameHost.World.Boat.transform.position + new Vector3(0f, 1.5f, z);
+
+        [Fact]
+        public void DWItemsAreInTheGamesPrefabDirectoryAndARoundAboardGoesThroughTheGamesSaveAndBack()
+        {
+            Session.NewWorld();
+            string[] kinds = { "Shot4", "Shot12", "Shot18", "Canister", "KegSmall", "KegLarge", "GunFalcon", "GunChaser", "GunGreat", "GunSmasher" };
+            Assert.True(Directory.directory.Length >= 31017);
+            for (int i = 0; i < kinds.Length; i++)
+            {
+                GameObject t = Directory.directory[31001 + i];
+                Assert.Equal("DW_PREFAB_" + kinds[i], t.name);
+                Assert.Equal(31001 + i, t.GetComponent<SaveablePrefab>().prefabIndex);
+                Assert.NotNull(t.GetComponent<ShipItem>());
+            }
+
+            // A bought round of 12 lb shot lying on the sloop's deck.
+            Copy(31002, "round of 12 lb shot", Aboard(1f), true);
+            GameHost.Command("frames 2");
+            string saved = Session.Logged(() => GameHost.Command("save"));
+            Assert.Contains("SaveList[pre-save]: 1 prefab(s) queued, 1 of them ours.", saved);
+            Assert.Contains("idx=31002 'round of 12 lb shot'  saveable.item=True  sold=True  parentObj=1", saved);
+            Assert.Contains("PREFAB 31002 1 ", SaveFile());
+
+            // Loaded, the game makes her again from directory[31002], aboard where she lay.
+            Session.Logged(() => GameHost.Command("load"));
+            SaveablePrefab again = Assert.Single(Object.FindObjectsOfType<SaveablePrefab>(), p => p.prefabIndex == 31002);
+            Assert.True(again.GetComponent<ShipItem>().sold);
+            Assert.True(Vector3.Distance(Aboard(1f), again.transform.position) < 0.01f);
+        }
+
+        [Fact]
+        public void TheCratesOfThirtyRoundsAreBuiltOnTheGamesFirewoodCrateKeepTheirPriceThroughASaveAndOpenOnASixByFiveGrid()
+        {
+            Session.NewWorld();
+            // The game's firewood crate in the directory: the crates are built on it within a second.
+            var donor = new GameObject("firewood crate");
+            EngineLoop.MarkAsset(donor);
+            donor.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "crate" };
+            donor.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.4f, 0.5f);
+            donor.AddComponent<ShipItemCrate>().name = "firewood";
+            donor.AddComponent<CrateInventory>();
+            donor.AddComponent<SaveablePrefab>();
+            donor.AddComponent<CrateValueSetter>();
+            Directory.directory[7] = donor;
+            string built = Session.Logged(() => GameHost.Command("wait 2"));
+            Assert.Contains("Crates: 'crate of canister' built from the game's 'firewood crate' - 30 x", built);
+            Assert.Contains("Crates: 'crate of 12 lb shot' built from the game's 'firewood crate' - 30 x", built);
+            GameObject template = Directory.directory[31015];
+            Assert.Equal("DW_PREFAB_CrateCanister", template.name);
+            ShipItemCrate made = template.GetComponent<ShipItemCrate>();
+            Assert.Equal(("crate of canister", 30f), (made.name, made.amount));
+            Assert.Same(Directory.directory[31004], made.containedPrefab);
+            Assert.Null(template.GetComponent<CrateValueSetter>());
+            int price = made.value;
+
+            // Bought, aboard, saved and loaded: the game prices a crate from its contents on load;
+            // ours gets its own price back.
+            Copy(31015, "crate of canister aboard", Aboard(2f), true);
+            GameHost.Command("frames 2");
+            GameHost.Command("save");
+            string loaded = Session.Logged(() => GameHost.Command("load"));
+            Assert.Contains("Crates: the game re-priced 'crate of canister' at ", loaded);
+            ShipItemCrate crate = Assert.Single(Object.FindObjectsOfType<ShipItemCrate>(), c => c.GetComponent<SaveablePrefab>().prefabIndex == 31015);
+            Assert.Equal(price, crate.value);
+
+            // Opened in the crate window: 30 cells, the rounds as the player left them; shut, the
+            // canister rounds lie on their sides.
+            var window = new GameObject("crate window").AddComponent<CrateInventoryUI>();
+            CrateInventory inside = crate.GetComponent<CrateInventory>();
+            window.OpenCrate(inside);
+            Assert.Equal(new Vector2(6, 5), window.GetCrateDimensions());
+            GameHost.Command("frames 1");
+            Assert.Equal(30, inside.containedItems.Count);
+            Assert.All(inside.containedItems, r => Assert.True(Quaternion.Angle(crate.transform.rotation, r.transform.rotation) < 0.1f));
+            window.CloseCrate();
+            GameHost.Command("frames 1");
+            Quaternion flat = crate.transform.rotation * Quaternion.Euler(90f, 0f, 0f);
+            Assert.All(inside.containedItems, r => Assert.True(Quaternion.Angle(flat, r.transform.rotation) < 0.1f));
+
+            // Emptied, she still reads as a crate of canister where the game would say "crate".
+            foreach (ShipItem round in inside.containedItems.ToArray()) inside.WithdrawItem(round);
+            GameHost.Command("board");
+            GameHost.Command("look crate of canister aboard");
+            Assert.StartsWith("crate of canister", crate.lookText);
+        }
+
+        [Fact]
+        public void TheSaveGuardPutsThePlayerBackInSlotZeroBeforeASaveAndFindsTheTableCleanBeforeALoad()
+        {
+            Session.NewWorld();
+            // Something else claims slot 0, the player's.
+            var stray = new GameObject("stray barrel").AddComponent<SaveableObject>();
+            GameHost.Command("frames 1");
+            Assert.Same(stray, SaveLoadManager.instance.GetObject(0));
+
+            string saved = Session.Logged(() => GameHost.Command("save"));
+            Assert.Contains("SaveGuard[pre-save]: slot 0 (player position) was held by 'stray barrel' - restored to 'Player'.", saved);
+            Assert.Contains("SaveList[pre-save]: ", saved);
+            Assert.Same(GameHost.World.Player.GetComponent<SaveableObject>(), SaveLoadManager.instance.GetObject(0));
+
+            string loaded = Session.Logged(() => GameHost.Command("load"));
+            Assert.Contains("SaveGuard[pre-load]: table clean (slot 0 = 'Player').", loaded);
+        }
+
+        [Fact]
+        public void AnItemWithNoItemRigidbodyIsSavedInNoInventorySlotInsteadOfKillingTheSave()
+        {
+            Session.NewWorld();
+            // An owned item that keeps its own body, so the game never gave it an item-rigidbody.
+            var oar = new GameObject("oar");
+            oar.transform.position = Aboard(-2f);
+            oar.AddComponent<Rigidbody>().isKinematic = true;
+            oar.AddComponent<ShipItem>().sold = true;
+            oar.AddComponent<SaveablePrefab>().prefabIndex = 3;   // an empty slot of the directory
+            Assert.Null(oar.GetComponent<ShipItem>().itemRigidbodyC);
+            GameHost.Command("frames 2");
+
+            string saved = Session.Logged(() => GameHost.Command("save"));
+            Assert.Contains("Game saved to", saved);
+            Assert.Contains(SaveFile().Split('\n'), l => l.StartsWith("PREFAB 3 1 ") && l.EndsWith(" 1 1 0 -1"));
+        }
+
+        [Fact]
+        public void ShipItemGuardsRefuseAStrayEmbarkTriggerHushAThrowingItemAndClaimAnUnsoldDWItemDroppedWithNoShop()
+        {
+            Session.NewWorld();
+            // A trigger tagged EmbarkCol that is not a boat's, and a cup that drifts into it.
+            var stray = new GameObject("stray embark trigger");
+            stray.tag = "EmbarkCol";
+            stray.transform.position = new Vector3(60f, 0f, 60f);
+            var box = stray.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = new Vector3(4f, 4f, 4f);
+            var cup = new GameObject("tin cup");
+            cup.transform.position = new Vector3(60f, 0f, 60f);
+            cup.AddComponent<ShipItem>().sold = true;
+            // A vanilla lamp with its own body aboard the sloop: the game's ExtraFixedUpdate throws on it.
+            var lamp = new GameObject("brass lamp");
+            lamp.transform.position = Aboard(-1f);
+            lamp.AddComponent<Rigidbody>().isKinematic = true;
+            lamp.AddComponent<ShipItem>().sold = true;
+            // One of ours aboard, with no item-rigidbody either: her ExtraFixedUpdate is skipped.
+            Copy(31001, "round of 4 lb shot aboard", Aboard(0.5f), true);
+
+            string log = Session.Logged(() => GameHost.Command("frames 3"));
+            Assert.Contains("'tin cup' met a trigger tagged EmbarkCol with no BoatEmbarkCollider behind it ('stray embark trigger') - refused politely.", log);
+            Assert.Null(cup.GetComponent<ShipItem>().currentActualBoat);
+            Assert.Contains("Quiet: 'brass lamp' throws in ShipItem.ExtraFixedUpdate (no item-rigidbody) - not ours.", log);
+            Assert.Same(GameHost.World.Boat.transform, lamp.GetComponent<ShipItem>().currentActualBoat);
+            Assert.DoesNotContain("Quiet: 'round of 4 lb shot aboard'", log);
+
+            // An unsold keg of ours with no shop, in the player's hand, is let go of (right click):
+            // the game would fly her to a shop that does not exist; she is claimed and stays put.
+            GameObject keg = Copy(31005, "small keg", Aboard(0f), false);
+            GameHost.Command("board");
+            var pointer = GameHost.World.Camera.GetComponent<GoPointer>();
+            pointer.heldItem = keg.GetComponent<ShipItem>();
+            keg.GetComponent<ShipItem>().held = pointer;
+            GameHost.Command("frames 1");
+            Vector3 inHand = keg.transform.position;
+            string dropped = Session.Logged(() => GameHost.Command("key Mouse1"));
+            Assert.Contains("DROP 'small keg': was marked UNSOLD with no shop to return to - claimed as owned", dropped);
+            Assert.Contains("DROP 'small keg': sold=True shopArea=False", dropped);
+            Assert.True(keg.GetComponent<ShipItem>().sold);
+            Assert.Null(pointer.heldItem);
+            Assert.True(Vector3.Distance(inHand, keg.transform.position) < 0.01f);
+        }
+
+        [Fact]
+        public void TheLoadWatchCountsTheSecondsWhileTheGameIsNotPlayingAndSaysWhenTheWorldIsUp()
+        {
+            Session.NewWorld();
+            GameHost.Command("save");
+            string log = Session.Logged(() =>
+            {
+                GameState.playing = false;   // the load screen
+                GameHost.Command("wait 2.5");
+                GameHost.Command("load");   // the game's load ends with the world playing
+                GameHost.Command("frames 1");
+            });
+            Assert.Contains("Load watch 1: t=", log);
+            Assert.Contains("Load watch 2: t=", log);
+            Assert.Contains("  slot=0  guns=", log);
+            Assert.Matches(@"Load watch: the world is up at t=[\d.]+s after [23] second\(s\) of watching\.", log);
+            Assert.True(GameState.playing);
+        }
+    }
+}
