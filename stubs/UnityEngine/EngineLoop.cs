@@ -288,8 +288,11 @@ namespace UnityEngine
             var map = new Dictionary<Object, Object>();
             GameObject root = CloneTree(source.transform, map);
             root.name = source.name + "(Clone)";
+            // Parented and placed asleep: its behaviours wake once, below, with their fields copied.
+            root.activeSelf_ = false;
             root.transform.SetParent(parent, false);
             if (place) { root.transform.position = position; root.transform.rotation = rotation; }
+            root.activeSelf_ = source.activeSelf_;
             foreach (var pair in map)
                 if (pair.Key is Component c && !(c is Transform)) CopyFields(c, pair.Value, map);
             if (root.activeInHierarchy)
