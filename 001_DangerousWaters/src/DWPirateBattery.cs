@@ -136,21 +136,24 @@ namespace DangerousWaters
             foreach (BoatEmbarkCollider e in her.GetComponentsInChildren<BoatEmbarkCollider>(true))
                 if (e != null && e.transform.parent != null) { hull = e.transform.parent; break; }
             float trim = F(DWConfig.PirateGunHeight, 0f);
+            // The stations' keel and starboard axes are read along her bow, whichever way her hull's
+            // own axes lie; only their origin is the hull's.
+            string how, spanHow;
+            Vector3 bow = DWRig.BowDirLocal(her, out how);
+            Vector3 stbd = Vector3.Cross(Vector3.up, bow), origin = her.InverseTransformPoint(hull.position);
             int n = 0;
             for (int side = 0; side < 2; side++)
             {
                 float sgn = side == 0 ? 1f : -1f;
                 foreach (Vector3 st in Stations)
                 {
-                    Vector3 outward = hull.TransformDirection(new Vector3(0f, 0f, sgn));
+                    Vector3 outward = her.TransformDirection(stbd * sgn);
                     _guns.Add(DWNpcGun.Mount(her, GunType.Falcon, SideOf(her, outward),
-                        hull.TransformPoint(new Vector3(st.x, st.y + trim, st.z * sgn)), outward, "DW_NpcFalcon_" + n++));
+                        her.TransformPoint(origin + bow * st.x + Vector3.up * (st.y + trim) + stbd * (st.z * sgn)), outward, "DW_NpcFalcon_" + n++));
                 }
             }
 
             // The chasers go at the ends of her hull, measured along her bow.
-            string how, spanHow;
-            Vector3 bow = DWRig.BowDirLocal(her, out how);
             float lo, hi;
             if (!DWNerveScan.VisibleHullSpan(her, out lo, out hi, out spanHow))
             {
