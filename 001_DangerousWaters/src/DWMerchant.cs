@@ -1000,6 +1000,7 @@ namespace DangerousWaters
             // back on.
             foreach (DWArrangeable a in GetComponentsInChildren<DWArrangeable>(true)) a.enabled = false;
             SaveAllBooths();
+            SaveLayout();   // the arrangement is also the pattern the next port lays out from
             DWNotify.Show("The Cannon Merchant is OPEN FOR BUSINESS - this arrangement is now this port's booth.", 6f);
             DWLog.Info("Cannon Merchant frozen and trading - every ware re-homed to her arranged spot.");
         }

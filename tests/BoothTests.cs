@@ -1,0 +1,370 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    // The Cannon Merchant's booth at Fort Aestrin: founding, arranging, freezing, the booth and
+    // pattern files, the restore on a later visit, the shelter, the old hand, the leash, laying
+    // wares flat and the keeper's post. Each test starts and ends without the booth files.
+    public class BoothTests
+    {
+        private const string Guid = "com.seafarer.dangerouswaters";
+        private static readonly string[] Files = { "dw_merchants.txt", "dw_merchants.txt.bak", "dw_booth_layout.txt" };
+
+        // Beside the plug-in's assembly, where it keeps them.
+        private static string FileOf(string name) => Path.Combine(
+            Path.GetDirectoryName(typeof(DangerousWaters.DangerousWatersPlugin).Assembly.Location), name);
+        private static void ClearFiles() { foreach (string f in Files) File.Delete(FileOf(f)); }
+
+        /// <summary>A fresh world with debug hotkeys on and no booth files; the player ashore beside
+        /// the boat at Fort Aestrin, looking at the port's keeper. Restores all afterwards.</summary>
+        private static void AtFortAestrin(Action act)
+        {
+            Session.NewWorld();
+            ClearFiles();
+            ConfigEntryBase debug = Session.Setting(Guid, "Debug", "Enable debug hotkeys");
+            debug.BoxedValue = true;
+            try
+            {
+                Ashore();
+                act();
+            }
+            finally { debug.BoxedValue = false; ClearFiles(); }
+        }
+
+        private static void Ashore()
+        {
+            GameHost.Command("go 5760 38890");
+            GameHost.Command("leave");
+            GameHost.Command("look shopkeeper");
+        }
+
+        /// <summary>Ctrl+Alt+M, then long enough for the booth's shop to open (every 5 s).</summary>
+        private static string Found() => Session.Logged(() =>
+        {
+            GameHost.Command("key LeftControl+LeftAlt+M");
+            GameHost.Command("wait 6");
+        });
+
+        /// <summary>Ctrl+Alt+F: freezes the booth, or thaws a frozen one.</summary>
+        private static string Freeze() => Session.Logged(() => GameHost.Command("key LeftControl+LeftAlt+F"));
+
+        /// <summary>The log with notices unwrapped onto one line.</summary>
+        private static string Said(string log) => log.Replace(" | ", " ");
+
+        private static GameObject Booth() => GameObject.Find("DW_CANNON_MERCHANT");
+        private static GameObject Piece(string name) => Booth().transform.Find(name).gameObject;
+
+        private static MonoBehaviour[] Own(GameObject root, string type) =>
+            root.GetComponentsInChildren<MonoBehaviour>(true).Where(c => c.GetType().Name == type).ToArray();
+
+        [Fact]
+        public void CtrlAltMFoundsTheBoothBesideTheKeeperAndRefusesAtSea()
+        {
+            AtFortAestrin(() =>
+            {
+                // Far from any port, at the boat's first mooring: no keeper to anchor to.
+                Session.NewWorld();
+                GameHost.Command("leave");
+                Assert.Contains("No shopkeeper near enough to anchor the Cannon Merchant", Said(Found()));
+                Assert.Null(Booth());
+
+                Ashore();
+                string log = Said(Found());
+                Assert.Contains("Booth: founded at Fort Aestrin (port 0), anchored to 'shopkeeper'.", log);
+                Assert.Contains("[Notification] Cannon Merchant kit laid out - ARRANGE it", log);
+                foreach (string piece in new[] { "DW_ARMS_TABLE", "DW_MERCHANT_MAN", "DW_MERCHANT_MAN2", "DW_ARMS_CHAIR" })
+                    Assert.NotNull(Booth().transform.Find(piece));
+                Assert.Single(Own(Piece("DW_MERCHANT_MAN2"), "DWGunTalk"));
+                // The kit's 21 berths but the swivel's (no model here) lie on the booth.
+                Assert.Equal(20, Own(Booth(), "DWItem").Length);
+                Assert.Same(GameHost.World.ShiftingWorld.transform, Booth().transform.parent);
+            });
+        }
+
+        [Fact]
+        public void AltFCarriesThePieceUnderTheCrosshairRTurnsItAndAClickSetsItDown()
+        {
+            AtFortAestrin(() =>
+            {
+                Found();
+                // Aimed low at the counter, the crosshair passes under its top onto the merchant behind it.
+                Transform man = Piece("DW_MERCHANT_MAN").transform;
+                Vector3 was = man.position;
+                float yaw = man.eulerAngles.y;
+                string log = Said(Session.Logged(() =>
+                {
+                    GameHost.Command("look DW_ARMS_TABLE");
+                    GameHost.Command("key LeftAlt+F");
+                    GameHost.Command("look BOAT NORVOTEC (sloop)");
+                    GameHost.Command("key R");
+                    GameHost.Command("click");
+                }));
+                Assert.Contains("Booth: Alt+F found 'DW_MERCHANT_MAN' (layer 0, solid)' in front of 'DW_ARMS_TABLE'", log);
+                Assert.Contains("[Notification] Carrying it. R turns 15 degrees", log);
+                Assert.True(Vector3.Distance(was, man.position) > 1f);
+                Assert.Equal(15f, Mathf.DeltaAngle(yaw, man.eulerAngles.y), 1);
+                // Set down, he stays put when the view moves on.
+                Vector3 down = man.position;
+                GameHost.Command("look shopkeeper");
+                GameHost.Command("frames 2");
+                Assert.Equal(down, man.position);
+            });
+        }
+
+        [Fact]
+        public void CtrlAltFFreezesTheBoothIntoTheBoothFileAndThawsIt()
+        {
+            AtFortAestrin(() =>
+            {
+                Found();
+                string log = Freeze();
+                Assert.Contains("Cannon Merchant booths saved (1 booth(s), ", log);
+                Assert.Contains("[Notification] The Cannon Merchant is OPEN FOR BUSINESS", Said(log));
+                string[] lines = File.ReadAllLines(FileOf("dw_merchants.txt"));
+                Assert.StartsWith("BOOTH|shopkeeper@0|", lines[0]);
+                Assert.Contains(lines, l => l.StartsWith("PIECE|DW_ARMS_TABLE|"));
+                Assert.Equal(20, lines.Count(l => l.StartsWith("WARE|")));
+                Assert.Equal("END", lines.Last());
+                Assert.All(Own(Booth(), "DWArrangeable"), a => Assert.False(a.enabled));
+
+                string thaw = Freeze();
+                Assert.Contains("[Notification] Booth unfrozen - re-arrange it", Said(thaw));
+                Assert.Contains("Cannon Merchant booths saved (1 booth(s), ", thaw);
+                Assert.True(File.Exists(FileOf("dw_merchants.txt.bak")));
+                Assert.All(Own(Booth(), "DWArrangeable"), a => Assert.True(a.enabled));
+            });
+        }
+
+        [Fact]
+        public void AFrozenArrangementIsThePatternTheNextKitIsLaidOutFrom()
+        {
+            AtFortAestrin(() =>
+            {
+                Found();
+                // Arranged: the stool and the old hand a metre along the counter.
+                Piece("DW_ARMS_CHAIR").transform.localPosition += Vector3.right;
+                Piece("DW_MERCHANT_MAN2").transform.localPosition += Vector3.right;
+                Vector3 chair = Piece("DW_ARMS_CHAIR").transform.localPosition - Piece("DW_ARMS_TABLE").transform.localPosition;
+                string log = Freeze();
+                Assert.Contains("Booth pattern saved, centred on the counter (24 pieces;", log);
+                string[] pattern = File.ReadAllLines(FileOf("dw_booth_layout.txt"));
+                Assert.Equal(4, pattern.Count(l => l.StartsWith("PIECE|")));
+
+                // The next visit, to a port with no booth of its own yet: the kit comes out in the pattern.
+                File.Delete(FileOf("dw_merchants.txt"));
+                Session.NewWorld();
+                Ashore();
+                string next = Found();
+                Assert.Contains("Booth laid out from the saved pattern: 4 piece(s), 20 ware(s)", next);
+                Assert.Contains("[Notification] Cannon Merchant kit laid out to your saved pattern", Said(next));
+                Vector3 again = Piece("DW_ARMS_CHAIR").transform.localPosition - Piece("DW_ARMS_TABLE").transform.localPosition;
+                Assert.True(Vector3.Distance(chair, again) < 0.05f, chair + " vs " + again);
+            });
+        }
+
+        [Fact]
+        public void AFrozenBoothIsRestoredOnTheNextVisitWithoutDebugKeys()
+        {
+            AtFortAestrin(() =>
+            {
+                Found();
+                Freeze();
+                string[] berths = File.ReadAllLines(FileOf("dw_merchants.txt")).Where(l => l.StartsWith("WARE|")).Select(l => l.Split('|')[1]).ToArray();
+                // The next session, debug hotkeys off, the player comes ashore at the port again.
+                Session.NewWorld();
+                Session.Setting(Guid, "Debug", "Enable debug hotkeys").BoxedValue = false;
+                Assert.Null(Booth());
+                string log = Session.Logged(() => { Ashore(); GameHost.Command("wait 6"); });
+                Assert.Contains("Booth: restoring at Fort Aestrin (port 0)", log);
+                Assert.Contains("Cannon Merchant restored, trading near 'shopkeeper@0'.", log);
+                // Every saved berth is stocked again: by the game's own spawner, or as a DW item of its kind.
+                Assert.Equal(20, berths.Length);
+                Assert.All(berths, slot => Assert.True(Booth().transform.Find("DW_SHOP_" + slot) != null
+                    || Booth().transform.Find("DW_" + slot.Split('#')[0]) != null, slot));
+                Assert.NotNull(Booth().transform.Find("DW_MERCHANT_MAN2"));
+                Assert.All(Own(Booth(), "DWArrangeable"), a => Assert.False(a.enabled));
+            });
+        }
+
+        /// <summary>A stone quay under the player's feet, 80 m square, for things to stand on.</summary>
+        private static GameObject Quay()
+        {
+            GameObject quay = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            quay.name = "quay";
+            quay.transform.SetParent(GameHost.World.ShiftingWorld.transform, true);
+            Vector3 feet = GameHost.World.Player.transform.position;
+            quay.transform.position = feet + Vector3.down * 0.5f;
+            quay.transform.localScale = new Vector3(80f, 1f, 80f);
+            return quay;
+        }
+
+        /// <summary>A named empty at an offset from the player's feet, to look at.</summary>
+        private static void Mark(string name, Vector3 offset)
+        {
+            var mark = new GameObject(name);
+            mark.transform.SetParent(GameHost.World.ShiftingWorld.transform, true);
+            mark.transform.position = GameHost.World.Player.transform.position + offset;
+        }
+
+        /// <summary>Puts the player (and his camera) <paramref name="d"/> metres from <paramref name="at"/>,
+        /// on the side of <paramref name="side"/> (by default the side he stands).</summary>
+        private static void StepUpTo(Transform at, float d, Vector3? side = null)
+        {
+            Transform p = GameHost.World.Player.transform;
+            Vector3 away = (side ?? p.position) - at.position; away.y = 0f;
+            p.position = new Vector3(at.position.x, p.position.y, at.position.z) + away.normalized * d;
+        }
+
+        [Fact]
+        public void CtrlAltNRaisesAShelterCopiedFromThePortsMarketStallAndTakesItDown()
+        {
+            AtFortAestrin(() =>
+            {
+                Quay();
+                Found();
+                Mark("open ground", new Vector3(5f, 0f, -2f));
+                GameHost.Command("look open ground");
+                string none = Said(Session.Logged(() => GameHost.Command("key LeftControl+LeftAlt+N")));
+                Assert.Contains("No market stall within 120 m to copy.", none);
+
+                // The port's own covered stall, 20 m off.
+                var stall = new GameObject("market stall");
+                stall.transform.SetParent(GameObject.Find("scenery").transform, true);
+                stall.transform.position = GameHost.World.Player.transform.position + new Vector3(20f, -1f, 0f);
+                stall.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "market_stall_roof", bounds = new Bounds(Vector3.up * 1.5f, new Vector3(3f, 3f, 3f)) };
+                stall.AddComponent<MeshRenderer>();
+
+                string log = Said(Session.Logged(() => GameHost.Command("key LeftControl+LeftAlt+N")));
+                Assert.Contains("Shelter: built from the port's own 'market stall' - 1 part(s), mesh 'market_stall_roof'", log);
+                Assert.Contains("[Notification] Shelter raised. Alt+F to move it", log);
+                Transform shelter = Booth().transform.Find("DW_ARMS_SHELTER");
+                Assert.NotNull(shelter);
+                // Frozen, the booth keeps it in its file.
+                Freeze();
+                Assert.Contains(File.ReadAllLines(FileOf("dw_merchants.txt")), l => l.StartsWith("SHELTER|market_stall_roof|"));
+                Freeze();
+
+                GameHost.Command("look DW_ARMS_SHELTER");
+                string down = Said(Session.Logged(() => GameHost.Command("key LeftControl+LeftAlt+N")));
+                Assert.Contains("[Notification] Shelter taken down.", down);
+                GameHost.Command("frames 1");
+                Assert.Null(Booth().transform.Find("DW_ARMS_SHELTER"));
+            });
+        }
+
+        [Fact]
+        public void TheOldHandOfAFrozenBoothPagesThroughTheGunSpecsOnClicks()
+        {
+            AtFortAestrin(() =>
+            {
+                Found();
+                Transform oldHand = Piece("DW_MERCHANT_MAN2").transform;
+                StepUpTo(oldHand, 2f);
+                GameHost.Command("look DW_MERCHANT_MAN2");
+                // Thawed, he has nothing to say.
+                Assert.Empty(oldHand.GetComponentsInChildren<TextMesh>());
+                Freeze();
+                GameHost.Command("frames 1");
+                TextMesh bubble = Assert.Single(oldHand.GetComponentsInChildren<TextMesh>());
+                Assert.Equal("the old hand\nclick to hear him out", bubble.text);
+                GameHost.Command("click");
+                Assert.Equal("Gun Specifications\n(click for more info)", bubble.text);
+                for (int i = 0; i < 5; i++) GameHost.Command("click");
+                Assert.StartsWith("Name:  Swivel Guns\n", bubble.text);
+                Assert.EndsWith("(click to start over)", bubble.text);
+            });
+        }
+
+        /// <summary>A booth founded and frozen, then restored on a later visit: its wares are stocked
+        /// by the game's spawners and are the shop's.</summary>
+        private static void Restored()
+        {
+            Found();
+            Freeze();
+            Session.NewWorld();
+            Ashore();
+            GameHost.Command("wait 6");
+        }
+
+        /// <summary>At the counter, inside the shop, a hand's reach from the ware nearest its middle: a
+        /// click takes the ware it points at. Returns her, and where she stood.</summary>
+        private static ShipItem TakeAWare(out Vector3 shelf)
+        {
+            Transform area = Piece("DW_SHOP_AREA").transform;
+            ShopArea shop = area.GetComponent<ShopArea>();
+            var shelves = shop.itemsForSale.ToDictionary(i => i, i => i.transform.position);
+            ShipItem middle = shop.itemsForSale.OrderBy(i => Vector3.Distance(i.transform.position, area.position)).First();
+            StepUpTo(middle.transform, 1.5f, area.position);
+            GameHost.Command("look " + middle.gameObject.name);
+            GameHost.Command("click");
+            GoPointer pointer = GameHost.World.Camera.GetComponent<GoPointer>();
+            ShipItem ware = pointer.heldItem as ShipItem;
+            Assert.NotNull(ware);
+            Assert.Same(pointer, ware.held);
+            shelf = shelves[ware];
+            return ware;
+        }
+
+        [Fact]
+        public void AnUnpaidWareCarriedOffAFrozenBoothWalksBack()
+        {
+            AtFortAestrin(() =>
+            {
+                Restored();
+                ShipItem ware = TakeAWare(out Vector3 shelf);
+                // Ten metres off with it in hand, without paying.
+                string log = Session.Logged(() =>
+                {
+                    GameHost.World.Player.transform.position += (GameHost.World.Player.transform.position - shelf).normalized * 10f;
+                    GameHost.Command("wait 1");
+                });
+                Assert.Contains("'" + ware.name + "' left the stall unpaid - the dealer takes it back.", log);
+                Assert.Null(ware.held);
+                Assert.True(Vector3.Distance(shelf, ware.transform.position) < 0.01f);
+            });
+        }
+
+        [Fact]
+        public void AWareLetGoOfAtAThawedBoothStaysAndIsLaidFlatOnTheGround()
+        {
+            AtFortAestrin(() =>
+            {
+                Restored();
+                Quay();
+                Freeze();   // thawed for arranging
+                ShipItem ware = TakeAWare(out Vector3 shelf);
+                GameHost.Command("look BOAT NORVOTEC (sloop)");
+                string log = Session.Logged(() => { GameHost.Command("key Mouse1"); GameHost.Command("frames 2"); });
+                Assert.Contains("Booth: '" + ware.name + "' laid flat on 'quay', moved ", log);
+                // Not sent back to the shelf: it lies where it was let go of, on the quay.
+                Assert.True(Vector3.Distance(shelf, ware.transform.position) > 1f);
+                Bounds b = ware.GetComponentsInChildren<Renderer>().Select(r => r.bounds).Aggregate((x, y) => { x.Encapsulate(y); return x; });
+                Assert.Equal(GameHost.World.Player.transform.position.y, b.min.y, 2);
+            });
+        }
+
+        [Fact]
+        public void TheBoothsKeeperFollowsTheBoothAndGoesWithIt()
+        {
+            AtFortAestrin(() =>
+            {
+                Found();
+                GameObject keeper = GameObject.Find("DW_SHOPKEEPER");
+                Assert.NotNull(keeper.GetComponent<Shopkeeper>());
+                Vector3 was = keeper.transform.position;
+                Booth().transform.position += new Vector3(3f, 0f, 0f);
+                GameHost.Command("frames 1");
+                Assert.True(Vector3.Distance(was + new Vector3(3f, 0f, 0f), keeper.transform.position) < 0.01f);
+                // Re-laid, the old booth is scrapped and its keeper with it.
+                Found();
+                Assert.True(keeper == null);
+            });
+        }
+    }
+}
