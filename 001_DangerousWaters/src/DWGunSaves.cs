@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using HarmonyLib;
 using UnityEngine;
 
 namespace DangerousWaters
@@ -47,6 +48,14 @@ namespace DangerousWaters
 
         internal static void CheckSlotChanged()
         {
+            // A save loaded again in the same slot (the game restarted, or back from the menu)
+            // must read the slot's guns again too: the first call hooks the game's load for that.
+            if (!_hooked)
+            {
+                _hooked = true;
+                try { new Harmony("com.seafarer.dangerouswaters.gunsaves").Patch(AccessTools.Method(typeof(SaveLoadManager), "LoadGame"), postfix: new HarmonyMethod(typeof(DWGunSaves), nameof(AfterLoad))); }
+                catch (Exception e) { DWLog.Warn("Gun saves: no load hook - " + e.Message); }
+            }
             int slot;
             // An unreadable slot leaves _lastSlot as it is, so the next call tries again.
             try { slot = SaveSlots.currentSlot; } catch { return; }
@@ -54,6 +63,11 @@ namespace DangerousWaters
             _lastSlot = slot;
             LoadForCurrentSlot();
         }
+
+        private static bool _hooked;
+
+        // The next check reads the slot's file again and remounts its guns once the load is done.
+        private static void AfterLoad() { _lastSlot = -99; }
 
         internal static void SaveAll()
         {

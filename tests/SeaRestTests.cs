@@ -1,0 +1,185 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using DangerousWaters;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The rest of the sea's jobs (loose guns lying on a shallow bottom, the guns that stay,
+    /// the sinking switch) and of the shared helpers (the swivel gun file per save slot, the plank lid
+    /// without the bundle, the fitting report around a pirate spawn).</summary>
+    public class SeaRestTests
+    {
+        private const string Guid = "com.seafarer.dangerouswaters";
+        private static readonly Assembly Dw = typeof(DangerousWatersPlugin).Assembly;
+
+        /// <summary>A falcon gun item made the plug-in's way (DWItem.Spawn), lying in the world.</summary>
+        private static ShipItem Falcon(Vector3 at)
+        {
+            object falcon = Enum.Parse(Dw.GetType("DangerousWaters.ItemKind"), "GunFalcon");
+            var made = (Component)Dw.GetType("DangerousWaters.DWItem").GetMethod("Spawn", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new[] { falcon, (object)at });
+            made.transform.SetParent(GameHost.World.ShiftingWorld.transform, true);
+            return made.GetComponent<ShipItem>();
+        }
+
+        [Fact]
+        public void AGunLyingTwoMetresUnderOnAShallowBottomIsGoneAfterAMinute()
+        {
+            Session.NewWorld();
+            // A sandy bottom three metres down, off the sloop's beam.
+            GameObject bottom = World.Child(GameHost.World.ShiftingWorld, "shallows");
+            bottom.transform.position = new Vector3(0f, -3.5f, 40f);
+            bottom.AddComponent<BoxCollider>().size = new Vector3(20f, 1f, 20f);
+            ShipItem gun = Falcon(new Vector3(0f, -0.2f, 40f));
+
+            string sunk = Session.Logged(() => GameHost.Command("wait 5"));
+            Assert.Contains("Gun sink: 'DW_GunFalcon' is in the sea at", sunk);
+            Assert.True(gun != null);
+            Assert.InRange(gun.transform.position.y, -3.2f, -2f);
+
+            string log = Session.Logged(() => GameHost.Command("wait 60"));
+            Assert.Matches(@"Gun sink: 'DW_GunFalcon' went down - a minute lying 2\.\d m under\. She is gone\.", log);
+            Assert.True(gun == null);
+        }
+
+        [Fact]
+        public void ANailedAHeldAndAnAboardGunStayWhereTheyAre()
+        {
+            Session.NewWorld();
+            ShipItem nailed = Falcon(new Vector3(0f, -0.2f, 40f));
+            typeof(ShipItem).GetField("nailed", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(nailed, true);
+            ShipItem held = Falcon(new Vector3(10f, -0.2f, 40f));
+            held.held = GameHost.World.Camera.GetComponent<GoPointer>();
+            // Low in the sloop, inside her embark trigger but under the surface.
+            ShipItem aboard = Falcon(new Vector3(0f, 0.1f, 0f));
+
+            string log = Session.Logged(() => GameHost.Command("wait 5"));
+            Assert.DoesNotContain("Gun sink:", log);
+            Assert.Same(GameHost.World.Boat.transform, aboard.currentActualBoat);
+            foreach (ShipItem g in new[] { nailed, held, aboard })
+            {
+                Assert.True(g != null);
+                Assert.True(g.transform.position.y > -0.3f, g.transform.position.ToString());
+            }
+        }
+
+        [Fact]
+        public void WithLooseGunsSinkingOffAGunInTheSeaStaysAfloat()
+        {
+            Session.NewWorld();
+            var sink = Session.Setting(Guid, "Damage", "Loose guns sink");
+            object was = sink.BoxedValue;
+            try
+            {
+                sink.BoxedValue = false;
+                ShipItem gun = Falcon(new Vector3(0f, -0.2f, 40f));
+                string log = Session.Logged(() => GameHost.Command("wait 8"));
+                Assert.DoesNotContain("Gun sink:", log);
+                Assert.True(gun != null);
+                Assert.Equal(-0.2f, gun.transform.position.y, 2);
+            }
+            finally { sink.BoxedValue = was; }
+        }
+
+        [Fact]
+        public void ASwivelGunSetDownOnTheBoatIsWrittenToTheSlotsGunFileAndComesBackAfterTheSaveIsReloaded()
+        {
+            Session.NewWorld();
+            var keys = Session.Setting(Guid, "Debug", "Enable debug hotkeys");
+            object was = keys.BoxedValue;
+            string gunFile = Path.Combine(Application.persistentDataPath, "slot" + SaveSlots.currentSlot + "_dw_guns.txt");
+            string dir = Path.GetDirectoryName(Dw.Location);
+            try
+            {
+                keys.BoxedValue = true;
+                GameHost.Command("board");
+                // A carronade on the deck to carve the swivel from (the game's ships carry them).
+                GameObject carronade = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
+                carronade.name = "carronade";
+                carronade.transform.SetParent(GameHost.World.Boat.transform, false);
+                carronade.transform.localPosition = new Vector3(1f, 1.3f, 2f);
+                carronade.transform.localScale = new Vector3(0.3f, 0.7f, 0.3f);
+
+                string placed = Session.Logged(() => GameHost.Command("key LeftControl+LeftAlt+G"));
+                Assert.Contains("Swivel gun placed.", placed);
+                Assert.Contains("Guns saved: 1 (0 carried for absent ships).", placed);
+                DWCannon gun = Assert.Single(UnityEngine.Object.FindObjectsOfType<DWCannon>());
+                Assert.Same(GameHost.World.Boat.transform, gun.transform.parent);
+                Vector3 at = gun.transform.localPosition;
+                string line = Assert.Single(File.ReadAllLines(gunFile));
+                Assert.StartsWith("BOAT NORVOTEC (sloop)|", line);
+
+                // The game saved; a fresh world (the game started again), and the save loaded.
+                GameHost.Command("save");
+                Session.NewWorld();
+                Assert.Empty(UnityEngine.Object.FindObjectsOfType<DWCannon>());
+                string loaded = Session.Logged(() => { GameHost.Command("load"); GameHost.Command("frames 3"); });
+                Assert.Contains("Swivels restored: 1, 0 waiting for absent ships.", loaded);
+                DWCannon back = Assert.Single(UnityEngine.Object.FindObjectsOfType<DWCannon>());
+                Assert.Same(GameHost.World.Boat.transform, back.transform.parent);
+                Assert.True(Vector3.Distance(at, back.transform.localPosition) < 0.01f, back.transform.localPosition.ToString());
+            }
+            finally
+            {
+                keys.BoxedValue = was;
+                foreach (string f in new[] { gunFile, Path.Combine(dir, "swivelgun.mesh"), Path.Combine(dir, "swivelgun.png") })
+                    if (File.Exists(f)) File.Delete(f);
+                // The carved model is kept in memory too; forget it with its files.
+                Type asset = Dw.GetType("DangerousWaters.SwivelGunAsset");
+                foreach (string f in new[] { "_mesh", "_material" }) asset.GetField(f, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                asset.GetField("_tried", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+                Session.NewWorld();
+            }
+        }
+
+        [Fact]
+        public void WithoutTheModelBundleTheSloopsLidsAreHungAsPlanksWithoutAnError()
+        {
+            Session.NewWorld();
+            // No "dwpirates" bundle lies beside the plug-in in the game folder.
+            Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(Dw.Location), "dwpirates")));
+            GameObject hull = GameHost.World.Boat.transform.Find("hull").gameObject;
+            hull.AddComponent<MeshCollider>().sharedMesh = hull.GetComponent<MeshFilter>().sharedMesh;
+            string log = Session.Logged(() => { GameHost.Command("board"); GameHost.Command("wait 5"); });
+            Assert.Contains("Gun port lids: model 'dw_port_lid_sloop' MISSING from the bundle - plank fallback.", log);
+            Assert.Contains("Gun port lids on 'BOAT NORVOTEC (sloop)': 8 hung (4 a side)", log);
+            Assert.DoesNotContain("[Error", log);
+            Transform[] lids = GameHost.World.Boat.GetComponentsInChildren<Transform>(true).Where(t => t.name.StartsWith("DW_PORTLID_S_")).ToArray();
+            Assert.Equal(4, lids.Length);
+            Assert.All(lids, l => Assert.NotNull(l.GetComponentInChildren<MeshRenderer>(true)));
+        }
+
+        [Fact]
+        public void AForceSpawnIsFramedByTheFittingReportOfThePlayersBoat()
+        {
+            Session.NewWorld();
+            var force = Session.Setting(Guid, "Debug", "Force spawn works without debug hotkeys");
+            object was = force.BoxedValue;
+            try
+            {
+                force.BoxedValue = true;
+                GameHost.Command("time 12");
+                GameHost.Command("board");
+                // The Bone Isle grounds, outside the Fort Aestrin patrol.
+                GameHost.Command("go 13500 25180");
+                GameHost.Command("wait 4");
+                string log = Session.Logged(() => { GameHost.Command("key LeftAlt+P"); GameHost.Command("frames 5"); });
+                string report = @"FITTING \[{0}\] 'BOAT NORVOTEC \(sloop\)': mass 4000, CoM \([-0-9., ]+\), inertia \([-0-9., ]+\), kinematic True, colliders \d+ \(\d+ solid\), keel CoM \([-0-9., ]+\)\.";
+                var before = System.Text.RegularExpressions.Regex.Match(log, string.Format(report, "BEFORE pirate spawn"));
+                var after = System.Text.RegularExpressions.Regex.Match(log, string.Format(report, "AFTER pirate spawn"));
+                Assert.True(before.Success, log);
+                Assert.True(after.Success, log);
+                // Before the hull is made, after she is in the water, the same unchanged fit.
+                int cloned = log.IndexOf("Pirate hull: 'BOAT NORVOTEC (prefab) DW_PIRATE' cloned", StringComparison.Ordinal);
+                Assert.True(before.Index < cloned && cloned < after.Index);
+                Assert.Equal(before.Value.Substring(before.Value.IndexOf(':')), after.Value.Substring(after.Value.IndexOf(':')));
+            }
+            finally { force.BoxedValue = was; }
+        }
+    }
+}
