@@ -59,20 +59,22 @@ namespace Host
             area.keeperRenderer = keeper.GetComponent<Renderer>();
             keeper.GetComponent<Shopkeeper>().RegisterShop(area);
 
-            // The directory the game makes boats and items from: a Norvotec prefab.
+            // The directory the game makes boats, sails and items from: a Norvotec prefab and a gaff sail.
             var prefabs = new GameObject("prefab directory");
             prefabs.SetActive(false);
             var directory = prefabs.AddComponent<PrefabsDirectory>();
+            var sailPrefab = BuildSail();
+            directory.sails = new[] { sailPrefab };
             var boatPrefab = new GameObject("BOAT NORVOTEC (prefab)");
             EngineLoop.MarkAsset(boatPrefab);
-            BuildBoat(boatPrefab, 0);
+            BuildBoat(boatPrefab, 0, sailPrefab, true);
             directory.directory = new[] { boatPrefab };
             prefabs.SetActive(true);
 
             // The player's boat, built before it wakes so its parts see their fields.
             w.Boat = Child(w.ShiftingWorld, "BOAT NORVOTEC (sloop)");
             w.Boat.SetActive(false);
-            BuildBoat(w.Boat, 1);
+            BuildBoat(w.Boat, 1, sailPrefab, false);
             w.CabinHatch = w.Boat.transform.Find("cabin_hatch").gameObject;
             w.Boat.SetActive(true);
 
@@ -92,14 +94,17 @@ namespace Host
             return w;
         }
 
-        /// <summary>A Norvotec sloop: hull, deck, keel, mass, damage, a mast with its sail, the embark
-        /// trigger and its walk collider, and the cabin hatch with its walk collider.</summary>
-        private static void BuildBoat(GameObject boat, int sceneIndex)
+        /// <summary>A Norvotec sloop: hull, deck, keel, rudder, float points, mass, damage, a mast with its
+        /// start sail, the embark trigger and its walk collider, and the cabin hatch with its walk collider.
+        /// Afloat, her body is free and rides at y 0 on her float points; else it is held steady.</summary>
+        private static void BuildBoat(GameObject boat, int sceneIndex, GameObject sailPrefab, bool afloat)
         {
             var body = boat.AddComponent<Rigidbody>();
-            body.isKinematic = true;
-            body.useGravity = false;
+            body.isKinematic = !afloat;
+            body.useGravity = afloat;
             body.mass = 4000f;
+            body.drag = 0.2f;
+            body.angularDrag = 1f;
             boat.AddComponent<SaveableObject>().sceneIndex = sceneIndex;
             boat.AddComponent<BoatDamage>();
             boat.AddComponent<BoatMass>();
@@ -126,12 +131,51 @@ namespace Host
             trigger.center = new Vector3(0f, 1.5f, 0f);
             trigger.size = new Vector3(3.2f, 3f, 9.2f);
             embark.AddComponent<BoatEmbarkCollider>().walkCollider = walkCols.transform;
-            var mast = Child(boat, "mast").AddComponent<Mast>();
+            // Four float points 1 m under her origin, together lifting g at 1 m deep: she rides at y 0.
+            foreach (var at in new[] { new Vector3(-1.2f, -1f, -3.5f), new Vector3(1.2f, -1f, -3.5f), new Vector3(-1.2f, -1f, 3.5f), new Vector3(1.2f, -1f, 3.5f) })
+            {
+                var point = Child(boat, "float point").AddComponent<Buoyancy>();
+                point.transform.localPosition = at;
+                point.magnitude = 9.81f / 4f;
+                point.dampCoeff = 1.5f;
+            }
+            Child(boat, "rudder").AddComponent<Rudder>().transform.localPosition = new Vector3(0f, -0.5f, -4.5f);
+            var mastNode = Child(boat, "mast");
+            mastNode.transform.localPosition = new Vector3(0f, 1f, 0.5f);
+            var spar = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
+            spar.name = "mast spar";
+            Object.DestroyImmediate(spar.GetComponent<Collider>());
+            spar.transform.SetParent(mastNode.transform, false);
+            spar.transform.localPosition = new Vector3(0f, 4.5f, 0f);
+            spar.transform.localScale = new Vector3(0.25f, 4.5f, 0.25f);
+            var mast = mastNode.AddComponent<Mast>();
             mast.shipRigidbody = body;
+            mast.startSailPrefab = sailPrefab;
+            mast.startSailHeightOffset = 0f;
             boat.AddComponent<BoatRefs>().masts = new[] { mast };
             var hatch = Child(boat, "cabin_hatch");
             hatch.transform.localPosition = new Vector3(0f, 1f, -1.5f);
             hatch.AddComponent<GPButtonTrapdoor>();
+        }
+
+        /// <summary>The gaff sail prefab: its canvas, and the reefing rope that lets it out.</summary>
+        private static GameObject BuildSail()
+        {
+            var sail = new GameObject("SAIL gaff (prefab)");
+            EngineLoop.MarkAsset(sail);
+            var s = sail.AddComponent<Sail>();
+            s.sailName = "gaff";
+            var cloth = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            cloth.name = "sail cloth";
+            Object.DestroyImmediate(cloth.GetComponent<Collider>());
+            cloth.transform.SetParent(sail.transform, false);
+            cloth.transform.localPosition = new Vector3(0f, 4.5f, -2f);
+            cloth.transform.localScale = new Vector3(0.05f, 7f, 4f);
+            var reef = Child(sail, "reef rope").AddComponent<RopeControllerSailReef>();
+            reef.sail = s;
+            reef.currentLength = 1f;
+            sail.AddComponent<SailConnections>().reefController = reef;
+            return sail;
         }
 
         public static GameObject Child(GameObject parent, string name)

@@ -51,12 +51,17 @@ namespace Tests
             return Assert.Single(UnityEngine.Object.FindObjectsOfType<PirateShip>());
         }
 
-        /// <summary>Puts her <paramref name="abeam"/> m to starboard of his boat, on his heading, so he lies on her larboard side.</summary>
+        /// <summary>Puts her <paramref name="abeam"/> m to starboard of his boat, on his heading, so he lies on her larboard side.
+        /// She floats and sails, so her body is then held where she lies: these tests are of her guns, not of her helm.</summary>
         private static void Place(PirateShip p, float abeam)
         {
             Transform boat = GameHost.World.Boat.transform;
             p.transform.position = boat.position + boat.right * abeam + Vector3.up;
             p.transform.rotation = boat.rotation;
+            Rigidbody body = p.GetComponent<Rigidbody>();
+            body.isKinematic = true;
+            body.velocity = Vector3.zero;
+            body.angularVelocity = Vector3.zero;
         }
 
         private static BoatDamage HisDamage => GameHost.World.Boat.GetComponent<BoatDamage>();
