@@ -8,10 +8,11 @@ namespace AutoSails
     [BepInPlugin("stand-in.autosails", "AutoSails", "1.0.0")]
     public class AutoSailsPlugin : BaseUnityPlugin
     {
-        // Every sail in the world gets its controller.
+        // Every sail of the boat the player is on gets its controller.
         private void Update()
         {
-            foreach (Sail sail in FindObjectsOfType<Sail>())
+            if (GameState.currentBoat == null) return;
+            foreach (Sail sail in GameState.currentBoat.GetComponentsInChildren<Sail>())
                 if (sail.GetComponent<AutoSailsControlSail>() == null) sail.gameObject.AddComponent<AutoSailsControlSail>();
         }
     }

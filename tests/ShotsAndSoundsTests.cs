@@ -1,0 +1,400 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using DangerousWaters;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    public class ShotsAndSoundsTests
+    {
+        private const string Guid = "com.seafarer.dangerouswaters";
+        private const string Boat = "BOAT NORVOTEC (sloop)";
+        private static readonly Assembly DW = typeof(DangerousWatersPlugin).Assembly;
+
+        private static string Run(params string[] commands) => Session.Logged(() => { foreach (string c in commands) GameHost.Command(c); });
+
+        // ---- the Sounds folder beside the running DLL, as DWPaths.PluginDir finds it ----
+
+        private static string SoundsDir => Path.Combine(Path.GetDirectoryName(DW.Location), "Sounds");
+
+        private static void ForgetSounds() =>
+            ((IDictionary)DW.GetType("DangerousWaters.DWSounds")
+                .GetField("_clips", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+
+        /// <summary>Lays down 16-bit mono recordings of <paramref name="seconds"/> under these names, runs <paramref name="act"/>, and
+        /// takes them away again (and the folder, if it was made for them).</summary>
+        private static void WithRecordings(string[] names, Action act, int seconds = 1)
+        {
+            bool made = !Directory.Exists(SoundsDir);
+            Directory.CreateDirectory(SoundsDir);
+            short[] pcm = Enumerable.Range(0, 8000 * seconds).Select(i => (short)(6000 * Math.Sin(i * 0.2))).ToArray();
+            foreach (string n in names)
+                using (var w = new BinaryWriter(File.Create(Path.Combine(SoundsDir, n + ".wav"))))
+                {
+                    w.Write("RIFF".ToCharArray()); w.Write(36 + pcm.Length * 2); w.Write("WAVE".ToCharArray());
+                    w.Write("fmt ".ToCharArray()); w.Write(16); w.Write((short)1); w.Write((short)1);
+                    w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
+                    w.Write("data".ToCharArray()); w.Write(pcm.Length * 2);
+                    foreach (short v in pcm) w.Write(v);
+                }
+            ForgetSounds();
+            try { act(); }
+            finally
+            {
+                foreach (string n in names) File.Delete(Path.Combine(SoundsDir, n + ".wav"));
+                if (made && !Directory.EnumerateFileSystemEntries(SoundsDir).Any()) Directory.Delete(SoundsDir);
+                ForgetSounds();
+            }
+        }
+
+        // ---- ship sounds ----
+
+        /// <summary>A fresh manager, so its ship voice starts with nothing logged and nothing built.</summary>
+        private static void FreshManager()
+        {
+            UnityEngine.Object.DestroyImmediate(GameObject.Find("DangerousWatersManager"));
+            GameHost.Frames(1);
+            Assert.NotNull(GameObject.Find("DangerousWatersManager"));
+        }
+
+        /// <summary>A sound of the game's kind <typeparamref name="T"/> on <paramref name="ship"/>: its AudioSource
+        /// with a looping clip, driven by the component.</summary>
+        private static AudioSource Voice<T>(Transform ship, string name) where T : Component
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(ship, false);
+            AudioSource a = go.AddComponent<AudioSource>();
+            a.clip = AudioClip.Create(name, 44100, 1, 44100, false);
+            a.loop = true;
+            go.AddComponent<T>();
+            return a;
+        }
+
+        private static void UnderWay(Transform ship, float metresASecond) =>
+            ship.GetComponent<Rigidbody>().velocity = ship.forward * metresASecond;
+
+        [Fact]
+        public void TheLoudSoundsOfYourShipAreHeldBelowTheirCeilings()
+        {
+            Session.NewWorld();
+            FreshManager();
+            Transform boat = GameHost.World.Boat.transform;
+            AudioSource wash = Voice<HullSplash8>(boat, "wash");
+            AudioSource wash4 = Voice<HullSplash4>(boat, "wash4");
+            AudioSource wheel = Voice<GPButtonSteeringWheel>(boat, "wheel");
+            AudioSource slam = Voice<AnimSplash>(boat, "slam");
+            AudioSource crest = Voice<BoatSplashCrest>(boat, "crest");
+            AudioSource sea = Voice<WaveSound>(boat, "sea");
+            UnderWay(boat, 8f);
+            wheel.volume = 1f;
+            wheel.Play();
+
+            string log = Run("board", "wait 1");
+            Assert.Contains("Ship voice: aboard '" + Boat + "' - on the list; ceilings and the Rose apply.", log);
+            Assert.Contains("Ship voice: holding 2 hull wash, 1 wheel, 1 wave slam, 1 bow crest, 1 sea-at-your-ear source(s) below their ceilings;", log);
+            // At 8 m/s the game drives every one of them to full volume; the plug-in holds each at its ceiling.
+            Assert.True(wash.isPlaying && slam.isPlaying && crest.isPlaying && sea.isPlaying);
+            Assert.Equal(0.15f, wash.volume, 3);
+            Assert.Equal(0.15f, wash4.volume, 3);
+            // The wheel's creak came in at full volume and was ramped in from the floor; turned up again, it meets its ceiling.
+            Assert.Equal(0.02f, wheel.volume, 3);
+            wheel.volume = 1f;
+            GameHost.Frames(1);
+            Assert.Equal(0.27f, wheel.volume, 3);
+            Assert.Equal(0.4f, slam.volume, 3);
+            Assert.Equal(0.08f, crest.volume, 3);
+            Assert.Equal(0.26f, sea.volume, 3);
+        }
+
+        private static AudioSource Built(string name) =>
+            GameHost.World.Boat.GetComponentsInChildren<AudioSource>(true).SingleOrDefault(a => a.gameObject.name == name);
+
+        /// <summary>A sail set on the sloop's mast, let out this far.</summary>
+        private static Sail SetSail(float unroll)
+        {
+            Transform mast = GameHost.World.Boat.transform.Find("mast");
+            Sail sail = World.Child(mast.gameObject, "DW test sail").AddComponent<Sail>();
+            sail.currentUnroll = unroll;
+            return sail;
+        }
+
+        [Fact]
+        public void TheRoseCreaksUnderWayWithCanvasSetAndFallsSilentWhenSheStops()
+        {
+            Session.NewWorld();
+            FreshManager();
+            WithRecordings(new[] { "hms_rose_sailing" }, () =>
+            {
+                SetSail(1f);
+                Transform boat = GameHost.World.Boat.transform;
+                UnderWay(boat, 3f);
+                string log = Run("board", "wait 1");
+                Assert.Contains("Sounds: 'hms_rose_sailing.wav' loaded, 1.0s at 8000Hz.", log);
+                Assert.Contains("Ship voice: the HMS Rose is aboard '" + Boat + "' - 1 s loop, plays under way with canvas set.", log);
+                AudioSource rose = Built("DW_ShipVoice_Rose");
+                Assert.NotNull(rose);
+                Assert.True(rose.isPlaying && rose.loop);
+                // It fades in at 0.5 a second, to the configured 0.8.
+                Assert.InRange(rose.volume, 0.45f, 0.55f);
+                Run("wait 1");
+                Assert.Equal(0.8f, rose.volume, 3);
+
+                // Hove to (below 1 m/s) she falls silent over 1.6 s.
+                UnderWay(boat, 0.5f);
+                Run("wait 2");
+                Assert.Equal(0f, rose.volume, 3);
+            });
+        }
+
+        [Fact]
+        public void TheCapstanPlaysWhileTheAnchorWinchTurns()
+        {
+            Session.NewWorld();
+            FreshManager();
+            WithRecordings(new[] { "hms_rose_capstan" }, () =>
+            {
+                GameObject windlass = World.Child(GameHost.World.Boat, "anchor winch");
+                windlass.transform.localPosition = new Vector3(0f, 1.5f, 3.5f);
+                windlass.AddComponent<BoxCollider>().size = new Vector3(0.6f, 0.6f, 0.6f);
+                RopeControllerAnchor anchor = windlass.AddComponent<RopeControllerAnchor>();
+                anchor.currentLength = 1f;
+                windlass.AddComponent<GPButtonRopeWinch>().rope = anchor;
+
+                string found = Run("board", "wait 1");
+                Assert.Contains("Ship voice: anchor winch found on '" + Boat + "' at 'anchor winch' - the capstan will play while it turns.", found);
+                Assert.Null(Built("DW_ShipVoice_Capstan"));
+
+                // A click on the winch hauls a quarter of the rope in, at a quarter a second.
+                string heave = Run("look anchor winch", "click", "wait 0.5");
+                Assert.Contains("Ship voice: CAPSTAN turning on '" + Boat + "' - winch length", heave);
+                AudioSource capstan = Built("DW_ShipVoice_Capstan");
+                Assert.NotNull(capstan);
+                Assert.True(capstan.isPlaying);
+                Assert.Same(windlass.transform, capstan.transform.parent);
+                Assert.Equal(0.8f, capstan.volume, 3);
+
+                // Once the winch stops, the capstan dies away.
+                Run("wait 3");
+                Assert.Equal(0.75f, anchor.currentLength, 3);
+                Assert.Equal(0f, capstan.volume, 3);
+            });
+        }
+
+        [Fact]
+        public void TheCabinLayerPlaysBelowDecksUnderWayAndNotOnDeck()
+        {
+            Session.NewWorld();
+            FreshManager();
+            WithRecordings(new[] { "hms_rose_sailing", "hms_rose_cabin" }, () =>
+            {
+                SetSail(1f);
+                UnderWay(GameHost.World.Boat.transform, 3f);
+                string onDeck = Run("board", "wait 1");
+                Assert.DoesNotContain("the Rose's cabin", onDeck);
+                Assert.Null(Built("DW_ShipVoice_Cabin"));
+                try
+                {
+                    GameState.indoors = true;
+                    string below = Run("wait 1");
+                    Assert.Contains("Ship voice: the Rose's cabin is aboard '" + Boat + "' - 1 s loop, plays below decks under way.", below);
+                    AudioSource cabin = Built("DW_ShipVoice_Cabin");
+                    Assert.True(cabin.isPlaying);
+                    Assert.Equal(0f, cabin.spatialBlend);
+                    Assert.Equal(0.6f, cabin.volume, 2);
+                }
+                finally { GameState.indoors = false; }
+                Run("wait 1");
+                Assert.Equal(0f, Built("DW_ShipVoice_Cabin").volume, 3);
+            });
+        }
+
+        /// <summary>A pirate brought out by the force-spawn key at the Bone Isle grounds, the player aboard at noon.</summary>
+        private static PirateShip Pirate()
+        {
+            var force = Session.Setting(Guid, "Debug", "Force spawn works without debug hotkeys");
+            object was = force.BoxedValue;
+            force.BoxedValue = true;
+            try { Run("time 12", "board", "go 13500 25180", "wait 4", "key LeftAlt+P", "frames 5"); }
+            finally { force.BoxedValue = was; }
+            return Assert.Single(UnityEngine.Object.FindObjectsOfType<PirateShip>());
+        }
+
+        [Fact]
+        public void ThePiratesWheelIsHeldUnderYourOwnCeiling()
+        {
+            Session.NewWorld();
+            FreshManager();
+            PirateShip pirate = Pirate();
+            AudioSource wheel = Voice<GPButtonSteeringWheel>(pirate.transform, "her wheel");
+            wheel.volume = 1f;
+            wheel.Play();
+            string log = Run("wait 10.5");
+            Assert.Contains("Ship voice: the pirate carries 1 audio source(s); holding 1 wheel, 0 hull wash, 0 wave slam and 0 bow crest under your own ceilings. Her clips: her wheel", log);
+            wheel.volume = 1f;
+            GameHost.Frames(1);
+            Assert.Equal(0.27f, wheel.volume, 3);
+        }
+
+        // ---- shot flight ----
+
+        /// <summary>A Falcon's solid ball of the plug-in's own (DWCannonBall) let fly from <paramref name="from"/> at
+        /// <paramref name="velocity"/>, as if fired from the player's boat.</summary>
+        private static DWCannonBall Throw(Vector3 from, Vector3 velocity)
+        {
+            var ball = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            UnityEngine.Object.Destroy(ball.GetComponent<Collider>());
+            ball.name = "DW_Shot";
+            ball.transform.position = from;
+            ball.transform.localScale = Vector3.one * 0.08f;
+            ball.AddComponent<Rigidbody>().velocity = velocity;
+            DWCannonBall cb = ball.AddComponent<DWCannonBall>();
+            cb.gunSize = 1f;
+            cb.shotKg = 1.8f;
+            cb.ownBoat = GameHost.World.Boat.transform;
+            return cb;
+        }
+
+        [Fact]
+        public void ABallStrikesThePiratesDeckAndSticksAndAnotherPlungesIntoTheSea()
+        {
+            Session.NewWorld();
+            PirateShip pirate = Pirate();
+            Transform her = pirate.transform;
+            DWCannonBall home = null;
+            string hit = Session.Logged(() =>
+            {
+                home = Throw(her.position + Vector3.up * 12f, Vector3.down * 80f);
+                GameHost.Frames(15);
+            });
+            Assert.Contains("Cannonball HIT 'deck' (THE PIRATE!)", hit);
+            Assert.Contains("That one went home.", hit);
+            Assert.Contains("[Notification] A HIT on the pirate!", hit);
+            // The ball sticks where it struck and rides along with her.
+            Assert.True(home.transform.IsChildOf(her));
+            Assert.True(home.GetComponent<Rigidbody>().isKinematic);
+
+            Vector3 clear = GameHost.World.Boat.transform.position + new Vector3(-60f, 0f, 0f);
+            DWCannonBall sunk = null;
+            string miss = Session.Logged(() =>
+            {
+                sunk = Throw(clear + Vector3.up * 5f, new Vector3(0f, -60f, 10f));
+                GameHost.Frames(15);
+            });
+            Assert.Contains("Cannonball plunged into the sea after 0 skip(s).", miss);
+            Assert.DoesNotContain("HIT", miss);
+            Assert.True(sunk == null);
+        }
+
+        [Fact]
+        public void AFlatBallSkipsOffTheSeaAsOftenAsAllowedUnlessRicochetsAreOff()
+        {
+            Session.NewWorld();
+            Run("board");
+            Vector3 clear = GameHost.World.Boat.transform.position + new Vector3(-60f, 2f, 0f);
+            string skips = Session.Logged(() => { Throw(clear, new Vector3(0f, -5f, 100f)); GameHost.Command("wait 3"); });
+            // Falling under gravity it meets the sea at under 5 degrees, skips flatter each time, and plunges after the third.
+            Assert.Matches(@"Ball SKIPPED off the sea at [1-4]\.\d degrees \(skip 1 of 3\)\.", skips);
+            Assert.Matches(@"Ball SKIPPED off the sea at [1-4]\.\d degrees \(skip 2 of 3\)\.", skips);
+            Assert.Matches(@"Ball SKIPPED off the sea at [1-4]\.\d degrees \(skip 3 of 3\)\.", skips);
+            Assert.DoesNotContain("skip 4", skips);
+            Assert.Contains("Cannonball plunged into the sea after 3 skip(s).", skips);
+
+            var ricochet = Session.Setting(Guid, "Gunnery", "Shot skips off the sea");
+            try
+            {
+                ricochet.BoxedValue = false;
+                string none = Session.Logged(() => { Throw(clear, new Vector3(0f, -5f, 100f)); GameHost.Command("wait 1"); });
+                Assert.DoesNotContain("SKIPPED", none);
+                Assert.Contains("Cannonball plunged into the sea after 0 skip(s).", none);
+            }
+            finally { ricochet.BoxedValue = true; }
+        }
+
+        [Fact]
+        public void ABallFliesOnThroughThePiratesCanvas()
+        {
+            Session.NewWorld();
+            PirateShip pirate = Pirate();
+            Transform her = pirate.transform;
+            GameObject sheet = World.Child(her.Find("mast").gameObject, "wind shadow");
+            sheet.transform.localPosition = new Vector3(0f, 6f, 0f);
+            sheet.AddComponent<BoxCollider>().size = new Vector3(0.2f, 6f, 4f);
+            DWCannonBall ball = null;
+            string log = Session.Logged(() =>
+            {
+                ball = Throw(sheet.transform.position - her.right * 20f, her.right * 200f);
+                GameHost.Frames(10);
+            });
+            Assert.Contains("Cannonball THROUGH the canvas of 'mast' (THE PIRATE!) - she flies on.", log);
+            Assert.Contains("[Notification] Through her canvas!", log);
+            Assert.DoesNotContain("Cannonball HIT", log);
+            // Out past her other side and still flying.
+            Assert.True(ball != null && Vector3.Dot(ball.transform.position - sheet.transform.position, her.right) > 10f);
+        }
+
+        // ---- effects and the gun's report ----
+
+        /// <summary>A Falcon set on the sloop's starboard side the plug-in's own way (DWItem.Spawn), charged and shotted.</summary>
+        private static GameObject LoadedFalcon()
+        {
+            Transform boat = GameHost.World.Boat.transform;
+            object kind = Enum.Parse(DW.GetType("DangerousWaters.ItemKind"), "GunFalcon");
+            var item = (Component)DW.GetType("DangerousWaters.DWItem").GetMethod("Spawn", BindingFlags.Static | BindingFlags.NonPublic)
+                .Invoke(null, new[] { kind, (object)boat.TransformPoint(new Vector3(1f, 1f, 2f)) });
+            item.transform.rotation = Quaternion.LookRotation(boat.right, boat.up);
+            item.gameObject.name = "FALCON";
+            Run("wait 2");
+            return item.gameObject;
+        }
+
+        private static void Charge(GameObject gun) =>
+            typeof(DWGunBase).GetField("_loaded", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(gun.GetComponent<DWGunBase>(), true);
+
+        private static int Effects() =>
+            UnityEngine.Object.FindObjectsOfType<ParticleSystem>().Count(p => p.GetComponent(DW.GetType("DangerousWaters.DWEffectLife")) != null);
+
+        [Fact]
+        public void AFiredGunDrawsItsEffectsFromTheBudgetAndSoundsARecordedReport()
+        {
+            Session.NewWorld();
+            WithRecordings(new[] { "falcon_1", "falcon_2", "falcon_3" }, () =>
+            {
+                Run("board");
+                GameObject gun = LoadedFalcon();
+                Charge(gun);
+                int before = Effects();
+                string fired = Run("key LeftAlt+L", "wait 2.5");
+                Assert.Contains("FIRE 4/4: gun fired cleanly", fired);
+                Assert.Matches(@"  effects: starting \(smoke \d+/70, water \d+/70\)\.", fired);
+                Assert.Contains("    fx: dribble - all layers built.", fired);
+                Assert.True(Effects() > before);
+                AudioSource report = UnityEngine.Object.FindObjectsOfType<AudioSource>().Single(a => a.gameObject.name == "DW_GunReportFar");
+                Assert.Matches("^falcon_[123]$", report.clip.name);
+                Assert.True(report.isPlaying);
+
+                // With 'Gun effects' off the next shot draws nothing.
+                var effects = Session.Setting(Guid, "Effects", "Gun effects");
+                try
+                {
+                    effects.BoxedValue = false;
+                    // Every effect of the first shot has burnt out (the haze lasts longest, 24 s).
+                    Run("wait 25");
+                    Assert.Equal(before, Effects());
+                    Charge(gun);
+                    before = Effects();
+                    string dark = Run("key LeftAlt+L", "wait 2.5");
+                    Assert.Contains("FIRE 4/4: gun fired cleanly", dark);
+                    Assert.Contains("  effects: SUPPRESSED - 'Gun effects' is off", dark);
+                    Assert.DoesNotContain("fx: flame", dark);
+                    Assert.True(Effects() <= before);
+                }
+                finally { effects.BoxedValue = true; }
+            }, seconds: 3);
+        }
+    }
+}
