@@ -72,25 +72,13 @@ namespace DangerousWaters
                         Transform boat = DWItem.BoatOf(host.transform);
                         if (boat == null || boat == host.transform) continue;
                         gun = host.gameObject.AddComponent<DWDeckGun>();
-                        gun.type = GunOf(it.kind);
+                        gun.type = DWItem.GunOf(it.kind);
                         gun.Rig();
                     }
                     gun.Bear();
                 }
             }
             catch (Exception e) { DWLog.Warn("Deck guns: " + e.Message); }
-        }
-
-        private static GunType GunOf(ItemKind k)
-        {
-            // Royal is listed as GunGreat.
-            switch (k)
-            {
-                case ItemKind.GunFalcon: return GunType.Falcon;
-                case ItemKind.GunChaser: return GunType.Chaser;
-                case ItemKind.GunGreat: return GunType.Royal;
-                default: return GunType.Smasher;
-            }
         }
 
         /// <summary>

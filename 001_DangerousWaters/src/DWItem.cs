@@ -52,7 +52,7 @@ namespace DangerousWaters
         }
 
         // The calibre of a gun item; Royal is listed as GunGreat.
-        private static GunType GunOf(ItemKind k)
+        internal static GunType GunOf(ItemKind k)
         {
             switch (k)
             {
