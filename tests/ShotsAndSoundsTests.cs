@@ -325,11 +325,20 @@ namespace Tests
             sheet.transform.localPosition = new Vector3(0f, 6f, 0f);
             sheet.AddComponent<BoxCollider>().size = new Vector3(0.2f, 6f, 4f);
             DWCannonBall ball = null;
-            string log = Session.Logged(() =>
+            // A one-in-five draw may also part her halyard, whose held notice would hide this one: not here.
+            var drop = Session.Setting(Guid, "Damage", "Rigging hit drops a sail (%)");
+            object dropWas = drop.BoxedValue;
+            drop.BoxedValue = 0f;
+            string log;
+            try
             {
-                ball = Throw(sheet.transform.position - her.right * 20f, her.right * 200f);
-                GameHost.Frames(10);
-            });
+                log = Session.Logged(() =>
+                {
+                    ball = Throw(sheet.transform.position - her.right * 20f, her.right * 200f);
+                    GameHost.Frames(10);
+                });
+            }
+            finally { drop.BoxedValue = dropWas; }
             Assert.Contains("Cannonball THROUGH the canvas of 'mast' (THE PIRATE!) - she flies on.", log);
             Assert.Contains("[Notification] Through her canvas!", log);
             Assert.DoesNotContain("Cannonball HIT", log);

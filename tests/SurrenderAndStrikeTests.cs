@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using BepInEx.Configuration;
+using DangerousWaters;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    public class SurrenderAndStrikeTests
+    {
+        private const string Guid = "com.seafarer.dangerouswaters";
+
+        // Why his guns are locked (null when they are free).
+        private static readonly System.Reflection.FieldInfo Locked =
+            typeof(DWGunBase).GetField("PlayerGunsLocked", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+        private static string GunsLocked => (string)Locked.GetValue(null);
+
+        /// <summary>A fresh world; <paramref name="act"/> runs in it with the given settings, which are then put back.</summary>
+        private static void With(Action act, params (string section, string key, object value)[] settings)
+        {
+            Session.NewWorld();
+            UnityEngine.Random.InitState(7);
+            var was = new List<(ConfigEntryBase, object)>();
+            try
+            {
+                foreach (var s in settings)
+                {
+                    ConfigEntryBase e = Session.Setting(Guid, s.section, s.key);
+                    was.Add((e, e.BoxedValue));
+                    e.BoxedValue = s.value;
+                }
+                act();
+            }
+            finally
+            {
+                foreach (var (e, v) in was) e.BoxedValue = v;
+                Locked.SetValue(null, null);
+                // The manager outlives worlds: a fresh one, no cooldown.
+                Session.NewWorld();
+                UnityEngine.Object.DestroyImmediate(GameObject.Find("DangerousWatersManager"));
+                Session.Logged(() => { GameHost.Command("board"); GameHost.Command("wait 3.5"); });
+            }
+        }
+
+        /// <summary>By day, aboard at the Bone Isle grounds, Alt+P: the pirate.</summary>
+        private static PirateShip Spawn()
+        {
+            string log = Session.Logged(() =>
+            {
+                foreach (string c in new[] { "time 12", "board", "go 13500 25180", "wait 4", "key LeftAlt+P", "frames 2" })
+                    GameHost.Command(c);
+            });
+            Assert.Contains("Pirate encounter started at", log);
+            return Assert.Single(UnityEngine.Object.FindObjectsOfType<PirateShip>());
+        }
+
+        private static string RunUntil(Func<bool> until, float seconds) => Session.Logged(() =>
+        {
+            for (float t = 0f; t < seconds && !until(); t += 1f) GameHost.Command("wait 1");
+        });
+
+        private static readonly (string, string, object) ForceSpawn = ("Debug", "Force spawn works without debug hotkeys", true);
+        private static readonly (string, string, object) Near = ("Pirate", "Spawn distance (m)", 25f);
+        private static readonly (string, string, object) NoJitter = ("Pirate", "Spawn distance variation (m)", 0f);
+
+        [Fact]
+        public void AHomeBallBreaksHerNerveSheStrikesHerColoursAndPaysThePrize()
+        {
+            With(() =>
+            {
+                PirateShip pirate = Spawn();
+                // She has sized him up and flies her black flag.
+                string scan = RunUntil(() => pirate.GetComponent<DWPirateNerve>() != null && pirate.GetComponent<DWPirateNerve>().IsSet
+                                             && pirate.transform.Find("mast/DW_BlackFlag") != null, 8f);
+                Assert.Contains("Pirate nerve: SET", scan);
+                int gold = PlayerGold.currency[3];
+
+                // A Falcon's ball of the plug-in's own, fired from his boat, comes down on her deck.
+                string hit = Session.Logged(() =>
+                {
+                    var ball = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+                    UnityEngine.Object.Destroy(ball.GetComponent<Collider>());
+                    ball.name = "DW_Shot_Falcon";
+                    ball.transform.position = pirate.transform.position + Vector3.up * 12f;
+                    ball.transform.localScale = Vector3.one * 0.08f;
+                    ball.AddComponent<Rigidbody>().velocity = Vector3.down * 80f;
+                    DWCannonBall cb = ball.AddComponent<DWCannonBall>();
+                    cb.gunSize = 1f;
+                    cb.shotKg = 1.8f;
+                    cb.ownBoat = GameHost.World.Boat.transform;
+                    GameHost.Command("frames 15");
+                });
+                Assert.Contains("Cannonball HIT 'deck' (THE PIRATE!)", hit);
+                Assert.Contains("Pirate nerve: STRIKE HER COLOURS", hit);
+                Assert.True(pirate.GetComponent<DWPirateNerve>().Nerve <= 0f);
+                Assert.Contains("RESULT: SHE STRIKES HER COLOURS", hit);
+                Assert.Contains("Surrender: black flag hauled down.", hit);
+                Assert.Contains("SHE STRIKES HER COLOURS!", hit);
+                Assert.Equal(PirateState.Surrender, pirate.State);
+                Assert.False(pirate.transform.Find("mast/DW_BlackFlag").gameObject.activeSelf);
+                Assert.Equal("she has struck her colours.", GunsLocked);
+
+                // She lies under his guns; he is within the claim range, so the clock runs out and the prize is paid.
+                string prize = RunUntil(() => pirate.State != PirateState.Surrender, 10f);
+                Assert.Contains("[Notification] She lies under your guns, | colours struck. 1s", hit + prize);
+                Assert.Contains("[Notification] THE PIRATES YIELD.", prize);
+                Assert.Contains("Surrender: 40 gold paid to the player", prize);
+                Assert.Equal(gold + 40, PlayerGold.currency[3]);
+                Assert.Null(GunsLocked);
+            }, ForceSpawn, Near, NoJitter, ("Nerve", "Scan the target after (s)", 1f), ("Nerve", "Nerve lost per 4-lb hit", 500f),
+               ("Nerve", "She lies under your guns for (s)", 5f));
+        }
+
+        [Fact]
+        public void DuringPlunderHerCrewStrikesHisSailsThroughAutoSailsAndReHoistsThemAtBreakOff()
+        {
+            With(() =>
+            {
+                PirateShip pirate = Spawn();
+                Sail sail = GameHost.World.Boat.GetComponentInChildren<Sail>();
+                Assert.Equal(1f, sail.currentUnroll);
+                string strike = RunUntil(() => GunsLocked != null, 150f);
+                Assert.Contains("Colours struck - plunder:", strike);
+                Assert.Contains("AutoSails controller methods: PerformHoist(Boolean)", strike);
+                Assert.Contains("AutoSails strike: 1 controller(s) on your boat, 1 call(s) made.", strike);
+                Assert.Equal(0f, sail.currentUnroll);
+
+                string off = RunUntil(() => pirate.State == PirateState.Flee, 10f);
+                Assert.Contains("Boarding finished - pirate departs.", off);
+                Assert.Contains("AutoSails re-hoist: 1 controller(s) on your boat, 1 call(s) made.", off);
+                Assert.Equal(1f, sail.currentUnroll);
+            }, ForceSpawn, Near, NoJitter, ("Pirate", "Last-stand window (s)", 2f), ("Pirate", "Plunder window (s)", 5f));
+        }
+    }
+}
