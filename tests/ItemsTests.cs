@@ -123,8 +123,8 @@ namespace Tests
             WithDebugKeys(() =>
             {
                 ShopArea area = OpenBooth();
-                ShipItem gun = BuyAndStow(area, "GunSmasher");
-                string rigged = Session.Logged(() => GameHost.Command("wait 2"));
+                ShipItem gun = null;
+                string rigged = Session.Logged(() => { gun = BuyAndStow(area, "GunSmasher"); GameHost.Command("wait 2"); });
                 Assert.Contains("a Smasher", rigged);
 
                 string powder = BuyAndServe(area, "KegSmall", gun);
