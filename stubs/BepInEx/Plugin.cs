@@ -54,7 +54,7 @@ namespace BepInEx
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             Info = new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false);
             Logger = new ManualLogSource(meta.Name);
         }
     }

@@ -1,0 +1,441 @@
+// Issue 10, part a: the main plug-in's boot jobs (G1), the zone notices and report (J2.4-J2.6), the storm watch (J14.1)
+// and the probes and reports reachable by keys or by a pirate afloat (G16), each through the host's own start.
+using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Configuration;
+using DangerousWaters;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    public class StartAndProbeTests : IDisposable
+    {
+        // The manager outlives worlds and remembers whether the player was in dangerous waters, and the zone answer is
+        // cached for 3 s: after each test the player sails home to open sea long enough for both to read "safe", so the
+        // next test's first entry into the grounds is announced as on a fresh start. The separate games' folders go too.
+        public void Dispose()
+        {
+            Session.Logged(() => Do("board", GoReal(0f, 0f), "wait 4"));
+            foreach (string root in _games) Directory.Delete(root, true);
+        }
+
+        private readonly System.Collections.Generic.List<string> _games = new System.Collections.Generic.List<string>();
+
+        private const string Guid = "com.seafarer.dangerouswaters";
+        // A point of the Bone Isle grounds, outside the Fort Aestrin patrol, for a fresh world (no origin shift yet).
+        private const string BoneIsle = "go 13500 25180";
+
+        /// <summary>"go" to real coordinates: the host's "go" takes the shifting world's, which move with the origin.</summary>
+        private static string GoReal(float x, float z)
+        {
+            Vector3 shift = FloatingOriginManager.instance.ShiftingPosToRealPos(Vector3.zero);
+            return "go " + (x - shift.x).ToString(CultureInfo.InvariantCulture) + " " + (z - shift.z).ToString(CultureInfo.InvariantCulture);
+        }
+
+        private static ConfigEntryBase Setting(string section, string key) => Session.Setting(Guid, section, key);
+
+        /// <summary>Runs <paramref name="act"/> with the given settings changed, and puts them back.</summary>
+        private static string With(Action act, params (string section, string key, object value)[] settings)
+        {
+            var entries = settings.Select(s => Setting(s.section, s.key)).ToArray();
+            var was = entries.Select(e => e.BoxedValue).ToArray();
+            try
+            {
+                for (int i = 0; i < entries.Length; i++) entries[i].BoxedValue = settings[i].value;
+                return Session.Logged(act);
+            }
+            finally { for (int i = 0; i < entries.Length; i++) entries[i].BoxedValue = was[i]; }
+        }
+
+        private static void Do(params string[] commands)
+        {
+            foreach (string c in commands) GameHost.Command(c);
+        }
+
+        private static readonly (string, string, object) DebugKeys = ("Debug", "Enable debug hotkeys", true);
+        private static readonly (string, string, object) ForceSpawn = ("Debug", "Force spawn works without debug hotkeys", true);
+
+        /// <summary>A separate game: the host program started on its own game folder, fed typed commands.</summary>
+        private static string RunHost(string root, string commands)
+        {
+            string dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH");
+            var psi = new ProcessStartInfo(string.IsNullOrEmpty(dotnet) ? "dotnet" : dotnet)
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+            };
+            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "host.dll"));
+            psi.ArgumentList.Add("--root");
+            psi.ArgumentList.Add(root);
+            using Process p = Process.Start(psi);
+            p.StandardInput.Write(commands + "\nquit\n");
+            p.StandardInput.Close();
+            var err = p.StandardError.ReadToEndAsync();
+            string output = p.StandardOutput.ReadToEnd();
+            Assert.True(p.WaitForExit(60000), "the host did not quit");
+            return output + err.Result;
+        }
+
+        /// <summary>The folder of the running DangerousWaters.dll, where the plug-in keeps its files.</summary>
+        private static readonly string PluginDir = Path.GetDirectoryName(typeof(DangerousWatersPlugin).Assembly.Location);
+
+        private string NewGameFolder()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "dw-game-" + System.Guid.NewGuid().ToString("N"));
+            _games.Add(root);
+            Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
+            return root;
+        }
+
+        // ---------------------------------------------------------------- G1 boot
+
+        [Fact]
+        public void J1_1_and_J1_4_EveryPatchApplierReportsAndTheTuningIsTaggedAdvancedForF1()
+        {
+            Session.NewWorld();
+            foreach (string armed in new[] { "SaveGuard armed", "Prefabs: directory injection armed.", "Shop: keeper start-up gate armed",
+                "Crates: our crates keep their own price", "Quiet: our items no longer write a stack trace", "ShipItem guards armed" })
+                Assert.Contains(armed, Session.BootLog);
+            Assert.Contains("Status report: LeftControl + LeftAlt + I", Session.BootLog);
+            Assert.Matches(@"F1: \d+ key\(s\) shown to the player; \d+ tuning and diagnostic key\(s\) behind Configuration Manager's 'Advanced settings' box\.", Session.BootLog);
+
+            bool Advanced(string section, string key) =>
+                Setting(section, key).Description.Tags.OfType<ConfigurationManagerAttributes>().Any(a => a.IsAdvanced == true);
+            Assert.False(Advanced("General", "Enable pirate encounters"));          // a shown section
+            Assert.False(Advanced("Debug", "Enable debug hotkeys"));                 // a shown key
+            Assert.True(Advanced("Debug", "Status report shortcut"));                // tuning behind "Advanced"
+            // The range still clamps after the description was replaced.
+            Assert.NotNull(Setting("General", "Chance an encounter occurs (%)").Description.AcceptableValues);
+        }
+
+        [Fact]
+        public void J1_2_AConfigFileThatCannotBeWrittenLeavesThePluginInertWithConfigFailed()
+        {
+            // The .cfg's place is taken by a folder, so the first Bind cannot write it.
+            string root = NewGameFolder();
+            Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config", Guid + ".cfg"));
+            string log = RunHost(root, "time 12\nboard\n" + BoneIsle + "\nwait 3\nsave");
+
+            Assert.Contains("[Error:Dangerous Waters] CONFIG FAILED - the mod will not run.", log);
+            Assert.DoesNotContain("loaded successfully", log);
+            Assert.DoesNotContain("SaveGuard", log);                  // no patch applied, the save runs untouched
+            Assert.DoesNotContain("Encounter manager created.", log);
+            Assert.DoesNotContain("dangerous waters", log);           // nothing of it ticks
+            Assert.Contains("[Host] World ready.", log);               // the game itself carries on
+            Assert.Contains("Game saved", log);
+        }
+
+        [Fact]
+        public void J1_3_ShortcutsStillAtTheBeta1CtrlAltDefaultAndTheOldCabinVolumeAreMovedOn()
+        {
+            string root = NewGameFolder();
+            string cfg = Path.Combine(root, "BepInEx", "config", Guid + ".cfg");
+            File.WriteAllText(cfg,
+                "[Cannon]\n" +
+                "Serve the guns (crew loads from stores) = LeftControl + LeftAlt + K\n" +
+                "Fire larboard battery = LeftControl + LeftAlt + J\n" +
+                "[Debug]\n" +
+                "Force spawn shortcut = LeftControl + LeftShift + P\n" +       // the player's own choice
+                "Nerve scan the ship you are on = LeftControl + LeftAlt + Y\n" +
+                "[Ship sounds]\n" +
+                "Ship sounds - HMS Rose cabin volume (0-1) = 0.8\n" +
+                "[General]\n" +
+                "Chance an encounter occurs (%) = lots\n");                  // malformed: ignored, not fatal
+            string log = RunHost(root, "frames 1");
+
+            Assert.Contains("Config: 4 value(s) still at a beta 1 default were moved to the hotfix 1 default", log);
+            Assert.Contains("Force spawn:   LeftControl + LeftShift + P", log);
+            string written = File.ReadAllText(cfg);
+            Assert.Contains("Serve the guns (crew loads from stores) = LeftAlt + K", written);
+            Assert.Contains("Fire larboard battery = LeftAlt + J", written);
+            Assert.Contains("Nerve scan the ship you are on = LeftAlt + Y", written);
+            Assert.Contains("Ship sounds - HMS Rose cabin volume (0-1) = 0.6", written);
+            Assert.Contains("Force spawn shortcut = LeftControl + LeftShift + P", written);
+            Assert.Contains("Dangerous Waters v0.1.1 loaded successfully.", log);
+            Assert.Contains("Chance an encounter occurs (%) = 45", written);
+        }
+
+        [Fact]
+        public void J1_6_WithVerboseLoggingOffInfoLinesGoButWarningsStay()
+        {
+            Session.NewWorld();
+            Do("time 12", "board");
+            string log = With(() => Do("key LeftControl+LeftAlt+C", "key LeftAlt+Y"),
+                DebugKeys, ("Debug", "Verbose logging", false));
+            Assert.DoesNotContain("[Info:Dangerous Waters]", log);
+            Assert.Contains("[Warning:Dangerous Waters]", log);              // the crate probe's warnings
+            Assert.Contains("[Notification] Nerve scan written to the log.", log);
+            // On again, the same key logs its info lines.
+            Assert.Contains("[Info:Dangerous Waters]", Session.Logged(() => Do("key LeftAlt+Y")));
+        }
+
+        [Fact]
+        public void J1_7_ALeRequinBundleBesideThePluginIsListedWhenTheManagerStartsAndAClashIsReported()
+        {
+            Session.NewWorld();
+            string path = Path.Combine(PluginDir, "lerequin");
+            File.WriteAllText(path, "bundle");
+            AssetBundle.Provide(path, new System.Collections.Generic.Dictionary<string, UnityEngine.Object>
+            {
+                ["assets/requin/lerequin.prefab"] = new GameObject("requin hull"),
+                ["assets/requin/cannon_barrel.mesh"] = new GameObject("barrel"),
+                ["assets/requin/sail.png"] = new GameObject("sail"),
+            });
+            try
+            {
+                UnityEngine.Object.DestroyImmediate(GameObject.Find("DangerousWatersManager"));
+                string log = Session.Logged(() => GameHost.Frames(2));
+                Assert.Contains("Encounter manager created.", log);
+                Assert.Contains("Requin bundle loaded: 3 assets.", log);
+                Assert.Contains("requin assets [0]: assets/requin/lerequin.prefab | assets/requin/cannon_barrel.mesh | ", log);
+                Assert.NotNull(EncounterManager.RequinBundle);
+
+                // At the next start the bundle is still held (as when the old Requin mod loaded it): said, and no harm done.
+                UnityEngine.Object.DestroyImmediate(GameObject.Find("DangerousWatersManager"));
+                log = Session.Logged(() => GameHost.Frames(2));
+                Assert.Contains("Requin bundle present but failed to load (already loaded by the old mod? uninstall it).", log);
+                Assert.NotNull(GameObject.Find("DangerousWatersManager"));
+            }
+            finally
+            {
+                File.Delete(path);
+                EncounterManager.RequinBundle = null;
+            }
+        }
+
+        // ---------------------------------------------------------------- G2 zones and report
+
+        [Fact]
+        public void J2_4_EnteringThePiratesGroundsIsAnnouncedOnceAndLeavingThemIsLogged()
+        {
+            Session.NewWorld();
+            Do("time 12", "board", "wait 4");                               // at home, in patrolled waters
+            string entry = Session.Logged(() => Do(GoReal(13500f, 25180f), "wait 4"));
+            Assert.Contains("[Notification] Dangerous waters - the", entry);
+            Assert.Contains("Player entered dangerous waters: 1.499, 38.800 - the Bone Isle grounds - DANGEROUS - daylight", entry);
+            string exit = Session.Logged(() => Do(GoReal(5760f, 38890f), "wait 4"));   // off Fort Aestrin
+            Assert.Contains("Player returned to patrolled waters.", exit);
+            Assert.DoesNotContain("Dangerous waters -", exit);
+            // A second trip in is announced again.
+            Assert.Contains("Player entered dangerous waters", Session.Logged(() => Do(GoReal(13500f, 25180f), "wait 4")));
+        }
+
+        [Fact]
+        public void J2_5_CtrlAltIWithDebugHotkeysLogsTheZoneReportAndShowsTheShortStatus()
+        {
+            Session.NewWorld();
+            Do("time 12", "board", BoneIsle, "wait 4");
+            Assert.DoesNotContain("DANGEROUS WATERS REPORT", Session.Logged(() => Do("key LeftControl+LeftAlt+I")));
+            string log = With(() => Do("key LeftControl+LeftAlt+I"), DebugKeys);
+            Assert.Contains("===== DANGEROUS WATERS REPORT =====", log);
+            Assert.Contains("Nearest port: Fort Aestrin (Medi)", log);
+            Assert.Contains("Position: 1.499, 38.800 - the Bone Isle grounds", log);
+            Assert.Contains("In dangerous waters: YES", log);
+            Assert.Contains("Daylight: YES", log);
+            Assert.Contains("Encounter active: no", log);
+            Assert.Contains("[Notification] 1.499, 38.800 - the Bone Isle", log);
+        }
+
+        [Fact]
+        public void J2_6_TheDrawnZonesAreCheckedOnceAgainstTheGamesOwnFortAestrin()
+        {
+            Session.NewWorld();
+            Do("time 12", "board", "wait 1");   // the first zone question finds the check port
+            string all = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
+            Assert.Contains("ZONE CHECK: the drawn grounds and patrols sit on the game's own ports - frame agrees.", all);
+            Assert.DoesNotContain("ZONE CHECK FAILED", all);
+        }
+
+        // ---------------------------------------------------------------- G14 weather and fog
+
+        private static PirateShip SpawnPirate()
+        {
+            Do("time 12", "board", BoneIsle, "wait 2", "key LeftAlt+P", "frames 5");
+            return Assert.Single(UnityEngine.Object.FindObjectsOfType<PirateShip>());
+        }
+
+        [Fact]
+        public void J14_1_AGaleHeldPastHerLimitMakesThePirateBreakOffForShelter()
+        {
+            Session.NewWorld();
+            string log = With(() => { SpawnPirate(); Do("wind 40", "wait 20"); }, ForceSpawn);
+            Assert.Contains("Weather: wind 40.0 kn (force 9, strong gale) is over her limit of 34.0 kn (force 8, gale)", log);
+            Assert.Contains("Pirate breaks off - a storm is close aboard.", log);
+            Assert.Contains("[Notification] A storm makes up to windward.", log);
+        }
+
+        // ---------------------------------------------------------------- G16 probes and reports
+
+        [Fact]
+        public void J16_2_CtrlAltRRecordsTheBoatsVisiblePartsAsTheReference()
+        {
+            Session.NewWorld();
+            ConfigEntryBase parts = Setting("Advanced", "Sanbuq reference parts");
+            object was = parts.BoxedValue;
+            string refs = Path.Combine(PluginDir, "ship_references.txt"), sails = Path.Combine(PluginDir, "ship_sails.txt");
+            string[] files = { refs, sails };
+            string[] before = files.Select(f => File.Exists(f) ? File.ReadAllText(f) : null).ToArray();
+            try
+            {
+                // A boat of her own name, so the reference kept in memory matches no pirate of the other tests.
+                var boat = new GameObject("DW TEST SCAN BOAT");
+                boat.transform.SetParent(FloatingOriginManager.instance.transform, false);
+                boat.transform.localPosition = new Vector3(60f, 0f, 0f);
+                var plank = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                plank.name = "plank";
+                plank.transform.SetParent(boat.transform, false);
+                var embark = World.Child(boat, "embark");
+                var trigger = embark.AddComponent<BoxCollider>();
+                trigger.isTrigger = true;
+                trigger.size = new Vector3(4f, 4f, 8f);
+                embark.AddComponent<BoatEmbarkCollider>();
+                Do("time 12", "board DW TEST SCAN BOAT", "frames 2");
+                string log = With(() => Do("key LeftControl+LeftAlt+R"), DebugKeys);
+                Assert.Contains("===== REFERENCE SCAN =====", log);
+                Assert.Matches(@"Boat: 'DW TEST SCAN BOAT'  index -?\d+  \| visible part types: 1", log);
+                Assert.Contains("ref [0]: plank | ", log);
+                Assert.Contains("Sail plan stored for 'DW TEST SCAN BOAT'", log);
+                Assert.Contains("[Notification] Reference captured (1 parts).", log);
+                Assert.Equal("plank", parts.BoxedValue);
+                Assert.Contains("DW TEST SCAN BOAT", File.ReadAllText(refs));
+                Assert.True(File.Exists(sails));
+            }
+            finally
+            {
+                parts.BoxedValue = was;
+                for (int i = 0; i < files.Length; i++)
+                    if (before[i] == null) File.Delete(files[i]); else File.WriteAllText(files[i], before[i]);
+            }
+        }
+
+        [Fact]
+        public void J16_3_AltYWritesANerveScanOfTheShipUnderfoot()
+        {
+            Session.NewWorld();
+            Do("time 12", "board");
+            string log = Session.Logged(() => Do("key LeftAlt+Y"));
+            Assert.Contains("Pirate nerve: NERVE SCAN (on demand) of the ship you are standing on", log);
+            Assert.Contains("Pirate nerve: NERVE SCAN of 'BOAT NORVOTEC (sloop)'.", log);
+            Assert.Contains("STARTING NERVE = ", log);
+            Assert.Contains("[Notification] Nerve scan written to the log.", log);
+        }
+
+        [Fact]
+        public void J16_5_CtrlAltCListsTheCratesNearTheCamera()
+        {
+            Session.NewWorld();
+            Do("time 12", "board");
+            var crate = new GameObject("test crate");
+            crate.transform.position = GameHost.World.Camera.transform.position + new Vector3(2f, 0f, 0f);
+            crate.AddComponent<ShipItemCrate>();
+            string log = With(() => Do("key LeftControl+LeftAlt+C"), DebugKeys);
+            Assert.Contains("================ CRATE PROBE ================", log);
+            Assert.Contains("CRATES IN THE PREFAB DIRECTORY", log);
+            Assert.Contains("CRATES IN THE WORLD WITHIN 40m: 1", log);
+            Assert.Contains("2.0m  ", log);
+            Assert.Contains("============== END CRATE PROBE ==============", log);
+        }
+
+        /// <summary>Gives the host's sloop a mesh hull collider of her hull's own cube, as the game's hulls have.</summary>
+        private static void MeshHull()
+        {
+            GameObject hull = GameHost.World.Boat.transform.Find("hull").gameObject;
+            hull.AddComponent<MeshCollider>().sharedMesh = hull.GetComponent<MeshFilter>().sharedMesh;
+        }
+
+        [Fact]
+        public void J16_8_CtrlAltHSurveysTheHullUnderfootForGunPorts()
+        {
+            Session.NewWorld();
+            MeshHull();
+            Do("time 12", "board");
+            string log = With(() => Do("key LeftControl+LeftAlt+H"), DebugKeys);
+            Assert.Contains("=============== GUN PORT PROBE ===============", log);
+            Assert.Contains("Vessel: BOAT NORVOTEC (sloop)   (you are ABOARD", log);
+            Assert.Contains("hull surface: hull  layer 12   MeshCollider concave  mesh Cube", log);
+            Assert.Contains("hull box: length 9.00 m,  height 1.60 m,  beam 3.00 m", log);
+            Assert.Contains("--- STARBOARD: 0 candidate openings", log);   // a plain box has no ports cut
+            Assert.Contains("============= END GUN PORT PROBE =============", log);
+        }
+
+        [Fact]
+        public void J16_10_TheDraftReportComparesHisKeelWithHersOnceSheIsAfloat()
+        {
+            Session.NewWorld();
+            // Every 5 s: two readings' time, so one falls aboard whatever the clock says; no timed roll raises a pirate meanwhile.
+            string alone = With(() => Do("time 12", "board", "wait 11"), ("General", "Enable pirate encounters", false));
+            Assert.Contains("DRAFT: your 'BOAT NORVOTEC (sloop)' floats with her keel", alone);
+            Assert.Contains("No pirate afloat to compare her with.", alone);
+            string log = With(() => { SpawnPirate(); Do("wait 11"); }, ForceSpawn);
+            Assert.Matches(@"DRAFT: your keel [\d.]+ m under \('[^']+'\), hers [\d.]+ m under \('[^']+'\)\.\s+(\*\*\* SHE SWIMS [\d.]+ m (DEEPER|SHALLOWER)|They match within)", log);
+        }
+
+        [Fact]
+        public void J16_11_ThePirateHeelingNearHimIsLogged()
+        {
+            Session.NewWorld();
+            string log = With(() =>
+            {
+                PirateShip pirate = SpawnPirate();
+                Vector3 at = pirate.transform.position;
+                GameHost.Command("go " + (at.x + 30f).ToString(CultureInfo.InvariantCulture) + " " + at.z.ToString(CultureInfo.InvariantCulture));
+                Do("wait 4");
+                pirate.transform.rotation = pirate.transform.rotation * Quaternion.Euler(0f, 0f, 12f);
+                Do("wait 4");
+            }, ForceSpawn);
+            Assert.Contains("HEEL PROBE: watching her roll within 80 m of you", log);
+            Assert.Matches(@"HEEL PROBE: [\d.]+ deg (TOWARD|AWAY from) you at \d+ m \(", log);
+        }
+
+        [Fact]
+        public void J16_12_TheRopeCensusReportsALongRopeSection()
+        {
+            Session.NewWorld();
+            var rope = new GameObject("stretched rope");
+            rope.AddComponent<LineRenderer>().SetPositions(new[] { new Vector3(0f, 2f, 0f), new Vector3(0f, 2f, 40f) });
+            string log = With(() => { SpawnPirate(); Do("wait 7"); }, ForceSpawn);
+            Assert.Contains("ROPE CENSUS: 'stretched rope' - 2 points, longest section 40m (segment 1), ends 40m apart", log);
+        }
+
+        [Fact]
+        public void J16_13_WithDiagnosticsOnTheInterceptorWarnsWhenHisBodyIsFlipped()
+        {
+            Session.NewWorld();
+            string log = With(() =>
+            {
+                SpawnPirate();
+                Rigidbody body = GameHost.World.Boat.GetComponent<Rigidbody>();
+                body.isKinematic = !body.isKinematic;
+                Do("frames 3");
+            }, ForceSpawn, ("Debug", "Diagnostic instruments", true));
+            Assert.Contains("PhysicsInterceptor: watching player body 'BOAT NORVOTEC (sloop)'", log);
+            Assert.Contains("PhysicsInterceptor: player isKinematic flipped", log);
+        }
+
+        [Fact]
+        public void J16_14_ThePiratesWalkCollidersAreCensusedOnce()
+        {
+            Session.NewWorld();
+            string log = With(() => { SpawnPirate(); Do("wait 8"); }, ForceSpawn);
+            Assert.Contains("PIRATE WALK CENSUS: embark collider at", log);
+            Assert.Contains("PIRATE WALK CENSUS: for comparison, the PLAYER'S boat walk node = '_shifting world/BOAT NORVOTEC (sloop)/walk cols'.", log);
+            Assert.Single(log.Split('\n'), l => l.Contains("for comparison, the PLAYER'S"));
+        }
+
+        [Fact]
+        public void J16_16_WithDiagnosticsOnEachLidHungTestifiesHowItLies()
+        {
+            Session.NewWorld();
+            MeshHull();
+            string log = With(() => Do("time 12", "board", "wait 5"), ("Debug", "Diagnostic instruments", true));
+            Assert.Contains("Gun port lids on 'BOAT NORVOTEC (sloop)': 8 hung (4 a side)", log);
+            Assert.Equal(8, log.Split('\n').Count(l => l.Contains("Lid testimony DW_PORTLID_") && l.Contains("(at rest): panel")));
+            Assert.Matches(@"Lid testimony DW_PORTLID_S_[-\d.]+ \(at rest\): panel \d+ deg (ABOVE|BELOW) level, (OUTBOARD|INBOARD)", log);
+        }
+    }
+}
