@@ -20,24 +20,19 @@ namespace Tests
         private static void WithSettings(Action body, params (string section, string key, object value)[] settings)
         {
             Session.NewWorld();
-            var changed = new List<(ConfigEntryBase, object)>();
             try
             {
-                foreach (var (section, key, value) in settings.Prepend(("Debug", "Force spawn works without debug hotkeys", (object)true)))
+                Session.WithSettings(() =>
                 {
-                    var e = Session.Setting(Guid, section, key);
-                    changed.Add((e, e.BoxedValue));
-                    e.BoxedValue = value;
-                }
-                GameHost.Command("time 12");
-                GameHost.Command("board");
-                GameHost.Command("go 13500 25180");
-                GameHost.Command("wait 4");
-                body();
+                    GameHost.Command("time 12");
+                    GameHost.Command("board");
+                    GameHost.Command("go 13500 25180");
+                    GameHost.Command("wait 4");
+                    body();
+                }, settings.Prepend(("Debug", "Force spawn works without debug hotkeys", (object)true)).ToArray());
             }
             finally
             {
-                foreach (var (e, v) in changed) e.BoxedValue = v;
                 // Back to patrolled waters, so the manager (which outlives worlds) sees him leave the grounds.
                 GameHost.Command("go 5760 38890");
                 GameHost.Command("wait 4");

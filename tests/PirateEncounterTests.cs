@@ -21,20 +21,9 @@ namespace Tests
             Session.NewWorld();
             // Her spawn bearing is drawn at random: the same draw whatever ran before.
             UnityEngine.Random.InitState(7);
-            var was = new List<(ConfigEntryBase, object)>();
-            try
-            {
-                foreach (var s in settings)
-                {
-                    ConfigEntryBase e = Session.Setting(Guid, s.section, s.key);
-                    was.Add((e, e.BoxedValue));
-                    e.BoxedValue = s.value;
-                }
-                act();
-            }
+            try { Session.WithSettings(act, settings); }
             finally
             {
-                foreach (var (e, v) in was) e.BoxedValue = v;
                 // The manager outlives worlds: a fresh one, no cooldown, and he ends aboard in patrolled waters.
                 Session.NewWorld();
                 UnityEngine.Object.DestroyImmediate(GameObject.Find("DangerousWatersManager"));

@@ -37,6 +37,24 @@ namespace Tests
             return sw.ToString();
         }
 
+        /// <summary>Runs <paramref name="act"/> with the main plug-in's given settings changed, then puts them back.</summary>
+        public static void WithSettings(Action act, params (string section, string key, object value)[] settings)
+        {
+            var entries = new ConfigEntryBase[settings.Length];
+            var was = new object[settings.Length];
+            try
+            {
+                for (int i = 0; i < settings.Length; i++)
+                {
+                    entries[i] = Setting("com.seafarer.dangerouswaters", settings[i].section, settings[i].key);
+                    was[i] = entries[i].BoxedValue;
+                    entries[i].BoxedValue = settings[i].value;
+                }
+                act();
+            }
+            finally { for (int i = 0; i < settings.Length; i++) if (entries[i] != null) entries[i].BoxedValue = was[i]; }
+        }
+
         public static ConfigEntryBase Setting(string guid, string section, string key) =>
             Chainloader.PluginInfos[guid].Instance.Config[new ConfigDefinition(section, key)];
     }

@@ -41,17 +41,8 @@ namespace Tests
         private static ConfigEntryBase Setting(string section, string key) => Session.Setting(Guid, section, key);
 
         /// <summary>Runs <paramref name="act"/> with the given settings changed, and puts them back.</summary>
-        private static string With(Action act, params (string section, string key, object value)[] settings)
-        {
-            var entries = settings.Select(s => Setting(s.section, s.key)).ToArray();
-            var was = entries.Select(e => e.BoxedValue).ToArray();
-            try
-            {
-                for (int i = 0; i < entries.Length; i++) entries[i].BoxedValue = settings[i].value;
-                return Session.Logged(act);
-            }
-            finally { for (int i = 0; i < entries.Length; i++) entries[i].BoxedValue = was[i]; }
-        }
+        private static string With(Action act, params (string section, string key, object value)[] settings) =>
+            Session.Logged(() => Session.WithSettings(act, settings));
 
         private static void Do(params string[] commands)
         {

@@ -22,20 +22,9 @@ namespace Tests
         {
             Session.NewWorld();
             UnityEngine.Random.InitState(7);
-            var was = new List<(ConfigEntryBase, object)>();
-            try
-            {
-                foreach (var s in settings)
-                {
-                    ConfigEntryBase e = Session.Setting(Guid, s.section, s.key);
-                    was.Add((e, e.BoxedValue));
-                    e.BoxedValue = s.value;
-                }
-                act();
-            }
+            try { Session.WithSettings(act, settings); }
             finally
             {
-                foreach (var (e, v) in was) e.BoxedValue = v;
                 Locked.SetValue(null, null);
                 // The manager outlives worlds: a fresh one, no cooldown.
                 Session.NewWorld();
