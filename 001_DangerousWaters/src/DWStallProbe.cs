@@ -11,11 +11,11 @@ namespace DangerousWaters
     /// </summary>
     internal static class DWStallProbe
     {
-        // The same mark, reach and roof height as DWStallShelter's.
-        private const string MeshMark = "market_stall";
-        private const float LookRange = 40f;
-        private const float RowRange = 120f;
-        private const float RoofHeight = 1.8f;
+        // The shelter's own mark, reach and roof height.
+        private const string MeshMark = DWStallShelter.MeshMark;
+        private const float LookRange = DWStallShelter.LookRange;
+        private const float RowRange = DWStallShelter.SourceRange;
+        private const float RoofHeight = DWStallShelter.RoofHeight;
 
         internal static void Run()
         {

@@ -17,14 +17,14 @@ namespace DangerousWaters
     internal static class DWStallShelter
     {
         internal const string Name = "DW_ARMS_SHELTER";
-        const string MeshMark = "market_stall";
-        const float LookRange = 40f;
-        const float SourceRange = 120f;
+        internal const string MeshMark = "market_stall";
+        internal const float LookRange = 40f;
+        internal const float SourceRange = 120f;
         /// <summary>
         /// A shelter piece stands at least this tall; anything lower is taken
         /// for a counter and only used when nothing taller is found.
         /// </summary>
-        const float RoofHeight = 1.8f;
+        internal const float RoofHeight = 1.8f;
 
         /// <summary>
         /// Looking at one of our shelters, take it down; otherwise raise one
