@@ -14,7 +14,7 @@ using UnityEngine.SceneManagement;
 
 namespace Host
 {
-    public static class GameHost
+    public static partial class GameHost
     {
         /// <summary>The plug-in assemblies the loader finds in its plugins folder: the two plug-ins, then the
         /// stand-ins for the other plug-ins they look up.</summary>
@@ -111,6 +111,12 @@ namespace Host
                     Frames(1);
                     break;
                 case "click": Input.Press(KeyCode.Mouse0, true); Frames(1); break;
+                // (guns' commands)
+
+                // (world's commands)
+
+                // (sea's commands)
+
                 default: Console.Out.WriteLine("[Host] Unknown command: " + line); break;
             }
             return true;

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Host
 {
-    public class World
+    public partial class World
     {
         public GameObject ShiftingWorld;
         public GameObject Boat;
