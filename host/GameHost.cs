@@ -25,10 +25,11 @@ namespace Host
 
         /// <summary>The loader's part, once a process: the game folder laid out under <paramref name="root"/>,
         /// each plug-in copied into BepInEx/plugins/NAME and loaded from there, each plug-in class
-        /// registered and woken on its own kept object.</summary>
+        /// registered and woken on its own kept object; the main plug-in's bundles laid beside it unless
+        /// <paramref name="bundles"/> is false.</summary>
         public static void Boot(string root) => Boot(root, PluginAssemblies);
 
-        public static void Boot(string root, string[] plugins)
+        public static void Boot(string root, string[] plugins, bool bundles = true)
         {
             if (Root != null) return;
             Root = Path.GetFullPath(root);
@@ -41,6 +42,7 @@ namespace Host
                 Directory.CreateDirectory(dir);
                 string dll = Path.Combine(dir, name + ".dll");
                 File.Copy(Path.Combine(AppContext.BaseDirectory, "plugins", name + ".dll"), dll, true);
+                if (name == "DangerousWaters") Bundles.Install(dir, bundles);
                 Assembly asm = Assembly.LoadFrom(dll);
                 foreach (Type type in asm.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
                 {

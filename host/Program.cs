@@ -1,17 +1,19 @@
-// The example host's start: `dotnet run --project host [-- --root DIR] [--plugins A,B]`, then one command a
-// line on standard input.
+// The example host's start: `dotnet run --project host [-- --root DIR] [--plugins A,B] [--no-bundles]`, then one
+// command a line on standard input.
 using System;
 using System.IO;
 using Host;
 
 string root = Path.Combine(AppContext.BaseDirectory, "game");
 string[] plugins = GameHost.PluginAssemblies;
-for (int i = 0; i + 1 < args.Length; i += 2)
+bool bundles = true;
+for (int i = 0; i < args.Length; i++)
 {
-    if (args[i] == "--root") root = args[i + 1];
-    if (args[i] == "--plugins") plugins = args[i + 1].Split(',');
+    if (args[i] == "--root") root = args[++i];
+    else if (args[i] == "--plugins") plugins = args[++i].Split(',');
+    else if (args[i] == "--no-bundles") bundles = false;
 }
-GameHost.Boot(root, plugins);
+GameHost.Boot(root, plugins, bundles);
 GameHost.NewWorld();
 Console.Out.WriteLine("[Host] World ready. Commands: frames N, wait S, key A+B, hold/release KEY, time HOUR, wind KNOTS, go X Z, board [NAME], leave, save, load, gold, look NAME, click, quit");
 string line;

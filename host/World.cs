@@ -75,6 +75,7 @@ namespace Host
             w.Boat = Child(w.ShiftingWorld, "BOAT NORVOTEC (sloop)");
             w.Boat.SetActive(false);
             BuildBoat(w.Boat, 1, sailPrefab, false);
+            Probes(w.Boat);
             w.CabinHatch = w.Boat.transform.Find("cabin_hatch").gameObject;
             w.Boat.SetActive(true);
 

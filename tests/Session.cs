@@ -19,9 +19,10 @@ namespace Tests
         public static string BootLog { get; private set; }
 
         /// <summary>The loader runs before any test touches a plug-in's type, so the plug-ins are the
-        /// copies it loads from the game folder under the temporary directory.</summary>
+        /// copies it loads from the game folder under the temporary directory, without their bundles, so
+        /// the code's own stand-ins for their art are what the tests see.</summary>
         [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void Boot() => BootLog = Logged(() => GameHost.Boot(Root));
+        internal static void Boot() => BootLog = Logged(() => GameHost.Boot(Root, GameHost.PluginAssemblies, false));
 
         /// <summary>Builds a fresh world and returns what was logged meanwhile.</summary>
         public static string NewWorld() => Logged(() => GameHost.NewWorld());
