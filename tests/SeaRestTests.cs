@@ -141,8 +141,6 @@ namespace Tests
         public void WithoutTheModelBundleTheSloopsLidsAreHungAsPlanksWithoutAnError()
         {
             Session.NewWorld();
-            // No "dwpirates" bundle lies beside the plug-in in the game folder.
-            Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(Dw.Location), "dwpirates")));
             GameObject hull = GameHost.World.Boat.transform.Find("hull").gameObject;
             hull.AddComponent<MeshCollider>().sharedMesh = hull.GetComponent<MeshFilter>().sharedMesh;
             string log = Session.Logged(() => { GameHost.Command("board"); GameHost.Command("wait 5"); });

@@ -170,20 +170,14 @@ namespace Tests
         {
             Session.NewWorld();
             string path = Path.Combine(PluginDir, "lerequin");
-            File.WriteAllText(path, "bundle");
-            AssetBundle.Provide(path, new System.Collections.Generic.Dictionary<string, UnityEngine.Object>
-            {
-                ["assets/requin/lerequin.prefab"] = new GameObject("requin hull"),
-                ["assets/requin/cannon_barrel.mesh"] = new GameObject("barrel"),
-                ["assets/requin/sail.png"] = new GameObject("sail"),
-            });
+            Bundles.Install(PluginDir, "lerequin");
             try
             {
                 UnityEngine.Object.DestroyImmediate(GameObject.Find("DangerousWatersManager"));
                 string log = Session.Logged(() => GameHost.Frames(2));
                 Assert.Contains("Encounter manager created.", log);
-                Assert.Contains("Requin bundle loaded: 3 assets.", log);
-                Assert.Contains("requin assets [0]: assets/requin/lerequin.prefab | assets/requin/cannon_barrel.mesh | ", log);
+                Assert.Contains("Requin bundle loaded: 2 assets.", log);
+                Assert.Contains("requin assets [0]: assets/lerequin/boat le requin.prefab | assets/lerequin/cannon.prefab | ", log);
                 Assert.NotNull(EncounterManager.RequinBundle);
 
                 // At the next start the bundle is still held (as when the old Requin mod loaded it): said, and no harm done.
@@ -197,6 +191,24 @@ namespace Tests
                 File.Delete(path);
                 EncounterManager.RequinBundle = null;
             }
+        }
+
+        [Fact]
+        public void AsInstalledWithItsBundlesThePirateIsSpawnedFromTheBundledSloopAndFloatsOnHisProbes()
+        {
+            // A separate game with the plug-in's bundles beside it, as the host lays them by default.
+            string root = NewGameFolder();
+            File.WriteAllText(Path.Combine(root, "BepInEx", "config", Guid + ".cfg"), "[Debug]\nForce spawn works without debug hotkeys = true\n");
+            string log = RunHost(root, "time 12\nboard\n" + BoneIsle + "\nwait 4\nkey LeftAlt+P\nwait 3");
+            Assert.Contains("dwpirates bundle loaded: 7 assets.", log);
+            Assert.DoesNotContain("not in the dwpirates bundle", log);
+            Assert.Contains("Pirate hull: 'BOAT DW_PIRATE_SLOOP' out of the dwpirates bundle.", log);
+            Assert.Contains("flotation copied from 'BOAT NORVOTEC (sloop) (live)'.", log);
+            Assert.Contains("FakeSails: built 1 lateen(s) on 1 mast(s).", log);
+            Assert.Contains("Deck covers: skipped on the bundled hull", log);
+            Assert.Contains("CENSUS 4/5  HER HULL - local centre (0.00, 0.20, 0.00), size (3.0, 1.6, 9.0)m.  grid 4 points", log);
+            Assert.Matches(@"SINK WATCH \[02s\]: her origin sits [-+]0\.\d\d m", log);
+            Assert.Contains("Trim leveller: pitch", log);
         }
 
         // ---------------------------------------------------------------- G2 zones and report
