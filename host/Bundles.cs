@@ -47,13 +47,19 @@ namespace Host
         }
 
         /// <summary>The Norvotec's hull under her own name, floated by nothing of her own: her body with its
-        /// ballast, the hull, a mast and the rudder her bow is found from.</summary>
+        /// ballast, the hull, a mast, a cannon a side and the rudder her bow is found from.</summary>
         private static GameObject Sloop()
         {
             var sloop = new GameObject("BOAT DW_PIRATE_SLOOP");
             sloop.AddComponent<Rigidbody>().mass = 4000f;
             Part(sloop, "hull", PrimitiveType.Cube, new Vector3(0f, 0.2f, 0f), new Vector3(3f, 1.6f, 9f));
             UnityEngine.Object.DestroyImmediate(Part(sloop, "mast", PrimitiveType.Cylinder, new Vector3(0f, 5.5f, 0.5f), new Vector3(0.25f, 4.5f, 0.25f)).GetComponent<Collider>());
+            foreach (float side in new[] { -1f, 1f })
+            {
+                GameObject cannon = Part(sloop, "cannon", PrimitiveType.Cylinder, new Vector3(side * 1.3f, 1.2f, 0f), new Vector3(0.25f, 0.6f, 0.25f));
+                cannon.transform.localRotation = Quaternion.Euler(0f, 0f, 90f);
+                UnityEngine.Object.DestroyImmediate(cannon.GetComponent<Collider>());
+            }
             World.Child(sloop, "rudder").AddComponent<Rudder>().transform.localPosition = new Vector3(0f, -0.5f, -4.5f);
             return sloop;
         }
