@@ -315,5 +315,37 @@ namespace Tests
                 finally { ForgetSwivel(); }
             });
         }
+
+        // His slot 16 holds a keg of 24 charges aboard in the plug-in's own item file. He opens the
+        // slot, saves, opens it again (another slot between), loads and saves.
+        [Fact]
+        public void AKegFromTheItemFileKeepsHerChargesThroughTheGamesSaveAndComesBackOnce()
+        {
+            Session.NewWorld();
+            string dir = Application.persistentDataPath;
+            File.WriteAllText(Path.Combine(dir, "slot16_dw_items.txt"), "BOAT NORVOTEC (sloop)|KegSmall|0,1,0.5|24\n");
+            try
+            {
+                SaveSlots.currentSlot = 16;
+                GameHost.Command("board");
+                GameHost.Command("wait 3");
+                GameHost.Command("save");
+                SaveSlots.currentSlot = 17;
+                GameHost.Command("frames 1");
+                SaveSlots.currentSlot = 16;
+                GameHost.Command("frames 1");
+                GameHost.Command("load");
+                GameHost.Command("look DW_PREFAB_KegSmall(Clone)");
+                string log = Session.Logged(() => GameHost.Command("save"));
+                Assert.Contains("SaveList[pre-save]: 1 prefab(s) queued", log);
+                Assert.Contains("(24 charges left)", GameObject.Find("DW_PREFAB_KegSmall(Clone)").GetComponent<ShipItem>().lookText);
+            }
+            finally
+            {
+                SaveSlots.currentSlot = 0;
+                GameHost.Command("frames 1");
+                foreach (string f in Directory.GetFiles(dir, "slot16*")) File.Delete(f);
+            }
+        }
     }
 }

@@ -51,6 +51,8 @@ namespace Tests
             GameObject creak = new GameObject("ship creaks");
             creak.AddComponent<AudioSource>().clip = AudioClip.Create("creak_loop", 22050, 1, 44100, false);
             GameHost.Command("board");
+            // The ship's voice takes new sources in hand on its ten-second rescan.
+            GameHost.Command("wait 10");
 
             string log = WithDebugKeys(() => Key("LeftControl+LeftAlt+A"));
             Assert.Contains("============== SHIP SOUND PROBE ==============", log);

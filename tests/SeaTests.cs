@@ -96,7 +96,7 @@ namespace Tests
                 ForgetSounds();
                 string log = DropShot(out AudioSource played);
                 Assert.Null(played);
-                Assert.Contains("Sounds: 'splash_light.wav' is not in the Sounds folder - the built-in sound stands in.", log);
+                Assert.Contains("Sounds: 'splash_light.wav' is not in the Sounds folder.", log);
                 Assert.DoesNotContain("[Warning", log);
                 Assert.DoesNotContain("[Error", log);
 

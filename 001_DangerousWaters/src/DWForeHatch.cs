@@ -92,8 +92,8 @@ namespace DangerousWaters
             byte[] ub = Convert.FromBase64String(UvB64);
             byte[] ib = Convert.FromBase64String(IdxB64);
             // Each position and normal is three 4-byte floats (12 bytes) and each UV is two (8
-            // bytes). The count comes from positions alone, so shorter normal or UV data makes
-            // BitConverter throw. BitConverter reads in the machine's byte order.
+            // bytes). The count comes from positions alone: a vertex past the normals reuses the
+            // last one; shorter UV data makes BitConverter throw. BitConverter reads in the machine's byte order.
             int n = pb.Length / 12;
             Vector3[] v = new Vector3[n];
             Vector3[] nn = new Vector3[n];

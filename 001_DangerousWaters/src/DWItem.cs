@@ -30,6 +30,7 @@ namespace DangerousWaters
         private bool _wasHeld;
         private bool _adoptTried;
         private float _nextLook;
+        private ShipItem _ship;
 
         private static readonly List<DWItem> _live = new List<DWItem>();
         private static DWItem _carried;
@@ -173,7 +174,7 @@ namespace DangerousWaters
             GameObject go = null;
             try
             {
-                if (IsGunItem(k)) go = BuildGun(GunOf(k));
+                if (IsGunItem(k)) go = BuildGun(GunOf(k), name);
                 else if (IsSwivel(k)) go = BuildSwivel(k);
                 else if (IsShot(k) || IsKeg(k)) go = BuildStore(k);
                 if (go != null) go.name = name;
@@ -183,7 +184,7 @@ namespace DangerousWaters
         }
 
         // The bundle's gun to the spec's recipe, or a plain stand-in when the bundle lacks her.
-        private static GameObject BuildGun(GunType t)
+        private static GameObject BuildGun(GunType t, string name)
         {
             GunSpecs.Spec s = GunSpecs.Of(t);
             GameObject model = DWBundle.LoadGunModel(s.modelKey);
@@ -198,6 +199,7 @@ namespace DangerousWaters
                 go = StandInGun();
                 DWLog.Info("Gun model '" + s.modelKey + "' is not in the dwpirates bundle - " + s.display + " built as a plain stand-in.");
             }
+            go.name = name;
             go.transform.localScale = go.transform.localScale * s.uniformScale;
 
             Transform barrel = Part(go, "barrel", "tube");
@@ -442,6 +444,18 @@ namespace DangerousWaters
         {
             _live.Add(this);
             _native = DWNativeItem.IsNative(gameObject);
+            _ship = GetComponent<ShipItem>();
+        }
+
+        // The game's save keeps a keg's charges as the part of her still full: one the game made has those.
+        private void Start()
+        {
+            if (!_spawned && _ship != null && IsKeg(kind)) count = Mathf.RoundToInt(_ship.amount * KegCharges(kind));
+        }
+
+        private void LateUpdate()
+        {
+            if (_ship != null && IsKeg(kind)) _ship.amount = (float)count / KegCharges(kind);
         }
 
         private void OnDestroy()
@@ -463,6 +477,8 @@ namespace DangerousWaters
                 {
                     _registered = true;
                     DWNativeItem.RegisterForSave(gameObject);
+                    // Her line leaves our item file, or the next load makes her twice.
+                    DWItemSaves.SaveSoon();
                     if (!DWNativeItem.IsSold(gameObject)) DWNativeItem.SetSold(gameObject, true);
                 }
                 if (salePrice > 0 && stall != null)

@@ -324,7 +324,7 @@ namespace DangerousWaters
             if (dx < 1f) { g.orderedAt = -1f; return; }
             flat /= dx;
             // The low solution of the ball's arc for the speed it leaves her gun at.
-            float v = DWConfig.CannonBallSpeed.Value * GunSpecs.Of(g.type).speedMult;
+            float v = F(DWConfig.CannonBallSpeed, 200f) * GunSpecs.Of(g.type).speedMult;
             float gr = -Physics.gravity.y;
             float disc = v * v * v * v - gr * (gr * dx * dx + 2f * (aim.y - from.y) * v * v);
             if (disc < 0f) { g.orderedAt = -1f; return; }      // beyond her reach
@@ -338,7 +338,7 @@ namespace DangerousWaters
                 if (now - g.orderedAt > F(DWConfig.FireOnRollPatience, 5f))
                 {
                     g.orderedAt = -1f;
-                    DWLog.Info("Pirate battery: " + g.name + " held - her roll kept the bore " + off.ToString("+0.0;-0.0")
+                    DWLog.Info("Pirate battery: " + g.name + " held - her roll kept the bore " + off.ToString("+0.0;-0.0;0.0")
                         + " deg off the lay.");
                 }
                 return;
@@ -350,7 +350,7 @@ namespace DangerousWaters
             g.readyAt = g.broadside ? _sideReadyAt[s]
                 : now + F(DWConfig.PirateGunReload, 30f) * UnityEngine.Random.Range(0.9f, 1.2f);
             DWLog.Info("Pirate battery: " + g.name + " fires at " + Vector3.Distance(from, aim).ToString("0") + " m, laid on your "
-                + (g.rigging ? "rigging" : "hull") + " (" + off.ToString("+0.0;-0.0") + " deg off the lay on her roll).");
+                + (g.rigging ? "rigging" : "hull") + " (" + off.ToString("+0.0;-0.0;0.0") + " deg off the lay on her roll).");
             if (g.broadside && _pay[s])
             {
                 _pay[s] = false;

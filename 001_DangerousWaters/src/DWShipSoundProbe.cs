@@ -20,9 +20,10 @@ namespace DangerousWaters
                 else
                 {
                     AudioSource[] all = root.GetComponentsInChildren<AudioSource>(true);
-                    bool voice = DWConfig.ShipVoiceOn == null || DWConfig.ShipVoiceOn.Value;
+                    DWShipVoice sv = UnityEngine.Object.FindObjectOfType<DWShipVoice>();
+                    bool voice = sv != null && sv.WorksOn(root);
                     DWLog.Info("'" + root.name + "': " + all.Length + " sound source(s). Ship voice is "
-                        + (voice ? "ON - the volumes below are after its ceilings." : "off - the volumes below are the game's own."));
+                        + (voice ? "ON - the volumes below are after its ceilings." : "not on this ship - the volumes below are the game's own."));
                     foreach (AudioSource a in all) Describe(a);
                 }
                 // The global creak player: its class is not known, so it is found by its name or
@@ -54,15 +55,11 @@ namespace DangerousWaters
                 + "  priority " + a.priority + "  mixer " + (a.outputAudioMixerGroup != null ? a.outputAudioMixerGroup.name : "none"));
         }
 
-        /// <summary>Which of DWShipVoice's ceilings holds this source, by the component driving it.</summary>
+        /// <summary>Which of DWShipVoice's ceilings or loops holds this source, as the voice says.</summary>
         private static string Ceiling(AudioSource a)
         {
-            if (a.GetComponent<HullSplash8>() != null || a.GetComponent<HullSplash4>() != null) return "hull wash";
-            if (a.GetComponent<GPButtonSteeringWheel>() != null) return "wheel";
-            if (a.GetComponent<AnimSplash>() != null) return "wave slam";
-            if (a.GetComponent<BoatSplashCrest>() != null) return "bow crest";
-            if (a.GetComponent<WaveSound>() != null) return "sea";
-            return "none";
+            DWShipVoice sv = UnityEngine.Object.FindObjectOfType<DWShipVoice>();
+            return (sv != null ? sv.Holds(a) : null) ?? "none";
         }
 
         /// <summary>The type of every component on the object but its Transform, space-separated.</summary>

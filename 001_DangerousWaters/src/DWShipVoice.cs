@@ -307,6 +307,23 @@ namespace DangerousWaters
             return false;
         }
 
+        /// <summary>For the sound probe: the voice is on and works on this ship (it is on the list).</summary>
+        internal bool WorksOn(Transform root) { return On && root == _root && _shipListed; }
+
+        /// <summary>For the sound probe: the ceiling or the loop of ours that holds this source, or null.</summary>
+        internal string Holds(AudioSource a)
+        {
+            if (!On) return null;
+            if (_hullWash.Contains(a) || _herWash.Contains(a)) return "hull wash";
+            if (_wheel.Contains(a) || _herWheel.Contains(a)) return "wheel";
+            if (_slam.Contains(a) || _herSlam.Contains(a)) return "wave slam";
+            if (_crest.Contains(a) || _herCrest.Contains(a)) return "bow crest";
+            if (_sea.Contains(a)) return "sea";
+            if (a == _rose) return "Rose loop";
+            if (a == _capstan) return "capstan loop";
+            return a == _cabin ? "cabin loop" : null;
+        }
+
         void Scan(Transform root)
         {
             _nextScan = Time.time + 10f;

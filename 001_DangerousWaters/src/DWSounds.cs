@@ -6,7 +6,7 @@ using UnityEngine;
 namespace DangerousWaters
 {
     // The recorded sounds: .wav files in the Sounds folder beside the DLL, loaded by name on first
-    // use. A missing or unreadable file gives null, and the caller's built-in sound plays instead.
+    // use. A missing or unreadable file gives null, and the caller plays its built-in sound, if it has one.
     internal static class DWSounds
     {
         /// <summary>
@@ -23,11 +23,11 @@ namespace DangerousWaters
             try
             {
                 string path = Path.Combine(Path.Combine(DWPaths.PluginDir, "Sounds"), name + ".wav");
-                if (!File.Exists(path)) DWLog.Info("Sounds: '" + name + ".wav' is not in the Sounds folder - the built-in sound stands in.");
+                if (!File.Exists(path)) DWLog.Info("Sounds: '" + name + ".wav' is not in the Sounds folder.");
                 else
                 {
                     clip = Load(name, File.ReadAllBytes(path));
-                    if (clip == null) DWLog.Warn("Sounds: '" + name + ".wav' is not a PCM or float WAVE file - the built-in sound stands in.");
+                    if (clip == null) DWLog.Warn("Sounds: '" + name + ".wav' is not a PCM or float WAVE file.");
                     else DWLog.Info("Sounds: '" + name + ".wav' loaded, " + clip.length.ToString("F1") + "s at " + clip.frequency + "Hz.");
                 }
             }
