@@ -447,7 +447,7 @@ namespace DangerousWaters
             _ship = GetComponent<ShipItem>();
         }
 
-        // The game's save keeps a keg's charges as the part of her still full: one the game made has those.
+        // A keg's charges ride in the game's save as the part of her still full; one the game made reads hers back.
         private void Start()
         {
             if (!_spawned && _ship != null && IsKeg(kind)) count = Mathf.RoundToInt(_ship.amount * KegCharges(kind));
