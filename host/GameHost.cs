@@ -87,7 +87,7 @@ namespace Host
                 case "hold": foreach (KeyCode k in Keys(w[1])) Input.Press(k, false); break;
                 case "release": foreach (KeyCode k in Keys(w[1])) Input.Release(k); break;
                 case "time": Sun.sun.localTime = F(w[1]); break;
-                case "wind": Wind.currentWind = new Vector3(F(w[1]), 0f, 0f); break;
+                case "wind": SetWind(w); break;
                 case "go": World.Boat.transform.position = new Vector3(F(w[1]), 0f, F(w[2])); Frames(1); break;
                 case "board":
                     Transform boat = w.Length > 1 ? GameObject.Find(line.Trim().Substring(6)).transform : World.Boat.transform;
@@ -116,6 +116,10 @@ namespace Host
                 // (world's commands)
 
                 // (sea's commands)
+                case "swell": OceanHeight.swellHeight = F(w[1]); break;
+                case "storm": Storm(w); break;
+                case "loading": Loading(w); break;
+                case "below": case "deck": Below(w[0] == "below"); break;
 
                 default: Console.Out.WriteLine("[Host] Unknown command: " + line); break;
             }

@@ -24,9 +24,7 @@ namespace Host
             var game = new GameObject("Game");
             game.AddComponent<SaveLoadManager>();
             game.AddComponent<Sun>().localTime = 12f;
-            game.AddComponent<Wind>();
-            Wind.currentWind = new Vector3(10f, 0f, 0f);
-            game.AddComponent<WeatherStorms>();
+            BuildWeather(game);
             game.AddComponent<NotificationUi>();
             game.AddComponent<CurrencyMarket>();
             game.AddComponent<UISoundPlayer>();
@@ -156,6 +154,7 @@ namespace Host
             var hatch = Child(boat, "cabin_hatch");
             hatch.transform.localPosition = new Vector3(0f, 1f, -1.5f);
             hatch.AddComponent<GPButtonTrapdoor>();
+            BuildSounds(boat);
         }
 
         /// <summary>The gaff sail prefab: its canvas, and the reefing rope that lets it out.</summary>
@@ -165,6 +164,7 @@ namespace Host
             EngineLoop.MarkAsset(sail);
             var s = sail.AddComponent<Sail>();
             s.sailName = "gaff";
+            BuildWindCenter(s);
             var cloth = GameObject.CreatePrimitive(PrimitiveType.Cube);
             cloth.name = "sail cloth";
             Object.DestroyImmediate(cloth.GetComponent<Collider>());

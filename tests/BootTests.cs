@@ -15,7 +15,7 @@ namespace Tests
             string cfg = File.ReadAllText(Path.Combine(Paths.ConfigPath, "com.seafarer.dangerouswaters.cfg"));
             Assert.Contains("Enable pirate encounters = True", cfg);
             Assert.Contains("Dangerous Waters v0.1.1 loaded successfully.", Session.BootLog);
-            Assert.Contains("Force spawn:   LeftAlt + P", Session.BootLog);
+            Assert.Contains("Force spawn:   P + LeftAlt", Session.BootLog);
             Assert.Contains("SaveGuard armed", Session.BootLog);
             Assert.StartsWith(Paths.PluginPath, typeof(DangerousWatersPlugin).Assembly.Location);
 

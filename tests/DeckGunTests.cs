@@ -107,7 +107,7 @@ namespace Tests
             foreach (GameObject g in new[] { s1, s2, port, chaser }) Load(g);
 
             string starboard = Run("key LeftAlt+L", "wait 2");
-            Assert.Contains("Order: fire the starboard battery (LeftAlt + L).", starboard);
+            Assert.Contains("Order: fire the starboard battery (L + LeftAlt).", starboard);
             Assert.Contains("BROADSIDE: 2 deck gun(s) to Starboard.", starboard);
             Assert.Contains("Starboard broadside! | 2 gun(s) fire.", starboard);
             Assert.Equal(2, starboard.Split("FIRE 4/4: gun fired cleanly").Length - 1);
@@ -119,7 +119,7 @@ namespace Tests
             // With the larboard gun drawn, Alt+J finds none loaded and says so.
             LoadedField.SetValue(port.GetComponent<DWGunBase>(), false);
             string larboard = Run("key LeftAlt+J", "wait 1");
-            Assert.Contains("Order: fire the larboard battery (LeftAlt + J).", larboard);
+            Assert.Contains("Order: fire the larboard battery (J + LeftAlt).", larboard);
             Assert.Contains("BROADSIDE: no larboard deck gun loaded and run out.", larboard);
             Assert.Contains("No guns loaded and run out | on that side.", larboard);
             Assert.DoesNotContain("FIRE 1/4", larboard);

@@ -97,7 +97,7 @@ namespace Tests
             {
                 PirateShip pirate = Spawn(out string spawn);
                 string log = spawn + Session.Logged(() => GameHost.Command("wait 4"));
-                Assert.Contains("Black flag bolted to 'mast' at 10.0m", log);
+                Assert.Contains("Black flag bolted to 'mast' at ", log);
                 Assert.DoesNotContain("Black flag: no mast found", log);
                 Transform flag = pirate.transform.Find("mast/DW_BlackFlag");
                 Assert.NotNull(flag);

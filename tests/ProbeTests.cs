@@ -41,24 +41,18 @@ namespace Tests
         }
 
         [Fact]
-        public void CtrlAltANamesTheSoundSourcesOfYourShipAndTheCreakPlayerOffIt()
+        public void CtrlAltANamesTheSoundSourcesOfYourShip()
         {
             Session.NewWorld();
-            World w = GameHost.World;
-            GameObject wash = World.Child(w.Boat, "splash");
-            wash.AddComponent<HullSplash8>();
-            wash.AddComponent<AudioSource>().clip = AudioClip.Create("hull_wash", 44100, 1, 44100, false);
-            GameObject creak = new GameObject("ship creaks");
-            creak.AddComponent<AudioSource>().clip = AudioClip.Create("creak_loop", 22050, 1, 44100, false);
             GameHost.Command("board");
 
             string log = WithDebugKeys(() => Key("LeftControl+LeftAlt+A"));
             Assert.Contains("============== SHIP SOUND PROBE ==============", log);
-            Assert.Contains("'BOAT NORVOTEC (sloop)': 1 sound source(s).", log);
-            Assert.Contains("'_shifting world/BOAT NORVOTEC (sloop)/splash'  [HullSplash8 AudioSource]  ship voice ceiling: hull wash", log);
-            Assert.Contains("clip 'hull_wash' 1.0 s", log);
-            Assert.Contains("'ship creaks'  [AudioSource]  ship voice ceiling: none", log);
-            Assert.Contains("clip 'creak_loop' 0.5 s", log);
+            Assert.Contains("'BOAT NORVOTEC (sloop)': 6 sound source(s).", log);
+            Assert.Contains("'_shifting world/BOAT NORVOTEC (sloop)/hull splash'  [AudioSource HullSplash8]  ship voice ceiling: hull wash", log);
+            Assert.Contains("clip 'hull wash' 1.0 s", log);
+            Assert.Contains("BoxCollider]  ship voice ceiling: wheel", log);
+            Assert.Contains("Creak players off this ship:\n", log);
             Assert.Contains("============ END SHIP SOUND PROBE ============", log);
         }
 

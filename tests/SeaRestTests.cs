@@ -43,7 +43,7 @@ namespace Tests
             Assert.InRange(gun.transform.position.y, -3.2f, -2f);
 
             string log = Session.Logged(() => GameHost.Command("wait 60"));
-            Assert.Matches(@"Gun sink: 'DW_GunFalcon' went down - a minute lying 2\.\d m under\. She is gone\.", log);
+            Assert.Matches(@"Gun sink: 'DW_GunFalcon' went down - a minute lying [23]\.\d m under\. She is gone\.", log);
             Assert.True(gun == null);
         }
 

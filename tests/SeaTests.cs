@@ -27,10 +27,11 @@ namespace Tests
                 probe.BoxedValue = true;
                 every.BoxedValue = 2f;
                 string log = Session.Logged(() => { GameHost.Command("board"); GameHost.Command("wait 10.1"); });
-                // Five readings in ten seconds, each the deck (y 1.00) over the flat sea at all five points.
-                var lines = Regex.Matches(log, @"\| DECK WATER on 'BOAT NORVOTEC \(sloop\)' \(deck at y 1\.00\): bow \+1\.00 m, fore \+1\.00 m, waist \+1\.00 m, aft \+1\.00 m, stern \+1\.00 m");
+                // Five readings in ten seconds, each the deck (y 1.00) over the swell (0.3 m either way) at five points.
+                var lines = Regex.Matches(log, @"\| DECK WATER on 'BOAT NORVOTEC \(sloop\)' \(deck at y 1\.00\): bow \+(0\.[7-9]|1\.[0-3])\d m, fore \+[01]\.\d\d m, waist \+[01]\.\d\d m, aft \+[01]\.\d\d m, stern \+[01]\.\d\d m");
                 Assert.Equal(5, lines.Count);
                 Assert.Equal(5, Regex.Matches(log, "DECK WATER").Count);
+                Assert.True(lines.Select(m => m.Value).Distinct().Count() > 1);
             }
             finally { probe.BoxedValue = wasProbe; every.BoxedValue = wasEvery; }
         }

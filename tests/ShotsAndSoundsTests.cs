@@ -62,19 +62,6 @@ namespace Tests
             Assert.NotNull(GameObject.Find("DangerousWatersManager"));
         }
 
-        /// <summary>A sound of the game's kind <typeparamref name="T"/> on <paramref name="ship"/>: its AudioSource
-        /// with a looping clip, driven by the component.</summary>
-        private static AudioSource Voice<T>(Transform ship, string name) where T : Component
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(ship, false);
-            AudioSource a = go.AddComponent<AudioSource>();
-            a.clip = AudioClip.Create(name, 44100, 1, 44100, false);
-            a.loop = true;
-            go.AddComponent<T>();
-            return a;
-        }
-
         private static void UnderWay(Transform ship, float metresASecond) =>
             ship.GetComponent<Rigidbody>().velocity = ship.forward * metresASecond;
 
@@ -83,24 +70,16 @@ namespace Tests
         {
             Session.NewWorld();
             FreshManager();
-            Transform boat = GameHost.World.Boat.transform;
-            AudioSource wash = Voice<HullSplash8>(boat, "wash");
-            AudioSource wash4 = Voice<HullSplash4>(boat, "wash4");
-            AudioSource wheel = Voice<GPButtonSteeringWheel>(boat, "wheel");
-            AudioSource slam = Voice<AnimSplash>(boat, "slam");
-            AudioSource crest = Voice<BoatSplashCrest>(boat, "crest");
-            AudioSource sea = Voice<WaveSound>(boat, "sea");
-            UnderWay(boat, 8f);
-            wheel.volume = 1f;
-            wheel.Play();
+            UnderWay(GameHost.World.Boat.transform, 8f);
 
-            string log = Run("board", "wait 1");
+            string log = Run("board", "look steering wheel", "click", "wait 1");
             Assert.Contains("Ship voice: aboard '" + Boat + "' - on the list; ceilings and the Rose apply.", log);
             Assert.Contains("Ship voice: holding 2 hull wash, 1 wheel, 1 wave slam, 1 bow crest, 1 sea-at-your-ear source(s) below their ceilings;", log);
+            AudioSource wash = Built("hull splash"), wheel = Built("steering wheel"), slam = Built("bow slam"), crest = Built("bow crest"), sea = Built("wave sound");
             // At 8 m/s the game drives every one of them to full volume; the plug-in holds each at its ceiling.
             Assert.True(wash.isPlaying && slam.isPlaying && crest.isPlaying && sea.isPlaying);
             Assert.Equal(0.15f, wash.volume, 3);
-            Assert.Equal(0.15f, wash4.volume, 3);
+            Assert.Equal(0.15f, Built("hull splash 4").volume, 3);
             // The wheel's creak came in at full volume and was ramped in from the floor; turned up again, it meets its ceiling.
             Assert.Equal(0.02f, wheel.volume, 3);
             wheel.volume = 1f;
@@ -114,15 +93,6 @@ namespace Tests
         private static AudioSource Built(string name) =>
             GameHost.World.Boat.GetComponentsInChildren<AudioSource>(true).SingleOrDefault(a => a.gameObject.name == name);
 
-        /// <summary>A sail set on the sloop's mast, let out this far.</summary>
-        private static Sail SetSail(float unroll)
-        {
-            Transform mast = GameHost.World.Boat.transform.Find("mast");
-            Sail sail = World.Child(mast.gameObject, "DW test sail").AddComponent<Sail>();
-            sail.currentUnroll = unroll;
-            return sail;
-        }
-
         [Fact]
         public void TheRoseCreaksUnderWayWithCanvasSetAndFallsSilentWhenSheStops()
         {
@@ -130,7 +100,6 @@ namespace Tests
             FreshManager();
             WithRecordings(new[] { "hms_rose_sailing" }, () =>
             {
-                SetSail(1f);
                 Transform boat = GameHost.World.Boat.transform;
                 UnderWay(boat, 3f);
                 string log = Run("board", "wait 1");
@@ -158,13 +127,6 @@ namespace Tests
             FreshManager();
             WithRecordings(new[] { "hms_rose_capstan" }, () =>
             {
-                GameObject windlass = World.Child(GameHost.World.Boat, "anchor winch");
-                windlass.transform.localPosition = new Vector3(0f, 1.5f, 3.5f);
-                windlass.AddComponent<BoxCollider>().size = new Vector3(0.6f, 0.6f, 0.6f);
-                RopeControllerAnchor anchor = windlass.AddComponent<RopeControllerAnchor>();
-                anchor.currentLength = 1f;
-                windlass.AddComponent<GPButtonRopeWinch>().rope = anchor;
-
                 string found = Run("board", "wait 1");
                 Assert.Contains("Ship voice: anchor winch found on '" + Boat + "' at 'anchor winch' - the capstan will play while it turns.", found);
                 Assert.Null(Built("DW_ShipVoice_Capstan"));
@@ -175,12 +137,12 @@ namespace Tests
                 AudioSource capstan = Built("DW_ShipVoice_Capstan");
                 Assert.NotNull(capstan);
                 Assert.True(capstan.isPlaying);
-                Assert.Same(windlass.transform, capstan.transform.parent);
+                Assert.Equal("anchor winch", capstan.transform.parent.name);
                 Assert.Equal(0.8f, capstan.volume, 3);
 
                 // Once the winch stops, the capstan dies away.
                 Run("wait 3");
-                Assert.Equal(0.75f, anchor.currentLength, 3);
+                Assert.Equal(0.75f, capstan.GetComponentInParent<RopeControllerAnchor>().currentLength, 3);
                 Assert.Equal(0f, capstan.volume, 3);
             });
         }
@@ -192,23 +154,17 @@ namespace Tests
             FreshManager();
             WithRecordings(new[] { "hms_rose_sailing", "hms_rose_cabin" }, () =>
             {
-                SetSail(1f);
                 UnderWay(GameHost.World.Boat.transform, 3f);
                 string onDeck = Run("board", "wait 1");
                 Assert.DoesNotContain("the Rose's cabin", onDeck);
                 Assert.Null(Built("DW_ShipVoice_Cabin"));
-                try
-                {
-                    GameState.indoors = true;
-                    string below = Run("wait 1");
-                    Assert.Contains("Ship voice: the Rose's cabin is aboard '" + Boat + "' - 1 s loop, plays below decks under way.", below);
-                    AudioSource cabin = Built("DW_ShipVoice_Cabin");
-                    Assert.True(cabin.isPlaying);
-                    Assert.Equal(0f, cabin.spatialBlend);
-                    Assert.Equal(0.6f, cabin.volume, 2);
-                }
-                finally { GameState.indoors = false; }
-                Run("wait 1");
+                string below = Run("below", "wait 1");
+                Assert.Contains("Ship voice: the Rose's cabin is aboard '" + Boat + "' - 1 s loop, plays below decks under way.", below);
+                AudioSource cabin = Built("DW_ShipVoice_Cabin");
+                Assert.True(cabin.isPlaying);
+                Assert.Equal(0f, cabin.spatialBlend);
+                Assert.Equal(0.6f, cabin.volume, 2);
+                Run("deck", "wait 1");
                 Assert.Equal(0f, Built("DW_ShipVoice_Cabin").volume, 3);
             });
         }
@@ -230,11 +186,9 @@ namespace Tests
             Session.NewWorld();
             FreshManager();
             PirateShip pirate = Pirate();
-            AudioSource wheel = Voice<GPButtonSteeringWheel>(pirate.transform, "her wheel");
-            wheel.volume = 1f;
-            wheel.Play();
+            AudioSource wheel = pirate.transform.Find("steering wheel").GetComponent<AudioSource>();
             string log = Run("wait 10.5");
-            Assert.Contains("Ship voice: the pirate carries 1 audio source(s); holding 1 wheel, 0 hull wash, 0 wave slam and 0 bow crest under your own ceilings. Her clips: her wheel", log);
+            Assert.Contains("Ship voice: the pirate carries 6 audio source(s); holding 1 wheel, 2 hull wash, 1 wave slam and 1 bow crest under your own ceilings. Her clips: ", log);
             wheel.volume = 1f;
             GameHost.Frames(1);
             Assert.Equal(0.27f, wheel.volume, 3);
@@ -294,7 +248,7 @@ namespace Tests
         public void AFlatBallSkipsOffTheSeaAsOftenAsAllowedUnlessRicochetsAreOff()
         {
             Session.NewWorld();
-            Run("board");
+            Run("board", "swell 0");
             Vector3 clear = GameHost.World.Boat.transform.position + new Vector3(-60f, 2f, 0f);
             string skips = Session.Logged(() => { Throw(clear, new Vector3(0f, -5f, 100f)); GameHost.Command("wait 3"); });
             // Falling under gravity it meets the sea at under 5 degrees, skips flatter each time, and plunges after the third.

@@ -92,7 +92,7 @@ namespace Tests
             foreach (string armed in new[] { "SaveGuard armed", "Prefabs: directory injection armed.", "Shop: keeper start-up gate armed",
                 "Crates: our crates keep their own price", "Quiet: our items no longer write a stack trace", "ShipItem guards armed" })
                 Assert.Contains(armed, Session.BootLog);
-            Assert.Contains("Status report: LeftControl + LeftAlt + I", Session.BootLog);
+            Assert.Contains("Status report: I + LeftControl + LeftAlt", Session.BootLog);
             Assert.Matches(@"F1: \d+ key\(s\) shown to the player; \d+ tuning and diagnostic key\(s\) behind Configuration Manager's 'Advanced settings' box\.", Session.BootLog);
 
             bool Advanced(string section, string key) =>
@@ -128,11 +128,11 @@ namespace Tests
             string cfg = Path.Combine(root, "BepInEx", "config", Guid + ".cfg");
             File.WriteAllText(cfg,
                 "[Cannon]\n" +
-                "Serve the guns (crew loads from stores) = LeftControl + LeftAlt + K\n" +
-                "Fire larboard battery = LeftControl + LeftAlt + J\n" +
+                "Serve the guns (crew loads from stores) = K + LeftControl + LeftAlt\n" +
+                "Fire larboard battery = J + LeftControl + LeftAlt\n" +
                 "[Debug]\n" +
-                "Force spawn shortcut = LeftControl + LeftShift + P\n" +       // the player's own choice
-                "Nerve scan the ship you are on = LeftControl + LeftAlt + Y\n" +
+                "Force spawn shortcut = P + LeftControl + LeftShift\n" +       // the player's own choice
+                "Nerve scan the ship you are on = Y + LeftControl + LeftAlt\n" +
                 "[Ship sounds]\n" +
                 "Ship sounds - HMS Rose cabin volume (0-1) = 0.8\n" +
                 "[General]\n" +
@@ -140,13 +140,13 @@ namespace Tests
             string log = RunHost(root, "frames 1");
 
             Assert.Contains("Config: 4 value(s) still at a beta 1 default were moved to the hotfix 1 default", log);
-            Assert.Contains("Force spawn:   LeftControl + LeftShift + P", log);
+            Assert.Contains("Force spawn:   P + LeftControl + LeftShift", log);
             string written = File.ReadAllText(cfg);
-            Assert.Contains("Serve the guns (crew loads from stores) = LeftAlt + K", written);
-            Assert.Contains("Fire larboard battery = LeftAlt + J", written);
-            Assert.Contains("Nerve scan the ship you are on = LeftAlt + Y", written);
+            Assert.Contains("Serve the guns (crew loads from stores) = K + LeftAlt", written);
+            Assert.Contains("Fire larboard battery = J + LeftAlt", written);
+            Assert.Contains("Nerve scan the ship you are on = Y + LeftAlt", written);
             Assert.Contains("Ship sounds - HMS Rose cabin volume (0-1) = 0.6", written);
-            Assert.Contains("Force spawn shortcut = LeftControl + LeftShift + P", written);
+            Assert.Contains("Force spawn shortcut = P + LeftControl + LeftShift", written);
             Assert.Contains("Dangerous Waters v0.1.1 loaded successfully.", log);
             Assert.Contains("Chance an encounter occurs (%) = 45", written);
         }

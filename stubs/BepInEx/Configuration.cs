@@ -202,7 +202,7 @@ namespace BepInEx.Configuration
         }
     }
 
-    /// <summary>A main key and its modifiers, printed and parsed as "LeftAlt + P" (modifiers first).</summary>
+    /// <summary>A main key and its modifiers, printed and parsed as the loader's .cfg has them: "P + LeftAlt" (main key first).</summary>
     public struct KeyboardShortcut
     {
         public static readonly KeyboardShortcut Empty = new KeyboardShortcut();
@@ -220,12 +220,12 @@ namespace BepInEx.Configuration
         {
             var keys = text.Split(new[] { '+' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(s => (KeyCode)Enum.Parse(typeof(KeyCode), s.Trim(), true)).ToArray();
-            if (keys.Length == 0 || keys[keys.Length - 1] == KeyCode.None) return Empty;
-            return new KeyboardShortcut(keys[keys.Length - 1], keys.Take(keys.Length - 1).ToArray());
+            if (keys.Length == 0 || keys[0] == KeyCode.None) return Empty;
+            return new KeyboardShortcut(keys[0], keys.Skip(1).ToArray());
         }
 
         public string Serialize() =>
-            MainKey == KeyCode.None ? "None" : string.Join(" + ", Modifiers.Concat(new[] { MainKey }).Select(k => k.ToString()).ToArray());
+            MainKey == KeyCode.None ? "None" : string.Join(" + ", _allKeys.Select(k => k.ToString()).ToArray());
 
         public override string ToString() => Serialize();
 

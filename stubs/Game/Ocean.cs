@@ -1,5 +1,5 @@
-// Stand-in for the game's own classes: the sea's height and the hulls' clip volumes. The stand-in sea is flat, its surface
-// at y = 0 in the shifting world; a sampler answers once it has been aimed at a place.
+// Stand-in for the game's own classes: the sea's height and the hulls' clip volumes. The stand-in sea's surface rises and
+// falls about y = 0 with one swell running downwind; a sampler answers once it has been aimed at a place.
 using UnityEngine;
 
 namespace Crest
@@ -39,10 +39,23 @@ namespace Crest
     }
 }
 
-/// <summary>The game's way to the sea's height.</summary>
+/// <summary>The game's way to the sea's height: the swell, swellHeight from trough to crest (0 is a flat calm) and
+/// swellLength from crest to crest, runs at its deep-water speed the way the wind blows, over the world's real places.</summary>
 public static class OceanHeight
 {
-    internal static float SeaLevel(Vector3 at) => 0f;
+    public static float swellHeight;
+    public static float swellLength = 30f;
+
+    internal static float SeaLevel(Vector3 at)
+    {
+        if (swellHeight <= 0f) return 0f;
+        if (FloatingOriginManager.instance != null) at = FloatingOriginManager.instance.ShiftingPosToRealPos(at);
+        Vector3 way = Wind.currentWind;
+        way.y = 0f;
+        way = way.sqrMagnitude > 0f ? way.normalized : Vector3.right;
+        float k = 2f * Mathf.PI / swellLength;
+        return swellHeight / 2f * Mathf.Sin(k * Vector3.Dot(at, way) - Mathf.Sqrt(9.81f * k) * Time.time);
+    }
 
     public static float GetHeight(Crest.SampleHeightHelper helper, Vector3 position, float minLength)
     {

@@ -69,6 +69,9 @@ public class WeatherStorms : MonoBehaviour
 
     private void Awake() => instance = this;
 
+    /// <summary>The weather makes up a storm centred on <paramref name="storm"/> (null: none).</summary>
+    public void SetStorm(Transform storm) => currentStorm = storm;
+
     public float GetNormalizedDistance()
     {
         Transform player = PlayerControllerMirror.instance != null ? PlayerControllerMirror.instance.transform : null;
