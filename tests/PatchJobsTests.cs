@@ -324,19 +324,12 @@ namespace Tests
         public void TheLoadWatchCountsTheSecondsWhileTheGameIsNotPlayingAndSaysWhenTheWorldIsUp()
         {
             Session.NewWorld();
-            GameHost.Command("save");
-            string log = Session.Logged(() =>
-            {
-                GameState.playing = false;   // the load screen
-                GameHost.Command("wait 2.5");
-                GameHost.Command("load");   // the game's load ends with the world playing
-                GameHost.Command("frames 1");
-            });
+            string log = Session.Logged(() => GameHost.Command("loading 2.5"));
             Assert.Contains("Load watch 1: t=", log);
             Assert.Contains("Load watch 2: t=", log);
             Assert.Contains("  slot=0  guns=", log);
+            Assert.Contains("scenesLoading=True  currentlyLoading=True", log);
             Assert.Matches(@"Load watch: the world is up at t=[\d.]+s after [23] second\(s\) of watching\.", log);
-            Assert.True(GameState.playing);
         }
     }
 }

@@ -260,6 +260,24 @@ namespace Tests
             Assert.Contains("[Notification] A storm makes up to windward.", log);
         }
 
+        [Fact]
+        public void J14_1_and_J4_3_AStormMadeUpCloseAboardMakesThePirateBreakOff()
+        {
+            Session.NewWorld();
+            string log = With(() => { SpawnPirate(); Do("storm 600", "wait 2"); }, ForceSpawn);
+            Assert.Contains("Pirate breaks off - a storm is close aboard. She turned because the vanilla storm reads 0.20, inside her limit of 0.33", log);
+        }
+
+        [Fact]
+        public void J2_3_SheTakesHisWindwardBowWhenHeIsCloseHauledAndHisBeamWhenNoQuarterIsWeatherly()
+        {
+            Session.NewWorld();
+            string log = With(() => { Do("wind 15 0"); SpawnPirate(); Do("wind 15 60", "key LeftAlt+P", "frames 5"); }, ForceSpawn);
+            Assert.Contains("HE IS CLOSE-HAULED (0 deg off the wind), so she takes his windward BOW", log);
+            Assert.Contains("- on his windward BOW by design - he is close-hauled", log);
+            Assert.Contains("NEITHER quarter is to windward (best +0.07), so she takes the windward BEAM instead.", log);
+        }
+
         // ---------------------------------------------------------------- G16 probes and reports
 
         [Fact]
@@ -370,17 +388,11 @@ namespace Tests
         public void J16_11_ThePirateHeelingNearHimIsLogged()
         {
             Session.NewWorld();
-            string log = With(() =>
-            {
-                PirateShip pirate = SpawnPirate();
-                Vector3 at = pirate.transform.position;
-                GameHost.Command("go " + (at.x + 30f).ToString(CultureInfo.InvariantCulture) + " " + at.z.ToString(CultureInfo.InvariantCulture));
-                Do("wait 4");
-                pirate.transform.rotation = pirate.transform.rotation * Quaternion.Euler(0f, 0f, 12f);
-                Do("wait 4");
-            }, ForceSpawn);
+            // A gale on her beam presses her canvas down, a heavy swell rolls her, 50 m off.
+            string log = With(() => { Do("wind 30 90", "swell 1.2"); SpawnPirate(); Do("wait 12"); },
+                ForceSpawn, ("Pirate", "Spawn distance (m)", 50f), ("Pirate", "Spawn distance variation (m)", 0f));
             Assert.Contains("HEEL PROBE: watching her roll within 80 m of you", log);
-            Assert.Matches(@"HEEL PROBE: [\d.]+ deg (TOWARD|AWAY from) you at \d+ m \(", log);
+            Assert.Matches(@"HEEL PROBE: [\d.]+ deg (TOWARD|AWAY from) you at \d+ m \(.*windcenter 5\.\d m above her CoM", log);
         }
 
         [Fact]
