@@ -40,11 +40,11 @@ namespace Crest
 }
 
 /// <summary>The game's way to the sea's height: the swell, swellHeight from trough to crest (0 is a flat calm) and
-/// swellLength from crest to crest, runs at its deep-water speed the way the wind blows, over the world's real places.</summary>
+/// 30 m from crest to crest, runs at its deep-water speed the way the wind blows, over the world's real places.</summary>
 public static class OceanHeight
 {
     public static float swellHeight;
-    public static float swellLength = 30f;
+    private const float swellLength = 30f;
 
     internal static float SeaLevel(Vector3 at)
     {
