@@ -9,7 +9,7 @@ namespace Host
     public partial class World
     {
         /// <summary>The swell of a fresh world, trough to crest (m).</summary>
-        public const float Swell = 0.6f;
+        private const float Swell = 0.6f;
 
         /// <summary>A fresh world's weather: the wind from the west, the swell up, no storm, not loading, nobody below.</summary>
         private static void BuildWeather(GameObject game)
