@@ -92,7 +92,7 @@ namespace Tests
             foreach (string armed in new[] { "SaveGuard armed", "Prefabs: directory injection armed.", "Shop: keeper start-up gate armed",
                 "Crates: our crates keep their own price", "Quiet: our items no longer write a stack trace", "ShipItem guards armed" })
                 Assert.Contains(armed, Session.BootLog);
-            Assert.Contains("Status report: LeftControl + LeftAlt + I", Session.BootLog);
+            Assert.Contains("Status report: I + LeftControl + LeftAlt", Session.BootLog);
             Assert.Matches(@"F1: \d+ key\(s\) shown to the player; \d+ tuning and diagnostic key\(s\) behind Configuration Manager's 'Advanced settings' box\.", Session.BootLog);
 
             bool Advanced(string section, string key) =>
@@ -128,11 +128,11 @@ namespace Tests
             string cfg = Path.Combine(root, "BepInEx", "config", Guid + ".cfg");
             File.WriteAllText(cfg,
                 "[Cannon]\n" +
-                "Serve the guns (crew loads from stores) = LeftControl + LeftAlt + K\n" +
-                "Fire larboard battery = LeftControl + LeftAlt + J\n" +
+                "Serve the guns (crew loads from stores) = K + LeftControl + LeftAlt\n" +
+                "Fire larboard battery = J + LeftControl + LeftAlt\n" +
                 "[Debug]\n" +
-                "Force spawn shortcut = LeftControl + LeftShift + P\n" +       // the player's own choice
-                "Nerve scan the ship you are on = LeftControl + LeftAlt + Y\n" +
+                "Force spawn shortcut = P + LeftControl + LeftShift\n" +       // the player's own choice
+                "Nerve scan the ship you are on = Y + LeftControl + LeftAlt\n" +
                 "[Ship sounds]\n" +
                 "Ship sounds - HMS Rose cabin volume (0-1) = 0.8\n" +
                 "[General]\n" +
@@ -140,13 +140,13 @@ namespace Tests
             string log = RunHost(root, "frames 1");
 
             Assert.Contains("Config: 4 value(s) still at a beta 1 default were moved to the hotfix 1 default", log);
-            Assert.Contains("Force spawn:   LeftControl + LeftShift + P", log);
+            Assert.Contains("Force spawn:   P + LeftControl + LeftShift", log);
             string written = File.ReadAllText(cfg);
-            Assert.Contains("Serve the guns (crew loads from stores) = LeftAlt + K", written);
-            Assert.Contains("Fire larboard battery = LeftAlt + J", written);
-            Assert.Contains("Nerve scan the ship you are on = LeftAlt + Y", written);
+            Assert.Contains("Serve the guns (crew loads from stores) = K + LeftAlt", written);
+            Assert.Contains("Fire larboard battery = J + LeftAlt", written);
+            Assert.Contains("Nerve scan the ship you are on = Y + LeftAlt", written);
             Assert.Contains("Ship sounds - HMS Rose cabin volume (0-1) = 0.6", written);
-            Assert.Contains("Force spawn shortcut = LeftControl + LeftShift + P", written);
+            Assert.Contains("Force spawn shortcut = P + LeftControl + LeftShift", written);
             Assert.Contains("Dangerous Waters v0.1.1 loaded successfully.", log);
             Assert.Contains("Chance an encounter occurs (%) = 45", written);
         }
@@ -272,6 +272,24 @@ namespace Tests
             Assert.Contains("[Notification] A storm makes up to windward.", log);
         }
 
+        [Fact]
+        public void J14_1_and_J4_3_AStormMadeUpCloseAboardMakesThePirateBreakOff()
+        {
+            Session.NewWorld();
+            string log = With(() => { SpawnPirate(); Do("storm 600", "wait 2"); }, ForceSpawn);
+            Assert.Contains("Pirate breaks off - a storm is close aboard. She turned because the vanilla storm reads 0.20, inside her limit of 0.33", log);
+        }
+
+        [Fact]
+        public void J2_3_SheTakesHisWindwardBowWhenHeIsCloseHauledAndHisBeamWhenNoQuarterIsWeatherly()
+        {
+            Session.NewWorld();
+            string log = With(() => { Do("wind 15 0"); SpawnPirate(); Do("wind 15 60", "key LeftAlt+P", "frames 5"); }, ForceSpawn);
+            Assert.Contains("HE IS CLOSE-HAULED (0 deg off the wind), so she takes his windward BOW", log);
+            Assert.Contains("- on his windward BOW by design - he is close-hauled", log);
+            Assert.Contains("NEITHER quarter is to windward (best +0.07), so she takes the windward BEAM instead.", log);
+        }
+
         // ---------------------------------------------------------------- G16 probes and reports
 
         [Fact]
@@ -382,17 +400,11 @@ namespace Tests
         public void J16_11_ThePirateHeelingNearHimIsLogged()
         {
             Session.NewWorld();
-            string log = With(() =>
-            {
-                PirateShip pirate = SpawnPirate();
-                Vector3 at = pirate.transform.position;
-                GameHost.Command("go " + (at.x + 30f).ToString(CultureInfo.InvariantCulture) + " " + at.z.ToString(CultureInfo.InvariantCulture));
-                Do("wait 4");
-                pirate.transform.rotation = pirate.transform.rotation * Quaternion.Euler(0f, 0f, 12f);
-                Do("wait 4");
-            }, ForceSpawn);
+            // A gale on her beam presses her canvas down, a heavy swell rolls her, 50 m off.
+            string log = With(() => { Do("wind 30 90", "swell 1.2"); SpawnPirate(); Do("wait 12"); },
+                ForceSpawn, ("Pirate", "Spawn distance (m)", 50f), ("Pirate", "Spawn distance variation (m)", 0f));
             Assert.Contains("HEEL PROBE: watching her roll within 80 m of you", log);
-            Assert.Matches(@"HEEL PROBE: [\d.]+ deg (TOWARD|AWAY from) you at \d+ m \(", log);
+            Assert.Matches(@"HEEL PROBE: [\d.]+ deg (TOWARD|AWAY from) you at \d+ m \(.*windcenter 5\.\d m above her CoM", log);
         }
 
         [Fact]
