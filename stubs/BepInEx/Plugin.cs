@@ -26,9 +26,7 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; set; }
         public BaseUnityPlugin Instance { get; set; }
-        public string Location { get; set; }
     }
 
     /// <summary>The loader's folders; the host sets the root before it loads any plug-in.</summary>
@@ -53,7 +51,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Info = new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Instance = this };
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false);
             Logger = new ManualLogSource(meta.Name);
         }
@@ -98,7 +96,5 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

@@ -40,15 +40,6 @@ namespace UnityEngine
             Array.Copy(data, 0, _data, at, Math.Min(data.Length, _data.Length - at));
             return true;
         }
-
-        /// <summary>Reads interleaved samples starting at frame offsetSamples; the rest of data is left as it was.</summary>
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int at = offsetSamples * channels;
-            if (at < 0 || at >= _data.Length) return false;
-            Array.Copy(_data, at, data, 0, Math.Min(data.Length, _data.Length - at));
-            return true;
-        }
     }
 
     /// <summary>Plays its clip from Play (or PlayDelayed's moment) until the clip ends, or on when it loops.</summary>

@@ -8,27 +8,15 @@ namespace UnityEngine
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
-        public static Vector2 zero => new Vector2(0, 0);
-        public static Vector2 one => new Vector2(1, 1);
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
-        public float sqrMagnitude => x * x + y * y;
-        public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? new Vector2(x / m, y / m) : zero; } }
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-        public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
-        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public override bool Equals(object o) => o is Vector2 v && v.x == x && v.y == y;
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
         public override string ToString() => "(" + x.ToString("F2") + ", " + y.ToString("F2") + ")";
-        public string ToString(string format) => "(" + x.ToString(format) + ", " + y.ToString(format) + ")";
     }
 
     public struct Vector3
@@ -77,11 +65,6 @@ namespace UnityEngine
         }
         public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis) =>
             Angle(from, to) * Math.Sign(Dot(axis, Cross(from, to)) >= 0 ? 1 : -1);
-        public static Vector3 MoveTowards(Vector3 a, Vector3 b, float maxDelta)
-        {
-            Vector3 d = b - a; float m = d.magnitude;
-            return m <= maxDelta || m == 0f ? b : a + d / m * maxDelta;
-        }
         public static Vector3 Slerp(Vector3 a, Vector3 b, float t)
         {
             t = Mathf.Clamp01(t);
@@ -90,12 +73,6 @@ namespace UnityEngine
             if (axis.sqrMagnitude < 1e-12f) return Lerp(a, b, t);
             Vector3 dir = Quaternion.AngleAxis(Angle(a, b) * t, axis) * a.normalized;
             return dir * Mathf.Lerp(ma, mb, t);
-        }
-        public static Vector3 RotateTowards(Vector3 current, Vector3 target, float maxRadians, float maxMagnitude)
-        {
-            float angle = Angle(current, target) * Mathf.Deg2Rad;
-            float t = angle <= 1e-6f ? 1f : Math.Min(1f, maxRadians / angle);
-            return Slerp(current, target, t);
         }
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
@@ -154,13 +131,6 @@ namespace UnityEngine
             if (n.sqrMagnitude < 1e-12f) return identity;
             float h = angle * Mathf.Deg2Rad * 0.5f, s = (float)Math.Sin(h);
             return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(h));
-        }
-        public void ToAngleAxis(out float angle, out Vector3 axis)
-        {
-            Quaternion q = normalized;
-            angle = 2f * (float)Math.Acos(Mathf.Clamp(q.w, -1f, 1f)) * Mathf.Rad2Deg;
-            float s = (float)Math.Sqrt(Math.Max(0f, 1f - q.w * q.w));
-            axis = s < 1e-6f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
         }
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
@@ -256,11 +226,6 @@ namespace UnityEngine
             if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
             return new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t).normalized;
         }
-        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegrees)
-        {
-            float angle = Angle(from, to);
-            return angle == 0f ? to : SlerpUnclamped(from, to, Math.Min(1f, maxDegrees / angle));
-        }
     }
 
     public struct Matrix4x4
@@ -285,41 +250,9 @@ namespace UnityEngine
                     for (int k = 0; k < 4; k++) m[r * 4 + c] += a.M(r, k) * b.M(k, c);
             return new Matrix4x4(m);
         }
-        public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
-            M(0, 0) * p.x + M(0, 1) * p.y + M(0, 2) * p.z + M(0, 3),
-            M(1, 0) * p.x + M(1, 1) * p.y + M(1, 2) * p.z + M(1, 3),
-            M(2, 0) * p.x + M(2, 1) * p.y + M(2, 2) * p.z + M(2, 3));
-        public Vector3 MultiplyPoint(Vector3 p) => MultiplyPoint3x4(p);
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            M(0, 0) * v.x + M(0, 1) * v.y + M(0, 2) * v.z,
-            M(1, 0) * v.x + M(1, 1) * v.y + M(1, 2) * v.z,
-            M(2, 0) * v.x + M(2, 1) * v.y + M(2, 2) * v.z);
 
         public float determinant =>
-            M(0, 0) * (M(1, 1) * M(2, 2) - M(1, 2) * M(2, 1)) - M(0, 1) * (M(1, 0) * M(2, 2) - M(1, 2) * M(2, 0)) + M(0, 2) * (M(1, 0) * M(2, 1) - M(1, 1) * M(2, 0));
-
-        /// <summary>The inverse of an affine matrix.</summary>
-        public Matrix4x4 inverse
-        {
-            get
-            {
-                float a = M(0, 0), b = M(0, 1), c = M(0, 2), d = M(1, 0), e = M(1, 1), f = M(1, 2), g = M(2, 0), h = M(2, 1), i = M(2, 2);
-                float det = a * (e * i - f * h) - b * (d * i - f * g) + c * (d * h - e * g);
-                if (Math.Abs(det) < 1e-20f) return identity;
-                float k = 1f / det;
-                var m = new float[16];
-                m[0] = (e * i - f * h) * k; m[1] = (c * h - b * i) * k; m[2] = (b * f - c * e) * k;
-                m[4] = (f * g - d * i) * k; m[5] = (a * i - c * g) * k; m[6] = (c * d - a * f) * k;
-                m[8] = (d * h - e * g) * k; m[9] = (b * g - a * h) * k; m[10] = (a * e - b * d) * k;
-                var t = new Vector3(M(0, 3), M(1, 3), M(2, 3));
-                m[3] = -(m[0] * t.x + m[1] * t.y + m[2] * t.z);
-                m[7] = -(m[4] * t.x + m[5] * t.y + m[6] * t.z);
-                m[11] = -(m[8] * t.x + m[9] * t.y + m[10] * t.z);
-                m[15] = 1f;
-                return new Matrix4x4(m);
-            }
-        }
-    }
+            M(0, 0) * (M(1, 1) * M(2, 2) - M(1, 2) * M(2, 1)) - M(0, 1) * (M(1, 0) * M(2, 2) - M(1, 2) * M(2, 0)) + M(0, 2) * (M(1, 0) * M(2, 1) - M(1, 1) * M(2, 0));    }
 
     public struct Bounds
     {
@@ -373,12 +306,6 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1, 1, 1);
         public static Color black => new Color(0, 0, 0);
-        public static Color red => new Color(1, 0, 0);
-        public static Color green => new Color(0, 1, 0);
-        public static Color blue => new Color(0, 0, 1);
-        public static Color yellow => new Color(1, 0.92f, 0.016f);
-        public static Color grey => new Color(0.5f, 0.5f, 0.5f);
-        public static Color gray => grey;
         public static Color clear => new Color(0, 0, 0, 0);
         public static Color Lerp(Color x, Color y, float t)
         {
@@ -453,15 +380,6 @@ namespace UnityEngine
         public static float MoveTowardsAngle(float c, float t, float d) { t = c + DeltaAngle(c, t); return MoveTowards(c, t, d); }
         public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
         public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
-        public static float SmoothDamp(float current, float target, ref float velocity, float smoothTime)
-        {
-            float dt = Time.deltaTime;
-            smoothTime = Math.Max(0.0001f, smoothTime);
-            float omega = 2f / smoothTime, x = omega * dt, e = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
-            float change = current - target, temp = (velocity + omega * change) * dt;
-            velocity = (velocity - omega * temp) * e;
-            return target + (change + temp) * e;
-        }
         /// <summary>Smooth value noise in [0,1].</summary>
         public static float PerlinNoise(float x, float y)
         {

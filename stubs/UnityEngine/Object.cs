@@ -147,8 +147,6 @@ namespace UnityEngine
             return EngineLoop.AllGameObjects().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
         }
         public static GameObject CreatePrimitive(PrimitiveType type) => Mesh.CreatePrimitive(type);
-        public static GameObject FindWithTag(string tag) => EngineLoop.AllGameObjects().FirstOrDefault(g => g.tag == tag && g.activeInHierarchy);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => EngineLoop.AllGameObjects().Where(g => g.tag == tag && g.activeInHierarchy).ToArray();
     }
 
     public class Component : Object
@@ -170,7 +168,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => gameObject.components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => GetComponents(typeof(T)).Cast<T>().ToArray();
         public Component[] GetComponents(Type type) => gameObject.components.Where(c => type.IsInstanceOfType(c) && !c.destroyed).ToArray();
 
@@ -208,8 +205,6 @@ namespace UnityEngine
                 if (includeInactive || t.gameObject.activeInHierarchy) found.AddRange(t.GetComponents<T>());
             return found.ToArray();
         }
-
-        public void SendMessage(string methodName) => EngineLoop.Send(this, methodName);
     }
 
     public class Behaviour : Component

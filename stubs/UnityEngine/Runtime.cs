@@ -16,10 +16,8 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime => deltaTime;
         public static float realtimeSinceStartup { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         public static bool inFixedTimeStep { get; internal set; }
-        public static float smoothDeltaTime => deltaTime;
     }
 
     /// <summary>Keys and buttons as the host presses them: a key pressed for one frame is down that frame.</summary>
@@ -27,11 +25,8 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> _held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> _down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> _up = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> _releaseAtEnd = new HashSet<KeyCode>();
         private static readonly Dictionary<string, float> _axes = new Dictionary<string, float>();
-
-        public static Vector3 mousePosition { get; set; }
 
         /// <summary>Host: the key goes down now; with <paramref name="oneFrame"/> it comes up after this frame.</summary>
         public static void Press(KeyCode key, bool oneFrame)
@@ -39,23 +34,18 @@ namespace UnityEngine
             if (_held.Add(key)) _down.Add(key);
             if (oneFrame) _releaseAtEnd.Add(key);
         }
-        public static void Release(KeyCode key) { if (_held.Remove(key)) _up.Add(key); }
+        public static void Release(KeyCode key) { _held.Remove(key); }
         public static void SetAxis(string name, float value) => _axes[name] = value;
 
         public static bool GetKey(KeyCode key) => _held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => _up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
         public static float GetAxis(string axisName) => _axes.TryGetValue(axisName, out float v) ? v : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
         public static bool anyKeyDown => _down.Count > 0;
 
         internal static void EndFrame()
         {
             _down.Clear();
-            _up.Clear();
             foreach (KeyCode k in _releaseAtEnd) Release(k);
             _releaseAtEnd.Clear();
             _axes.Clear();
@@ -63,7 +53,7 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            _held.Clear(); _down.Clear(); _up.Clear(); _releaseAtEnd.Clear(); _axes.Clear();
+            _held.Clear(); _down.Clear(); _releaseAtEnd.Clear(); _axes.Clear();
         }
     }
 
@@ -73,8 +63,6 @@ namespace UnityEngine
         public static void LogWarning(object message) => Console.Out.WriteLine("[Unity:Warning] " + message);
         public static void LogError(object message) => Console.Out.WriteLine("[Unity:Error] " + message);
         public static void LogException(Exception exception) => Console.Out.WriteLine("[Unity:Exception] " + exception);
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
     }
 
     public static class Application
@@ -82,9 +70,6 @@ namespace UnityEngine
         /// <summary>Set by the host to its save folder.</summary>
         public static string persistentDataPath { get; set; } = Path.GetFullPath("save");
         public static string dataPath { get; set; } = Path.GetFullPath(".");
-        public static bool isPlaying => true;
-        public static string version => "1.0";
-        public static string productName => "host";
     }
 
     public static class Resources
@@ -94,7 +79,6 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => EngineLoop.Find(typeof(T), true).Cast<T>().ToArray();
         public static Object[] FindObjectsOfTypeAll(Type type) => EngineLoop.Find(type, true).ToArray();
-        public static T Load<T>(string path) where T : Object => null;
     }
 }
 
