@@ -154,7 +154,6 @@ namespace UnityEngine
                 foreach (MonoBehaviour b in Behaviours()) Send(b, "FixedUpdate");
                 PhysicsStep?.Invoke();
                 Time.inFixedTimeStep = false;
-                Resume(c => c.waitFixed);
             }
             Time.time = Time.fixedTime + _fixedAccumulator;
             Time.unscaledTime = Time.time;
@@ -162,7 +161,7 @@ namespace UnityEngine
             foreach (MonoBehaviour b in Behaviours())
                 if (!b.started && b.isActiveAndEnabled) { b.started = true; Send(b, "Start"); }
             foreach (MonoBehaviour b in Behaviours()) if (b.started) Send(b, "Update");
-            Resume(c => !c.waitFixed && !c.waitEnd);
+            Resume(c => !c.waitEnd);
             foreach (MonoBehaviour b in Behaviours()) if (b.started) Send(b, "LateUpdate");
             Resume(c => c.waitEnd);
             foreach (var pair in _pendingDestroy.ToList())
@@ -204,24 +203,22 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public sealed class Coroutine : YieldInstruction
     {
         private readonly MonoBehaviour _owner;
         private readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
-        internal bool done, waitFixed, waitEnd;
+        internal bool done, waitEnd;
         private float _until;
         private Coroutine _waitingOn;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) { _owner = owner; _stack.Push(routine); }
-        internal bool Holds(IEnumerator routine) => _stack.Contains(routine);
         internal bool Ready() => Time.time + 1e-5f >= _until && (_waitingOn == null || _waitingOn.done);
 
         internal void Step()
         {
-            waitFixed = waitEnd = false;
+            waitEnd = false;
             _until = 0f;
             _waitingOn = null;
             while (_stack.Count > 0 && !done)
@@ -235,7 +232,6 @@ namespace UnityEngine
                 switch (y)
                 {
                     case WaitForSeconds w: _until = Time.time + w.seconds; return;
-                    case WaitForFixedUpdate _: waitFixed = true; return;
                     case WaitForEndOfFrame _: waitEnd = true; return;
                     case Coroutine c: _waitingOn = c; return;
                     case IEnumerator e: _stack.Push(e); continue;

@@ -8,9 +8,6 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSave = 52, HideAndDontSave = 61 }
-
     public class Object
     {
         private static int _nextId;
@@ -19,7 +16,6 @@ namespace UnityEngine
         private string _name = "";
 
         public virtual string name { get => _name; set => _name = value; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => _id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
@@ -130,7 +126,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => transform.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => transform.GetComponentsInParent<T>(includeInactive);
 
         public static GameObject Find(string name)
         {
@@ -198,13 +193,6 @@ namespace UnityEngine
             }
             return null;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var found = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) found.AddRange(t.GetComponents<T>());
-            return found.ToArray();
-        }
     }
 
     public class Behaviour : Component
@@ -237,8 +225,6 @@ namespace UnityEngine
             co.Step();
             return co;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopCoroutine(System.Collections.IEnumerator routine) { foreach (var c in coroutines) if (c.Holds(routine)) c.done = true; }
         public void StopAllCoroutines() { foreach (var c in coroutines) c.done = true; }
         public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
         private System.Collections.IEnumerator InvokeLater(string methodName, float time)
@@ -246,21 +232,5 @@ namespace UnityEngine
             yield return new WaitForSeconds(time);
             EngineLoop.Send(this, methodName);
         }
-        public static void print(object message) => Debug.Log(message);
     }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public RequireComponent(Type type) { }
-    }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class DisallowMultipleComponent : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class HideInInspector : Attribute { }
 }

@@ -102,7 +102,6 @@ namespace UnityEngine
             if (ignore) { _ignored.Add((collider1, collider2)); _ignored.Add((collider2, collider1)); }
             else { _ignored.Remove((collider1, collider2)); _ignored.Remove((collider2, collider1)); }
         }
-        internal static bool GetIgnoreCollision(Collider collider1, Collider collider2) => _ignored.Contains((collider1, collider2));
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

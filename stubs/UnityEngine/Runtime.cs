@@ -14,7 +14,6 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float unscaledDeltaTime => deltaTime;
         public static float realtimeSinceStartup { get; internal set; }
         public static int frameCount { get; internal set; }
         public static bool inFixedTimeStep { get; internal set; }
@@ -41,7 +40,6 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static float GetAxis(string axisName) => _axes.TryGetValue(axisName, out float v) ? v : 0f;
-        public static bool anyKeyDown => _down.Count > 0;
 
         internal static void EndFrame()
         {
@@ -69,7 +67,6 @@ namespace UnityEngine
     {
         /// <summary>Set by the host to its save folder.</summary>
         public static string persistentDataPath { get; set; } = Path.GetFullPath("save");
-        public static string dataPath { get; set; } = Path.GetFullPath(".");
     }
 
     public static class Resources
@@ -90,7 +87,6 @@ namespace UnityEngine.SceneManagement
     {
         public string name { get; internal set; }
         public int buildIndex { get; internal set; }
-        public bool isLoaded => name != null;
         public bool IsValid() => name != null;
         public int rootCount => IsValid() ? GetRootGameObjects().Length : 0;
         public GameObject[] GetRootGameObjects() => EngineLoop.SceneRoots().ToArray();
