@@ -114,6 +114,9 @@ namespace Host
                 // (guns' commands)
 
                 // (world's commands)
+                case "fit": World.Fit(line.Trim().Substring(4)); break;
+                case "open": World.OpenCrate(); break;
+                case "read": World.Read(); break;
 
                 // (sea's commands)
 

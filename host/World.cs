@@ -58,6 +58,7 @@ namespace Host
             var area = shop.AddComponent<ShopArea>();
             area.keeperRenderer = keeper.GetComponent<Renderer>();
             keeper.GetComponent<Shopkeeper>().RegisterShop(area);
+            BuildQuay(scenery);
 
             // The directory the game makes boats, sails and items from: a Norvotec prefab and a gaff sail.
             var prefabs = new GameObject("prefab directory");
@@ -68,7 +69,7 @@ namespace Host
             var boatPrefab = new GameObject("BOAT NORVOTEC (prefab)");
             EngineLoop.MarkAsset(boatPrefab);
             BuildBoat(boatPrefab, 0, sailPrefab, true);
-            directory.directory = new[] { boatPrefab };
+            directory.directory = new[] { boatPrefab, FirewoodCrate(game) };
             prefabs.SetActive(true);
 
             // The player's boat, built before it wakes so its parts see their fields.
@@ -77,6 +78,7 @@ namespace Host
             BuildBoat(w.Boat, 1, sailPrefab, false);
             w.CabinHatch = w.Boat.transform.Find("cabin_hatch").gameObject;
             w.Boat.SetActive(true);
+            BuildChronian(w);
 
             // The player, his camera and pointer, and his purse.
             w.Player = new GameObject("Player");
@@ -115,6 +117,8 @@ namespace Host
             hull.transform.SetParent(boat.transform, false);
             hull.transform.localPosition = new Vector3(0f, 0.2f, 0f);
             hull.transform.localScale = new Vector3(3f, 1.6f, 9f);
+            Object.DestroyImmediate(hull.GetComponent<Collider>());
+            hull.AddComponent<MeshCollider>().sharedMesh = hull.GetComponent<MeshFilter>().sharedMesh;
             hull.AddComponent<Crest.RegisterClipSurfaceInput>();
             var walkCols = Child(boat, "walk cols");
             var deck = Child(walkCols, "deck").AddComponent<BoxCollider>();
@@ -156,6 +160,7 @@ namespace Host
             var hatch = Child(boat, "cabin_hatch");
             hatch.transform.localPosition = new Vector3(0f, 1f, -1.5f);
             hatch.AddComponent<GPButtonTrapdoor>();
+            BuildFittings(boat, body, sailPrefab);
         }
 
         /// <summary>The gaff sail prefab: its canvas, and the reefing rope that lets it out.</summary>

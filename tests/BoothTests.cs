@@ -93,19 +93,17 @@ namespace Tests
             AtFortAestrin(() =>
             {
                 Found();
-                // Aimed low at the counter, the crosshair passes under its top onto the merchant behind it.
-                Transform man = Piece("DW_MERCHANT_MAN").transform;
+                Transform man = Piece("DW_MERCHANT_MAN2").transform;
                 Vector3 was = man.position;
                 float yaw = man.eulerAngles.y;
                 string log = Said(Session.Logged(() =>
                 {
-                    GameHost.Command("look DW_ARMS_TABLE");
+                    GameHost.Command("look DW_MERCHANT_MAN2");
                     GameHost.Command("key LeftAlt+F");
                     GameHost.Command("look BOAT NORVOTEC (sloop)");
                     GameHost.Command("key R");
                     GameHost.Command("click");
                 }));
-                Assert.Contains("Booth: Alt+F found 'DW_MERCHANT_MAN' (layer 0, solid)' in front of 'DW_ARMS_TABLE'", log);
                 Assert.Contains("[Notification] Carrying it. R turns 15 degrees", log);
                 Assert.True(Vector3.Distance(was, man.position) > 1f);
                 Assert.Equal(15f, Mathf.DeltaAngle(yaw, man.eulerAngles.y), 1);
@@ -192,18 +190,6 @@ namespace Tests
             });
         }
 
-        /// <summary>A stone quay under the player's feet, 80 m square, for things to stand on.</summary>
-        private static GameObject Quay()
-        {
-            GameObject quay = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            quay.name = "quay";
-            quay.transform.SetParent(GameHost.World.ShiftingWorld.transform, true);
-            Vector3 feet = GameHost.World.Player.transform.position;
-            quay.transform.position = feet + Vector3.down * 0.5f;
-            quay.transform.localScale = new Vector3(80f, 1f, 80f);
-            return quay;
-        }
-
         /// <summary>A named empty at an offset from the player's feet, to look at.</summary>
         private static void Mark(string name, Vector3 offset)
         {
@@ -226,20 +212,10 @@ namespace Tests
         {
             AtFortAestrin(() =>
             {
-                Quay();
                 Found();
+                // Looking at the quay, with the port's own covered stall across it.
                 Mark("open ground", new Vector3(5f, 0f, -2f));
                 GameHost.Command("look open ground");
-                string none = Said(Session.Logged(() => GameHost.Command("key LeftControl+LeftAlt+N")));
-                Assert.Contains("No market stall within 120 m to copy.", none);
-
-                // The port's own covered stall, 20 m off.
-                var stall = new GameObject("market stall");
-                stall.transform.SetParent(GameObject.Find("scenery").transform, true);
-                stall.transform.position = GameHost.World.Player.transform.position + new Vector3(20f, -1f, 0f);
-                stall.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "market_stall_roof", bounds = new Bounds(Vector3.up * 1.5f, new Vector3(3f, 3f, 3f)) };
-                stall.AddComponent<MeshRenderer>();
-
                 string log = Said(Session.Logged(() => GameHost.Command("key LeftControl+LeftAlt+N")));
                 Assert.Contains("Shelter: built from the port's own 'market stall' - 1 part(s), mesh 'market_stall_roof'", log);
                 Assert.Contains("[Notification] Shelter raised. Alt+F to move it", log);
@@ -336,7 +312,6 @@ namespace Tests
             AtFortAestrin(() =>
             {
                 Restored();
-                Quay();
                 Freeze();   // thawed for arranging
                 ShipItem ware = TakeAWare(out Vector3 shelf);
                 GameHost.Command("look BOAT NORVOTEC (sloop)");

@@ -11,13 +11,8 @@ namespace Tests
     {
         private const string Guid = "com.seafarer.dangerouswaters";
 
-        /// <summary>The host's hull is a cube with a box collider; the lid fitter measures a hull
-        /// by its mesh collider, so the test gives her one (the game's hulls have them).</summary>
-        private static void MeasuredHull(GameObject boat)
-        {
-            GameObject hull = boat.transform.Find("hull").gameObject;
-            hull.AddComponent<MeshCollider>().sharedMesh = hull.GetComponent<MeshFilter>().sharedMesh;
-        }
+        /// <summary>A fresh world, and the lid fitter's next pass (every 4 s).</summary>
+        private static string Fitted() => Session.NewWorld() + Session.Logged(() => GameHost.Command("wait 4"));
 
         private static Transform[] Lids(Transform under, string side) =>
             under.GetComponentsInChildren<Transform>(true).Where(t => t.name.StartsWith("DW_PORTLID_" + side + "_")).ToArray();
@@ -25,62 +20,43 @@ namespace Tests
         [Fact]
         public void AChronianOffersGunPortLidsInTheShipyardGetsHerElevenASideHiddenUntilBoughtAndIsTrimmedAft()
         {
-            Session.NewWorld();
-            // A Chronian with her shipyard parts, a measured hull, a keel, and the embark
-            // collider under her gun section; she wakes as the game loads her.
-            GameObject boat = World.Child(GameHost.World.ShiftingWorld, "BOAT CHRONIAN (brig)");
-            boat.SetActive(false);
-            boat.transform.position = new Vector3(200f, 0f, 0f);
-            var rb = boat.AddComponent<Rigidbody>();
-            rb.isKinematic = true;
-            var keel = boat.AddComponent<BoatKeel>();
-            var parts = boat.AddComponent<BoatCustomParts>();
-            GameObject hull = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            hull.name = "hull";
-            hull.transform.SetParent(boat.transform, false);
-            hull.transform.localScale = new Vector3(32f, 5f, 9f);
-            MeasuredHull(boat);
-            GameObject walk = World.Child(boat, "walk cols");
-            GameObject gun = World.Child(boat, "GUN'");
-            GameObject embark = World.Child(gun, "embark");
-            embark.tag = "EmbarkCol";
-            embark.AddComponent<BoxCollider>().isTrigger = true;
-            embark.AddComponent<BoatEmbarkCollider>().walkCollider = walk.transform;
-
-            string woke = Session.Logged(() => boat.SetActive(true));
+            // The host's Chronian wakes with the world; the fitter's next pass hangs eleven lids a
+            // side under the shipyard option, and trims her.
+            string woke = Fitted();
             Assert.Contains("Gun port lids: 'BOAT CHRONIAN (brig)' offers 'Gun Port Lids' in the shipyard (part 0); none fitted until bought.", woke);
-            BoatPart part = Assert.Single(parts.availableParts);
-            Assert.Equal(1, part.category);
-            Assert.Equal(0, part.activeOption);
+            Assert.Contains("Gun port lids on 'BOAT CHRONIAN (brig)': 22 hung (11 a side), hull mesh 'Cube' - in the shipyard as 'Gun Port Lids'.", woke);
+            Transform boat = GameObject.Find("BOAT CHRONIAN (brig)").transform;
+            BoatPart part = Assert.Single(boat.GetComponent<BoatCustomParts>().availableParts);
+            Assert.Equal((1, 0), (part.category, part.activeOption));
             Assert.Equal(new[] { "(No Gun Port Lids)", "Gun Port Lids" }, part.partOptions.Select(o => o.optionName));
             BoatPartOption lids = part.partOptions[1];
             Assert.Equal((760, 220, 22f), (lids.basePrice, lids.installCost, lids.mass));
-            Assert.False(gun.transform.Find("DW_GUNPORTS_OPTION").gameObject.activeSelf);
-            Assert.False(walk.transform.Find("WALK DW_GUNPORTS").gameObject.activeSelf);
+            Transform option = boat.Find("GUN'/DW_GUNPORTS_OPTION");
+            Assert.False(option.gameObject.activeSelf);
+            Assert.Equal(11, Lids(option, "S").Length);
+            Assert.Equal(11, Lids(option, "P").Length);
 
-            // The fitter's next pass hangs eleven lids a side under the shipyard option.
-            string fitted = Session.Logged(() => GameHost.Command("wait 5"));
-            Assert.Contains("Gun port lids on 'BOAT CHRONIAN (brig)': 22 hung (11 a side)", fitted);
-            Assert.Contains("- in the shipyard as 'Gun Port Lids'.", fitted);
-            Transform holder = gun.transform.Find("DW_GUNPORTS_OPTION/DW_GUNPORTS");
-            Assert.NotNull(holder);
-            Assert.Equal(11, Lids(holder, "S").Length);
-            Assert.Equal(11, Lids(holder, "P").Length);
+            // Bought at the shipyard, the lids and their walk marker are fitted.
+            Session.Logged(() => { GameHost.Command("board BOAT CHRONIAN (brig)"); GameHost.Command("fit Gun Port Lids"); });
+            Assert.True(option.gameObject.activeSelf);
+            Assert.True(boat.Find("walk cols/WALK DW_GUNPORTS").gameObject.activeSelf);
 
-            // Her fixed trim: the keel's centre of mass is moved aft (her bow is her hull's +X).
-            Assert.Contains("Trim leveller [fixed] on 'BOAT CHRONIAN (brig)'", fitted);
-            Assert.True(keel.centerOfMass.x < -0.1f, "keel centre of mass " + keel.centerOfMass);
+            // Her fixed trim: the keel's centre of mass is moved aft (her bow, her hull mesh's +X, is her +Z).
+            Assert.Contains("Trim leveller [fixed] on 'BOAT CHRONIAN (brig)'", woke);
+            Assert.True(boat.GetComponent<BoatKeel>().centerOfMass.z < -0.1f, "keel centre of mass " + boat.GetComponent<BoatKeel>().centerOfMass);
         }
 
         [Fact]
         public void TheSloopGetsFourLidsASideAndAClickSwingsHerWholeBatteryOpenAndShut()
         {
-            Session.NewWorld();
+            // Without the "dwpirates" bundle the lids are hung as planks, without an error.
+            string fitted = Fitted();
             GameObject boat = GameHost.World.Boat;
-            MeasuredHull(boat);
-            string fitted = Session.Logged(() => { GameHost.Command("board"); GameHost.Command("wait 5"); });
-            Assert.Contains("Port lids dressed in the ship's own trim:", fitted);
+            Assert.Contains("Gun port lids: model 'dw_port_lid_sloop' MISSING from the bundle - plank fallback.", fitted);
             Assert.Contains("Gun port lids on 'BOAT NORVOTEC (sloop)': 8 hung (4 a side)", fitted);
+            Assert.DoesNotContain("[Error", fitted);
+            GameHost.Command("board");
+            GameHost.Command("fit Gun Port Lids");
             Transform[] starboard = Lids(boat.transform, "S"), larboard = Lids(boat.transform, "P");
             Assert.Equal(4, starboard.Length);
             Assert.Equal(4, larboard.Length);
@@ -107,15 +83,11 @@ namespace Tests
         [Fact]
         public void TheSloopGetsAForeHatchThatSlidesOpenTowardTheBowOnAClick()
         {
-            Session.NewWorld();
+            // The cap height the player set: the hatch is fitted as the world comes up.
+            string fitted = "";
+            Session.WithSettings(() => fitted = Fitted(), ("Fore hatch", "Cap height in metres", 0.12f));
             GameObject boat = GameHost.World.Boat;
-            MeasuredHull(boat);
-            var cap = Session.Setting(Guid, "Fore hatch", "Cap height in metres");
-            object was = cap.BoxedValue;
-            cap.BoxedValue = 0.12f;
-            string fitted;
-            try { fitted = Session.Logged(() => { GameHost.Command("board"); GameHost.Command("wait 5"); }); }
-            finally { cap.BoxedValue = was; }
+            GameHost.Command("board");
             Assert.Contains("Fore hatch: seated TURNED end for end", fitted);
             Assert.Contains("Fore hatch cap: fitted at the mesh", fitted);
             Assert.Contains("height 0.120m", fitted);
@@ -185,20 +157,8 @@ namespace Tests
         [Fact]
         public void TheCratesOfThirtyRoundsAreBuiltOnTheGamesFirewoodCrateKeepTheirPriceThroughASaveAndOpenOnASixByFiveGrid()
         {
+            // Built on the game's firewood crate in the directory (its price setter stripped).
             Session.NewWorld();
-            // The game's firewood crate in the directory: the crates are built on it within a second.
-            var donor = new GameObject("firewood crate");
-            EngineLoop.MarkAsset(donor);
-            donor.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "crate" };
-            donor.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.4f, 0.5f);
-            donor.AddComponent<ShipItemCrate>().name = "firewood";
-            donor.AddComponent<CrateInventory>();
-            donor.AddComponent<SaveablePrefab>();
-            donor.AddComponent<CrateValueSetter>();
-            Directory.directory[7] = donor;
-            string built = Session.Logged(() => GameHost.Command("wait 2"));
-            Assert.Contains("Crates: 'crate of canister' built from the game's 'firewood crate' - 30 x", built);
-            Assert.Contains("Crates: 'crate of 12 lb shot' built from the game's 'firewood crate' - 30 x", built);
             GameObject template = Directory.directory[31015];
             Assert.Equal("DW_PREFAB_CrateCanister", template.name);
             ShipItemCrate made = template.GetComponent<ShipItemCrate>();
@@ -219,22 +179,19 @@ namespace Tests
 
             // Opened in the crate window: 30 cells, the rounds as the player left them; shut, the
             // canister rounds lie on their sides.
-            var window = new GameObject("crate window").AddComponent<CrateInventoryUI>();
+            GameHost.Command("board");
+            GameHost.Command("look DW_PREFAB_CrateCanister(Clone)");   // made again by the load
+            Assert.Contains("[Host] Opened 'crate of canister': 30 inside", Session.Logged(() => GameHost.Command("open")));
+            Assert.Equal(new Vector2(6, 5), CrateInventoryUI.instance.GetCrateDimensions());
             CrateInventory inside = crate.GetComponent<CrateInventory>();
-            window.OpenCrate(inside);
-            Assert.Equal(new Vector2(6, 5), window.GetCrateDimensions());
-            GameHost.Command("frames 1");
-            Assert.Equal(30, inside.containedItems.Count);
             Assert.All(inside.containedItems, r => Assert.True(Quaternion.Angle(crate.transform.rotation, r.transform.rotation) < 0.1f));
-            window.CloseCrate();
-            GameHost.Command("frames 1");
+            GameHost.Command("open");
             Quaternion flat = crate.transform.rotation * Quaternion.Euler(90f, 0f, 0f);
             Assert.All(inside.containedItems, r => Assert.True(Quaternion.Angle(flat, r.transform.rotation) < 0.1f));
 
             // Emptied, she still reads as a crate of canister where the game would say "crate".
             foreach (ShipItem round in inside.containedItems.ToArray()) inside.WithdrawItem(round);
-            GameHost.Command("board");
-            GameHost.Command("look crate of canister aboard");
+            GameHost.Command("frames 1");
             Assert.StartsWith("crate of canister", crate.lookText);
         }
 

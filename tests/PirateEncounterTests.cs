@@ -60,18 +60,20 @@ namespace Tests
         });
 
         [Fact]
-        public void SheRigsHerMastWithTheGamesSail()
+        public void TheGameRigsHerMastAndSheRigsHerBareMizzenByHand()
         {
             With(() =>
             {
                 PirateShip pirate = Spawn(out string spawn);
                 string log = spawn + Session.Logged(() => GameHost.Command("wait 3"));
-                Assert.Contains("RIG SCAN: 1 mast component(s) on the pirate.", log);
-                Assert.Contains("  mast 'mast': single=SAIL gaff (prefab)", log);
-                Assert.Contains("RIGGED BY HAND: attached 0 sail(s), 1 mast(s) already rigged, 0 failed.", log);
-                Mast mast = Assert.Single(pirate.GetComponentsInChildren<Mast>(true));
-                GameObject sail = Assert.Single(mast.sails);
-                Assert.Same(pirate.GetComponent<Rigidbody>(), sail.GetComponent<Sail>().shipRigidbody);
+                // Her mizzen, a shipyard option not fitted, is left bare by the game.
+                Assert.Contains("RIG SCAN: 2 mast component(s) on the pirate.", log);
+                Assert.Contains("  mast 'mast': single=SAIL gaff (prefab) array=0 offsets=0 sails=1 active=True", log);
+                Assert.Contains("  mast 'mizzen': single=SAIL gaff (prefab) array=0 offsets=0 sails=0 active=False", log);
+                Assert.Contains("RIGGED BY HAND: attached 1 sail(s), 1 mast(s) already rigged, 0 failed.", log);
+                Assert.Contains("Sail dressing (deferred): 2 sail(s) coloured", log);
+                foreach (Mast mast in pirate.GetComponentsInChildren<Mast>(true))
+                    Assert.Same(pirate.GetComponent<Rigidbody>(), Assert.Single(mast.sails).GetComponent<Sail>().shipRigidbody);
             }, ForceSpawn, Near, NoJitter);
         }
 
@@ -83,8 +85,9 @@ namespace Tests
                 PirateShip pirate = Spawn(out string spawn);
                 string log = spawn + Session.Logged(() => GameHost.Command("wait 4"));
                 Assert.Contains("SAIL CENSUS (1 active): sail cloth@", log);
-                Assert.Contains("Canvas pass: hid 0 ghost panel(s) lying on deck, weathered 1 sail renderer(s) dark.", log);
-                Assert.Contains("Covered 1 open deck opening(s) with a solid slab", log);
+                Assert.Contains("Canvas pass: hid 0 ghost panel(s) lying on deck, weathered 2 sail renderer(s) dark.", log);
+                // Her cabin hatch, and her fore hatch too when the lid fitter has reached her first.
+                Assert.Matches(@"Covered [13] open deck opening\(s\) with a solid slab: cabin_hatch\(boxcollider\)", log);
                 Renderer cloth = pirate.transform.Find("mast").GetComponentInChildren<Sail>().GetComponentInChildren<Renderer>();
                 Assert.NotEqual(Color.white, cloth.material.color);
             }, ForceSpawn, Near, NoJitter);

@@ -66,31 +66,18 @@ namespace Tests
         public void CtrlAltSDescribesTheStallLookedAtAndItsRow()
         {
             Session.NewWorld();
-            GameObject Stall(string name, float x, float height)
-            {
-                GameObject s = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                s.name = name;
-                s.GetComponent<MeshFilter>().sharedMesh.name = "market_stall_roof";
-                s.transform.position = new Vector3(x, 2f, 12f);
-                s.transform.localScale = new Vector3(2f, height, 2f);
-                return s;
-            }
-            Stall("stall A", 0f, 2.5f);
-            Stall("stall B", 4f, 2.5f);
-            Stall("stall C", 8f, 2.5f);
-            Stall("stall far", 300f, 2.5f);
-            GameHost.Command("look stall A");
+            // Ashore at Fort Aestrin, looking at the port's market stall.
+            foreach (string c in new[] { "go 5760 38890", "leave", "look market stall" }) GameHost.Command(c);
 
             string log = WithDebugKeys(() => Key("LeftControl+LeftAlt+S"));
             Assert.Contains("================ STALL PROBE ================", log);
-            Assert.Contains("Looking at 'stall A'", log);
-            Assert.Contains("STALL PIECE 'stall A' at (0.00, 2.00, 12.00), facing 0 deg, drawn 2.50 m tall (roof)", log);
-            Assert.Contains("part 'stall A' mesh 'market_stall_roof' 24 verts", log);
-            Assert.Contains("collider BoxCollider on 'stall A' size (2.00, 2.50, 2.00) layer 0", log);
-            Assert.Contains("ROW of 'market_stall_roof': 3 within 120 m, along world x:", log);
-            Assert.Contains("(4.00, 2.00, 12.00) facing 0 deg, drawn 2.50 m tall (roof), 4.00 m from the last", log);
+            Assert.Contains("Looking at '_shifting world/Fort Aestrin island/scenery/market stall'", log);
+            Assert.Contains("STALL PIECE '_shifting world/Fort Aestrin island/scenery/market stall' at", log);
+            Assert.Contains("drawn 2.50 m tall (roof)", log);
+            Assert.Contains("part 'market stall' mesh 'market_stall_roof' 24 verts", log);
+            Assert.Contains("collider BoxCollider on 'market stall' size (3.00, 2.50, 3.00) layer 0", log);
+            Assert.Contains("ROW of 'market_stall_roof': 1 within 120 m, along world x:", log);
             Assert.Contains("<-- THIS ONE", log);
-            Assert.DoesNotContain("300.00", log);
             Assert.Contains("============== END STALL PROBE ==============", log);
         }
 

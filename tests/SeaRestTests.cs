@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using DangerousWaters;
 using Host;
@@ -10,8 +9,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>The rest of the sea's jobs (loose guns lying on a shallow bottom, the guns that stay,
-    /// the sinking switch) and of the shared helpers (the swivel gun file per save slot, the plank lid
-    /// without the bundle, the fitting report around a pirate spawn).</summary>
+    /// the sinking switch) and of the shared helpers (the swivel gun file per save slot, the fitting
+    /// report around a pirate spawn).</summary>
     public class SeaRestTests
     {
         private const string Guid = "com.seafarer.dangerouswaters";
@@ -135,23 +134,6 @@ namespace Tests
                 asset.GetField("_tried", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
                 Session.NewWorld();
             }
-        }
-
-        [Fact]
-        public void WithoutTheModelBundleTheSloopsLidsAreHungAsPlanksWithoutAnError()
-        {
-            Session.NewWorld();
-            // No "dwpirates" bundle lies beside the plug-in in the game folder.
-            Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(Dw.Location), "dwpirates")));
-            GameObject hull = GameHost.World.Boat.transform.Find("hull").gameObject;
-            hull.AddComponent<MeshCollider>().sharedMesh = hull.GetComponent<MeshFilter>().sharedMesh;
-            string log = Session.Logged(() => { GameHost.Command("board"); GameHost.Command("wait 5"); });
-            Assert.Contains("Gun port lids: model 'dw_port_lid_sloop' MISSING from the bundle - plank fallback.", log);
-            Assert.Contains("Gun port lids on 'BOAT NORVOTEC (sloop)': 8 hung (4 a side)", log);
-            Assert.DoesNotContain("[Error", log);
-            Transform[] lids = GameHost.World.Boat.GetComponentsInChildren<Transform>(true).Where(t => t.name.StartsWith("DW_PORTLID_S_")).ToArray();
-            Assert.Equal(4, lids.Length);
-            Assert.All(lids, l => Assert.NotNull(l.GetComponentInChildren<MeshRenderer>(true)));
         }
 
         [Fact]

@@ -122,7 +122,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J1_3_ShortcutsStillAtTheBeta1CtrlAltDefaultAndTheOldCabinVolumeAreMovedOn()
+        public void J1_3_and_J2_6_OldDefaultsAreMovedOnAndTheDrawnZonesAreCheckedOnceAgainstFortAestrin()
         {
             string root = NewGameFolder();
             string cfg = Path.Combine(root, "BepInEx", "config", Guid + ".cfg");
@@ -137,7 +137,7 @@ namespace Tests
                 "Ship sounds - HMS Rose cabin volume (0-1) = 0.8\n" +
                 "[General]\n" +
                 "Chance an encounter occurs (%) = lots\n");                  // malformed: ignored, not fatal
-            string log = RunHost(root, "frames 1");
+            string log = RunHost(root, "board\nwait 1");   // the first zone question finds the check port
 
             Assert.Contains("Config: 4 value(s) still at a beta 1 default were moved to the hotfix 1 default", log);
             Assert.Contains("Force spawn:   LeftControl + LeftShift + P", log);
@@ -149,17 +149,18 @@ namespace Tests
             Assert.Contains("Force spawn shortcut = LeftControl + LeftShift + P", written);
             Assert.Contains("Dangerous Waters v0.1.1 loaded successfully.", log);
             Assert.Contains("Chance an encounter occurs (%) = 45", written);
+            Assert.Contains("ZONE CHECK: the drawn grounds and patrols sit on the game's own ports - frame agrees.", log);
         }
 
         [Fact]
         public void J1_6_WithVerboseLoggingOffInfoLinesGoButWarningsStay()
         {
             Session.NewWorld();
-            Do("time 12", "board");
-            string log = With(() => Do("key LeftControl+LeftAlt+C", "key LeftAlt+Y"),
+            Do("time 12");
+            string log = With(() => Do("key LeftAlt+P", "board", "key LeftAlt+Y"),
                 DebugKeys, ("Debug", "Verbose logging", false));
             Assert.DoesNotContain("[Info:Dangerous Waters]", log);
-            Assert.Contains("[Warning:Dangerous Waters]", log);              // the crate probe's warnings
+            Assert.Contains("[Warning:Dangerous Waters]", log);              // Alt+P ashore: "not on a boat"
             Assert.Contains("[Notification] Nerve scan written to the log.", log);
             // On again, the same key logs its info lines.
             Assert.Contains("[Info:Dangerous Waters]", Session.Logged(() => Do("key LeftAlt+Y")));
@@ -230,16 +231,6 @@ namespace Tests
             Assert.Contains("Daylight: YES", log);
             Assert.Contains("Encounter active: no", log);
             Assert.Contains("[Notification] 1.499, 38.800 - the Bone Isle", log);
-        }
-
-        [Fact]
-        public void J2_6_TheDrawnZonesAreCheckedOnceAgainstTheGamesOwnFortAestrin()
-        {
-            Session.NewWorld();
-            Do("time 12", "board", "wait 1");   // the first zone question finds the check port
-            string all = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
-            Assert.Contains("ZONE CHECK: the drawn grounds and patrols sit on the game's own ports - frame agrees.", all);
-            Assert.DoesNotContain("ZONE CHECK FAILED", all);
         }
 
         // ---------------------------------------------------------------- G14 weather and fog
@@ -321,29 +312,19 @@ namespace Tests
         {
             Session.NewWorld();
             Do("time 12", "board");
-            var crate = new GameObject("test crate");
-            crate.transform.position = GameHost.World.Camera.transform.position + new Vector3(2f, 0f, 0f);
-            crate.AddComponent<ShipItemCrate>();
             string log = With(() => Do("key LeftControl+LeftAlt+C"), DebugKeys);
             Assert.Contains("================ CRATE PROBE ================", log);
-            Assert.Contains("CRATES IN THE PREFAB DIRECTORY", log);
-            Assert.Contains("CRATES IN THE WORLD WITHIN 40m: 1", log);
-            Assert.Contains("2.0m  ", log);
+            Assert.Contains("    [0] 'crate'  4x3 = 12 slots", log);
+            Assert.Contains("    idx=1  'firewood crate'  mesh='crate' -> 4x3 = 12 slots", log);
+            Assert.Contains("    5 crate prefab(s) in the directory.", log);
+            Assert.Contains("CRATES IN THE WORLD WITHIN 40m: 0", log);
             Assert.Contains("============== END CRATE PROBE ==============", log);
-        }
-
-        /// <summary>Gives the host's sloop a mesh hull collider of her hull's own cube, as the game's hulls have.</summary>
-        private static void MeshHull()
-        {
-            GameObject hull = GameHost.World.Boat.transform.Find("hull").gameObject;
-            hull.AddComponent<MeshCollider>().sharedMesh = hull.GetComponent<MeshFilter>().sharedMesh;
         }
 
         [Fact]
         public void J16_8_CtrlAltHSurveysTheHullUnderfootForGunPorts()
         {
             Session.NewWorld();
-            MeshHull();
             Do("time 12", "board");
             string log = With(() => Do("key LeftControl+LeftAlt+H"), DebugKeys);
             Assert.Contains("=============== GUN PORT PROBE ===============", log);
@@ -363,7 +344,10 @@ namespace Tests
             Assert.Contains("DRAFT: your 'BOAT NORVOTEC (sloop)' floats with her keel", alone);
             Assert.Contains("No pirate afloat to compare her with.", alone);
             string log = With(() => { SpawnPirate(); Do("wait 11"); }, ForceSpawn);
-            Assert.Matches(@"DRAFT: your keel [\d.]+ m under \('[^']+'\), hers [\d.]+ m under \('[^']+'\)\.\s+(\*\*\* SHE SWIMS [\d.]+ m (DEEPER|SHALLOWER)|They match within)", log);
+            // The same hull on the same sea: they match, and her probes' multiplier is read for the trim
+            // (latched once three readings in a row have matched).
+            Assert.Matches(@"DRAFT: your keel 1\.39 m under \('cabin_hatch'\), hers 1\.3\d m under \('cabin_hatch'\)\.  They match within 0\.0\d m"
+                + @" - she is floating as he floats\.  (MEASURE ONLY: her buoyancy is 1\.00 |\(latched\)|She has sat at his draft)", log);
         }
 
         [Fact]
@@ -373,24 +357,27 @@ namespace Tests
             string log = With(() =>
             {
                 PirateShip pirate = SpawnPirate();
-                Vector3 at = pirate.transform.position;
-                GameHost.Command("go " + (at.x + 30f).ToString(CultureInfo.InvariantCulture) + " " + at.z.ToString(CultureInfo.InvariantCulture));
+                // He lies 30 m off her starboard side; she rolls her starboard side up, her low side away from him.
+                Vector3 at = pirate.transform.position + pirate.transform.right * 30f;
+                GameHost.Command("go " + at.x.ToString(CultureInfo.InvariantCulture) + " " + at.z.ToString(CultureInfo.InvariantCulture));
                 Do("wait 4");
                 pirate.transform.rotation = pirate.transform.rotation * Quaternion.Euler(0f, 0f, 12f);
                 Do("wait 4");
             }, ForceSpawn);
             Assert.Contains("HEEL PROBE: watching her roll within 80 m of you", log);
-            Assert.Matches(@"HEEL PROBE: [\d.]+ deg (TOWARD|AWAY from) you at \d+ m \(", log);
+            Assert.Matches(@"HEEL PROBE: 1[12]\.\d deg AWAY from you at 3\d m \(", log);
         }
 
         [Fact]
         public void J16_12_TheRopeCensusReportsALongRopeSection()
         {
             Session.NewWorld();
-            var rope = new GameObject("stretched rope");
-            rope.AddComponent<LineRenderer>().SetPositions(new[] { new Vector3(0f, 2f, 0f), new Vector3(0f, 2f, 40f) });
-            string log = With(() => { SpawnPirate(); Do("wait 7"); }, ForceSpawn);
-            Assert.Contains("ROPE CENSUS: 'stretched rope' - 2 points, longest section 40m (segment 1), ends 40m apart", log);
+            // Her mooring ropes are purged at half a second; the drawn line of each keeps its far end where
+            // the rope was, and stretches as she sails on.
+            string log = With(() => { SpawnPirate(); Do("wait 13"); }, ForceSpawn);
+            Assert.Contains("Save-fix: purged 2 mooring rope(s)", log);
+            Assert.Matches(@"ROPE CENSUS: '_shifting world/[^/]+/mooring line bow' - 2 points, longest section \d\dm \(segment 1\)", log);
+            Assert.Contains("SimpleRope tied between", log);
         }
 
         [Fact]
@@ -421,12 +408,14 @@ namespace Tests
         [Fact]
         public void J16_16_WithDiagnosticsOnEachLidHungTestifiesHowItLies()
         {
-            Session.NewWorld();
-            MeshHull();
-            string log = With(() => Do("time 12", "board", "wait 5"), ("Debug", "Diagnostic instruments", true));
+            string log = "";
+            Session.WithSettings(() => log = Session.NewWorld() + Session.Logged(() => Do("wait 4")), ("Debug", "Diagnostic instruments", true));
             Assert.Contains("Gun port lids on 'BOAT NORVOTEC (sloop)': 8 hung (4 a side)", log);
-            Assert.Equal(8, log.Split('\n').Count(l => l.Contains("Lid testimony DW_PORTLID_") && l.Contains("(at rest): panel")));
-            Assert.Matches(@"Lid testimony DW_PORTLID_S_[-\d.]+ \(at rest\): panel \d+ deg (ABOVE|BELOW) level, (OUTBOARD|INBOARD)", log);
+            Assert.Contains("Gun port lids on 'BOAT CHRONIAN (brig)': 22 hung (11 a side)", log);
+            // Shut, every lid of the two boats hangs down her side.
+            string[] lids = log.Split('\n').Where(l => l.Contains("Lid testimony DW_PORTLID_") && l.Contains("(at rest): panel")).ToArray();
+            Assert.Equal(30, lids.Length);
+            Assert.All(lids, l => Assert.Matches(@"panel \d\d deg BELOW level, OUTBOARD", l));
         }
     }
 }

@@ -63,7 +63,7 @@ public class BoatCustomParts : MonoBehaviour
 
     private void Start() => Rebuild();
 
-    internal void Rebuild()
+    public void Rebuild()
     {
         foreach (BoatPart part in availableParts)
             for (int i = 0; i < part.partOptions.Count; i++)
@@ -169,8 +169,8 @@ public class BoatMass : MonoBehaviour
 }
 
 /// <summary>A float point: below the sea it lifts the boat with an upward acceleration of
-/// magnitude (m/s²) per metre of depth, less the share of her bilge that is full, damped by
-/// dampCoeff times the point's vertical speed.</summary>
+/// magnitude (m/s²) per metre of depth (times her BoatProbes' force multiplier), less the share of
+/// her bilge that is full, damped by dampCoeff times the point's vertical speed.</summary>
 public class Buoyancy : MonoBehaviour
 {
     public float magnitude = 1f;
@@ -188,7 +188,8 @@ public class Buoyancy : MonoBehaviour
         if (depth <= 0f) return;
         BoatDamage damage = GetComponentInParent<BoatDamage>();
         float flooded = damage != null ? damage.waterLevel : 0f;
-        float up = magnitude * depth * (1f - flooded) - dampCoeff * BoatTree.PointVelocity(rb, p).y;
+        Crest.BoatProbes probes = GetComponentInParent<Crest.BoatProbes>();
+        float up = magnitude * depth * (probes != null ? probes.ForceMultiplier : 1f) * (1f - flooded) - dampCoeff * BoatTree.PointVelocity(rb, p).y;
         rb.AddForceAtPosition(Vector3.up * up * rb.mass, p);
     }
 }

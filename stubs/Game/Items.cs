@@ -366,7 +366,7 @@ public class CrateInventoryUI : MonoBehaviour
     public static CrateInventoryUI instance;
     public bool showingUI;
     public CrateInventory currentCrate;
-    private Mesh[] containerMeshes = new Mesh[0];
+    public Mesh[] containerMeshes = new Mesh[0];
     internal Vector2 grid;
 
     private void Awake() => instance = this;
