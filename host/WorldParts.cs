@@ -152,12 +152,12 @@ namespace Host
             Console.Out.WriteLine("[Host] Opened '" + crate.name + "': " + inside.containedItems.Count + " inside");
         }
 
-        /// <summary>The text drawn in the world nearest his line of sight (within 30 degrees and 20 m).</summary>
+        /// <summary>The text drawn in the world nearest his line of sight (within 60 degrees and 20 m).</summary>
         public void Read()
         {
             Transform eye = Camera.transform;
             TextMesh text = UnityEngine.Object.FindObjectsOfType<TextMesh>()
-                .Where(t => Vector3.Distance(t.transform.position, eye.position) < 20f && Vector3.Angle(eye.forward, t.transform.position - eye.position) < 30f)
+                .Where(t => Vector3.Distance(t.transform.position, eye.position) < 20f && Vector3.Angle(eye.forward, t.transform.position - eye.position) < 60f)
                 .OrderBy(t => Vector3.Angle(eye.forward, t.transform.position - eye.position)).FirstOrDefault();
             Console.Out.WriteLine(text != null ? "[Host] Reads: " + text.text.Replace("\n", " | ") : "[Host] Nothing to read there");
         }

@@ -244,16 +244,15 @@ namespace Tests
                 StepUpTo(oldHand, 2f);
                 GameHost.Command("look DW_MERCHANT_MAN2");
                 // Thawed, he has nothing to say.
-                Assert.Empty(oldHand.GetComponentsInChildren<TextMesh>());
+                string Read() => Session.Logged(() => GameHost.Command("read"));
+                Assert.Contains("[Host] Nothing to read there", Read());
                 Freeze();
                 GameHost.Command("frames 1");
-                TextMesh bubble = Assert.Single(oldHand.GetComponentsInChildren<TextMesh>());
-                Assert.Equal("the old hand\nclick to hear him out", bubble.text);
+                Assert.Contains("[Host] Reads: the old hand | click to hear him out", Read());
                 GameHost.Command("click");
-                Assert.Equal("Gun Specifications\n(click for more info)", bubble.text);
+                Assert.Contains("[Host] Reads: Gun Specifications | (click for more info)", Read());
                 for (int i = 0; i < 5; i++) GameHost.Command("click");
-                Assert.StartsWith("Name:  Swivel Guns\n", bubble.text);
-                Assert.EndsWith("(click to start over)", bubble.text);
+                Assert.Matches(@"\[Host\] Reads: Name:  Swivel Guns \| .*\(click to start over\)", Read());
             });
         }
 

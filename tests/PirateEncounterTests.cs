@@ -122,6 +122,7 @@ namespace Tests
                 Assert.Contains("GRAPPLE", chase);
                 Assert.Contains("RESULT: GRAPPLED after", chase);
                 Assert.Contains("You have been grappled!", chase);
+                Assert.Contains("Grapple: player boat has ", chase);
                 Assert.True(Vector3.Distance(pirate.transform.position, GameHost.World.Boat.transform.position) < 20f);
                 // His boat held steady where he lay.
                 Assert.Equal(Vector3.zero, GameHost.World.Boat.transform.position);
