@@ -116,14 +116,15 @@ namespace Host
 
     public partial class World
     {
-        /// <summary>The game's flotation probes on the player's Norvotec, tuned as her four float points: the
-        /// live Norvotec a bundled hull copies hers from. Held still, she is not lifted by them.</summary>
+        /// <summary>The force points of the player's Norvotec's probes, tuned as her four float points: the live
+        /// Norvotec a bundled hull copies hers from. Held still, she is not lifted by them; the prefab's probes
+        /// have none, or the pirates cloned from it would be lifted twice.</summary>
         private static void Probes(GameObject boat)
         {
             var points = new List<Crest.FloaterForcePoints>();
             foreach (var at in new[] { new Vector3(-1.2f, -1f, -3.5f), new Vector3(1.2f, -1f, -3.5f), new Vector3(-1.2f, -1f, 3.5f), new Vector3(1.2f, -1f, 3.5f) })
                 points.Add(new Crest.FloaterForcePoints { _weight = 0.25f, _offsetPosition = at });
-            boat.AddComponent<Crest.BoatProbes>()._forcePoints = points.ToArray();
+            boat.GetComponent<Crest.BoatProbes>()._forcePoints = points.ToArray();
         }
     }
 }

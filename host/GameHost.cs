@@ -116,6 +116,9 @@ namespace Host
                 // (guns' commands)
 
                 // (world's commands)
+                case "fit": World.Fit(line.Trim().Substring(4)); break;
+                case "open": World.OpenCrate(); break;
+                case "read": World.Read(); break;
 
                 // (sea's commands)
                 case "swell": OceanHeight.swellHeight = F(w[1]); break;

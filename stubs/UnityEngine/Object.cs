@@ -11,12 +11,13 @@ namespace UnityEngine
     public class Object
     {
         private static int _nextId;
-        private readonly int _id = ++_nextId;
+        private int _id = ++_nextId;
         internal bool destroyed;
         private string _name = "";
 
         public virtual string name { get => _name; set => _name = value; }
-        public int GetInstanceID() => _id;
+        // A clone is made without its initialisers, so it takes its id on first asking.
+        public int GetInstanceID() => _id != 0 ? _id : (_id = ++_nextId);
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
