@@ -89,16 +89,10 @@ namespace Host
                 case "time": Sun.sun.localTime = F(w[1]); break;
                 case "wind": Wind.currentWind = new Vector3(F(w[1]), 0f, 0f); break;
                 case "go": World.Boat.transform.position = new Vector3(F(w[1]), 0f, F(w[2])); Frames(1); break;
-                case "board":
-                    Transform boat = w.Length > 1 ? GameObject.Find(line.Trim().Substring(6)).transform : World.Boat.transform;
-                    World.Player.transform.SetParent(boat, false);
-                    World.Player.transform.localPosition = new Vector3(0f, 1f, 0f);
-                    Frames(1);
-                    break;
+                case "board": Board(line.Trim().Substring(5).Trim()); break;
                 case "leave":
                     // Ashore beside the boat: six metres off her starboard side.
-                    World.Player.transform.SetParent(null, true);
-                    World.Player.transform.position = World.Boat.transform.position + World.Boat.transform.right * 6f + Vector3.up;
+                    World.Ride(null, World.Boat.transform.position + World.Boat.transform.right * 6f + Vector3.up, World.Player.transform.rotation);
                     Frames(1);
                     break;
                 case "save": SaveLoadManager.instance.SaveGame(); break;
@@ -112,6 +106,9 @@ namespace Host
                     break;
                 case "click": Input.Press(KeyCode.Mouse0, true); Frames(1); break;
                 // (guns' commands)
+                case "stand": Stand(line.Trim().Substring(6)); break;
+                case "place": Place(w); break;
+                case "way": Way(w[1]); break;
 
                 // (world's commands)
 
@@ -125,6 +122,6 @@ namespace Host
         private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
         private static IEnumerable<KeyCode> Keys(string combo) =>
-            combo.Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k.Trim(), true));
+            combo.Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k.Trim().All(char.IsDigit) ? "Alpha" + k.Trim() : k.Trim(), true));
     }
 }

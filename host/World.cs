@@ -87,7 +87,7 @@ namespace Host
             w.Camera.transform.localPosition = new Vector3(0f, 1.7f, 0f);
             w.Camera.AddComponent<Camera>();
             w.Camera.AddComponent<GoPointer>();
-            PlayerGold.currency = new[] { 0, 0, 0, 5000 };
+            PlayerGold.currency = new[] { 5000, 5000, 5000, 5000 };
             GameState.playing = true;
             GameState.justStarted = GameState.sleeping = false;
             GameState.currentBoat = null;
@@ -144,7 +144,6 @@ namespace Host
             mastNode.transform.localPosition = new Vector3(0f, 1f, 0.5f);
             var spar = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
             spar.name = "mast spar";
-            Object.DestroyImmediate(spar.GetComponent<Collider>());
             spar.transform.SetParent(mastNode.transform, false);
             spar.transform.localPosition = new Vector3(0f, 4.5f, 0f);
             spar.transform.localScale = new Vector3(0.25f, 4.5f, 0.25f);
@@ -167,10 +166,13 @@ namespace Host
             s.sailName = "gaff";
             var cloth = GameObject.CreatePrimitive(PrimitiveType.Cube);
             cloth.name = "sail cloth";
-            Object.DestroyImmediate(cloth.GetComponent<Collider>());
             cloth.transform.SetParent(sail.transform, false);
             cloth.transform.localPosition = new Vector3(0f, 4.5f, -2f);
             cloth.transform.localScale = new Vector3(0.05f, 7f, 4f);
+            // The sheet a ball passes through (a canvas hit): the cloth's, a little thicker, so it is met first.
+            var shadow = Child(sail, "wind shadow").AddComponent<BoxCollider>();
+            shadow.center = cloth.transform.localPosition;
+            shadow.size = cloth.transform.localScale + Vector3.right * 0.15f;
             var reef = Child(sail, "reef rope").AddComponent<RopeControllerSailReef>();
             reef.sail = s;
             reef.currentLength = 1f;

@@ -212,15 +212,6 @@ namespace Tests
             mark.transform.position = GameHost.World.Player.transform.position + offset;
         }
 
-        /// <summary>Puts the player (and his camera) <paramref name="d"/> metres from <paramref name="at"/>,
-        /// on the side of <paramref name="side"/> (by default the side he stands).</summary>
-        private static void StepUpTo(Transform at, float d, Vector3? side = null)
-        {
-            Transform p = GameHost.World.Player.transform;
-            Vector3 away = (side ?? p.position) - at.position; away.y = 0f;
-            p.position = new Vector3(at.position.x, p.position.y, at.position.z) + away.normalized * d;
-        }
-
         [Fact]
         public void CtrlAltNRaisesAShelterCopiedFromThePortsMarketStallAndTakesItDown()
         {
@@ -265,8 +256,7 @@ namespace Tests
             {
                 Found();
                 Transform oldHand = Piece("DW_MERCHANT_MAN2").transform;
-                StepUpTo(oldHand, 2f);
-                GameHost.Command("look DW_MERCHANT_MAN2");
+                GameHost.Command("stand DW_MERCHANT_MAN2");
                 // Thawed, he has nothing to say.
                 Assert.Empty(oldHand.GetComponentsInChildren<TextMesh>());
                 Freeze();
@@ -300,8 +290,8 @@ namespace Tests
             ShopArea shop = area.GetComponent<ShopArea>();
             var shelves = shop.itemsForSale.ToDictionary(i => i, i => i.transform.position);
             ShipItem middle = shop.itemsForSale.OrderBy(i => Vector3.Distance(i.transform.position, area.position)).First();
-            StepUpTo(middle.transform, 1.5f, area.position);
-            GameHost.Command("look " + middle.gameObject.name);
+            GameHost.Command("stand DW_SHOP_AREA");
+            GameHost.Command("stand " + middle.gameObject.name);
             GameHost.Command("click");
             GoPointer pointer = GameHost.World.Camera.GetComponent<GoPointer>();
             ShipItem ware = pointer.heldItem as ShipItem;
@@ -336,7 +326,7 @@ namespace Tests
             AtFortAestrin(() =>
             {
                 Restored();
-                Quay();
+                float ground = Quay().GetComponent<Collider>().bounds.max.y;
                 Freeze();   // thawed for arranging
                 ShipItem ware = TakeAWare(out Vector3 shelf);
                 GameHost.Command("look BOAT NORVOTEC (sloop)");
@@ -345,7 +335,7 @@ namespace Tests
                 // Not sent back to the shelf: it lies where it was let go of, on the quay.
                 Assert.True(Vector3.Distance(shelf, ware.transform.position) > 1f);
                 Bounds b = ware.GetComponentsInChildren<Renderer>().Select(r => r.bounds).Aggregate((x, y) => { x.Encapsulate(y); return x; });
-                Assert.Equal(GameHost.World.Player.transform.position.y, b.min.y, 2);
+                Assert.Equal(ground, b.min.y, 2);
             });
         }
 

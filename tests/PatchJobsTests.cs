@@ -91,7 +91,7 @@ namespace Tests
             // battery stays shut.
             string opening = Session.Logged(() =>
             {
-                GameHost.Command("look DW_PORTLID_S_0.04");
+                GameHost.Command("stand DW_PORTLID_S_0.04");
                 GameHost.Command("click");
                 GameHost.Command("wait 2");
             });
@@ -233,8 +233,7 @@ namespace Tests
 
             // Emptied, she still reads as a crate of canister where the game would say "crate".
             foreach (ShipItem round in inside.containedItems.ToArray()) inside.WithdrawItem(round);
-            GameHost.Command("board");
-            GameHost.Command("look crate of canister aboard");
+            GameHost.Command("stand DW_PREFAB_CrateCanister(Clone)");
             Assert.StartsWith("crate of canister", crate.lookText);
         }
 

@@ -79,7 +79,7 @@ namespace Tests
             Stall("stall B", 4f, 2.5f);
             Stall("stall C", 8f, 2.5f);
             Stall("stall far", 300f, 2.5f);
-            GameHost.Command("look stall A");
+            GameHost.Command("stand stall A");
 
             string log = WithDebugKeys(() => Key("LeftControl+LeftAlt+S"));
             Assert.Contains("================ STALL PROBE ================", log);
@@ -102,7 +102,7 @@ namespace Tests
 
             string log = WithDebugKeys(() => Key("LeftControl+LeftAlt+B"));
             Assert.Contains("=============== COLLIDER PROBE ===============", log);
-            Assert.Contains("4 collider(s) within 2 m of your head at (0.00, 2.70, 0.00), nearest first", log);
+            Assert.Contains("7 collider(s) within 2 m of your head at (0.00, 2.70, 0.00), nearest first", log);
             int embark = log.IndexOf("0.00 m  'embark'  BoxCollider  TRIGGER  layer 2 Ignore Raycast", StringComparison.Ordinal);
             int deck = log.IndexOf("1.75 m  'deck'  BoxCollider  layer 0 Default", StringComparison.Ordinal);
             Assert.True(embark >= 0 && deck > embark, log);

@@ -26,7 +26,7 @@ namespace Tests
         /// <summary>Builds a fresh world and returns what was logged meanwhile.</summary>
         public static string NewWorld() => Logged(() => GameHost.NewWorld());
 
-        /// <summary>What standard output received while <paramref name="act"/> ran.</summary>
+        /// <summary>What standard output received while <paramref name="act"/> ran (passed on to it, too).</summary>
         public static string Logged(Action act)
         {
             TextWriter old = Console.Out;
@@ -34,6 +34,7 @@ namespace Tests
             Console.SetOut(sw);
             try { act(); }
             finally { Console.SetOut(old); }
+            old.Write(sw.ToString());
             return sw.ToString();
         }
 

@@ -170,7 +170,7 @@ namespace Tests
                 Assert.Null(Built("DW_ShipVoice_Capstan"));
 
                 // A click on the winch hauls a quarter of the rope in, at a quarter a second.
-                string heave = Run("look anchor winch", "click", "wait 0.5");
+                string heave = Run("stand anchor winch", "click", "wait 0.5");
                 Assert.Contains("Ship voice: CAPSTAN turning on '" + Boat + "' - winch length", heave);
                 AudioSource capstan = Built("DW_ShipVoice_Capstan");
                 Assert.NotNull(capstan);
@@ -240,144 +240,20 @@ namespace Tests
             Assert.Equal(0.27f, wheel.volume, 3);
         }
 
-        // ---- shot flight ----
-
-        /// <summary>A Falcon's solid ball of the plug-in's own (DWCannonBall) let fly from <paramref name="from"/> at
-        /// <paramref name="velocity"/>, as if fired from the player's boat.</summary>
-        private static DWCannonBall Throw(Vector3 from, Vector3 velocity)
-        {
-            var ball = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-            UnityEngine.Object.Destroy(ball.GetComponent<Collider>());
-            ball.name = "DW_Shot";
-            ball.transform.position = from;
-            ball.transform.localScale = Vector3.one * 0.08f;
-            ball.AddComponent<Rigidbody>().velocity = velocity;
-            DWCannonBall cb = ball.AddComponent<DWCannonBall>();
-            cb.gunSize = 1f;
-            cb.shotKg = 1.8f;
-            cb.ownBoat = GameHost.World.Boat.transform;
-            return cb;
-        }
-
-        [Fact]
-        public void ABallStrikesThePiratesDeckAndSticksAndAnotherPlungesIntoTheSea()
-        {
-            Session.NewWorld();
-            PirateShip pirate = Pirate();
-            Transform her = pirate.transform;
-            DWCannonBall home = null;
-            string hit = Session.Logged(() =>
-            {
-                home = Throw(her.position + Vector3.up * 12f, Vector3.down * 80f);
-                GameHost.Frames(15);
-            });
-            Assert.Contains("Cannonball HIT 'deck' (THE PIRATE!)", hit);
-            Assert.Contains("That one went home.", hit);
-            Assert.Contains("[Notification] A HIT on the pirate!", hit);
-            // The ball sticks where it struck and rides along with her.
-            Assert.True(home.transform.IsChildOf(her));
-            Assert.True(home.GetComponent<Rigidbody>().isKinematic);
-
-            Vector3 clear = GameHost.World.Boat.transform.position + new Vector3(-60f, 0f, 0f);
-            DWCannonBall sunk = null;
-            string miss = Session.Logged(() =>
-            {
-                sunk = Throw(clear + Vector3.up * 5f, new Vector3(0f, -60f, 10f));
-                GameHost.Frames(15);
-            });
-            Assert.Contains("Cannonball plunged into the sea after 0 skip(s).", miss);
-            Assert.DoesNotContain("HIT", miss);
-            Assert.True(sunk == null);
-        }
-
-        [Fact]
-        public void AFlatBallSkipsOffTheSeaAsOftenAsAllowedUnlessRicochetsAreOff()
-        {
-            Session.NewWorld();
-            Run("board");
-            Vector3 clear = GameHost.World.Boat.transform.position + new Vector3(-60f, 2f, 0f);
-            string skips = Session.Logged(() => { Throw(clear, new Vector3(0f, -5f, 100f)); GameHost.Command("wait 3"); });
-            // Falling under gravity it meets the sea at under 5 degrees, skips flatter each time, and plunges after the third.
-            Assert.Matches(@"Ball SKIPPED off the sea at [1-4]\.\d degrees \(skip 1 of 3\)\.", skips);
-            Assert.Matches(@"Ball SKIPPED off the sea at [1-4]\.\d degrees \(skip 2 of 3\)\.", skips);
-            Assert.Matches(@"Ball SKIPPED off the sea at [1-4]\.\d degrees \(skip 3 of 3\)\.", skips);
-            Assert.DoesNotContain("skip 4", skips);
-            Assert.Contains("Cannonball plunged into the sea after 3 skip(s).", skips);
-
-            var ricochet = Session.Setting(Guid, "Gunnery", "Shot skips off the sea");
-            try
-            {
-                ricochet.BoxedValue = false;
-                string none = Session.Logged(() => { Throw(clear, new Vector3(0f, -5f, 100f)); GameHost.Command("wait 1"); });
-                Assert.DoesNotContain("SKIPPED", none);
-                Assert.Contains("Cannonball plunged into the sea after 0 skip(s).", none);
-            }
-            finally { ricochet.BoxedValue = true; }
-        }
-
-        [Fact]
-        public void ABallFliesOnThroughThePiratesCanvas()
-        {
-            Session.NewWorld();
-            PirateShip pirate = Pirate();
-            Transform her = pirate.transform;
-            GameObject sheet = World.Child(her.Find("mast").gameObject, "wind shadow");
-            sheet.transform.localPosition = new Vector3(0f, 6f, 0f);
-            sheet.AddComponent<BoxCollider>().size = new Vector3(0.2f, 6f, 4f);
-            DWCannonBall ball = null;
-            // A one-in-five draw may also part her halyard, whose held notice would hide this one: not here.
-            var drop = Session.Setting(Guid, "Damage", "Rigging hit drops a sail (%)");
-            object dropWas = drop.BoxedValue;
-            drop.BoxedValue = 0f;
-            string log;
-            try
-            {
-                log = Session.Logged(() =>
-                {
-                    ball = Throw(sheet.transform.position - her.right * 20f, her.right * 200f);
-                    GameHost.Frames(10);
-                });
-            }
-            finally { drop.BoxedValue = dropWas; }
-            Assert.Contains("Cannonball THROUGH the canvas of 'mast' (THE PIRATE!) - she flies on.", log);
-            Assert.Contains("[Notification] Through her canvas!", log);
-            Assert.DoesNotContain("Cannonball HIT", log);
-            // Out past her other side and still flying.
-            Assert.True(ball != null && Vector3.Dot(ball.transform.position - sheet.transform.position, her.right) > 10f);
-        }
-
-        // ---- effects and the gun's report ----
-
-        /// <summary>A Falcon set on the sloop's starboard side the plug-in's own way (DWItem.Spawn), charged and shotted.</summary>
-        private static GameObject LoadedFalcon()
-        {
-            Transform boat = GameHost.World.Boat.transform;
-            object kind = Enum.Parse(DW.GetType("DangerousWaters.ItemKind"), "GunFalcon");
-            var item = (Component)DW.GetType("DangerousWaters.DWItem").GetMethod("Spawn", BindingFlags.Static | BindingFlags.NonPublic)
-                .Invoke(null, new[] { kind, (object)boat.TransformPoint(new Vector3(1f, 1f, 2f)) });
-            item.transform.rotation = Quaternion.LookRotation(boat.right, boat.up);
-            item.gameObject.name = "FALCON";
-            Run("wait 2");
-            return item.gameObject;
-        }
-
-        private static void Charge(GameObject gun) =>
-            typeof(DWGunBase).GetField("_loaded", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(gun.GetComponent<DWGunBase>(), true);
+        // ---- his Falcon, bought at the booth and served: shot flight, effects and the gun's report ----
 
         private static int Effects() =>
             UnityEngine.Object.FindObjectsOfType<ParticleSystem>().Count(p => p.GetComponent(DW.GetType("DangerousWaters.DWEffectLife")) != null);
 
         [Fact]
-        public void AFiredGunDrawsItsEffectsFromTheBudgetAndSoundsARecordedReport()
+        public void HisBallSkipsOffTheSeaDrawsItsEffectsAndSoundsARecordedReportAndWithBothOffDoesNeither()
         {
-            Session.NewWorld();
+            ShopArea area = Guns.OpenBooth();
+            Guns.ServedFalcon(area);
             WithRecordings(new[] { "falcon_1", "falcon_2", "falcon_3" }, () =>
             {
-                Run("board");
-                GameObject gun = LoadedFalcon();
-                Charge(gun);
                 int before = Effects();
-                string fired = Run("key LeftAlt+L", "wait 2.5");
+                string fired = Run("key LeftAlt+L", "wait 2");
                 Assert.Contains("FIRE 4/4: gun fired cleanly", fired);
                 Assert.Matches(@"  effects: starting \(smoke \d+/70, water \d+/70\)\.", fired);
                 Assert.Contains("    fx: dribble - all layers built.", fired);
@@ -385,25 +261,48 @@ namespace Tests
                 AudioSource report = UnityEngine.Object.FindObjectsOfType<AudioSource>().Single(a => a.gameObject.name == "DW_GunReportFar");
                 Assert.Matches("^falcon_[123]$", report.clip.name);
                 Assert.True(report.isPlaying);
+                fired += Run("wait 2");
+                // Flat over the open sea, the ball skips flatter each time, and plunges after the third.
+                Assert.Matches(@"Ball SKIPPED off the sea at \d\.\d degrees \(skip 3 of 3\)\.", fired);
+                Assert.Contains("Cannonball plunged into the sea after 3 skip(s).", fired);
 
-                // With 'Gun effects' off the next shot draws nothing.
-                var effects = Session.Setting(Guid, "Effects", "Gun effects");
-                try
+                // With 'Gun effects' and ricochets off, the next round draws nothing and plunges at once.
+                Session.WithSettings(() =>
                 {
-                    effects.BoxedValue = false;
                     // Every effect of the first shot has burnt out (the haze lasts longest, 24 s).
                     Run("wait 25");
                     Assert.Equal(before, Effects());
-                    Charge(gun);
-                    before = Effects();
-                    string dark = Run("key LeftAlt+L", "wait 2.5");
+                    Guns.Stow(area, "Shot4", Vector3.back);
+                    string dark = Run("key LeftAlt+K", "wait 1", "key LeftAlt+L", "wait 4");
                     Assert.Contains("FIRE 4/4: gun fired cleanly", dark);
                     Assert.Contains("  effects: SUPPRESSED - 'Gun effects' is off", dark);
                     Assert.DoesNotContain("fx: flame", dark);
                     Assert.True(Effects() <= before);
-                }
-                finally { effects.BoxedValue = true; }
+                    Assert.DoesNotContain("SKIPPED", dark);
+                    Assert.Contains("Cannonball plunged into the sea after 0 skip(s).", dark);
+                }, ("Effects", "Gun effects", false), ("Gunnery", "Shot skips off the sea", false));
             }, seconds: 3);
+        }
+
+        [Fact]
+        public void HisBroadsideAtHerAbeamFliesThroughHerCanvasAndGoesHomeInHerSail()
+        {
+            ShopArea area = Guns.OpenBooth();
+            Guns.ServedFalcon(area);
+            // A one-in-five draw may also part her halyard, whose held notice would hide the others: not here.
+            Session.WithSettings(() =>
+            {
+                PirateShip pirate = Guns.Abeam(30f);
+                string log = Run("key LeftAlt+L", "wait 2");
+                Assert.Contains("Cannonball THROUGH the canvas of 'SAIL gaff (prefab)(Clone)' (THE PIRATE!) - she flies on.", log);
+                Assert.Contains("[Notification] Through her canvas!", log);
+                Assert.Contains("Cannonball HIT 'sail cloth' (THE PIRATE!)", log);
+                Assert.Contains("That one went home.", log);
+                Assert.Contains("[Notification] A HIT on the pirate!", log);
+                // The ball sticks where it struck and rides along with her.
+                Rigidbody ball = pirate.GetComponentsInChildren<Rigidbody>().Single(b => b.GetComponent<DWCannonBall>() != null);
+                Assert.True(ball.isKinematic);
+            }, ("Debug", "Force spawn works without debug hotkeys", true), ("Damage", "Rigging hit drops a sail (%)", 0f));
         }
     }
 }

@@ -12,11 +12,6 @@ namespace Tests
     {
         private const string Guid = "com.seafarer.dangerouswaters";
 
-        // Why his guns are locked (null when they are free).
-        private static readonly System.Reflection.FieldInfo Locked =
-            typeof(DWGunBase).GetField("PlayerGunsLocked", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
-        private static string GunsLocked => (string)Locked.GetValue(null);
-
         /// <summary>A fresh world; <paramref name="act"/> runs in it with the given settings, which are then put back.</summary>
         private static void With(Action act, params (string section, string key, object value)[] settings)
         {
@@ -25,7 +20,6 @@ namespace Tests
             try { Session.WithSettings(act, settings); }
             finally
             {
-                Locked.SetValue(null, null);
                 // The manager outlives worlds: a fresh one, no cooldown.
                 Session.NewWorld();
                 UnityEngine.Object.DestroyImmediate(GameObject.Find("DangerousWatersManager"));
@@ -55,51 +49,46 @@ namespace Tests
         private static readonly (string, string, object) NoJitter = ("Pirate", "Spawn distance variation (m)", 0f);
 
         [Fact]
-        public void AHomeBallBreaksHerNerveSheStrikesHerColoursAndPaysThePrize()
+        public void HisSwivelsGrapeBreaksHerNerveSheStrikesHerColoursHisGunsFallSilentAndThePrizeIsPaid()
         {
-            With(() =>
+            ShopArea area = Guns.OpenBooth();
+            Guns.Stow(area, "KegSmall", Vector3.left);
+            Guns.Stow(area, "Canister", Vector3.back);
+            try
             {
-                PirateShip pirate = Spawn();
-                // She has sized him up and flies her black flag.
-                string scan = RunUntil(() => pirate.GetComponent<DWPirateNerve>() != null && pirate.GetComponent<DWPirateNerve>().IsSet
-                                             && pirate.transform.Find("mast/DW_BlackFlag") != null, 8f);
-                Assert.Contains("Pirate nerve: SET", scan);
-                int gold = PlayerGold.currency[3];
-
-                // A Falcon's ball of the plug-in's own, fired from his boat, comes down on her deck.
-                string hit = Session.Logged(() =>
+                Guns.WithCarvedSwivel(_ => Session.WithSettings(() =>
                 {
-                    var ball = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-                    UnityEngine.Object.Destroy(ball.GetComponent<Collider>());
-                    ball.name = "DW_Shot_Falcon";
-                    ball.transform.position = pirate.transform.position + Vector3.up * 12f;
-                    ball.transform.localScale = Vector3.one * 0.08f;
-                    ball.AddComponent<Rigidbody>().velocity = Vector3.down * 80f;
-                    DWCannonBall cb = ball.AddComponent<DWCannonBall>();
-                    cb.gunSize = 1f;
-                    cb.shotKg = 1.8f;
-                    cb.ownBoat = GameHost.World.Boat.transform;
-                    GameHost.Command("frames 15");
-                });
-                Assert.Contains("Cannonball HIT 'deck' (THE PIRATE!)", hit);
-                Assert.Contains("Pirate nerve: STRIKE HER COLOURS", hit);
-                Assert.True(pirate.GetComponent<DWPirateNerve>().Nerve <= 0f);
-                Assert.Contains("RESULT: SHE STRIKES HER COLOURS", hit);
-                Assert.Contains("Surrender: black flag hauled down.", hit);
-                Assert.Contains("SHE STRIKES HER COLOURS!", hit);
-                Assert.Equal(PirateState.Surrender, pirate.State);
-                Assert.False(pirate.transform.Find("mast/DW_BlackFlag").gameObject.activeSelf);
-                Assert.Equal("she has struck her colours.", GunsLocked);
+                    PirateShip pirate = Guns.Abeam(20f);
+                    // She has sized him up and flies her black flag.
+                    string scan = RunUntil(() => pirate.GetComponent<DWPirateNerve>() != null && pirate.GetComponent<DWPirateNerve>().IsSet
+                                                 && pirate.transform.Find("mast/DW_BlackFlag") != null, 8f);
+                    Assert.Contains("Pirate nerve: SET", scan);
+                    int gold = PlayerGold.currency[3];
 
-                // She lies under his guns; he is within the claim range, so the clock runs out and the prize is paid.
-                string prize = RunUntil(() => pirate.State != PirateState.Surrender, 10f);
-                Assert.Contains("[Notification] She lies under your guns, | colours struck. 1s", hit + prize);
-                Assert.Contains("[Notification] THE PIRATES YIELD.", prize);
-                Assert.Contains("Surrender: 40 gold paid to the player", prize);
-                Assert.Equal(gold + 40, PlayerGold.currency[3]);
-                Assert.Null(GunsLocked);
-            }, ForceSpawn, Near, NoJitter, ("Nerve", "Scan the target after (s)", 1f), ("Nerve", "Nerve lost per 4-lb hit", 500f),
-               ("Nerve", "She lies under your guns for (s)", 5f));
+                    // Laid abeam again; his swivel, laid on her, loads from the stores and her grape goes home.
+                    Guns.Place(pirate, 20f);
+                    string her = "look " + pirate.name;
+                    string hit = Guns.Run("stand DW_GunBarrel", "key E", her, "click", "wait 6", her, "click", "wait 2");
+                    Assert.Contains("(THE PIRATE!)", hit);
+                    Assert.Contains("Pirate nerve: STRIKE HER COLOURS", hit);
+                    Assert.True(pirate.GetComponent<DWPirateNerve>().Nerve <= 0f);
+                    Assert.Contains("RESULT: SHE STRIKES HER COLOURS", hit);
+                    Assert.Contains("Surrender: black flag hauled down.", hit);
+                    Assert.Contains("SHE STRIKES HER COLOURS!", hit);
+                    Assert.Equal(PirateState.Surrender, pirate.State);
+                    Assert.False(pirate.transform.Find("mast/DW_BlackFlag").gameObject.activeSelf);
+                    Assert.Contains("Her guns fall silent - and so | do yours.", hit);
+
+                    // She lies under his guns; he is within the claim range, so the clock runs out and the prize is paid.
+                    string prize = RunUntil(() => pirate.State != PirateState.Surrender, 10f);
+                    Assert.Contains("[Notification] She lies under your guns, | colours struck.", hit + prize);
+                    Assert.Contains("[Notification] THE PIRATES YIELD.", prize);
+                    Assert.Contains("Surrender: 40 gold paid to the player", prize);
+                    Assert.Equal(gold + 40, PlayerGold.currency[3]);
+                }, ForceSpawn, ("Nerve", "Scan the target after (s)", 1f), ("Nerve", "Nerve lost per swivel discharge that hits", 500f),
+                   ("Nerve", "She lies under your guns for (s)", 5f), ("Gunnery", "Swivel gun reload (seconds)", 5f)));
+            }
+            finally { With(() => { }); }
         }
 
         [Fact]
@@ -110,7 +99,7 @@ namespace Tests
                 PirateShip pirate = Spawn();
                 Sail sail = GameHost.World.Boat.GetComponentInChildren<Sail>();
                 Assert.Equal(1f, sail.currentUnroll);
-                string strike = RunUntil(() => GunsLocked != null, 150f);
+                string strike = RunUntil(() => sail.currentUnroll == 0f, 150f);
                 Assert.Contains("Colours struck - plunder:", strike);
                 Assert.Contains("AutoSails controller methods: PerformHoist(Boolean)", strike);
                 Assert.Contains("AutoSails strike: 1 controller(s) on your boat, 1 call(s) made.", strike);

@@ -1,5 +1,6 @@
 // Stand-in for another plug-in (the Requin ship plug-in) that the main plug-in looks up by
-// reflection: it puts its ship in the world on scene load, a hull with two cannon buttons a side.
+// reflection: it puts its ship in the world on scene load, a 14 m hull of 15 t with two cannon
+// buttons a side, each with its carronade's mesh, and the boat parts the game's boats carry.
 using BepInEx;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -19,6 +20,9 @@ namespace LeRequin
             var body = ship.AddComponent<Rigidbody>();
             body.isKinematic = true;
             body.useGravity = false;
+            body.mass = 15000f;
+            ship.AddComponent<BoatRefs>();
+            ship.AddComponent<BoatMass>();
             var hull = GameObject.CreatePrimitive(PrimitiveType.Cube);
             hull.name = "hull";
             hull.transform.SetParent(ship.transform, false);
@@ -40,6 +44,10 @@ namespace LeRequin
                 gun.transform.localRotation = Quaternion.LookRotation(left ? Vector3.left : Vector3.right);
                 gun.transform.localScale = new Vector3(0.4f, 0.4f, 1.2f);
                 if (left) gun.AddComponent<GPButtonCannonL>(); else gun.AddComponent<GPButtonCannonR>();
+                var model = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
+                model.name = "carronade " + (left ? "L" : "R") + (i % 2);
+                Object.DestroyImmediate(model.GetComponent<Collider>());
+                model.transform.SetParent(gun.transform, false);
             }
         }
     }

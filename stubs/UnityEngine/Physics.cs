@@ -1,6 +1,6 @@
 // Stand-in for the engine (UnityEngine): colliders and their world bounds, rigid bodies that
 // integrate forces, torques, gravity and drag each fixed step (no collisions), spring joints,
-// ray casts against enabled colliders' world bounds, layers.
+// ray casts against enabled colliders' world bounds (spheres as spheres), layers.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -147,6 +147,7 @@ namespace UnityEngine
             hit = default(RaycastHit);
             Vector3 dir = direction.normalized;
             if (dir == Vector3.zero) return false;
+            if (c is SphereCollider s) return HitSphere(s, origin, dir, maxDistance, out hit);
             Bounds b = c.bounds;
             if (b.Contains(origin) || !b.IntersectRay(new Ray(origin, dir), out float d) || d > maxDistance) return false;
             Vector3 p = origin + dir * d;
@@ -159,6 +160,21 @@ namespace UnityEngine
                 if (gap < best) { best = gap; n = Vector3.zero; n[i] = rel[i] >= 0f ? 1f : -1f; }
             }
             hit = new RaycastHit { point = p, normal = n, distance = d, collider = c };
+            return true;
+        }
+
+        /// <summary>The ray against the sphere, its radius scaled by the largest axis; from inside, no hit.</summary>
+        private static bool HitSphere(SphereCollider c, Vector3 origin, Vector3 dir, float maxDistance, out RaycastHit hit)
+        {
+            hit = default(RaycastHit);
+            Vector3 centre = c.transform.position, s = c.transform.lossyScale, o = origin - centre;
+            float r = c.radius * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
+            float b = Vector3.Dot(o, dir), q = o.sqrMagnitude - r * r;
+            if (q <= 0f || b > 0f || b * b < q) return false;
+            float d = -b - (float)Math.Sqrt(b * b - q);
+            if (d > maxDistance) return false;
+            Vector3 p = origin + dir * d;
+            hit = new RaycastHit { point = p, normal = (p - centre).normalized, distance = d, collider = c };
             return true;
         }
     }
