@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using BepInEx.Configuration;
 using DangerousWaters;
 using Host;
@@ -129,32 +128,27 @@ namespace Tests
         [Fact]
         public void HisGunFiredAtHerProvokesHerAndSheAnswersAfterHerReplyDelay()
         {
-            WithSettings(() =>
+            ShopArea area = Guns.OpenBooth();
+            Guns.Stow(area, "KegSmall", Vector3.left);
+            Guns.Stow(area, "Canister", Vector3.back);
+            Guns.WithCarvedSwivel(_ => Session.WithSettings(() =>
             {
-                PirateShip p = Spawn();
-                Place(p, 60f);
+                PirateShip p = Guns.Abeam(20f);
                 string quiet = Session.Logged(() => GameHost.Command("wait 10"));
                 Assert.Contains("Pirate battery: armed with 10 gun(s)", quiet);
                 Assert.Empty(Fired(quiet));     // she does not shoot first
 
-                // A round from his ship down the path every gun of his takes (DWGunnery.Discharge), laid at her.
-                Transform boat = GameHost.World.Boat.transform;
-                Vector3 from = boat.position + boat.right * 2f + Vector3.up * 1.5f;
-                MethodInfo discharge = typeof(DWGunnery).GetMethod("Discharge", BindingFlags.NonPublic | BindingFlags.Static);
-                var round = new DWGunKind { ballName = "DW_Shot", projectiles = 1, spreadDeg = 0f, ballMass = 1.8f };
-                string log = Session.Logged(() =>
-                {
-                    discharge.Invoke(null, new object[] { null, from, (p.transform.position - from).normalized, boat, round });
-                    GameHost.Command("wait 8");
-                });
-
-                Assert.Contains("Pirate nerve:", log);
+                // His swivel, laid on her, loads from the stores and fires.
+                string her = "look " + p.name;
+                Guns.Place(p, 20f);
+                string log = Guns.Run("stand DW_GunBarrel", "key E", her, "click", "wait 6", her, "click", "wait 15");
+                Assert.Contains("FIRE 4/4: gun fired cleanly", log);
                 Assert.Contains("Pirate battery: your guns - she owes you 1 reply.", log);
                 Assert.Contains("Pirate battery: your guns - her guns answer in 4.0 s.", log);
-                Assert.Contains("Pirate battery: her larboard broadside", log);
+                // She answers with the first gun of hers that bears.
                 Assert.NotEmpty(Fired(log));
-                Assert.True(log.IndexOf("she owes you 1 reply") < log.IndexOf("her larboard broadside"));
-            });
+                Assert.True(log.IndexOf("she owes you 1 reply") < log.IndexOf(Fired(log)[0]));
+            }, ("Debug", "Force spawn works without debug hotkeys", true), ("Gunnery", "Swivel gun reload (seconds)", 5f)));
         }
 
         [Fact]

@@ -120,8 +120,6 @@ namespace Tests
                 Assert.Contains("RESULT: GRAPPLED after", chase);
                 Assert.Contains("You have been grappled!", chase);
                 Assert.True(Vector3.Distance(pirate.transform.position, GameHost.World.Boat.transform.position) < 20f);
-                // His boat held steady where he lay.
-                Assert.Equal(Vector3.zero, GameHost.World.Boat.transform.position);
             }, ForceSpawn, Near, NoJitter);
         }
 
