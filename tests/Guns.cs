@@ -82,6 +82,19 @@ namespace Tests
             }
         }
 
+        /// <summary>A Falcon bought, carried aboard and let go of over his starboard side: she falls into the sea
+        /// there, <paramref name="under"/> metres under, <paramref name="off"/> metres out.</summary>
+        public static ShipItem OverTheSide(float under, float off)
+        {
+            ShipItem gun = Buy(OpenBooth(), "GunFalcon");
+            Transform boat = GameHost.World.Boat.transform;
+            GameHost.Command("board");
+            GameHost.World.Camera.transform.rotation = Quaternion.LookRotation(boat.right);
+            Run("frames 1", "key Mouse1");
+            gun.transform.position = boat.position + boat.right * off + Vector3.down * under;
+            return gun;
+        }
+
         /// <summary>A Falcon bought and set on his deck facing starboard, a keg and a round of 4 lb shot stowed
         /// aboard, and Alt+K: she is charged and shotted. The log of the serving.</summary>
         public static string ServedFalcon(ShopArea area)

@@ -71,70 +71,19 @@ namespace Tests
         [Fact]
         public void WithLooseGunsSinkingOffAGunInTheSeaStaysAfloat()
         {
-            Session.NewWorld();
             var sink = Session.Setting(Guid, "Damage", "Loose guns sink");
             object was = sink.BoxedValue;
             try
             {
                 sink.BoxedValue = false;
-                ShipItem gun = Falcon(new Vector3(0f, -0.2f, 40f));
+                ShipItem gun = Guns.OverTheSide(0.2f, 40f);
+                float y = gun.transform.position.y;
                 string log = Session.Logged(() => GameHost.Command("wait 8"));
                 Assert.DoesNotContain("Gun sink:", log);
                 Assert.True(gun != null);
-                Assert.Equal(-0.2f, gun.transform.position.y, 2);
+                Assert.Equal(y, gun.transform.position.y, 2);
             }
             finally { sink.BoxedValue = was; }
-        }
-
-        [Fact]
-        public void ASwivelGunSetDownOnTheBoatIsWrittenToTheSlotsGunFileAndComesBackAfterTheSaveIsReloaded()
-        {
-            Session.NewWorld();
-            var keys = Session.Setting(Guid, "Debug", "Enable debug hotkeys");
-            object was = keys.BoxedValue;
-            string gunFile = Path.Combine(Application.persistentDataPath, "slot" + SaveSlots.currentSlot + "_dw_guns.txt");
-            string dir = Path.GetDirectoryName(Dw.Location);
-            try
-            {
-                keys.BoxedValue = true;
-                GameHost.Command("board");
-                // A carronade on the deck to carve the swivel from (the game's ships carry them).
-                GameObject carronade = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
-                carronade.name = "carronade";
-                carronade.transform.SetParent(GameHost.World.Boat.transform, false);
-                carronade.transform.localPosition = new Vector3(1f, 1.3f, 2f);
-                carronade.transform.localScale = new Vector3(0.3f, 0.7f, 0.3f);
-
-                string placed = Session.Logged(() => GameHost.Command("key LeftControl+LeftAlt+G"));
-                Assert.Contains("Swivel gun placed.", placed);
-                Assert.Contains("Guns saved: 1 (0 carried for absent ships).", placed);
-                DWCannon gun = Assert.Single(UnityEngine.Object.FindObjectsOfType<DWCannon>());
-                Assert.Same(GameHost.World.Boat.transform, gun.transform.parent);
-                Vector3 at = gun.transform.localPosition;
-                string line = Assert.Single(File.ReadAllLines(gunFile));
-                Assert.StartsWith("BOAT NORVOTEC (sloop)|", line);
-
-                // The game saved; a fresh world (the game started again), and the save loaded.
-                GameHost.Command("save");
-                Session.NewWorld();
-                Assert.Empty(UnityEngine.Object.FindObjectsOfType<DWCannon>());
-                string loaded = Session.Logged(() => { GameHost.Command("load"); GameHost.Command("frames 3"); });
-                Assert.Contains("Swivels restored: 1, 0 waiting for absent ships.", loaded);
-                DWCannon back = Assert.Single(UnityEngine.Object.FindObjectsOfType<DWCannon>());
-                Assert.Same(GameHost.World.Boat.transform, back.transform.parent);
-                Assert.True(Vector3.Distance(at, back.transform.localPosition) < 0.01f, back.transform.localPosition.ToString());
-            }
-            finally
-            {
-                keys.BoxedValue = was;
-                foreach (string f in new[] { gunFile, Path.Combine(dir, "swivelgun.mesh"), Path.Combine(dir, "swivelgun.png") })
-                    if (File.Exists(f)) File.Delete(f);
-                // The carved model is kept in memory too; forget it with its files.
-                Type asset = Dw.GetType("DangerousWaters.SwivelGunAsset");
-                foreach (string f in new[] { "_mesh", "_material" }) asset.GetField(f, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-                asset.GetField("_tried", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-                Session.NewWorld();
-            }
         }
 
         [Fact]

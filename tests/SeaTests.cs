@@ -130,19 +130,10 @@ namespace Tests
         [Fact]
         public void ALooseGunInTheSeaSinksAndIsGoneFifteenMetresUnder()
         {
-            Session.NewWorld();
-            // A gun item lying in the sea off the sloop's beam, as if dropped over the side.
-            // Made the plug-in's way (DWItem.Spawn), as its shop and saves make one.
-            Assembly dw = typeof(DangerousWatersPlugin).Assembly;
-            Type item = dw.GetType("DangerousWaters.DWItem");
-            object falcon = Enum.Parse(dw.GetType("DangerousWaters.ItemKind"), "GunFalcon");
-            var made = (Component)item.GetMethod("Spawn", BindingFlags.NonPublic | BindingFlags.Static)
-                .Invoke(null, new[] { falcon, (object)new Vector3(0f, -0.2f, 40f) });
-            GameObject gun = made.gameObject;
-            gun.transform.SetParent(GameHost.World.ShiftingWorld.transform, true);
+            GameObject gun = Guns.OverTheSide(0.2f, 40f).gameObject;
             string log = Session.Logged(() => GameHost.Command("wait 8"));
-            Assert.Contains("Gun sink: 'DW_GunFalcon' is in the sea at", log);
-            Assert.Contains("Gun sink: 'DW_GunFalcon' went down - gone 15 m under. She is gone.", log);
+            Assert.Contains("Gun sink: 'DW_PREFAB_GunFalcon(Clone)' is in the sea at", log);
+            Assert.Contains("Gun sink: 'DW_PREFAB_GunFalcon(Clone)' went down - gone 15 m under. She is gone.", log);
             Assert.True(gun == null);
         }
     }
