@@ -13,6 +13,6 @@ for (int i = 0; i + 1 < args.Length; i += 2)
 }
 GameHost.Boot(root, plugins);
 GameHost.NewWorld();
-Console.Out.WriteLine("[Host] World ready. Commands: frames N, wait S, key A+B, hold/release KEY, time HOUR, wind KNOTS, go X Z, board [NAME], leave, save, load, gold, look NAME, click, quit");
+Console.Out.WriteLine("[Host] World ready. Commands: frames N, wait S, key A+B, hold/release KEY, time HOUR, wind KNOTS, go X Z, board [NAME], leave, stand NAME, place NAME X Z HEADING, way KNOTS, save, load, gold, look NAME, click, quit");
 string line;
 while ((line = Console.In.ReadLine()) != null && GameHost.Command(line)) { }
