@@ -53,6 +53,25 @@ namespace Tests
         }
 
         [Fact]
+        public void ACopyOfHisOwnBoatAsTheLastResortCarriesNeitherHimNorHisCamera()
+        {
+            Session.NewWorld();
+            string log = Session.Logged(() => Session.WithSettings(() => Guns.Run("time 12", "board", BoneIsle, "wait 4", "key LeftAlt+P", "frames 5"),
+                ("Debug", "Force spawn works without debug hotkeys", true), ("Pirate", "Spawn from master prefab", false),
+                ("Pirate", "Pirate hull boat numbers", ""), ("Pirate", "Copy your own boat (last resort)", true)));
+            Assert.Contains("Pirate hull: LAST RESORT - copying your own boat 'BOAT NORVOTEC (sloop)'", log);
+            PirateShip pirate = Assert.Single(UnityEngine.Object.FindObjectsOfType<PirateShip>());
+            Assert.Empty(pirate.GetComponentsInChildren<Camera>(true));
+            Assert.Empty(pirate.GetComponentsInChildren<GoPointer>(true));
+            Assert.Null(pirate.GetComponentInChildren<PlayerControllerMirror>(true));
+            Assert.Same(GameHost.World.Boat.transform, GameHost.World.RidingOn);
+            // The manager outlives worlds: a fresh one, and he ends aboard in patrolled waters.
+            Session.NewWorld();
+            UnityEngine.Object.DestroyImmediate(GameObject.Find("DangerousWatersManager"));
+            Guns.Run("board", "wait 3.5");
+        }
+
+        [Fact]
         public void TheTimedRollIsSkippedAtNightAndOffTheBoatWithItsReasonLogged()
         {
             Session.NewWorld();
