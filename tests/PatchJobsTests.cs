@@ -67,7 +67,7 @@ namespace Tests
             // battery stays shut.
             string opening = Session.Logged(() =>
             {
-                GameHost.Command("look DW_PORTLID_S_0.04");
+                GameHost.Command("stand DW_PORTLID_S_0.04");
                 GameHost.Command("click");
                 GameHost.Command("wait 2");
             });
@@ -179,8 +179,7 @@ namespace Tests
 
             // Opened in the crate window: 30 cells, the rounds as the player left them; shut, the
             // canister rounds lie on their sides.
-            GameHost.Command("board");
-            GameHost.Command("look DW_PREFAB_CrateCanister(Clone)");   // made again by the load
+            GameHost.Command("stand DW_PREFAB_CrateCanister(Clone)");   // made again by the load
             Assert.Contains("[Host] Opened 'crate of canister': 30 inside", Session.Logged(() => GameHost.Command("open")));
             Assert.Equal(new Vector2(6, 5), CrateInventoryUI.instance.GetCrateDimensions());
             CrateInventory inside = crate.GetComponent<CrateInventory>();
@@ -191,7 +190,7 @@ namespace Tests
 
             // Emptied, she still reads as a crate of canister where the game would say "crate".
             foreach (ShipItem round in inside.containedItems.ToArray()) inside.WithdrawItem(round);
-            GameHost.Command("frames 1");
+            GameHost.Command("stand DW_PREFAB_CrateCanister(Clone)");
             Assert.StartsWith("crate of canister", crate.lookText);
         }
 

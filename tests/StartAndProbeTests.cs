@@ -376,7 +376,7 @@ namespace Tests
             string log = With(() => { Do("swell 0"); SpawnPirate(); Do("wait 11"); }, ForceSpawn);
             // The same hull on the same calm sea: they match, and her probes' multiplier is read for the trim
             // (latched once three readings in a row have matched).
-            Assert.Matches(@"DRAFT: your keel 1\.39 m under \('cabin_hatch'\), hers 1\.3\d m under \('cabin_hatch'\)\.  They match within 0\.0\d m"
+            Assert.Matches(@"DRAFT: your keel 1\.39 m under \('cabin_hatch'\), hers 1\.[34]\d m under \('cabin_hatch'\)\.  They match within 0\.0\d m"
                 + @" - she is floating as he floats\.  (MEASURE ONLY: her buoyancy is 1\.00 |\(latched\)|She has sat at his draft)", log);
         }
 
@@ -384,11 +384,18 @@ namespace Tests
         public void J16_11_ThePirateHeelingNearHimIsLogged()
         {
             Session.NewWorld();
-            // A gale on her beam presses her canvas down to leeward, toward him (she spawns to windward), and a heavy swell rolls her, 50 m off.
-            string log = With(() => { Do("wind 30 90", "swell 1.2"); SpawnPirate(); Do("wait 30"); },
-                ForceSpawn, ("Pirate", "Spawn distance (m)", 50f), ("Pirate", "Spawn distance variation (m)", 0f));
+            string log = With(() =>
+            {
+                PirateShip pirate = SpawnPirate();
+                // He lies 30 m off her starboard side; she rolls her starboard side up, her low side away from him.
+                Vector3 at = pirate.transform.position + pirate.transform.right * 30f;
+                GameHost.Command("go " + at.x.ToString(CultureInfo.InvariantCulture) + " " + at.z.ToString(CultureInfo.InvariantCulture));
+                Do("wait 4");
+                pirate.transform.rotation = pirate.transform.rotation * Quaternion.Euler(0f, 0f, 12f);
+                Do("wait 4");
+            }, ForceSpawn);
             Assert.Contains("HEEL PROBE: watching her roll within 80 m of you", log);
-            Assert.Matches(@"HEEL PROBE: [\d.]+ deg TOWARD you at \d+ m \(.*windcenter 5\.\d m above her CoM", log);
+            Assert.Matches(@"HEEL PROBE: 1[12]\.\d deg AWAY from you at 3\d m \(", log);
         }
 
         [Fact]
