@@ -130,7 +130,7 @@ namespace Tests
         {
             WithSettings(() =>
             {
-                GameHost.Command("way 6");
+                GameHost.Command("swell 0"); GameHost.Command("way 6");
                 Guns.Place(Spawn(), 60f);
                 string log = Session.Logged(() => GameHost.Command("wait 15"));
                 GameHost.Command("way 0");
