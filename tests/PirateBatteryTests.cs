@@ -131,14 +131,15 @@ namespace Tests
             WithSettings(() =>
             {
                 GameHost.Command("swell 0"); GameHost.Command("way 6");
-                Guns.Place(Spawn(), 60f);
+                Place(Spawn(), 60f);
                 string log = Session.Logged(() => GameHost.Command("wait 15"));
                 GameHost.Command("way 0");
                 Assert.Contains(Fired(log), l => l.Contains("laid on your rigging"));
                 Assert.Matches(@"Cannonball HIT '(mast spar|sail cloth)' \(YOUR SHIP - HER BALL\)", log);
                 Assert.Contains("Rigging: YOUR gaff comes down - a halyard shot through. Haul it back up at the winch.", log);
                 Assert.Contains("[Notification] Your gaff is shot away! | Haul it back up at the winch.", log);
-            }, ("Pirate", ShootFirst, true), ("Pirate", "Chance she fires into your rigging while you run (%)", 100), ("Damage", "Rigging hit drops a sail (%)", 100f));
+            }, ("Pirate", ShootFirst, true), ("Pirate", "Chance she fires into your rigging while you run (%)", 100), ("Damage", "Rigging hit drops a sail (%)", 100f),
+               ("Pirate", "Height of her rigging mark (m)", 5.5f), ("Pirate", "Her gunners spread (deg)", 0f));   // laid mid-sail on the host's sloop
         }
 
         [Fact]
