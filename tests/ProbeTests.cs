@@ -50,7 +50,7 @@ namespace Tests
 
             string log = WithDebugKeys(() => Key("LeftControl+LeftAlt+A"));
             Assert.Contains("============== SHIP SOUND PROBE ==============", log);
-            Assert.Contains("'BOAT NORVOTEC (sloop)': 6 sound source(s).", log);
+            Assert.Contains("'BOAT NORVOTEC (sloop)': 7 sound source(s).", log);
             Assert.Contains("'_shifting world/BOAT NORVOTEC (sloop)/hull splash'  [AudioSource HullSplash8]  ship voice ceiling: hull wash", log);
             Assert.Contains("clip 'hull wash' 1.0 s", log);
             Assert.Contains("BoxCollider]  ship voice ceiling: wheel", log);

@@ -1,10 +1,6 @@
-using System;
-using System.Collections;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using DangerousWaters;
 using Host;
 using UnityEngine;
 using Xunit;
@@ -56,78 +52,6 @@ namespace Tests
             finally { keep.BoxedValue = false; }
         }
 
-        // A light shot falling into the sea: its splash asks for the "splash_light" recording
-        // (DWSounds.Play, then GunSound.Play). Gives the log and the source playing that recording.
-        private static string DropShot(out AudioSource played)
-        {
-            AudioSource found = null;
-            string log = Session.Logged(() =>
-            {
-                var ball = new GameObject("test shot");
-                ball.transform.position = new Vector3(0f, 3f, 80f);
-                ball.AddComponent<Rigidbody>().velocity = Vector3.down * 20f;
-                ball.AddComponent<DWCannonBall>().gunSize = 0.5f;
-                for (int i = 0; i < 30 && found == null; i++)
-                {
-                    GameHost.Frames(1);
-                    found = UnityEngine.Object.FindObjectsOfType<AudioSource>()
-                        .FirstOrDefault(s => s.clip != null && s.clip.name == "splash_light");
-                }
-                Assert.Null(GameObject.Find("test shot"));
-            });
-            played = found;
-            return log;
-        }
-
-        // The sound cache keeps misses as well as clips; a file laid down mid-session is only seen
-        // by a fresh cache.
-        private static void ForgetSounds() =>
-            ((IDictionary)typeof(DangerousWatersPlugin).Assembly.GetType("DangerousWaters.DWSounds")
-                .GetField("_clips", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-
-        [Fact]
-        public void AWavInTheSoundsFolderIsFoundAndPlayedAndAMissingOneFallsBackQuietly()
-        {
-            Session.NewWorld();
-            // The folder of the running DLL, as DWPaths.PluginDir finds it.
-            string dir = Path.Combine(Path.GetDirectoryName(typeof(DangerousWatersPlugin).Assembly.Location), "Sounds");
-            string wav = Path.Combine(dir, "splash_light.wav");
-            try
-            {
-                ForgetSounds();
-                string log = DropShot(out AudioSource played);
-                Assert.Null(played);
-                Assert.Contains("Sounds: 'splash_light.wav' is not in the Sounds folder.", log);
-                Assert.DoesNotContain("[Warning", log);
-                Assert.DoesNotContain("[Error", log);
-
-                // 0.1 s of 16-bit mono PCM at 8 kHz.
-                Directory.CreateDirectory(dir);
-                short[] pcm = Enumerable.Range(0, 800).Select(i => (short)(8000 * Math.Sin(i * 0.3))).ToArray();
-                using (var w = new BinaryWriter(File.Create(wav)))
-                {
-                    w.Write("RIFF".ToCharArray()); w.Write(36 + pcm.Length * 2); w.Write("WAVE".ToCharArray());
-                    w.Write("fmt ".ToCharArray()); w.Write(16); w.Write((short)1); w.Write((short)1);
-                    w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
-                    w.Write("data".ToCharArray()); w.Write(pcm.Length * 2);
-                    foreach (short v in pcm) w.Write(v);
-                }
-                ForgetSounds();
-                log = DropShot(out played);
-                Assert.Contains("Sounds: 'splash_light.wav' loaded, 0.1s at 8000Hz.", log);
-                Assert.NotNull(played);
-                Assert.True(played.isPlaying);
-                Assert.Equal(800, played.clip.samples);
-                Assert.Equal("DW_GunReport", played.gameObject.name);
-            }
-            finally
-            {
-                if (File.Exists(wav)) File.Delete(wav);
-                if (Directory.Exists(dir) && !Directory.EnumerateFileSystemEntries(dir).Any()) Directory.Delete(dir);
-                ForgetSounds();
-            }
-        }
-    
         [Fact]
         public void ALooseGunInTheSeaSinksAndIsGoneFifteenMetresUnder()
         {

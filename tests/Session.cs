@@ -20,9 +20,27 @@ namespace Tests
 
         /// <summary>The loader runs before any test touches a plug-in's type, so the plug-ins are the
         /// copies it loads from the game folder under the temporary directory, without their bundles, so
-        /// the code's own stand-ins for their art are what the tests see.</summary>
+        /// the code's own stand-ins for their art are what the tests see. The player's Sounds folder beside the
+        /// main plug-in already holds these recordings (3 s each): the plug-in looks for each once a game.</summary>
         [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void Boot() => BootLog = Logged(() => GameHost.Boot(Root, GameHost.PluginAssemblies, false));
+        internal static void Boot()
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "plugins", "DangerousWaters", "Sounds")).FullName;
+            foreach (string n in "hms_rose_sailing hms_rose_capstan hms_rose_cabin falcon_1 falcon_2 falcon_3 splash_light".Split(' '))
+                Wav(Path.Combine(dir, n + ".wav"), 3);
+            BootLog = Logged(() => GameHost.Boot(Root, GameHost.PluginAssemblies, false));
+        }
+
+        /// <summary>A 16-bit mono PCM WAV of <paramref name="seconds"/> at 8 kHz.</summary>
+        private static void Wav(string path, int seconds)
+        {
+            using var w = new BinaryWriter(File.Create(path));
+            w.Write("RIFF".ToCharArray()); w.Write(36 + seconds * 16000); w.Write("WAVE".ToCharArray());
+            w.Write("fmt ".ToCharArray()); w.Write(16); w.Write((short)1); w.Write((short)1);
+            w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
+            w.Write("data".ToCharArray()); w.Write(seconds * 16000);
+            for (int i = 0; i < seconds * 8000; i++) w.Write((short)(6000 * Math.Sin(i * 0.2)));
+        }
 
         /// <summary>Builds a fresh world and returns what was logged meanwhile.</summary>
         public static string NewWorld() => Logged(() => GameHost.NewWorld());

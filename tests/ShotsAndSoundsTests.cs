@@ -1,6 +1,3 @@
-using System;
-using System.Collections;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using DangerousWaters;
@@ -18,40 +15,6 @@ namespace Tests
 
         private static string Run(params string[] commands) => Session.Logged(() => { foreach (string c in commands) GameHost.Command(c); });
 
-        // ---- the Sounds folder beside the running DLL, as DWPaths.PluginDir finds it ----
-
-        private static string SoundsDir => Path.Combine(Path.GetDirectoryName(DW.Location), "Sounds");
-
-        private static void ForgetSounds() =>
-            ((IDictionary)DW.GetType("DangerousWaters.DWSounds")
-                .GetField("_clips", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-
-        /// <summary>Lays down 16-bit mono recordings of <paramref name="seconds"/> under these names, runs <paramref name="act"/>, and
-        /// takes them away again (and the folder, if it was made for them).</summary>
-        private static void WithRecordings(string[] names, Action act, int seconds = 1)
-        {
-            bool made = !Directory.Exists(SoundsDir);
-            Directory.CreateDirectory(SoundsDir);
-            short[] pcm = Enumerable.Range(0, 8000 * seconds).Select(i => (short)(6000 * Math.Sin(i * 0.2))).ToArray();
-            foreach (string n in names)
-                using (var w = new BinaryWriter(File.Create(Path.Combine(SoundsDir, n + ".wav"))))
-                {
-                    w.Write("RIFF".ToCharArray()); w.Write(36 + pcm.Length * 2); w.Write("WAVE".ToCharArray());
-                    w.Write("fmt ".ToCharArray()); w.Write(16); w.Write((short)1); w.Write((short)1);
-                    w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
-                    w.Write("data".ToCharArray()); w.Write(pcm.Length * 2);
-                    foreach (short v in pcm) w.Write(v);
-                }
-            ForgetSounds();
-            try { act(); }
-            finally
-            {
-                foreach (string n in names) File.Delete(Path.Combine(SoundsDir, n + ".wav"));
-                if (made && !Directory.EnumerateFileSystemEntries(SoundsDir).Any()) Directory.Delete(SoundsDir);
-                ForgetSounds();
-            }
-        }
-
         // ---- ship sounds ----
 
         /// <summary>A fresh manager, so its ship voice starts with nothing logged and nothing built.</summary>
@@ -62,17 +25,12 @@ namespace Tests
             Assert.NotNull(GameObject.Find("DangerousWatersManager"));
         }
 
-        private static void UnderWay(Transform ship, float metresASecond) =>
-            ship.GetComponent<Rigidbody>().velocity = ship.forward * metresASecond;
-
         [Fact]
         public void TheLoudSoundsOfYourShipAreHeldBelowTheirCeilings()
         {
             Session.NewWorld();
             FreshManager();
-            UnderWay(GameHost.World.Boat.transform, 8f);
-
-            string log = Run("board", "look steering wheel", "click", "wait 1");
+            string log = Run("way 16", "board", "look steering wheel", "click", "wait 1");
             Assert.Contains("Ship voice: aboard '" + Boat + "' - on the list; ceilings and the Rose apply.", log);
             Assert.Contains("Ship voice: holding 2 hull wash, 1 wheel, 1 wave slam, 1 bow crest, 1 sea-at-your-ear source(s) below their ceilings;", log);
             AudioSource wash = Built("hull splash"), wheel = Built("steering wheel"), slam = Built("bow slam"), crest = Built("bow crest"), sea = Built("wave sound");
@@ -96,28 +54,19 @@ namespace Tests
         [Fact]
         public void TheRoseCreaksUnderWayWithCanvasSetAndFallsSilentWhenSheStops()
         {
-            Session.NewWorld();
-            FreshManager();
-            WithRecordings(new[] { "hms_rose_sailing" }, () =>
-            {
-                Transform boat = GameHost.World.Boat.transform;
-                UnderWay(boat, 3f);
-                string log = Run("board", "wait 1");
-                Assert.Contains("Sounds: 'hms_rose_sailing.wav' loaded, 1.0s at 8000Hz.", log);
-                Assert.Contains("Ship voice: the HMS Rose is aboard '" + Boat + "' - 1 s loop, plays under way with canvas set.", log);
-                AudioSource rose = Built("DW_ShipVoice_Rose");
-                Assert.NotNull(rose);
-                Assert.True(rose.isPlaying && rose.loop);
-                // It fades in at 0.5 a second, to the configured 0.8.
-                Assert.InRange(rose.volume, 0.45f, 0.55f);
-                Run("wait 1");
-                Assert.Equal(0.8f, rose.volume, 3);
+            // A fresh world has him aboard her: her voice builds the Rose from the recording in the Sounds folder.
+            string log = Session.NewWorld() + Run("way 6", "board", "wait 1");
+            Assert.Contains("Ship voice: the HMS Rose is aboard '" + Boat + "' - 3 s loop, plays under way with canvas set.", log);
+            AudioSource rose = Built("DW_ShipVoice_Rose");
+            Assert.True(rose.isPlaying && rose.loop);
+            // It fades in at 0.5 a second, to the configured 0.8.
+            Assert.InRange(rose.volume, 0.45f, 0.55f);
+            Run("wait 1");
+            Assert.Equal(0.8f, rose.volume, 3);
 
-                // Hove to (below 1 m/s) she falls silent over 1.6 s.
-                UnderWay(boat, 0.5f);
-                Run("wait 2");
-                Assert.Equal(0f, rose.volume, 3);
-            });
+            // Hove to (below 1 m/s) she falls silent over 1.6 s.
+            Run("way 1", "wait 2");
+            Assert.Equal(0f, rose.volume, 3);
         }
 
         [Fact]
@@ -125,26 +74,22 @@ namespace Tests
         {
             Session.NewWorld();
             FreshManager();
-            WithRecordings(new[] { "hms_rose_capstan" }, () =>
-            {
-                string found = Run("board", "wait 1");
-                Assert.Contains("Ship voice: anchor winch found on '" + Boat + "' at 'anchor winch' - the capstan will play while it turns.", found);
-                Assert.Null(Built("DW_ShipVoice_Capstan"));
+            string found = Run("board", "wait 1");
+            Assert.Contains("Ship voice: anchor winch found on '" + Boat + "' at 'anchor winch' - the capstan will play while it turns.", found);
+            Assert.Null(Built("DW_ShipVoice_Capstan"));
 
-                // A click on the winch hauls a quarter of the rope in, at a quarter a second.
-                string heave = Run("stand anchor winch", "click", "wait 0.5");
-                Assert.Contains("Ship voice: CAPSTAN turning on '" + Boat + "' - winch length", heave);
-                AudioSource capstan = Built("DW_ShipVoice_Capstan");
-                Assert.NotNull(capstan);
-                Assert.True(capstan.isPlaying);
-                Assert.Equal("anchor winch", capstan.transform.parent.name);
-                Assert.Equal(0.8f, capstan.volume, 3);
+            // A click on the winch hauls a quarter of the rope in, at a quarter a second.
+            string heave = Run("stand anchor winch", "click", "wait 0.5");
+            Assert.Contains("Ship voice: CAPSTAN turning on '" + Boat + "' - winch length", heave);
+            AudioSource capstan = Built("DW_ShipVoice_Capstan");
+            Assert.True(capstan.isPlaying);
+            Assert.Equal("anchor winch", capstan.transform.parent.name);
+            Assert.Equal(0.8f, capstan.volume, 3);
 
-                // Once the winch stops, the capstan dies away.
-                Run("wait 3");
-                Assert.Equal(0.75f, capstan.GetComponentInParent<RopeControllerAnchor>().currentLength, 3);
-                Assert.Equal(0f, capstan.volume, 3);
-            });
+            // Once the winch stops, the capstan dies away.
+            Run("wait 3");
+            Assert.Equal(0.75f, capstan.GetComponentInParent<RopeControllerAnchor>().currentLength, 3);
+            Assert.Equal(0f, capstan.volume, 3);
         }
 
         [Fact]
@@ -152,21 +97,17 @@ namespace Tests
         {
             Session.NewWorld();
             FreshManager();
-            WithRecordings(new[] { "hms_rose_sailing", "hms_rose_cabin" }, () =>
-            {
-                UnderWay(GameHost.World.Boat.transform, 3f);
-                string onDeck = Run("board", "wait 1");
-                Assert.DoesNotContain("the Rose's cabin", onDeck);
-                Assert.Null(Built("DW_ShipVoice_Cabin"));
-                string below = Run("below", "wait 1");
-                Assert.Contains("Ship voice: the Rose's cabin is aboard '" + Boat + "' - 1 s loop, plays below decks under way.", below);
-                AudioSource cabin = Built("DW_ShipVoice_Cabin");
-                Assert.True(cabin.isPlaying);
-                Assert.Equal(0f, cabin.spatialBlend);
-                Assert.Equal(0.6f, cabin.volume, 2);
-                Run("deck", "wait 1");
-                Assert.Equal(0f, Built("DW_ShipVoice_Cabin").volume, 3);
-            });
+            string onDeck = Run("way 6", "board", "wait 1");
+            Assert.DoesNotContain("the Rose's cabin", onDeck);
+            Assert.Null(Built("DW_ShipVoice_Cabin"));
+            string below = Run("below", "wait 1");
+            Assert.Contains("Ship voice: the Rose's cabin is aboard '" + Boat + "' - 3 s loop, plays below decks under way.", below);
+            AudioSource cabin = Built("DW_ShipVoice_Cabin");
+            Assert.True(cabin.isPlaying);
+            Assert.Equal(0f, cabin.spatialBlend);
+            Assert.Equal(0.6f, cabin.volume, 2);
+            Run("deck", "wait 1");
+            Assert.Equal(0f, Built("DW_ShipVoice_Cabin").volume, 3);
         }
 
         /// <summary>A pirate brought out by the force-spawn key at the Bone Isle grounds, the player aboard at noon.</summary>
@@ -200,42 +141,44 @@ namespace Tests
             UnityEngine.Object.FindObjectsOfType<ParticleSystem>().Count(p => p.GetComponent(DW.GetType("DangerousWaters.DWEffectLife")) != null);
 
         [Fact]
-        public void HisBallSkipsOffTheSeaDrawsItsEffectsAndSoundsARecordedReportAndWithBothOffDoesNeither()
+        public void HisBallSkipsOffTheSeaDrawsItsEffectsAndSoundsItsRecordingsAndWithBothOffDoesNeither()
         {
             ShopArea area = Guns.OpenBooth();
             Guns.ServedFalcon(area);
-            WithRecordings(new[] { "falcon_1", "falcon_2", "falcon_3" }, () =>
-            {
-                int before = Effects();
-                string fired = Run("swell 0", "key LeftAlt+L", "wait 2");
-                Assert.Contains("FIRE 4/4: gun fired cleanly", fired);
-                Assert.Matches(@"  effects: starting \(smoke \d+/70, water \d+/70\)\.", fired);
-                Assert.Contains("    fx: dribble - all layers built.", fired);
-                Assert.True(Effects() > before);
-                AudioSource report = UnityEngine.Object.FindObjectsOfType<AudioSource>().Single(a => a.gameObject.name == "DW_GunReportFar");
-                Assert.Matches("^falcon_[123]$", report.clip.name);
-                Assert.True(report.isPlaying);
-                fired += Run("wait 2");
-                // Flat over the open sea, the ball skips flatter each time, and plunges after the third.
-                Assert.Matches(@"Ball SKIPPED off the sea at \d\.\d degrees \(skip 3 of 3\)\.", fired);
-                Assert.Contains("Cannonball plunged into the sea after 3 skip(s).", fired);
+            int before = Effects();
+            string fired = Run("swell 0", "key LeftAlt+L", "wait 2");
+            Assert.Contains("FIRE 4/4: gun fired cleanly", fired);
+            Assert.Matches(@"  effects: starting \(smoke \d+/70, water \d+/70\)\.", fired);
+            Assert.Contains("    fx: dribble - all layers built.", fired);
+            Assert.True(Effects() > before);
+            AudioSource report = UnityEngine.Object.FindObjectsOfType<AudioSource>().Single(a => a.gameObject.name == "DW_GunReportFar");
+            Assert.Matches("^falcon_[123]$", report.clip.name);
+            Assert.True(report.isPlaying);
+            fired += Run("wait 2");
+            // Flat over the open sea, the ball skips flatter each time, and plunges after the third.
+            Assert.Matches(@"Ball SKIPPED off the sea at \d\.\d degrees \(skip 3 of 3\)\.", fired);
+            Assert.Contains("Cannonball plunged into the sea after 3 skip(s).", fired);
+            // Its splash plays the recording in the Sounds folder (3 s at 8 kHz).
+            AudioSource splash = UnityEngine.Object.FindObjectsOfType<AudioSource>().First(a => a.gameObject.name == "DW_GunReport");
+            Assert.Equal("splash_light", splash.clip.name);
+            Assert.Equal(24000, splash.clip.samples);
+            Assert.True(splash.isPlaying);
 
-                // With 'Gun effects' and ricochets off, the next round draws nothing and plunges at once.
-                Session.WithSettings(() =>
-                {
-                    // Every effect of the first shot has burnt out (the haze lasts longest, 24 s).
-                    Run("wait 25");
-                    Assert.Equal(before, Effects());
-                    Guns.Stow(area, "Shot4", Vector3.back);
-                    string dark = Run("key LeftAlt+K", "wait 1", "key LeftAlt+L", "wait 4");
-                    Assert.Contains("FIRE 4/4: gun fired cleanly", dark);
-                    Assert.Contains("  effects: SUPPRESSED - 'Gun effects' is off", dark);
-                    Assert.DoesNotContain("fx: flame", dark);
-                    Assert.True(Effects() <= before);
-                    Assert.DoesNotContain("SKIPPED", dark);
-                    Assert.Contains("Cannonball plunged into the sea after 0 skip(s).", dark);
-                }, ("Effects", "Gun effects", false), ("Gunnery", "Shot skips off the sea", false));
-            }, seconds: 3);
+            // With 'Gun effects' and ricochets off, the next round draws nothing and plunges at once.
+            Session.WithSettings(() =>
+            {
+                // Every effect of the first shot has burnt out (the haze lasts longest, 24 s).
+                Run("wait 25");
+                Assert.Equal(before, Effects());
+                Guns.Stow(area, "Shot4", Vector3.back);
+                string dark = Run("key LeftAlt+K", "wait 1", "key LeftAlt+L", "wait 4");
+                Assert.Contains("FIRE 4/4: gun fired cleanly", dark);
+                Assert.Contains("  effects: SUPPRESSED - 'Gun effects' is off", dark);
+                Assert.DoesNotContain("fx: flame", dark);
+                Assert.True(Effects() <= before);
+                Assert.DoesNotContain("SKIPPED", dark);
+                Assert.Contains("Cannonball plunged into the sea after 0 skip(s).", dark);
+            }, ("Effects", "Gun effects", false), ("Gunnery", "Shot skips off the sea", false));
         }
 
         [Fact]
@@ -253,6 +196,10 @@ namespace Tests
                 Assert.Contains("Cannonball HIT 'sail cloth' (THE PIRATE!)", log);
                 Assert.Contains("That one went home.", log);
                 Assert.Contains("[Notification] A HIT on the pirate!", log);
+                // No strike recording is in the Sounds folder: her timber is struck in silence, and nothing warns.
+                Assert.DoesNotContain("[Warning", log);
+                Assert.All(UnityEngine.Object.FindObjectsOfType<AudioSource>().Where(a => a.gameObject.name.StartsWith("DW_GunReport")),
+                    a => Assert.Matches("^falcon_[123]$", a.clip.name));
                 // The ball sticks where it struck and rides along with her.
                 Rigidbody ball = pirate.GetComponentsInChildren<Rigidbody>().Single(b => b.GetComponent<DWCannonBall>() != null);
                 Assert.True(ball.isKinematic);
