@@ -63,14 +63,16 @@ namespace Tests
         {
             ShopArea area = Guns.OpenBooth();
             Guns.Stow(area, "GunSmasher", Vector3.right);
-            Guns.Stow(area, "KegSmall", Vector3.left);
-            GameHost.Command("save");
+            Vector3 at = Guns.Stow(area, "KegSmall", Vector3.left).transform.position;
+            string saved = Guns.Run("save");
+            Assert.Contains("SaveList[pre-save]: 2 prefab(s) queued, 2 of them ours.", saved);
+            Assert.Contains("idx=31005 'KegSmall'  saveable.item=True  sold=True  parentObj=1", saved);
 
             string log = Guns.Run("load", "wait 2");
             Transform boat = GameHost.World.Boat.transform;
             ShipItem[] aboard = UnityEngine.Object.FindObjectsOfType<ShipItem>().Where(i => i.sold && i.currentActualBoat == boat).ToArray();
             Assert.Contains(aboard, i => i.gameObject.name.StartsWith("DW_PREFAB_GunSmasher"));
-            Assert.Contains(aboard, i => i.gameObject.name.StartsWith("DW_PREFAB_KegSmall"));
+            Assert.Contains(aboard, i => i.gameObject.name.StartsWith("DW_PREFAB_KegSmall") && Vector3.Distance(at, i.transform.position) < 0.01f);
             // The gun is a deck gun again, on her side.
             Assert.Contains("(Smasher (18-pdr carronade)) bears to starboard", log);
         }

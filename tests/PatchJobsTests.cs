@@ -126,7 +126,7 @@ namespace Tests
         private static Vector3 Aboard(float z) => GameHost.World.Boat.transform.position + new Vector3(0f, 1.5f, z);
 
         [Fact]
-        public void DWItemsAreInTheGamesPrefabDirectoryAndARoundAboardGoesThroughTheGamesSaveAndBack()
+        public void DWItemsAreInTheGamesPrefabDirectory()
         {
             Session.NewWorld();
             string[] kinds = { "Shot4", "Shot12", "Shot18", "Canister", "KegSmall", "KegLarge", "GunFalcon", "GunChaser", "GunGreat", "GunSmasher" };
@@ -138,20 +138,6 @@ namespace Tests
                 Assert.Equal(31001 + i, t.GetComponent<SaveablePrefab>().prefabIndex);
                 Assert.NotNull(t.GetComponent<ShipItem>());
             }
-
-            // A bought round of 12 lb shot lying on the sloop's deck.
-            Copy(31002, "round of 12 lb shot", Aboard(1f), true);
-            GameHost.Command("frames 2");
-            string saved = Session.Logged(() => GameHost.Command("save"));
-            Assert.Contains("SaveList[pre-save]: 1 prefab(s) queued, 1 of them ours.", saved);
-            Assert.Contains("idx=31002 'round of 12 lb shot'  saveable.item=True  sold=True  parentObj=1", saved);
-            Assert.Contains("PREFAB 31002 1 ", SaveFile());
-
-            // Loaded, the game makes her again from directory[31002], aboard where she lay.
-            Session.Logged(() => GameHost.Command("load"));
-            SaveablePrefab again = Assert.Single(Object.FindObjectsOfType<SaveablePrefab>(), p => p.prefabIndex == 31002);
-            Assert.True(again.GetComponent<ShipItem>().sold);
-            Assert.True(Vector3.Distance(Aboard(1f), again.transform.position) < 0.01f);
         }
 
         [Fact]

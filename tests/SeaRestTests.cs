@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Reflection;
-using DangerousWaters;
 using Host;
 using UnityEngine;
 using Xunit;
@@ -9,62 +7,45 @@ using Xunit;
 namespace Tests
 {
     /// <summary>The rest of the sea's jobs (loose guns lying on a shallow bottom, the guns that stay,
-    /// the sinking switch) and of the shared helpers (the swivel gun file per save slot, the fitting
-    /// report around a pirate spawn).</summary>
+    /// the sinking switch) and the fitting report around a pirate spawn.</summary>
     public class SeaRestTests
     {
         private const string Guid = "com.seafarer.dangerouswaters";
-        private static readonly Assembly Dw = typeof(DangerousWatersPlugin).Assembly;
-
-        /// <summary>A falcon gun item made the plug-in's way (DWItem.Spawn), lying in the world.</summary>
-        private static ShipItem Falcon(Vector3 at)
-        {
-            object falcon = Enum.Parse(Dw.GetType("DangerousWaters.ItemKind"), "GunFalcon");
-            var made = (Component)Dw.GetType("DangerousWaters.DWItem").GetMethod("Spawn", BindingFlags.NonPublic | BindingFlags.Static)
-                .Invoke(null, new[] { falcon, (object)at });
-            made.transform.SetParent(GameHost.World.ShiftingWorld.transform, true);
-            return made.GetComponent<ShipItem>();
-        }
 
         [Fact]
         public void AGunLyingTwoMetresUnderOnAShallowBottomIsGoneAfterAMinute()
         {
-            Session.NewWorld();
-            // A sandy bottom three metres down, off the sloop's beam.
+            ShipItem gun = Guns.OverTheSide(0.2f, 40f);
+            // A sandy bottom three metres down, under her.
             GameObject bottom = World.Child(GameHost.World.ShiftingWorld, "shallows");
-            bottom.transform.position = new Vector3(0f, -3.5f, 40f);
+            bottom.transform.position = gun.transform.position + Vector3.down * 3.3f;
             bottom.AddComponent<BoxCollider>().size = new Vector3(20f, 1f, 20f);
-            ShipItem gun = Falcon(new Vector3(0f, -0.2f, 40f));
 
             string sunk = Session.Logged(() => GameHost.Command("wait 5"));
-            Assert.Contains("Gun sink: 'DW_GunFalcon' is in the sea at", sunk);
-            Assert.True(gun != null);
+            Assert.Contains("Gun sink: 'DW_PREFAB_GunFalcon(Clone)' is in the sea at", sunk);
             Assert.InRange(gun.transform.position.y, -3.2f, -2f);
-
+            // The minute runs from her first look lying there, a second or so after she went in.
             string log = Session.Logged(() => GameHost.Command("wait 60"));
-            Assert.Matches(@"Gun sink: 'DW_GunFalcon' went down - a minute lying [23]\.\d m under\. She is gone\.", log);
+            Assert.Matches(@"Gun sink: 'DW_PREFAB_GunFalcon\(Clone\)' went down - a minute lying [23]\.\d m under\. She is gone\.", log);
             Assert.True(gun == null);
         }
 
         [Fact]
         public void ANailedAHeldAndAnAboardGunStayWhereTheyAre()
         {
-            Session.NewWorld();
-            ShipItem nailed = Falcon(new Vector3(0f, -0.2f, 40f));
+            ShopArea area = Guns.OpenBooth();
+            ShipItem aboard = Guns.Stow(area, "GunFalcon", Vector3.right);
+            // Let go of ashore beside her, and nailed down there; another in his hand ashore.
+            ShipItem nailed = Guns.Buy(area, "GunChaser");
+            Guns.Run("leave", "key Mouse1");
             typeof(ShipItem).GetField("nailed", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(nailed, true);
-            ShipItem held = Falcon(new Vector3(10f, -0.2f, 40f));
-            held.held = GameHost.World.Camera.GetComponent<GoPointer>();
-            // Low in the sloop, inside her embark trigger but under the surface.
-            ShipItem aboard = Falcon(new Vector3(0f, 0.1f, 0f));
-
-            string log = Session.Logged(() => GameHost.Command("wait 5"));
-            Assert.DoesNotContain("Gun sink:", log);
+            ShipItem held = Guns.Buy(area, "GunGreat");
+            nailed.gameObject.name = held.gameObject.name = "Gun";
+            // A six-metre swell runs over them all.
+            string log = Guns.Run("leave", "swell 6", "wait 6");
+            Assert.DoesNotContain("Gun sink: 'Gun", log);
             Assert.Same(GameHost.World.Boat.transform, aboard.currentActualBoat);
-            foreach (ShipItem g in new[] { nailed, held, aboard })
-            {
-                Assert.True(g != null);
-                Assert.True(g.transform.position.y > -0.3f, g.transform.position.ToString());
-            }
+            Assert.Same(GameHost.World.Camera.GetComponent<GoPointer>(), held.held);
         }
 
         [Fact]

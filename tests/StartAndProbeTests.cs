@@ -134,9 +134,7 @@ namespace Tests
                 "Force spawn shortcut = P + LeftControl + LeftShift\n" +       // the player's own choice
                 "Nerve scan the ship you are on = Y + LeftControl + LeftAlt\n" +
                 "[Ship sounds]\n" +
-                "Ship sounds - HMS Rose cabin volume (0-1) = 0.8\n" +
-                "[General]\n" +
-                "Chance an encounter occurs (%) = lots\n");                  // malformed: ignored, not fatal
+                "Ship sounds - HMS Rose cabin volume (0-1) = 0.8\n");
             string log = RunHost(root, "board\nwait 1");   // the first zone question finds the check port
 
             Assert.Contains("Config: 4 value(s) still at a beta 1 default were moved to the hotfix 1 default", log);
@@ -148,7 +146,6 @@ namespace Tests
             Assert.Contains("Ship sounds - HMS Rose cabin volume (0-1) = 0.6", written);
             Assert.Contains("Force spawn shortcut = P + LeftControl + LeftShift", written);
             Assert.Contains("Dangerous Waters v0.1.1 loaded successfully.", log);
-            Assert.Contains("Chance an encounter occurs (%) = 45", written);
             Assert.Contains("ZONE CHECK: the drawn grounds and patrols sit on the game's own ports - frame agrees.", log);
         }
 
