@@ -384,7 +384,8 @@ namespace Tests
             string log = With(() =>
             {
                 PirateShip pirate = SpawnPirate();
-                // He lies 30 m off her starboard side; she rolls her starboard side up, her low side away from him.
+                // On a calm sea he lies 30 m off her starboard side; she rolls her starboard side up, her low side away from him.
+                Do("swell 0");
                 Vector3 at = pirate.transform.position + pirate.transform.right * 30f;
                 GameHost.Command("go " + at.x.ToString(CultureInfo.InvariantCulture) + " " + at.z.ToString(CultureInfo.InvariantCulture));
                 Do("wait 4");
