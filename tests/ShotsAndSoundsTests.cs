@@ -138,7 +138,7 @@ namespace Tests
         // ---- his Falcon, bought at the booth and served: shot flight, effects and the gun's report ----
 
         private static int Effects() =>
-            UnityEngine.Object.FindObjectsOfType<ParticleSystem>().Count(p => p.GetComponent(DW.GetType("DangerousWaters.DWEffectLife")) != null);
+            UnityEngine.Object.FindObjectsOfType<ParticleSystem>().Length;
 
         [Fact]
         public void HisBallSkipsOffTheSeaDrawsItsEffectsAndSoundsItsRecordingsAndWithBothOffDoesNeither()
