@@ -126,14 +126,7 @@ namespace Host
             var walk = Child(walkCols, "cabin_hatch").AddComponent<BoxCollider>();
             walk.center = new Vector3(0f, -0.3f, 0f);
             walk.size = new Vector3(1.341f, 2.18f, 0.9f);
-            var embark = Child(boat, "embark");
-            embark.layer = 2;
-            embark.tag = "EmbarkCol";
-            var trigger = embark.AddComponent<BoxCollider>();
-            trigger.isTrigger = true;
-            trigger.center = new Vector3(0f, 1.5f, 0f);
-            trigger.size = new Vector3(3.2f, 3f, 9.2f);
-            embark.AddComponent<BoatEmbarkCollider>().walkCollider = walkCols.transform;
+            Embark(boat, new Vector3(0f, 1.5f, 0f), new Vector3(3.2f, 3f, 9.2f), walkCols.transform);
             // Four float points 1 m under her origin, together lifting g at 1 m deep: she rides at y 0.
             foreach (var at in new[] { new Vector3(-1.2f, -1f, -3.5f), new Vector3(1.2f, -1f, -3.5f), new Vector3(-1.2f, -1f, 3.5f), new Vector3(1.2f, -1f, 3.5f) })
             {
@@ -184,6 +177,19 @@ namespace Host
             reef.currentLength = 1f;
             sail.AddComponent<SailConnections>().reefController = reef;
             return sail;
+        }
+
+        /// <summary>The trigger that tells the game the player is aboard, and the walk colliders it hands him.</summary>
+        private static void Embark(GameObject parent, Vector3 center, Vector3 size, Transform walk)
+        {
+            var embark = Child(parent, "embark");
+            embark.layer = 2;
+            embark.tag = "EmbarkCol";
+            var trigger = embark.AddComponent<BoxCollider>();
+            trigger.isTrigger = true;
+            trigger.center = center;
+            trigger.size = size;
+            embark.AddComponent<BoatEmbarkCollider>().walkCollider = walk;
         }
 
         public static GameObject Child(GameObject parent, string name)

@@ -76,14 +76,7 @@ namespace Host
             hull.transform.localRotation = Quaternion.Euler(0f, -90f, 0f);
             hull.transform.localScale = new Vector3(32f, 5f, 9f);
             var walk = Child(boat, "walk cols");
-            var embark = Child(Child(boat, "GUN'"), "embark");
-            embark.layer = 2;
-            embark.tag = "EmbarkCol";
-            var trigger = embark.AddComponent<BoxCollider>();
-            trigger.isTrigger = true;
-            trigger.center = new Vector3(0f, 2.5f, 0f);
-            trigger.size = new Vector3(9.2f, 6f, 32.2f);
-            embark.AddComponent<BoatEmbarkCollider>().walkCollider = walk.transform;
+            Embark(Child(boat, "GUN'"), new Vector3(0f, 2.5f, 0f), new Vector3(9.2f, 6f, 32.2f), walk.transform);
             Child(boat, "rudder").AddComponent<Rudder>().transform.localPosition = new Vector3(0f, -1f, -16f);
             boat.SetActive(true);
         }
