@@ -196,6 +196,8 @@ namespace Tests
                 Assert.Contains("Cannonball HIT 'sail cloth' (THE PIRATE!)", log);
                 Assert.Contains("That one went home.", log);
                 Assert.Contains("[Notification] A HIT on the pirate!", log);
+                // His deck gun fired from his own boat provokes her.
+                Assert.Contains("Pirate battery: your guns - she owes you 1 reply.", log);
                 // No strike recording is in the Sounds folder: her timber is struck in silence, and nothing warns.
                 Assert.DoesNotContain("[Warning", log);
                 Assert.All(UnityEngine.Object.FindObjectsOfType<AudioSource>().Where(a => a.gameObject.name.StartsWith("DW_GunReport")),

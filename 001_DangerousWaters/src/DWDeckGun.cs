@@ -448,9 +448,18 @@ namespace DangerousWaters
 
         protected override Transform Muzzle { get { return _muzzle; } }
         /// <summary>
-        /// With no boat root found, the gun's own scene root stands in.
+        /// The boat the game has her aboard (her item rides it, not under it); else her own boat
+        /// root, and with none found, the gun's own scene root stands in.
         /// </summary>
-        protected override Transform OwnBoat { get { Transform r = DWGunSaves.BoatRootOf(transform); return r != null ? r : transform.root; } }
+        protected override Transform OwnBoat
+        {
+            get
+            {
+                ShipItem item = GetComponent<ShipItem>();
+                Transform r = DWGunSaves.BoatRootOf(item != null && item.currentActualBoat != null ? item.currentActualBoat : transform);
+                return r != null ? r : transform.root;
+            }
+        }
         protected override float BarrelLength { get { return _barrelLength; } }
         protected override Transform Pivot { get { return _elev; } }
         // Stowed or coming round, she can neither be laid, fired nor drilled.
