@@ -122,7 +122,7 @@ namespace Tests
                 Assert.Contains("GRAPPLE", chase);
                 Assert.Contains("RESULT: GRAPPLED after", chase);
                 Assert.Contains("You have been grappled!", chase);
-                Assert.Contains("Grapple: player boat has ", chase);
+                Assert.Contains("Grapple: player boat has 2 cleat(s);", chase);   // his own two, not hers
                 Assert.True(Vector3.Distance(pirate.transform.position, GameHost.World.Boat.transform.position) < 20f);
             }, ForceSpawn, Near, NoJitter);
         }

@@ -3979,7 +3979,7 @@ namespace DangerousWaters
         private GPButtonDockMooring FindNearestPlayerCleat()
         {
             if (target == null) return null;
-            Transform root = target.root != null ? target.root : target;
+            Transform root = DWGunSaves.BoatRootOf(target);
             GPButtonDockMooring[] cleats = root.GetComponentsInChildren<GPButtonDockMooring>(true);
             GPButtonDockMooring nearest = null;
             float best = float.MaxValue;
