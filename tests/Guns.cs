@@ -82,16 +82,15 @@ namespace Tests
             }
         }
 
-        /// <summary>A Falcon bought, carried aboard and let go of over his starboard side: she falls into the sea
-        /// there, <paramref name="under"/> metres under, <paramref name="off"/> metres out.</summary>
-        public static ShipItem OverTheSide(float under, float off)
+        /// <summary>A Falcon bought, carried out to sea aboard, and let go of beside his boat (after
+        /// <paramref name="meanwhile"/>, given where she is held): she falls into the sea.</summary>
+        public static ShipItem OverTheSide(Action<Vector3> meanwhile = null)
         {
             ShipItem gun = Buy(OpenBooth(), "GunFalcon");
-            Transform boat = GameHost.World.Boat.transform;
-            GameHost.Command("board");
-            GameHost.World.Camera.transform.rotation = Quaternion.LookRotation(boat.right);
-            Run("frames 1", "key Mouse1");
-            gun.transform.position = boat.position + boat.right * off + Vector3.down * under;
+            Vector3 b = GameHost.World.Boat.transform.position;
+            Run("board", FormattableString.Invariant($"go {b.x + 300f} {b.z}"), "leave");
+            meanwhile?.Invoke(gun.transform.position);
+            Run("key Mouse1");
             return gun;
         }
 

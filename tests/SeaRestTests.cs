@@ -15,13 +15,15 @@ namespace Tests
         [Fact]
         public void AGunLyingTwoMetresUnderOnAShallowBottomIsGoneAfterAMinute()
         {
-            ShipItem gun = Guns.OverTheSide(0.2f, 40f);
-            // A sandy bottom three metres down, under her.
-            GameObject bottom = World.Child(GameHost.World.ShiftingWorld, "shallows");
-            bottom.transform.position = gun.transform.position + Vector3.down * 3.3f;
-            bottom.AddComponent<BoxCollider>().size = new Vector3(20f, 1f, 20f);
-
-            string sunk = Session.Logged(() => GameHost.Command("wait 5"));
+            ShipItem gun = null;
+            // A sandy bottom three metres down, under where she falls.
+            string sunk = Session.Logged(() => gun = Guns.OverTheSide(held =>
+            {
+                GameObject bottom = World.Child(GameHost.World.ShiftingWorld, "shallows");
+                bottom.transform.position = new Vector3(held.x, -3.3f, held.z);
+                bottom.AddComponent<BoxCollider>().size = new Vector3(20f, 1f, 20f);
+            }));
+            sunk += Session.Logged(() => GameHost.Command("wait 5"));
             Assert.Contains("Gun sink: 'DW_PREFAB_GunFalcon(Clone)' is in the sea at", sunk);
             Assert.InRange(gun.transform.position.y, -3.2f, -2f);
             // The minute runs from her first look lying there, a second or so after she went in.
@@ -56,7 +58,7 @@ namespace Tests
             try
             {
                 sink.BoxedValue = false;
-                ShipItem gun = Guns.OverTheSide(0.2f, 40f);
+                ShipItem gun = Guns.OverTheSide();
                 float y = gun.transform.position.y;
                 string log = Session.Logged(() => GameHost.Command("wait 8"));
                 Assert.DoesNotContain("Gun sink:", log);

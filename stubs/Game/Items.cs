@@ -186,11 +186,18 @@ public class ShipItem : PickupableItem
         return itemRigidbodyC.inventorySlot;
     }
 
-    /// <summary>Let go of: re-homed under the world, and sent back to its shelf unless bought.</summary>
+    /// <summary>Let go of: re-homed under the world, dropped into the sea when off any boat with nothing
+    /// above the sea under it to land on, and sent back to its shelf unless bought.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnDrop()
     {
         if (transform.parent == null && world != null) transform.SetParent(world, true);
+        Vector3 p = transform.position;
+        float sea = OceanHeight.SeaLevel(p);
+        bool landsOn = currentActualBoat != null;
+        foreach (RaycastHit h in Physics.RaycastAll(p, Vector3.down, 100f, ~(1 << 2), QueryTriggerInteraction.Ignore))
+            landsOn |= h.point.y > sea && !h.collider.transform.IsChildOf(transform) && (itemRigidbodyC == null || !h.collider.transform.IsChildOf(itemRigidbodyC.transform));
+        if (!landsOn) transform.position = new Vector3(p.x, Mathf.Min(p.y, sea), p.z);
         BodyToItem();
         if (!sold) ReturnToShopPos();
     }
