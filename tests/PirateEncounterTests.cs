@@ -16,7 +16,7 @@ namespace Tests
         private const string BoneIsle = "go 13500 25180";
 
         /// <summary>A fresh world; <paramref name="act"/> runs in it with the given settings, which are then put back.</summary>
-        private static void With(Action act, params (string section, string key, object value)[] settings)
+        internal static void With(Action act, params (string section, string key, object value)[] settings)
         {
             Session.NewWorld();
             // Her spawn bearing is drawn at random: the same draw whatever ran before.

@@ -12,20 +12,7 @@ namespace Tests
     {
         private const string Guid = "com.seafarer.dangerouswaters";
 
-        /// <summary>A fresh world; <paramref name="act"/> runs in it with the given settings, which are then put back.</summary>
-        private static void With(Action act, params (string section, string key, object value)[] settings)
-        {
-            Session.NewWorld();
-            UnityEngine.Random.InitState(7);
-            try { Session.WithSettings(act, settings); }
-            finally
-            {
-                // The manager outlives worlds: a fresh one, no cooldown.
-                Session.NewWorld();
-                UnityEngine.Object.DestroyImmediate(GameObject.Find("DangerousWatersManager"));
-                Session.Logged(() => { GameHost.Command("board"); GameHost.Command("wait 3.5"); });
-            }
-        }
+        private static void With(Action act, params (string section, string key, object value)[] settings) => PirateEncounterTests.With(act, settings);
 
         /// <summary>By day, aboard at the Bone Isle grounds, Alt+P: the pirate.</summary>
         private static PirateShip Spawn()
