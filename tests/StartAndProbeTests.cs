@@ -291,27 +291,16 @@ namespace Tests
             string[] before = files.Select(f => File.Exists(f) ? File.ReadAllText(f) : null).ToArray();
             try
             {
-                // A boat of her own name, so the reference kept in memory matches no pirate of the other tests.
-                var boat = new GameObject("DW TEST SCAN BOAT");
-                boat.transform.SetParent(FloatingOriginManager.instance.transform, false);
-                boat.transform.localPosition = new Vector3(60f, 0f, 0f);
-                var plank = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                plank.name = "plank";
-                plank.transform.SetParent(boat.transform, false);
-                var embark = World.Child(boat, "embark");
-                var trigger = embark.AddComponent<BoxCollider>();
-                trigger.isTrigger = true;
-                trigger.size = new Vector3(4f, 4f, 8f);
-                embark.AddComponent<BoatEmbarkCollider>();
-                Do("time 12", "board DW TEST SCAN BOAT", "frames 2");
+                // The brig: no pirate is made from her, so the reference kept in memory matches none of the other tests'.
+                Do("time 12", "board BOAT CHRONIAN (brig)", "frames 2");
                 string log = With(() => Do("key LeftControl+LeftAlt+R"), DebugKeys);
                 Assert.Contains("===== REFERENCE SCAN =====", log);
-                Assert.Matches(@"Boat: 'DW TEST SCAN BOAT'  index -?\d+  \| visible part types: 1", log);
-                Assert.Contains("ref [0]: plank | ", log);
-                Assert.Contains("Sail plan stored for 'DW TEST SCAN BOAT'", log);
+                Assert.Matches(@"Boat: 'BOAT CHRONIAN \(brig\)'  index -?\d+  \| visible part types: 1", log);
+                Assert.Contains("ref [0]: hull | ", log);
+                Assert.Contains("Sail plan stored for 'BOAT CHRONIAN (brig)'", log);
                 Assert.Contains("[Notification] Reference captured (1 parts).", log);
-                Assert.Equal("plank", parts.BoxedValue);
-                Assert.Contains("DW TEST SCAN BOAT", File.ReadAllText(refs));
+                Assert.Equal("hull", parts.BoxedValue);
+                Assert.Contains("BOAT CHRONIAN (brig)", File.ReadAllText(refs));
                 Assert.True(File.Exists(sails));
             }
             finally
