@@ -98,9 +98,15 @@ namespace Host
         }
 
         /// <summary>The port's ground: a stone quay 1 m above the sea, 80 m square about the port (its berth
-        /// too: the stand-in has no collisions), and on it a market stall.</summary>
+        /// too: the stand-in has no collisions), and on it a market stall; round it the sandy shallows, 3 m
+        /// under the sea out to 200 m from the port, deep water beyond.</summary>
         private static void BuildQuay(GameObject scenery)
         {
+            var shallows = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            shallows.name = "shallows";
+            shallows.transform.SetParent(scenery.transform, false);
+            shallows.transform.localPosition = new Vector3(0f, -3.5f, 0f);
+            shallows.transform.localScale = new Vector3(400f, 1f, 400f);
             var quay = GameObject.CreatePrimitive(PrimitiveType.Cube);
             quay.name = "quay";
             quay.transform.SetParent(scenery.transform, false);

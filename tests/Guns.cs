@@ -82,15 +82,13 @@ namespace Tests
             }
         }
 
-        /// <summary>A Falcon bought, carried out to sea aboard, and let go of beside his boat (after
-        /// <paramref name="meanwhile"/>, given where she is held): she falls into the sea.</summary>
-        public static ShipItem OverTheSide(Action<Vector3> meanwhile = null)
+        /// <summary>A Falcon bought, carried aboard <paramref name="out"/> m east of the port, and let go of beside his
+        /// boat: she falls into the sea (the port's shallows reach 200 m out).</summary>
+        public static ShipItem OverTheSide(float @out)
         {
             ShipItem gun = Buy(OpenBooth(), "GunFalcon");
             Vector3 b = GameHost.World.Boat.transform.position;
-            Run("board", FormattableString.Invariant($"go {b.x + 300f} {b.z}"), "leave");
-            meanwhile?.Invoke(gun.transform.position);
-            Run("key Mouse1");
+            Run("board", FormattableString.Invariant($"go {b.x + @out} {b.z}"), "leave", "key Mouse1");
             return gun;
         }
 

@@ -15,15 +15,9 @@ namespace Tests
         [Fact]
         public void AGunLyingTwoMetresUnderOnAShallowBottomIsGoneAfterAMinute()
         {
-            ShipItem gun = null;
-            // A sandy bottom three metres down, under where she falls.
-            string sunk = Session.Logged(() => gun = Guns.OverTheSide(held =>
-            {
-                GameObject bottom = World.Child(GameHost.World.ShiftingWorld, "shallows");
-                bottom.transform.position = new Vector3(held.x, -3.3f, held.z);
-                bottom.AddComponent<BoxCollider>().size = new Vector3(20f, 1f, 20f);
-            }));
-            sunk += Session.Logged(() => GameHost.Command("wait 5"));
+            // Over the port's sandy shallows, 3 m down.
+            ShipItem gun = Guns.OverTheSide(100f);
+            string sunk = Session.Logged(() => GameHost.Command("wait 5"));
             Assert.Contains("Gun sink: 'DW_PREFAB_GunFalcon(Clone)' is in the sea at", sunk);
             Assert.InRange(gun.transform.position.y, -3.2f, -2f);
             // The minute runs from her first look lying there, a second or so after she went in.
@@ -58,7 +52,7 @@ namespace Tests
             try
             {
                 sink.BoxedValue = false;
-                ShipItem gun = Guns.OverTheSide();
+                ShipItem gun = Guns.OverTheSide(300f);
                 float y = gun.transform.position.y;
                 string log = Session.Logged(() => GameHost.Command("wait 8"));
                 Assert.DoesNotContain("Gun sink:", log);

@@ -55,7 +55,7 @@ namespace Tests
         [Fact]
         public void ALooseGunInTheSeaSinksAndIsGoneFifteenMetresUnder()
         {
-            GameObject gun = Guns.OverTheSide().gameObject;
+            GameObject gun = Guns.OverTheSide(300f).gameObject;
             string log = Session.Logged(() => GameHost.Command("wait 8"));
             Assert.Contains("Gun sink: 'DW_PREFAB_GunFalcon(Clone)' is in the sea at", log);
             Assert.Contains("Gun sink: 'DW_PREFAB_GunFalcon(Clone)' went down - gone 15 m under. She is gone.", log);
