@@ -103,7 +103,7 @@ namespace Host
             muzzle.transform.localRotation = Quaternion.Euler(-90f, 0f, 0f);
         }
 
-        private static GameObject Part(GameObject parent, string name, PrimitiveType shape, Vector3 at, Vector3 scale)
+        internal static GameObject Part(GameObject parent, string name, PrimitiveType shape, Vector3 at, Vector3 scale)
         {
             GameObject part = GameObject.CreatePrimitive(shape);
             part.name = name;

@@ -102,22 +102,10 @@ namespace Host
         /// under the sea out to 200 m from the port, deep water beyond.</summary>
         private static void BuildQuay(GameObject scenery)
         {
-            var shallows = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            shallows.name = "shallows";
-            shallows.transform.SetParent(scenery.transform, false);
-            shallows.transform.localPosition = new Vector3(0f, -3.5f, 0f);
-            shallows.transform.localScale = new Vector3(400f, 1f, 400f);
-            var quay = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            quay.name = "quay";
-            quay.transform.SetParent(scenery.transform, false);
-            quay.transform.localPosition = new Vector3(0f, 0.5f, 0f);
-            quay.transform.localScale = new Vector3(80f, 1f, 80f);
-            var stall = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            stall.name = "market stall";
-            stall.GetComponent<MeshFilter>().sharedMesh.name = "market_stall_roof";
-            stall.transform.SetParent(scenery.transform, false);
-            stall.transform.localPosition = new Vector3(25f, 2.25f, 15f);
-            stall.transform.localScale = new Vector3(3f, 2.5f, 3f);
+            Bundles.Part(scenery, "shallows", PrimitiveType.Cube, new Vector3(0f, -3.5f, 0f), new Vector3(400f, 1f, 400f));
+            Bundles.Part(scenery, "quay", PrimitiveType.Cube, new Vector3(0f, 0.5f, 0f), new Vector3(80f, 1f, 80f));
+            Bundles.Part(scenery, "market stall", PrimitiveType.Cube, new Vector3(25f, 2.25f, 15f), new Vector3(3f, 2.5f, 3f))
+                .GetComponent<MeshFilter>().sharedMesh.name = "market_stall_roof";
         }
 
         /// <summary>The shipyard fits the named option on the boat he is aboard (else his own).</summary>
