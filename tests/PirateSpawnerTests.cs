@@ -25,6 +25,7 @@ namespace Tests
                 {
                     GameHost.Command("time 12");
                     GameHost.Command("board");
+                    GameHost.Command("wait 4");          // at home first: the zone read of an earlier world is stale
                     GameHost.Command(BoneIsle);
                     GameHost.Command("wait 4");
                 });

@@ -13,7 +13,8 @@ namespace Tests
 {
     public static class Session
     {
-        public static readonly string Root = Path.Combine(Path.GetTempPath(), "dw-tests-" + Environment.ProcessId);
+        /// <summary>A fresh game folder each session, removed when the test process ends.</summary>
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "dw-tests-" + Guid.NewGuid().ToString("N"));
 
         /// <summary>What the plug-ins logged while the loader started them.</summary>
         public static string BootLog { get; private set; }
@@ -25,6 +26,7 @@ namespace Tests
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Boot()
         {
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch (Exception) { } };
             string dir = Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "plugins", "DangerousWaters", "Sounds")).FullName;
             foreach (string n in "hms_rose_sailing hms_rose_capstan hms_rose_cabin falcon_1 falcon_2 falcon_3 splash_light".Split(' '))
                 Wav(Path.Combine(dir, n + ".wav"), 3);

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Configuration;
 using DangerousWaters;
@@ -272,10 +273,13 @@ namespace Tests
         public void J2_3_SheTakesHisWindwardBowWhenHeIsCloseHauledAndHisBeamWhenNoQuarterIsWeatherly()
         {
             Session.NewWorld();
-            string log = With(() => { Do("wind 15 0"); SpawnPirate(); Do("wind 15 60", "key LeftAlt+P", "frames 5"); }, ForceSpawn);
+            string log = With(() => { Do("wind 15 0"); SpawnPirate(); Do("wind 15 60"); for (int i = 0; i < 12; i++) Do("key LeftAlt+P", "frames 5"); }, ForceSpawn);
             Assert.Contains("HE IS CLOSE-HAULED (0 deg off the wind), so she takes his windward BOW", log);
             Assert.Contains("- on his windward BOW by design - he is close-hauled", log);
             Assert.Contains("NEITHER quarter is to windward (best +0.07), so she takes the windward BEAM instead.", log);
+            // The beam rule puts her 75-120 deg off the bow, within 90 of it as often as not: every beam spawn is by design.
+            Assert.Equal(12, Regex.Matches(log, "on his windward BEAM by design").Count);
+            Assert.DoesNotContain("AHEAD - WRONG", log);
         }
 
         // ---------------------------------------------------------------- G16 probes and reports

@@ -713,14 +713,14 @@ namespace DangerousWaters
             // bow come out near 0 and are shown as 12.
             float clock = Mathf.Repeat(offBow / 30f + 12f, 12f);
             if (clock < 0.5f) clock = 12f;
-            // Any spawn within 90 degrees of the bow is flagged in the log; only the close-hauled
-            // case puts her there on purpose.
+            // Any spawn within 90 degrees of the bow is flagged in the log; the close-hauled case
+            // and the windward beam (75-120 off the bow) put her there on purpose.
             bool ahead = Mathf.Abs(offBow) < 90f;
             DWLog.Info("Spawn bearing: " + spawnBearing.ToString("0") + " deg off course; from the BOW it is " +
                 offBow.ToString("0") + " deg (~" + Mathf.RoundToInt(clock) + " o'clock) - " +
                 (headSea ? "on his windward BOW by design - he is close-hauled" :
-                ahead ? "*** AHEAD - WRONG ***" :
                 beamGauge ? "on his windward BEAM by design - neither quarter was weatherly" :
+                ahead ? "*** AHEAD - WRONG ***" :
                 "astern, correct") + ", " + dist.ToString("0") + "m out.");
             return pos;
         }
