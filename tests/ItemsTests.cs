@@ -120,7 +120,8 @@ namespace Tests
         }
 
         // His slot 16 holds a keg of 24 charges aboard in the plug-in's own item file. He opens the
-        // slot, saves, opens it again (another slot between), loads and saves.
+        // slot (her line stays while no game save holds her), saves (it leaves), opens it again
+        // (another slot between), loads and saves.
         [Fact]
         public void AKegFromTheItemFileKeepsHerChargesThroughTheGamesSaveAndComesBackOnce()
         {
@@ -132,7 +133,10 @@ namespace Tests
                 SaveSlots.currentSlot = 16;
                 GameHost.Command("board");
                 GameHost.Command("wait 3");
+                string file = Path.Combine(dir, "slot16_dw_items.txt");
+                Assert.Contains("|KegSmall|", File.ReadAllText(file));
                 GameHost.Command("save");
+                Assert.DoesNotContain("|KegSmall|", File.ReadAllText(file));
                 SaveSlots.currentSlot = 17;
                 GameHost.Command("frames 1");
                 SaveSlots.currentSlot = 16;

@@ -21,12 +21,14 @@ namespace DangerousWaters
         /// <summary>Her berth on the booth, "Kind#seq".</summary>
         public string slotId;
         public DWMerchant stall;
-        /// <summary>Saved by the game's own SaveablePrefab save, so our item file leaves her out.</summary>
+        /// <summary>Saved by the game's own SaveablePrefab save, so our item file leaves her out (FileKeeps aside).</summary>
         internal bool _native;
 
         // Made by Spawn rather than by the game (the shop spawner or the save loader).
         private bool _spawned;
         private bool _registered;
+        // Registered, and a game save has been taken since: the game's save holds her now.
+        private bool _gameSaved;
         private bool _wasHeld;
         private bool _adoptTried;
         private float _nextLook;
@@ -352,6 +354,21 @@ namespace DangerousWaters
             return it;
         }
 
+        /// <summary>One we made loose that no game save holds yet: our item file keeps her line.</summary>
+        internal bool FileKeeps { get { return _spawned && !_gameSaved && !Stock; } }
+
+        /// <summary>
+        /// The game is saving: the loose items registered with it are in its save from now on, so
+        /// their lines leave our item file at once (a quit after the save must not make them twice).
+        /// </summary>
+        internal static void GameSaving()
+        {
+            bool taken = false;
+            foreach (DWItem it in _live)
+                if (it != null && it._registered && !it._gameSaved) { it._gameSaved = true; taken = true; }
+            if (taken) DWItemSaves.SaveAll();
+        }
+
         /// <summary>Our item on the object or a parent of it; null when it is not ours.</summary>
         internal static DWItem Recognise(GameObject go)
         {
@@ -476,9 +493,8 @@ namespace DangerousWaters
                 if (_native && !_registered && !Stock)
                 {
                     _registered = true;
+                    // Her line stays in our item file until a game save takes her (GameSaving).
                     DWNativeItem.RegisterForSave(gameObject);
-                    // Her line leaves our item file, or the next load makes her twice.
-                    DWItemSaves.SaveSoon();
                     if (!DWNativeItem.IsSold(gameObject)) DWNativeItem.SetSold(gameObject, true);
                 }
                 if (salePrice > 0 && stall != null)

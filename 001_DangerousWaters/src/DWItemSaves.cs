@@ -60,7 +60,7 @@ namespace DangerousWaters
                     if (it == null || it.salePrice > 0) continue;
                     if (it.GetComponent<DWDeckGun>() != null) continue;
                     if (it.GetComponent<DWCannon>() != null) continue;
-                    if (it._native) continue;
+                    if (it._native && !it.FileKeeps) continue;
                     Transform parent = null;
                     // The nearest ancestor with a Rigidbody is the anchor, and BoatOf is only the
                     // fallback.

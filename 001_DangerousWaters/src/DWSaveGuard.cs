@@ -85,6 +85,7 @@ namespace DangerousWaters
             catch (Exception ex) { DWLog.Warn("SaveGuard: " + ex.Message); }
             // Runs even if sanitising threw, and its own failures are swallowed.
             try { DWPrefabs.ReportSaveList("pre-save"); } catch { }
+            try { DWItem.GameSaving(); } catch { }
         }
 
         public static void PreLoad()
