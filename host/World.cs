@@ -126,7 +126,8 @@ namespace Host
             var walk = Child(walkCols, "cabin_hatch").AddComponent<BoxCollider>();
             walk.center = new Vector3(0f, -0.3f, 0f);
             walk.size = new Vector3(1.341f, 2.18f, 0.9f);
-            Embark(boat, new Vector3(0f, 1.5f, 0f), new Vector3(3.2f, 3f, 9.2f), walkCols.transform);
+            // Her embark trigger reaches down to her hull's bottom: in her cabin he is aboard.
+            Embark(boat, new Vector3(0f, 1.2f, 0f), new Vector3(3.2f, 3.6f, 9.2f), walkCols.transform);
             // Four float points 1 m under her origin, together lifting g at 1 m deep: she rides at y 0.
             foreach (var at in new[] { new Vector3(-1.2f, -1f, -3.5f), new Vector3(1.2f, -1f, -3.5f), new Vector3(-1.2f, -1f, 3.5f), new Vector3(1.2f, -1f, 3.5f) })
             {
@@ -165,10 +166,11 @@ namespace Host
             BuildWindCenter(s);
             var cloth = GameObject.CreatePrimitive(PrimitiveType.Cube);
             cloth.name = "sail cloth";
+            Object.DestroyImmediate(cloth.GetComponent<Collider>());
             cloth.transform.SetParent(sail.transform, false);
             cloth.transform.localPosition = new Vector3(0f, 4.5f, -2f);
             cloth.transform.localScale = new Vector3(0.05f, 7f, 4f);
-            // The sheet a ball passes through (a canvas hit): the cloth's, a little thicker, so it is met first.
+            // The sheet a ball passes through (a canvas hit), where the cloth is: the cloth has no collider of its own.
             var shadow = Child(sail, "wind shadow").AddComponent<BoxCollider>();
             shadow.center = cloth.transform.localPosition;
             shadow.size = cloth.transform.localScale + Vector3.right * 0.15f;

@@ -94,11 +94,11 @@ namespace Host
             Frames(1);
         }
 
-        /// <summary>"below" / "deck": the player goes down the cabin hatch into her cabin, or back up on deck.</summary>
+        /// <summary>"below" / "deck": the player goes down the cabin hatch into her cabin, or back up on deck, riding her.</summary>
         private static void Below(bool below)
         {
-            World.Player.transform.SetParent(World.Boat.transform, false);
-            World.Player.transform.localPosition = below ? World.CabinHatch.transform.localPosition + Vector3.down * 1.5f : Vector3.up;
+            Transform boat = World.Boat.transform;
+            World.Ride(boat, boat.TransformPoint(below ? World.CabinHatch.transform.localPosition + Vector3.down * 1.5f : Vector3.up), boat.rotation);
             GameState.indoors = below;
             Frames(1);
         }

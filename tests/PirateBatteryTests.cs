@@ -135,7 +135,7 @@ namespace Tests
                 string log = Session.Logged(() => GameHost.Command("wait 15"));
                 GameHost.Command("way 0");
                 Assert.Contains(Fired(log), l => l.Contains("laid on your rigging"));
-                Assert.Matches(@"Cannonball HIT '(mast spar|sail cloth)' \(YOUR SHIP - HER BALL\)", log);
+                Assert.Contains("Cannonball THROUGH the canvas of 'SAIL gaff (prefab)(Clone)' - she flies on.", log);
                 Assert.Contains("Rigging: YOUR gaff comes down - a halyard shot through. Haul it back up at the winch.", log);
                 Assert.Contains("[Notification] Your gaff is shot away! | Haul it back up at the winch.", log);
             }, ("Pirate", ShootFirst, true), ("Pirate", "Chance she fires into your rigging while you run (%)", 100), ("Damage", "Rigging hit drops a sail (%)", 100f),

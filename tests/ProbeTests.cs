@@ -44,15 +44,17 @@ namespace Tests
         public void CtrlAltANamesTheSoundSourcesOfYourShip()
         {
             Session.NewWorld();
+            // Under way the game drives her wash up; the ship's voice takes new sources in hand on its ten-second rescan.
+            GameHost.Command("way 6");
             GameHost.Command("board");
-            // The ship's voice takes new sources in hand on its ten-second rescan.
             GameHost.Command("wait 10");
 
             string log = WithDebugKeys(() => Key("LeftControl+LeftAlt+A"));
             Assert.Contains("============== SHIP SOUND PROBE ==============", log);
             Assert.Contains("'BOAT NORVOTEC (sloop)': 7 sound source(s).", log);
             Assert.Contains("'_shifting world/BOAT NORVOTEC (sloop)/hull splash'  [AudioSource HullSplash8]  ship voice ceiling: hull wash", log);
-            Assert.Contains("clip 'hull wash' 1.0 s", log);
+            // The volumes are the ones the voice leaves, under its ceiling.
+            Assert.Contains("ship voice ceiling: hull wash\n      clip 'hull wash' 1.0 s  volume 0.15", log);
             Assert.Contains("BoxCollider]  ship voice ceiling: wheel", log);
             Assert.Contains("Creak players off this ship:\n", log);
             Assert.Contains("============ END SHIP SOUND PROBE ============", log);
@@ -85,7 +87,7 @@ namespace Tests
 
             string log = WithDebugKeys(() => Key("LeftControl+LeftAlt+B"));
             Assert.Contains("=============== COLLIDER PROBE ===============", log);
-            Assert.Contains("7 collider(s) within 2 m of your head at (0.00, 2.70, 0.00), nearest first", log);
+            Assert.Contains("6 collider(s) within 2 m of your head at (0.00, 2.70, 0.00), nearest first", log);
             int embark = log.IndexOf("0.00 m  'embark'  BoxCollider  TRIGGER  layer 2 Ignore Raycast", StringComparison.Ordinal);
             int deck = log.IndexOf("1.75 m  'deck'  BoxCollider  layer 0 Default", StringComparison.Ordinal);
             Assert.True(embark >= 0 && deck > embark, log);

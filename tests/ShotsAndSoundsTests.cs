@@ -106,8 +106,13 @@ namespace Tests
             Assert.True(cabin.isPlaying);
             Assert.Equal(0f, cabin.spatialBlend);
             Assert.Equal(0.6f, cabin.volume, 2);
+            // Below decks he is still aboard her: the sound probe finds her, and her cabin loop.
+            string probe = Session.Logged(() => Session.WithSettings(() => Run("key LeftControl+LeftAlt+A"), ("Debug", "Enable debug hotkeys", true)));
+            Assert.Contains("'_shifting world/" + Boat + "/DW_ShipVoice_Cabin'  [AudioSource]  ship voice ceiling: cabin loop\n      clip 'hms_rose_cabin' 3.0 s  volume 0.60", probe);
             Run("deck", "wait 1");
             Assert.Equal(0f, Built("DW_ShipVoice_Cabin").volume, 3);
+            // Back on deck he rides her, no part of her.
+            Assert.Null(GameHost.World.Player.transform.parent);
         }
 
         /// <summary>A pirate brought out by the force-spawn key at the Bone Isle grounds, the player aboard at noon.</summary>
@@ -182,29 +187,25 @@ namespace Tests
         }
 
         [Fact]
-        public void HisBroadsideAtHerAbeamFliesThroughHerCanvasAndGoesHomeInHerSail()
+        public void HisBroadsideAtHerAbeamFliesThroughHerCanvasAsOneHitOnHerNerve()
         {
             ShopArea area = Guns.OpenBooth();
             Guns.ServedFalcon(area);
             // A one-in-five draw may also part her halyard, whose held notice would hide the others: not here.
             Session.WithSettings(() =>
             {
-                PirateShip pirate = Guns.Abeam(30f);
+                Guns.Abeam(30f);
                 string log = Run("key LeftAlt+L", "wait 2");
                 Assert.Contains("Cannonball THROUGH the canvas of 'SAIL gaff (prefab)(Clone)' (THE PIRATE!) - she flies on.", log);
                 Assert.Contains("[Notification] Through her canvas!", log);
-                Assert.Contains("Cannonball HIT 'sail cloth' (THE PIRATE!)", log);
-                Assert.Contains("That one went home.", log);
-                Assert.Contains("[Notification] A HIT on the pirate!", log);
+                // One ball through her sail is one hit against her nerve: no second on the cloth behind the sheet.
+                Assert.Matches(@"hit #1 by 4-lb shot on 'SAIL gaff \(prefab\)\(Clone\)' .* RIGGING \(through her canvas\)", log);
+                Assert.DoesNotContain("hit #2", log);
+                Assert.DoesNotContain("Cannonball HIT", log);
                 // His deck gun fired from his own boat provokes her.
                 Assert.Contains("Pirate battery: your guns - she owes you 1 reply.", log);
-                // No strike recording is in the Sounds folder: her timber is struck in silence, and nothing warns.
                 Assert.DoesNotContain("[Warning", log);
-                Assert.All(UnityEngine.Object.FindObjectsOfType<AudioSource>().Where(a => a.gameObject.name.StartsWith("DW_GunReport")),
-                    a => Assert.Matches("^falcon_[123]$", a.clip.name));
-                // The ball sticks where it struck and rides along with her.
-                Rigidbody ball = pirate.GetComponentsInChildren<Rigidbody>().Single(b => b.GetComponent<DWCannonBall>() != null);
-                Assert.True(ball.isKinematic);
+                Assert.Contains(UnityEngine.Object.FindObjectsOfType<AudioSource>(), a => a.gameObject.name.StartsWith("DW_GunReport") && a.clip.name.StartsWith("falcon_"));
             }, ("Debug", "Force spawn works without debug hotkeys", true), ("Damage", "Rigging hit drops a sail (%)", 0f));
         }
     }

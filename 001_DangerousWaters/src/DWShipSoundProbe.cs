@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using UnityEngine;
 
 namespace DangerousWaters
@@ -11,6 +12,21 @@ namespace DangerousWaters
     internal static class DWShipSoundProbe
     {
         internal static void Run()
+        {
+            // The key is read in Update and the voice holds its ceilings in LateUpdate: the volumes
+            // are read at the frame's end, as the voice leaves them.
+            DWShipVoice sv = UnityEngine.Object.FindObjectOfType<DWShipVoice>();
+            if (sv != null) sv.StartCoroutine(AtFrameEnd());
+            else Write();
+        }
+
+        private static IEnumerator AtFrameEnd()
+        {
+            yield return new WaitForEndOfFrame();
+            Write();
+        }
+
+        private static void Write()
         {
             DWLog.Info("============== SHIP SOUND PROBE ==============");
             try
