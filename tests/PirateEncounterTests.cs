@@ -128,6 +128,28 @@ namespace Tests
         }
 
         [Fact]
+        public void HisGunAndStoresStowedAtThePortSailWithHimToTheGroundsWhereTheyAreServedFiredAndPlundered()
+        {
+            With(() =>
+            {
+                ShopArea area = Guns.OpenBooth();
+                Guns.Stow(area, "GunFalcon", Vector3.right);
+                Guns.Stow(area, "KegSmall", Vector3.left);
+                Guns.Stow(area, "Shot4", Vector3.back);
+                Vector3 shift = FloatingOriginManager.instance.ShiftingPosToRealPos(Vector3.zero);
+                string log = Guns.Run("board", FormattableString.Invariant($"go {13500f - shift.x} {25180f - shift.z}"), "wait 1", "key LeftAlt+K", "wait 1", "key LeftAlt+L", "wait 2");
+                Assert.Contains("Serve the guns: 1 of 1 served from the stores.", log);
+                Assert.Contains("FIRE 4/4: gun fired cleanly", log);
+
+                int gold = PlayerGold.currency[3];
+                Guns.Run("time 12", "key LeftAlt+P", "frames 2");
+                string plunder = RunUntil(() => PlayerGold.currency[3] < gold, 150f);
+                Assert.Contains("Plunder: taking falcon (4-pdr)", plunder);
+                Assert.Contains("Plunder: taking small powder keg", plunder);
+            }, ForceSpawn, Near, NoJitter, ("Pirate", "Last-stand window (s)", 2f), ("Pirate", "Plunder window (s)", 5f));
+        }
+
+        [Fact]
         public void SheTakesPlunderFromHisPurseThenFleesOutOfRange()
         {
             With(() =>

@@ -21,7 +21,7 @@ namespace Tests
         // next test's first entry into the grounds is announced as on a fresh start. The separate games' folders go too.
         public void Dispose()
         {
-            Session.Logged(() => Do("board", GoReal(0f, 0f), "wait 4"));
+            if (FloatingOriginManager.instance != null) Session.Logged(() => Do("board", GoReal(0f, 0f), "wait 4"));   // none after a separate game alone
             foreach (string root in _games) Directory.Delete(root, true);
         }
 
@@ -207,6 +207,23 @@ namespace Tests
             Assert.Contains("CENSUS 4/5  HER HULL - local centre (0.00, 0.20, 0.00), size (3.0, 1.6, 9.0)m.  grid 4 points", log);
             Assert.Matches(@"SINK WATCH \[02s\]: her origin sits [-+]0\.\d\d m", log);
             Assert.Contains("Trim leveller: pitch", log);
+        }
+
+        [Fact]
+        public void AsInstalledWithItsBundlesASwivelBoughtAtTheBoothReloadsFromHisStoresAndHerShotProvokesThePirate()
+        {
+            // A separate game with the bundles, whose swivel the booth sells: founded and frozen, it trades at the next start.
+            string root = NewGameFolder();
+            File.WriteAllText(Path.Combine(root, "BepInEx", "config", Guid + ".cfg"), "[Debug]\nEnable debug hotkeys = true\n[Gunnery]\nSwivel gun reload (seconds) = 5\n");
+            RunHost(root, "go 5760 38890\nleave\nkey LeftControl+LeftAlt+M\nwait 1\nkey LeftControl+LeftAlt+F\nwait 1");
+            static string Stow(string ware, string spot) => $"stand DW_SHOP_AREA\nstand DW_PREFAB_{ware}(Clone)\nclick\nlook DW_SHOP_AREA\nclick\nframes 2\nboard\nstand {spot}\nkey Mouse1\nwait 2\n";
+            string log = RunHost(root, "go 5760 38890\nleave\nwait 11\nkey LeftControl+LeftAlt+F\ngo 0 -40\n" + Stow("SwivelGun", "cleat stern")
+                + Stow("KegSmall", "cabin_hatch") + Stow("Canister", "cabin_hatch") + "time 12\nkey LeftAlt+P\nframes 2\nplace BOAT DW_PIRATE_SLOOP 20 -40 0\n"
+                + "stand swivel_yoke\nkey E\nlook BOAT DW_PIRATE_SLOOP\nclick\nwait 6\nclick\nwait 2");
+            Assert.Contains("boat=BOAT NORVOTEC (sloop) parent=DW_SHOP_SwivelGun#0", log);
+            Assert.Contains("auto-load done - one charge of powder and one canister spent from the stores.", log);
+            Assert.Contains("FIRE 4/4: gun fired cleanly", log);
+            Assert.Contains("Pirate battery: your guns - she owes you 1 reply.", log);
         }
 
         // ---------------------------------------------------------------- G2 zones and report

@@ -58,6 +58,9 @@ public class ShipItem : PickupableItem
     private Collider currentBoatCollider;
     private Transform world;
     private bool nailed;
+    private bool riding;
+    private Vector3 rideAt, placedAt;
+    private Quaternion rideTurn, placedTurn;
 
     private static readonly List<Collider> _embarkCols = new List<Collider>();
     private static float _embarkColsAt = -1f;
@@ -104,8 +107,26 @@ public class ShipItem : PickupableItem
 
     private void FixedUpdate()
     {
-        if (!InCrate) CheckEmbark();
+        // Aboard, she follows her body (or the boat) first: a boat moved since is checked where she now is.
+        RideBoat();
         ExtraFixedUpdate();
+        if (!InCrate) CheckEmbark();
+    }
+
+    /// <summary>An item with a Rigidbody of its own has no separate body to follow: bought and aboard,
+    /// loose on deck, it rides the boat from where it was last put on her (a ware keeps to its shop).</summary>
+    private void RideBoat()
+    {
+        Transform boat = currentActualBoat;
+        if (boat == null || !sold || itemRigidbodyC != null || held != null || InCrate) { riding = false; return; }
+        if (!riding || transform.position != placedAt || transform.rotation != placedTurn)
+        {
+            rideAt = boat.InverseTransformPoint(transform.position);
+            rideTurn = Quaternion.Inverse(boat.rotation) * transform.rotation;
+        }
+        transform.position = placedAt = boat.TransformPoint(rideAt);
+        transform.rotation = placedTurn = boat.rotation * rideTurn;
+        riding = true;
     }
 
     private void BodyToItem()
