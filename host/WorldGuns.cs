@@ -104,6 +104,8 @@ namespace Host
             if (side.sqrMagnitude < 0.01f) side = Vector3.back;
             Vector3 feet = at + side.normalized * 1.5f;
             feet.y = boat != null ? boat.TransformPoint(Vector3.up).y : at.y - 1f;
+            if (boat == null && Physics.Raycast(feet + Vector3.up * 1.5f, Vector3.down, out RaycastHit ground, 10f, ~0, QueryTriggerInteraction.Ignore))
+                feet.y = Mathf.Max(feet.y, ground.point.y);
             World.Ride(boat, feet, Quaternion.LookRotation(-side));
             World.Camera.transform.LookAt(at);
             Frames(1);

@@ -190,6 +190,28 @@ namespace Tests
             });
         }
 
+        [Fact]
+        public void EveryWareOfARestoredBoothIsForSaleTheGunsSummonedOntoTheKitToo()
+        {
+            AtFortAestrin(() =>
+            {
+                Found();
+                // A carronade and a great gun summoned onto the counter's shared spot, then frozen.
+                GameHost.Command("key LeftControl+LeftAlt+1");
+                GameHost.Command("key LeftControl+LeftAlt+2");
+                Freeze();
+                Session.NewWorld();
+                Ashore();
+                GameHost.Command("wait 11");
+                ShopArea shop = Piece("DW_SHOP_AREA").GetComponent<ShopArea>();
+                ShipItem[] wares = Booth().GetComponentsInChildren<ShipItem>();
+                Assert.Equal(22, wares.Length);
+                Assert.All(wares, w => Assert.Contains(w, shop.itemsForSale));
+                Assert.NotNull(Booth().transform.Find("DW_SHOP_GunGreat#1"));
+                Assert.True(Guns.Buy(shop, "Shot4").sold);
+            });
+        }
+
         /// <summary>A named empty at an offset from the player's feet, to look at.</summary>
         private static void Mark(string name, Vector3 offset)
         {
@@ -311,6 +333,17 @@ namespace Tests
                 Bounds b = ware.GetComponentsInChildren<Renderer>().Select(r => r.bounds).Aggregate((x, y) => { x.Encapsulate(y); return x; });
                 Assert.Equal(GameObject.Find("quay").GetComponent<Collider>().bounds.max.y, b.min.y, 2);
             });
+        }
+
+        [Fact]
+        public void AWareBoughtAndLetGoOfBesideTheStallLiesOnTheQuay()
+        {
+            ShipItem gun = Guns.Ware(Guns.OpenBooth(), "GunChaser");
+            // At her side he picks her up, pays, and lets her go where she stood.
+            string log = Guns.Run("stand DW_SHOP_AREA", "stand " + gun.gameObject.name, "click", "click", "key Mouse1", "wait 2");
+            Assert.True(gun.sold);
+            Assert.DoesNotContain("Gun sink", log);
+            Assert.Equal(GameObject.Find("quay").GetComponent<Collider>().bounds.max.y, gun.transform.position.y, 2);
         }
 
         [Fact]

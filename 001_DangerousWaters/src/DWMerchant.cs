@@ -290,6 +290,8 @@ namespace DangerousWaters
             try
             {
                 int n = 0;
+                // A kit not yet frozen has no berths: its own wares of the kind take the first numbers when it is.
+                foreach (DWItem w in GetComponentsInChildren<DWItem>(true)) if (w.kind == kind && IsStallStock(w.transform)) n++;
                 while (_wareSpots.ContainsKey(kind + "#" + n)) n++;
                 string slotId = kind + "#" + n;
                 Vector3 pos, front, along;

@@ -187,7 +187,8 @@ public class ShipItem : PickupableItem
     }
 
     /// <summary>Let go of: re-homed under the world, dropped into the sea when off any boat with nothing
-    /// above the sea under it to land on, and sent back to its shelf unless bought.</summary>
+    /// above the sea under it to land on (ashore, let go of part-way into the ground, it rests on top of it),
+    /// and sent back to its shelf unless bought.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnDrop()
     {
@@ -195,9 +196,14 @@ public class ShipItem : PickupableItem
         Vector3 p = transform.position;
         float sea = OceanHeight.SeaLevel(p);
         bool landsOn = currentActualBoat != null;
-        foreach (RaycastHit h in Physics.RaycastAll(p, Vector3.down, 100f, ~(1 << 2), QueryTriggerInteraction.Ignore))
-            landsOn |= h.point.y > sea && !h.collider.transform.IsChildOf(transform) && (itemRigidbodyC == null || !h.collider.transform.IsChildOf(itemRigidbodyC.transform));
+        Collider own = GetComponent<Collider>();
+        Vector3 top = own != null && own.bounds.max.y > p.y ? new Vector3(p.x, own.bounds.max.y, p.z) : p;
+        float rest = p.y;
+        foreach (RaycastHit h in Physics.RaycastAll(top, Vector3.down, 100f, ~(1 << 2), QueryTriggerInteraction.Ignore))
+            if (h.point.y > sea && !h.collider.transform.IsChildOf(transform) && (itemRigidbodyC == null || !h.collider.transform.IsChildOf(itemRigidbodyC.transform)))
+            { landsOn = true; rest = Mathf.Max(rest, h.point.y); }
         if (!landsOn) transform.position = new Vector3(p.x, Mathf.Min(p.y, sea), p.z);
+        else if (currentActualBoat == null) transform.position = new Vector3(p.x, rest, p.z);
         BodyToItem();
         if (!sold) ReturnToShopPos();
     }
