@@ -114,27 +114,21 @@ namespace Host
             hull.name = "hull";
             hull.layer = 12;
             hull.transform.SetParent(boat.transform, false);
-            hull.transform.localPosition = new Vector3(0f, 0.2f, 0f);
-            hull.transform.localScale = new Vector3(3f, 1.6f, 9f);
+            hull.transform.localPosition = new Vector3(0f, 0.2f, 2f);
+            hull.transform.localScale = new Vector3(5.8f, 1.6f, 13f);
             Object.DestroyImmediate(hull.GetComponent<Collider>());
             hull.AddComponent<MeshCollider>().sharedMesh = hull.GetComponent<MeshFilter>().sharedMesh;
             hull.AddComponent<Crest.RegisterClipSurfaceInput>();
-            var walkCols = Child(boat, "walk cols");
+            var walkCols = Model(Child(boat, "walk cols"));
             var deck = Child(walkCols, "deck").AddComponent<BoxCollider>();
-            deck.center = new Vector3(0f, 0.9f, 0f);
-            deck.size = new Vector3(2.8f, 0.1f, 8.6f);
+            deck.center = new Vector3(2f, 0.9f, 0f);
+            deck.size = new Vector3(12.6f, 0.1f, 5.6f);
             var walk = Child(walkCols, "cabin_hatch").AddComponent<BoxCollider>();
+            walk.transform.localRotation = Quaternion.Euler(0f, 90f, 0f);   // laid back square to her own frame
             walk.center = new Vector3(0f, -0.3f, 0f);
             walk.size = new Vector3(1.341f, 2.18f, 0.9f);
-            Embark(boat, new Vector3(0f, 1.5f, 0f), new Vector3(3.2f, 3f, 9.2f), walkCols.transform);
-            // Four float points 1 m under her origin, together lifting g at 1 m deep: she rides at y 0.
-            foreach (var at in new[] { new Vector3(-1.2f, -1f, -3.5f), new Vector3(1.2f, -1f, -3.5f), new Vector3(-1.2f, -1f, 3.5f), new Vector3(1.2f, -1f, 3.5f) })
-            {
-                var point = Child(boat, "float point").AddComponent<Buoyancy>();
-                point.transform.localPosition = at;
-                point.magnitude = 9.81f / 4f;
-                point.dampCoeff = 1.5f;
-            }
+            Embark(Model(Child(boat, "GUN'")), new Vector3(2f, 1.5f, 0f), new Vector3(13.2f, 3f, 6f), walkCols.transform);
+            FloatPoints(boat, 1.2f, 3.5f);
             Child(boat, "rudder").AddComponent<Rudder>().transform.localPosition = new Vector3(0f, -0.5f, -4.5f);
             var mastNode = Child(boat, "mast");
             mastNode.transform.localPosition = new Vector3(0f, 1f, 0.5f);
@@ -153,6 +147,19 @@ namespace Host
             hatch.AddComponent<GPButtonTrapdoor>();
             BuildSounds(boat);
             BuildFittings(boat, body, sailPrefab);
+        }
+
+        /// <summary>Four float points 1 m under her origin, this far abeam and fore and aft, together lifting g at
+        /// 1 m deep: she rides at y 0.</summary>
+        private static void FloatPoints(GameObject boat, float abeam, float along)
+        {
+            foreach (var at in new[] { new Vector3(-abeam, -1f, -along), new Vector3(abeam, -1f, -along), new Vector3(-abeam, -1f, along), new Vector3(abeam, -1f, along) })
+            {
+                var point = Child(boat, "float point").AddComponent<Buoyancy>();
+                point.transform.localPosition = at;
+                point.magnitude = 9.81f / 4f;
+                point.dampCoeff = 1.5f;
+            }
         }
 
         /// <summary>The gaff sail prefab: its canvas, and the reefing rope that lets it out.</summary>
@@ -190,6 +197,15 @@ namespace Host
             trigger.center = center;
             trigger.size = size;
             embark.AddComponent<BoatEmbarkCollider>().walkCollider = walk;
+            walk.gameObject.layer = 2;   // the game keeps her walk space apart from her: his pointer never meets it
+        }
+
+        /// <summary>Lays a part in her hull model's frame, as the plug-in's baked poses have it: its +X her bow
+        /// (her +Z), +Y up.</summary>
+        private static GameObject Model(GameObject part)
+        {
+            part.transform.localRotation = Quaternion.Euler(0f, -90f, 0f);
+            return part;
         }
 
         public static GameObject Child(GameObject parent, string name)

@@ -57,14 +57,19 @@ namespace Host
             boat.AddComponent<BoatMooringRopes>().ropes = ropes.ToArray();
         }
 
-        /// <summary>A Chronian brig moored 60 m off the sloop, held still: her hull measured by its mesh collider
-        /// (the mesh's +X her bow), keel, rudder, shipyard parts, and her embark trigger under her gun section.</summary>
+        /// <summary>A Chronian brig 60 m off the sloop, afloat at y 0 on her float points: her hull measured by its
+        /// mesh collider (the mesh's +X her bow), keel, rudder, shipyard parts, and her embark trigger under her gun
+        /// section, laid in her hull model's frame.</summary>
         private static void BuildChronian(World w)
         {
             var boat = Child(w.ShiftingWorld, "BOAT CHRONIAN (brig)");
             boat.SetActive(false);
             boat.transform.position = new Vector3(60f, 0f, 0f);
-            boat.AddComponent<Rigidbody>().isKinematic = true;
+            var body = boat.AddComponent<Rigidbody>();
+            body.mass = 20000f;
+            body.drag = 0.2f;
+            body.angularDrag = 1f;
+            FloatPoints(boat, 3.5f, 12f);
             boat.AddComponent<BoatKeel>();
             boat.AddComponent<BoatCustomParts>();
             var hull = GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -75,8 +80,8 @@ namespace Host
             hull.transform.SetParent(boat.transform, false);
             hull.transform.localRotation = Quaternion.Euler(0f, -90f, 0f);
             hull.transform.localScale = new Vector3(32f, 5f, 9f);
-            var walk = Child(boat, "walk cols");
-            Embark(Child(boat, "GUN'"), new Vector3(0f, 2.5f, 0f), new Vector3(9.2f, 6f, 32.2f), walk.transform);
+            var walk = Model(Child(boat, "walk cols"));
+            Embark(Model(Child(boat, "GUN'")), new Vector3(0f, 2.5f, 0f), new Vector3(32.2f, 6f, 9.2f), walk.transform);
             Child(boat, "rudder").AddComponent<Rudder>().transform.localPosition = new Vector3(0f, -1f, -16f);
             boat.SetActive(true);
         }

@@ -47,6 +47,45 @@ namespace Tests
         }
 
         [Fact]
+        public void TheBrigRidesTheSeaAndAboardHerTheLevellerLogsHerPitchAndReadsAChangedTrim()
+        {
+            string log = "";
+            Session.WithSettings(() =>
+            {
+                log = Fitted() + Session.Logged(() => { GameHost.Command("board BOAT CHRONIAN (brig)"); GameHost.Command("wait 3"); });
+                Session.WithSettings(() => log += Session.Logged(() => GameHost.Command("wait 1")), ("Old Chronian ships", "Aelasyl trim aft (m)", 0f));
+            }, ("Debug", "Diagnostic instruments", true));
+            // Afloat, her keel's weight moved aft lifts her bow a little; a new setting is read at once.
+            Assert.Matches(@"Trim leveller \[fixed\] 'BOAT CHRONIAN \(brig\)': pitch 0\.\d\d deg \(positive = bow up\)", log);
+            Assert.Contains("Trim leveller [fixed] 'BOAT CHRONIAN (brig)': setting changed - keel shift now 0.00 m toward her stern", log);
+        }
+
+        [Fact]
+        public void TheLidsHangOnBothBoatsSidesAlongTheirHullsAndTheForeHatchLiesOnTheSloopsForedeck()
+        {
+            // On a flat calm, so the brig lies level.
+            Session.NewWorld();
+            GameHost.Command("swell 0");
+            GameHost.Command("wait 4");
+            foreach (GameObject boat in new[] { GameHost.World.Boat, GameObject.Find("BOAT CHRONIAN (brig)") })
+            {
+                Bounds hull = boat.transform.Find("hull").GetComponent<Collider>().bounds;
+                foreach (Transform lid in Lids(boat.transform, "S").Concat(Lids(boat.transform, "P")))
+                {
+                    Vector3 at = lid.position - hull.center;
+                    Assert.InRange(Mathf.Abs(at.x) - hull.extents.x, -0.7f, 0.2f);     // at her side
+                    Assert.InRange(at.z, -hull.extents.z, hull.extents.z);           // between stern and stem
+                    Assert.InRange(lid.position.y - hull.max.y, 0f, 2f);            // hinged above her deck edge
+                }
+            }
+            Bounds sloop = GameHost.World.Boat.transform.Find("hull").GetComponent<Collider>().bounds;
+            Bounds hatch = GameHost.World.Boat.transform.Find("GUN'/DW_FOREHATCH/DW_FOREHATCH_LID").GetComponent<Collider>().bounds;
+            Assert.InRange(hatch.center.x - sloop.center.x, -0.1f, 0.1f);
+            Assert.InRange(hatch.center.z, sloop.center.z, sloop.max.z);
+            Assert.InRange(hatch.min.y - sloop.max.y, -0.3f, 0.3f);
+        }
+
+        [Fact]
         public void TheSloopGetsFourLidsASideAndAClickSwingsHerWholeBatteryOpenAndShut()
         {
             // Without the "dwpirates" bundle the lids are hung as planks, without an error.
@@ -93,13 +132,13 @@ namespace Tests
             Assert.Contains("height 0.120m", fitted);
             Assert.Contains("Trapdoor census on 'BOAT NORVOTEC (sloop)': 1 trapdoor(s).", fitted);
             Assert.Contains("Fore hatch baked onto 'BOAT NORVOTEC (sloop)'", fitted);
-            Transform lid = boat.transform.Find("DW_FOREHATCH/DW_FOREHATCH_LID");
+            Transform lid = boat.transform.Find("GUN'/DW_FOREHATCH/DW_FOREHATCH_LID");
             Assert.NotNull(lid);
             Assert.NotNull(lid.Find("DW_FOREHATCH_CAP"));
             Vector3 closed = lid.localPosition;
 
             // Walk forward to the bow and click the lid.
-            GameHost.World.Player.transform.localPosition = new Vector3(3.5f, 1f, 0f);
+            GameHost.World.Player.transform.localPosition = new Vector3(0f, 1f, 3.5f);
             Session.Logged(() =>
             {
                 GameHost.Command("look DW_FOREHATCH_LID");

@@ -158,6 +158,7 @@ namespace Tests
                 // His swivel, laid on her, loads from the stores and fires.
                 string her = "look " + p.name;
                 Guns.Place(p, 20f);
+                p.GetComponent<Rigidbody>().isKinematic = true;   // held on his heading: her larboard side bears
                 string log = Guns.Run("stand DW_GunBarrel", "key E", her, "click", "wait 6", her, "click", "wait 15");
                 Assert.Contains("FIRE 4/4: gun fired cleanly", log);
                 Assert.Contains("Pirate battery: your guns - she owes you 1 reply.", log);

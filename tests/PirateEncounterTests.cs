@@ -123,7 +123,7 @@ namespace Tests
                 Assert.Contains("RESULT: GRAPPLED after", chase);
                 Assert.Contains("You have been grappled!", chase);
                 Assert.Contains("Grapple: player boat has 2 cleat(s);", chase);   // his own two, not hers
-                Assert.True(Vector3.Distance(pirate.transform.position, GameHost.World.Boat.transform.position) < 20f);
+                Assert.True(Vector3.Distance(pirate.transform.position, GameHost.World.Boat.transform.position) < 25f);
             }, ForceSpawn, Near, NoJitter);
         }
 

@@ -109,7 +109,7 @@ namespace Tests
             Assert.Contains("===== SHIP CENSUS =====", log);
             Assert.Contains("Master prefabs in memory: 1", log);
             Assert.Contains("'BOAT NORVOTEC (prefab)'  masts 1", log);
-            Assert.Contains("      1 |    9.0 |     1 |    4000 | YOURS  | BOAT NORVOTEC (sloop)", log);
+            Assert.Contains("      1 |   13.0 |     1 |    4000 | YOURS  | BOAT NORVOTEC (sloop)", log);
             Assert.Contains("[Notification] Ship census written to the log.", log.Replace(" | ", " "));
         }
 

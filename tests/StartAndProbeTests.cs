@@ -346,7 +346,7 @@ namespace Tests
             Assert.Contains("=============== GUN PORT PROBE ===============", log);
             Assert.Contains("Vessel: BOAT NORVOTEC (sloop)   (you are ABOARD", log);
             Assert.Contains("hull surface: hull  layer 12   MeshCollider concave  mesh Cube", log);
-            Assert.Contains("hull box: length 9.00 m,  height 1.60 m,  beam 3.00 m", log);
+            Assert.Contains("hull box: length 13.00 m,  height 1.60 m,  beam 5.80 m", log);
             Assert.Contains("--- STARBOARD: 0 candidate openings", log);   // a plain box has no ports cut
             Assert.Contains("============= END GUN PORT PROBE =============", log);
         }
