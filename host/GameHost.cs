@@ -105,6 +105,7 @@ namespace Host
                     if (target == null) { Console.Out.WriteLine("[Host] Nothing named " + line.Trim().Substring(5)); break; }
                     World.Camera.transform.LookAt(target.transform.position);
                     Frames(1);
+                    Shows();
                     break;
                 case "click": Input.Press(KeyCode.Mouse0, true); Frames(1); break;
                 // (guns' commands)
@@ -126,6 +127,13 @@ namespace Host
                 default: Console.Out.WriteLine("[Host] Unknown command: " + line); break;
             }
             return true;
+        }
+
+        /// <summary>What the pointer shows on screen, printed.</summary>
+        private static void Shows()
+        {
+            string text = World.Camera.GetComponent<GoPointer>().Shown;
+            Console.Out.WriteLine(text == "" ? "[Host] The pointer shows nothing" : "[Host] The pointer shows: " + text.Replace("\n", " | "));
         }
 
         private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);

@@ -179,9 +179,11 @@ namespace Host
             return sail;
         }
 
-        /// <summary>The trigger that tells the game the player is aboard, and the walk colliders it hands him.</summary>
+        /// <summary>The trigger that tells the game the player is aboard, and the walk colliders it hands him (on the
+        /// walk layer, 13, which the pointer does not see).</summary>
         private static void Embark(GameObject parent, Vector3 center, Vector3 size, Transform walk)
         {
+            foreach (Transform t in walk.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = 13;
             var embark = Child(parent, "embark");
             embark.layer = 2;
             embark.tag = "EmbarkCol";

@@ -107,6 +107,7 @@ namespace Host
             World.Ride(boat, feet, Quaternion.LookRotation(-side));
             World.Camera.transform.LookAt(at);
             Frames(1);
+            Shows();
         }
 
         /// <summary>`place NAME X Z HEADING`: the ship named at X Z (as `go` takes them), her bow to HEADING degrees, at rest.</summary>

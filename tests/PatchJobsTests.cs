@@ -81,6 +81,25 @@ namespace Tests
         }
 
         [Fact]
+        public void TheForeHatchOpensAndShutsOnAClickThroughTheWalkPlateFlushWithIt()
+        {
+            // Seen from by the bow cleat, the lid's walk plate and the deck's walk box lie on the ray too: the
+            // pointer looks past the walk layer.
+            Fitted();
+            Transform hatch = GameHost.World.Boat.transform.Find("DW_FOREHATCH/DW_FOREHATCH_LID");
+            Vector3 closed = hatch.localPosition;
+            GameHost.Command("stand cleat bow");
+            GameHost.Command("look DW_FOREHATCH_LID");
+            GameHost.Command("click");
+            GameHost.Command("wait 2");
+            Assert.Equal(1.90f, (hatch.localPosition - closed).x, 2);
+            GameHost.Command("stand DW_FOREHATCH_LID");
+            GameHost.Command("click");
+            GameHost.Command("wait 2");
+            Assert.Equal(closed, hatch.localPosition);
+        }
+
+        [Fact]
         public void TheSloopGetsAForeHatchThatSlidesOpenTowardTheBowOnAClick()
         {
             // The cap height the player set: the hatch is fitted as the world comes up.

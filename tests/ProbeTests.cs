@@ -87,7 +87,7 @@ namespace Tests
             Assert.Contains("=============== COLLIDER PROBE ===============", log);
             Assert.Contains("7 collider(s) within 2 m of your head at (0.00, 2.70, 0.00), nearest first", log);
             int embark = log.IndexOf("0.00 m  'embark'  BoxCollider  TRIGGER  layer 2 Ignore Raycast", StringComparison.Ordinal);
-            int deck = log.IndexOf("1.75 m  'deck'  BoxCollider  layer 0 Default", StringComparison.Ordinal);
+            int deck = log.IndexOf("1.75 m  'deck'  BoxCollider  layer 13 ", StringComparison.Ordinal);
             Assert.True(embark >= 0 && deck > embark, log);
             Assert.Contains("_shifting world/BOAT NORVOTEC (sloop)/walk cols/deck", log);
             // The hull clone Dangerous Waters laid over her hull is marked as ours.

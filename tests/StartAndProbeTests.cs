@@ -209,6 +209,21 @@ namespace Tests
             Assert.Contains("Trim leveller: pitch", log);
         }
 
+        [Fact]
+        public void AsInstalledWithItsBundlesEveryGunPortLidOfTheSloopAndTheBrigOpensAndShutsOnAClick()
+        {
+            // Each bundled lid has its walk twin flush with it; the pointer looks past the walk layer the twins lie on.
+            Session.NewWorld();
+            Do("wait 4");
+            string[] lids = GameObject.Find("_shifting world").GetComponentsInChildren<Transform>(true).Select(t => t.name).Where(n => n.StartsWith("DW_PORTLID_S_") || n.StartsWith("DW_PORTLID_P_")).ToArray();
+            Assert.Equal(30, lids.Length);
+            string log = RunHost(NewGameFolder(), "board BOAT CHRONIAN (brig)\nfit Gun Port Lids\nboard\nfit Gun Port Lids\nwait 4\n"
+                + string.Concat(lids.Select(l => "stand " + l + "\nclick\nwait 2\nclick\nwait 2\n")));
+            Assert.Contains("model 'dw_port_lid_sloop' loaded from the bundle", log);
+            Assert.Equal(30, log.Split("battery opening").Length - 1);
+            Assert.Equal(30, log.Split("battery closing").Length - 1);
+        }
+
         // ---------------------------------------------------------------- G2 zones and report
 
         [Fact]

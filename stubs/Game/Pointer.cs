@@ -16,12 +16,17 @@ public class GoPointerButton : MonoBehaviour
 /// <summary>The player's pointer, on the camera: it looks along the main camera, shows what it
 /// points at, and on a left click activates the button, picks up the item, serves the held item
 /// to the item pointed at, or buys the held shop item; a right click lets go of the held item.
-/// A held item is carried in front of the camera.</summary>
+/// A held item is carried in front of the camera. Its ray leaves out Ignore Raycast (2) and the walk
+/// layer (13) the boats' walk colliders lie on.</summary>
 public class GoPointer : MonoBehaviour
 {
     public PickupableItem heldItem;
     internal GoPointerButton pointedAt;
     private float reach = 4f;
+    private const int Mask = ~((1 << 2) | (1 << 13));
+
+    /// <summary>What the pointer shows on screen: the look text of what it points at.</summary>
+    public string Shown => pointedAt != null ? pointedAt.lookText : "";
 
     private void Update()
     {
@@ -36,7 +41,7 @@ public class GoPointer : MonoBehaviour
     {
         Camera cam = Camera.main;
         if (cam == null) return null;
-        RaycastHit[] hits = Physics.RaycastAll(cam.transform.position, cam.transform.forward, reach);
+        RaycastHit[] hits = Physics.RaycastAll(cam.transform.position, cam.transform.forward, reach, Mask);
         System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
         foreach (RaycastHit hit in hits)
         {
