@@ -116,6 +116,7 @@ namespace Host
                 // (world's commands)
                 case "fit": World.Fit(line.Trim().Substring(4)); break;
                 case "open": World.OpenCrate(); break;
+                case "take": World.Take(); break;
                 case "read": World.Read(); break;
 
                 // (sea's commands)

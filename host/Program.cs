@@ -15,6 +15,6 @@ for (int i = 0; i < args.Length; i++)
 }
 GameHost.Boot(root, plugins, bundles);
 GameHost.NewWorld();
-Console.Out.WriteLine("[Host] World ready. Commands: frames N, wait S, key A+B, hold/release KEY, time HOUR, wind KNOTS [DEGREES], swell METRES, storm METRES [DEGREES]|off, loading S, below, deck, go X Z, board [NAME], leave, stand NAME, place NAME X Z HEADING, way KNOTS, save, load, gold, look NAME, click, fit OPTION, open, read, quit");
+Console.Out.WriteLine("[Host] World ready. Commands: frames N, wait S, key A+B, hold/release KEY, time HOUR, wind KNOTS [DEGREES], swell METRES, storm METRES [DEGREES]|off, loading S, below, deck, go X Z, board [NAME], leave, stand NAME, place NAME X Z HEADING, way KNOTS, save, load, gold, look NAME, click, fit OPTION, open, take, read, quit");
 string line;
 while ((line = Console.In.ReadLine()) != null && GameHost.Command(line)) { }

@@ -124,7 +124,14 @@ namespace Host
         public void OpenCrate()
         {
             CrateInventoryUI window = CrateInventoryUI.instance;
-            if (window.showingUI) { window.CloseCrate(); Console.Out.WriteLine("[Host] Crate shut"); GameHost.Frames(1); return; }
+            if (window.showingUI)
+            {
+                CrateInventory shut = window.currentCrate;
+                window.CloseCrate();
+                GameHost.Frames(1);
+                Console.Out.WriteLine("[Host] Crate shut; in it: " + Poses(shut.containedItems, shut.transform.up));
+                return;
+            }
             ShipItemCrate crate = null;
             foreach (RaycastHit hit in Physics.RaycastAll(Camera.transform.position, Camera.transform.forward, 4f).OrderBy(h => h.distance))
             {
@@ -136,7 +143,32 @@ namespace Host
             if (inside == null) { Console.Out.WriteLine("[Host] No crate in reach"); return; }
             window.OpenCrate(inside);
             GameHost.Frames(1);
-            Console.Out.WriteLine("[Host] Opened '" + crate.name + "': " + inside.containedItems.Count + " inside");
+            int cells = (int)(window.grid.x * window.grid.y);
+            Console.Out.WriteLine("[Host] Opened '" + crate.name + "': " + inside.containedItems.Count + " inside, a " + window.grid.x + " x " + window.grid.y
+                + " grid; in the window: " + Poses(inside.containedItems.Take(cells), Vector3.up)
+                + (inside.containedItems.Count > cells ? "; left in the crate: " + Poses(inside.containedItems.Skip(cells), crate.transform.up) : ""));
+        }
+
+        /// <summary>The items counted by name and pose: upright, or flat (tipped over 45 degrees off <paramref name="up"/>).</summary>
+        private static string Poses(IEnumerable<ShipItem> items, Vector3 up)
+        {
+            string all = string.Join(", ", items.GroupBy(i => "'" + i.name + "' " + (Vector3.Angle(i.transform.up, up) < 45f ? "upright" : "flat"))
+                .Select(g => g.Count() + " " + g.Key));
+            return all == "" ? "nothing" : all;
+        }
+
+        /// <summary>"take": the open crate window hands him its first item.</summary>
+        public void Take()
+        {
+            CrateInventory crate = CrateInventoryUI.instance.showingUI ? CrateInventoryUI.instance.currentCrate : null;
+            GoPointer hand = Camera.GetComponent<GoPointer>();
+            if (crate == null || crate.containedItems.Count == 0 || hand.heldItem != null) { Console.Out.WriteLine("[Host] Nothing to take"); return; }
+            ShipItem item = crate.containedItems[0];
+            crate.WithdrawItem(item);
+            hand.heldItem = item;
+            item.held = hand;
+            GameHost.Frames(1);
+            Console.Out.WriteLine("[Host] Took '" + item.name + "': " + crate.containedItems.Count + " left");
         }
 
         /// <summary>The text drawn in the world nearest his line of sight (within 60 degrees and 20 m).</summary>

@@ -182,21 +182,18 @@ namespace Tests
             ShipItemCrate crate = Assert.Single(Object.FindObjectsOfType<ShipItemCrate>(), c => c.GetComponent<SaveablePrefab>().prefabIndex == 31015);
             Assert.Equal(price, crate.value);
 
-            // Opened in the crate window: 30 cells, the rounds as the player left them; shut, the
+            // Opened in the crate window: a 6 x 5 grid, the rounds as the window turns them; shut, the
             // canister rounds lie on their sides.
             GameHost.Command("stand DW_PREFAB_CrateCanister(Clone)");   // made again by the load
-            Assert.Contains("[Host] Opened 'crate of canister': 30 inside", Session.Logged(() => GameHost.Command("open")));
-            Assert.Equal(new Vector2(6, 5), CrateInventoryUI.instance.GetCrateDimensions());
-            CrateInventory inside = crate.GetComponent<CrateInventory>();
-            Assert.All(inside.containedItems, r => Assert.True(Quaternion.Angle(crate.transform.rotation, r.transform.rotation) < 0.1f));
-            GameHost.Command("open");
-            Quaternion flat = crate.transform.rotation * Quaternion.Euler(90f, 0f, 0f);
-            Assert.All(inside.containedItems, r => Assert.True(Quaternion.Angle(flat, r.transform.rotation) < 0.1f));
+            string rounds = "30 '" + Directory.directory[31004].GetComponent<ShipItem>().name + "' ";
+            Assert.Contains("[Host] Opened 'crate of canister': 30 inside, a 6 x 5 grid; in the window: " + rounds + "upright", Session.Logged(() => GameHost.Command("open")));
+            Assert.Contains("[Host] Crate shut; in it: " + rounds + "flat", Session.Logged(() => GameHost.Command("open")));
 
-            // Emptied, she still reads as a crate of canister where the game would say "crate".
-            foreach (ShipItem round in inside.containedItems.ToArray()) inside.WithdrawItem(round);
-            GameHost.Command("stand DW_PREFAB_CrateCanister(Clone)");
-            Assert.StartsWith("crate of canister", crate.lookText);
+            // Emptied from the window, she still reads as a crate of canister where the game would say "crate".
+            GameHost.Command("open");
+            for (int i = 0; i < 30; i++) Guns.Run("take", "look mast spar", "key Mouse1");   // let go of, up by the mast
+            GameHost.Command("open");
+            Assert.Contains("[Host] The pointer shows: crate of canister" + System.Environment.NewLine, Session.Logged(() => GameHost.Command("stand DW_PREFAB_CrateCanister(Clone)")));
         }
 
         [Fact]

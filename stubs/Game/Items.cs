@@ -347,11 +347,16 @@ public class CrateInventory : MonoBehaviour
     {
         containedItems.RemoveAll(i => i == null);
         ShipItem crate = GetComponent<ShipItem>();
+        CrateInventoryUI window = CrateInventoryUI.instance;
+        bool open = window != null && window.showingUI && window.currentCrate == this;
         for (int i = 0; i < containedItems.Count; i++)
         {
             ShipItem it = containedItems[i];
-            it.transform.position = transform.TransformPoint(new Vector3((i % 6 - 2.5f) * 0.08f, 0.1f, (i / 6 % 5 - 2f) * 0.08f));
-            it.transform.rotation = transform.rotation;
+            if (!open || !window.Lay(it, i))
+            {
+                it.transform.position = transform.TransformPoint(new Vector3((i % 6 - 2.5f) * 0.08f, 0.1f, (i / 6 % 5 - 2f) * 0.08f));
+                it.transform.rotation = transform.rotation;
+            }
             if (crate != null) { it.currentActualBoat = crate.currentActualBoat; it.sold = crate.sold; }
         }
     }
@@ -367,14 +372,15 @@ public class CrateValueSetter : MonoBehaviour
     }
 }
 
-/// <summary>The crate window: one crate open at a time, its grid sized by the crate's mesh.</summary>
+/// <summary>The crate window: one crate open at a time, its grid sized by the crate's mesh; the crate's items
+/// are laid in the grid's cells in front of the camera, one a cell, turned as each shows in an inventory.</summary>
 public class CrateInventoryUI : MonoBehaviour
 {
     public static CrateInventoryUI instance;
     public bool showingUI;
     public CrateInventory currentCrate;
     public Mesh[] containerMeshes = new Mesh[0];
-    internal Vector2 grid;
+    public Vector2 grid;
 
     private void Awake() => instance = this;
 
@@ -386,6 +392,19 @@ public class CrateInventoryUI : MonoBehaviour
         ShipItemCrate sic = crate.GetComponent<ShipItemCrate>();
         if (sic != null) sic.Fill();
         grid = GetCrateDimensions();
+    }
+
+    /// <summary>Lays the open crate's item <paramref name="i"/> in its cell, row by row; false when the grid has no cell for it.</summary>
+    internal bool Lay(ShipItem item, int i)
+    {
+        int cols = (int)grid.x, rows = (int)grid.y;
+        Camera cam = Camera.main;
+        if (i >= cols * rows || cam == null) return false;
+        Transform c = cam.transform;
+        item.transform.position = c.position + c.forward * 0.6f + c.right * ((i % cols - (cols - 1) * 0.5f) * 0.08f)
+            + c.up * (((rows - 1) * 0.5f - i / cols) * 0.08f);
+        item.transform.rotation = Quaternion.Euler(item.inventoryRotationX, c.eulerAngles.y + item.inventoryRotation, 0f);
+        return true;
     }
 
     public void CloseCrate()
