@@ -188,9 +188,11 @@ namespace Host
             return sail;
         }
 
-        /// <summary>The trigger that tells the game the player is aboard, and the walk colliders it hands him.</summary>
+        /// <summary>The trigger that tells the game the player is aboard, and the walk colliders it hands him (on the
+        /// walk layer, 13, which the pointer does not see).</summary>
         private static void Embark(GameObject parent, Vector3 center, Vector3 size, Transform walk)
         {
+            foreach (Transform t in walk.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = 13;
             var embark = Child(parent, "embark");
             embark.layer = 2;
             embark.tag = "EmbarkCol";
@@ -199,7 +201,6 @@ namespace Host
             trigger.center = center;
             trigger.size = size;
             embark.AddComponent<BoatEmbarkCollider>().walkCollider = walk;
-            walk.gameObject.layer = 2;   // the game keeps her walk space apart from her: his pointer never meets it
         }
 
         /// <summary>Lays a part in her hull model's frame, as the plug-in's baked poses have it: its +X her bow
