@@ -120,26 +120,7 @@ namespace Tests
         }
 
         [Fact]
-        public void TheForeHatchOpensAndShutsOnAClickThroughTheWalkPlateFlushWithIt()
-        {
-            // Seen from by the bow cleat, the lid's walk plate and the deck's walk box lie on the ray too: the
-            // pointer looks past the walk layer.
-            Fitted();
-            Transform hatch = GameHost.World.Boat.transform.Find("DW_FOREHATCH/DW_FOREHATCH_LID");
-            Vector3 closed = hatch.localPosition;
-            GameHost.Command("stand cleat bow");
-            GameHost.Command("look DW_FOREHATCH_LID");
-            GameHost.Command("click");
-            GameHost.Command("wait 2");
-            Assert.Equal(1.90f, (hatch.localPosition - closed).x, 2);
-            GameHost.Command("stand DW_FOREHATCH_LID");
-            GameHost.Command("click");
-            GameHost.Command("wait 2");
-            Assert.Equal(closed, hatch.localPosition);
-        }
-
-        [Fact]
-        public void TheSloopGetsAForeHatchThatSlidesOpenTowardTheBowOnAClick()
+        public void TheSloopGetsAForeHatchThatSlidesOpenTowardTheBowOnAClickAndShutsOnTheNext()
         {
             // The cap height the player set: the hatch is fitted as the world comes up.
             string fitted = "";
@@ -165,6 +146,9 @@ namespace Tests
                 GameHost.Command("wait 2");
             });
             Assert.Equal(1.90f, (lid.localPosition - closed).x, 2);
+            // Beside it, through the walk plate flush with it (the pointer looks past the walk layer), it shuts.
+            Session.Logged(() => { GameHost.Command("stand DW_FOREHATCH_LID"); GameHost.Command("click"); GameHost.Command("wait 2"); });
+            Assert.Equal(closed, lid.localPosition);
         }
             private static PrefabsDirectory Directory => PrefabsDirectory.instance;
 

@@ -158,8 +158,9 @@ namespace Tests
                 // His swivel, laid on her, loads from the stores and fires.
                 string her = "look " + p.name;
                 Guns.Place(p, 20f);
-                p.GetComponent<Rigidbody>().isKinematic = true;   // held on his heading: her larboard side bears
-                string log = Guns.Run("stand DW_GunBarrel", "key E", her, "click", "wait 6", her, "click", "wait 15");
+                string log = Guns.Run("stand DW_GunBarrel", "key E", her, "click", "wait 6", her, "click", "wait 1");
+                Guns.Place(p, 20f);     // laid on his heading again as her reply comes due: her larboard side bears
+                log += Guns.Run("wait 14");
                 Assert.Contains("FIRE 4/4: gun fired cleanly", log);
                 Assert.Contains("Pirate battery: your guns - she owes you 1 reply.", log);
                 Assert.Contains("Pirate battery: your guns - her guns answer in 4.0 s.", log);

@@ -187,15 +187,14 @@ namespace Tests
         }
 
         [Fact]
-        public void HisBroadsideAtHerAbeamFliesThroughHerCanvasAsOneHitOnHerNerveAndGoesHomeInHerMast()
+        public void HisBroadsideAtHerAbeamFliesThroughHerCanvasAsOneHitOnHerNerve()
         {
             ShopArea area = Guns.OpenBooth();
             Guns.ServedFalcon(area);
-            Guns.Stow(area, "Shot4", Vector3.forward);
             // A one-in-five draw may also part her halyard, whose held notice would hide the others: not here.
             Session.WithSettings(() =>
             {
-                PirateShip pirate = Guns.Abeam(30f);
+                Guns.Abeam(30f);
                 string log = Run("key LeftAlt+L", "wait 2");
                 Assert.Contains("Cannonball THROUGH the canvas of 'SAIL gaff (prefab)(Clone)' (THE PIRATE!) - she flies on.", log);
                 Assert.Contains("[Notification] Through her canvas!", log);
@@ -207,16 +206,6 @@ namespace Tests
                 Assert.Contains("Pirate battery: your guns - she owes you 1 reply.", log);
                 Assert.DoesNotContain("[Warning", log);
                 Assert.Contains(UnityEngine.Object.FindObjectsOfType<AudioSource>(), a => a.gameObject.name.StartsWith("DW_GunReport") && a.clip.name.StartsWith("falcon_"));
-
-                // Served again and her mast laid square abeam of his gun: the ball goes home in her spar and sticks there.
-                Transform boat = GameHost.World.Boat.transform, gun = GameObject.Find("GunFalcon").transform;
-                Vector3 at = boat.position + boat.right * 30f + boat.forward * Vector3.Dot(gun.position - boat.position, boat.forward);
-                string home = Run("key LeftAlt+K", "wait 1", System.FormattableString.Invariant($"place {pirate.name} {at.x} {at.z} {boat.eulerAngles.y - 90f}"), "key LeftAlt+L", "wait 2");
-                Assert.Contains("Cannonball HIT 'mast spar' (THE PIRATE!)", home);
-                Assert.Contains("That one went home.", home);
-                Assert.Contains("[Notification] A HIT on the pirate!", home);
-                Rigidbody ball = pirate.GetComponentsInChildren<Rigidbody>().Single(b => b.GetComponent<DWCannonBall>() != null);
-                Assert.True(ball.isKinematic);
             }, ("Debug", "Force spawn works without debug hotkeys", true), ("Damage", "Rigging hit drops a sail (%)", 0f));
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx.Configuration;
 using DangerousWaters;
 using Host;
@@ -56,7 +57,12 @@ namespace Tests
                     Guns.Place(pirate, 20f);
                     string her = "look " + pirate.name;
                     string hit = Guns.Run("stand DW_GunBarrel", "key E", her, "click", "wait 6", her, "click", "wait 2");
-                    Assert.Contains("(THE PIRATE!)", hit);
+                    Assert.Contains("Cannonball HIT 'deck' (THE PIRATE!)", hit);
+                    Assert.Contains("That one went home.", hit);
+                    // The grape sticks where it struck and rides along with her.
+                    Rigidbody[] grape = pirate.GetComponentsInChildren<Rigidbody>().Where(b => b.GetComponent<DWCannonBall>() != null).ToArray();
+                    Assert.NotEmpty(grape);
+                    Assert.All(grape, b => Assert.True(b.isKinematic));
                     Assert.Contains("Pirate nerve: STRIKE HER COLOURS", hit);
                     Assert.True(pirate.GetComponent<DWPirateNerve>().Nerve <= 0f);
                     Assert.Contains("RESULT: SHE STRIKES HER COLOURS", hit);
