@@ -170,8 +170,7 @@ namespace Host
             if (crate == null || crate.containedItems.Count == 0 || hand.heldItem != null) { Console.Out.WriteLine("[Host] Nothing to take"); return; }
             ShipItem item = crate.containedItems[0];
             crate.WithdrawItem(item);
-            hand.heldItem = item;
-            item.held = hand;
+            hand.PickUp(item);
             GameHost.Frames(1);
             Console.Out.WriteLine("[Host] Took '" + item.name + "': " + crate.containedItems.Count + " left");
         }

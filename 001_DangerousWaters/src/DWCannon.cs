@@ -768,18 +768,9 @@ namespace DangerousWaters {
         protected override DWGunKind Kind { get { return DWGunKind.Swivel(); } }
         protected override Transform Muzzle { get { return _muzzle; } }
         /// <summary>
-        /// The boat the game has her aboard (a bought swivel's item rides it, not under it); else
-        /// her own boat root, and with none found, the gun's own scene root stands in.
+        /// The boat the game has her aboard (a bought swivel's item rides it, not under it), as for every gun.
         /// </summary>
-        protected override Transform OwnBoat
-        {
-            get
-            {
-                ShipItem item = GetComponent<ShipItem>();
-                Transform r = DWGunSaves.BoatRootOf(item != null && item.currentActualBoat != null ? item.currentActualBoat : transform);
-                return r != null ? r : transform.root;
-            }
-        }
+        protected override Transform OwnBoat { get { return BoatAboard(); } }
         protected override float BarrelLength { get { return _barrelLength; } }
         protected override bool Busy { get { return _carried; } }   // no laying while she is being carried
         protected override Transform Pivot { get { return _pivot; } }

@@ -447,19 +447,8 @@ namespace DangerousWaters
         }
 
         protected override Transform Muzzle { get { return _muzzle; } }
-        /// <summary>
-        /// The boat the game has her aboard (her item rides it, not under it); else her own boat
-        /// root, and with none found, the gun's own scene root stands in.
-        /// </summary>
-        protected override Transform OwnBoat
-        {
-            get
-            {
-                ShipItem item = GetComponent<ShipItem>();
-                Transform r = DWGunSaves.BoatRootOf(item != null && item.currentActualBoat != null ? item.currentActualBoat : transform);
-                return r != null ? r : transform.root;
-            }
-        }
+        /// <summary>The boat the game has her aboard (her item rides it, not under it), as for every gun.</summary>
+        protected override Transform OwnBoat { get { return BoatAboard(); } }
         protected override float BarrelLength { get { return _barrelLength; } }
         protected override Transform Pivot { get { return _elev; } }
         // Stowed or coming round, she can neither be laid, fired nor drilled.

@@ -25,6 +25,17 @@ namespace DangerousWaters
         protected virtual bool Busy { get { return false; } }
 
         /// <summary>
+        /// The boat the game has her item aboard (a bought gun's item rides it, not under it); else
+        /// her own boat root, and with none found, the gun's own scene root stands in.
+        /// </summary>
+        protected Transform BoatAboard()
+        {
+            ShipItem item = GetComponent<ShipItem>();
+            Transform r = DWGunSaves.BoatRootOf(item != null && item.currentActualBoat != null ? item.currentActualBoat : transform);
+            return r != null ? r : transform.root;
+        }
+
+        /// <summary>
         /// Finds the gun the camera looks at, within range, leaving out layer 2 and anything under
         /// the ignored transform. hitPoint is zero whenever null is returned.
         /// </summary>

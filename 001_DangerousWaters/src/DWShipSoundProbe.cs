@@ -16,17 +16,17 @@ namespace DangerousWaters
             // The key is read in Update and the voice holds its ceilings in LateUpdate: the volumes
             // are read at the frame's end, as the voice leaves them.
             DWShipVoice sv = UnityEngine.Object.FindObjectOfType<DWShipVoice>();
-            if (sv != null) sv.StartCoroutine(AtFrameEnd());
-            else Write();
+            if (sv != null) sv.StartCoroutine(AtFrameEnd(sv));
+            else Write(null);
         }
 
-        private static IEnumerator AtFrameEnd()
+        private static IEnumerator AtFrameEnd(DWShipVoice sv)
         {
             yield return new WaitForEndOfFrame();
-            Write();
+            Write(sv);
         }
 
-        private static void Write()
+        private static void Write(DWShipVoice sv)
         {
             DWLog.Info("============== SHIP SOUND PROBE ==============");
             try
@@ -36,7 +36,6 @@ namespace DangerousWaters
                 else
                 {
                     AudioSource[] all = root.GetComponentsInChildren<AudioSource>(true);
-                    DWShipVoice sv = UnityEngine.Object.FindObjectOfType<DWShipVoice>();
                     bool voice = sv != null && sv.WorksOn(root);
                     DWLog.Info("'" + root.name + "': " + all.Length + " sound source(s). Ship voice is "
                         + (voice ? "ON - the volumes below are after its ceilings." : "not on this ship - the volumes below are the game's own."));

@@ -68,7 +68,7 @@ public class GoPointer : MonoBehaviour
         else if (pointedAt != null) pointedAt.OnActivate(this);
     }
 
-    private void PickUp(PickupableItem item)
+    public void PickUp(PickupableItem item)
     {
         if (item.held != null) return;
         heldItem = item;
