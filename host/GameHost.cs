@@ -90,7 +90,7 @@ namespace Host
                 case "release": foreach (KeyCode k in Keys(w[1])) Input.Release(k); break;
                 case "time": Sun.sun.localTime = F(w[1]); break;
                 case "wind": SetWind(w); break;
-                case "go": World.Boat.transform.position = new Vector3(F(w[1]), 0f, F(w[2])); Frames(1); break;
+                case "go": World.Boat.transform.position = World.ShiftingWorld.transform.position + new Vector3(F(w[1]), 0f, F(w[2])); Frames(1); break;
                 case "board": Board(line.Trim().Substring(5).Trim()); break;
                 case "leave":
                     // Ashore beside the boat: six metres off her starboard side.

@@ -117,7 +117,7 @@ namespace Host
         {
             GameObject ship = Named(string.Join(" ", w.Skip(1).Take(w.Length - 4)));
             if (ship == null) return;
-            ship.transform.position = new Vector3(F(w[w.Length - 3]), ship.transform.position.y, F(w[w.Length - 2]));
+            ship.transform.position = World.ShiftingWorld.transform.position + new Vector3(F(w[w.Length - 3]), ship.transform.position.y, F(w[w.Length - 2]));
             ship.transform.rotation = Quaternion.Euler(0f, F(w[w.Length - 1]), 0f);
             Rigidbody body = ship.GetComponent<Rigidbody>();
             if (body != null) body.velocity = body.angularVelocity = Vector3.zero;

@@ -58,7 +58,9 @@ namespace Tests
         [Fact]
         public void AltKServesTheGunFromTheStoresAltLFiresHerAndAltJSaysWhenNoLarboardGunIsLoaded()
         {
-            ShopArea area = Guns.OpenBooth();
+            // The keg was turned by hand before the booth was frozen: her spot's turn comes back from the booth file's
+            // three decimals, and she still lies still on his deck until the guns are served.
+            ShopArea area = Guns.OpenBooth("stand DW_KegSmall", "click", "key R", "click");
             Guns.Stow(area, "GunFalcon", Vector3.right);
             string bare = Guns.Run("key LeftAlt+K");
             Assert.Contains("Serve the guns: 0 of 1 served from the stores - no powder aboard for the rest.", bare);
@@ -66,7 +68,7 @@ namespace Tests
 
             Guns.Stow(area, "KegSmall", Vector3.left);
             ShipItem shot = Guns.Stow(area, "Shot4", Vector3.back);
-            string served = Guns.Run("key LeftAlt+K", "wait 1");
+            string served = Guns.Run("wait 8", "key LeftAlt+K", "wait 1");
             Assert.Contains("Serve the guns: 1 of 1 served from the stores.", served);
             Assert.Contains("Stores: the 4 lb shot is used up.", served);
             Assert.True(shot == null);

@@ -17,18 +17,19 @@ namespace Tests
 
         /// <summary>With debug hotkeys on: a booth founded beside the keeper (Ctrl+Alt+M) and frozen (Ctrl+Alt+F);
         /// on the next visit (a fresh world) it stands again with its wares on the game's own shop spawners, and is
-        /// thawed (Ctrl+Alt+F), so a ware far along the stall is not pulled back while it is being bought.</summary>
-        public static ShopArea OpenBooth()
+        /// thawed (Ctrl+Alt+F), so a ware far along the stall is not pulled back while it is being bought.
+        /// <paramref name="arranging"/> runs on the kit before it is frozen.</summary>
+        public static ShopArea OpenBooth(params string[] arranging)
         {
             Session.NewWorld();
             UnityEngine.Random.InitState(7);
-            Session.WithSettings(() => Run("go 5760 38890", "leave", "key LeftControl+LeftAlt+M", "wait 1", "key LeftControl+LeftAlt+F", "wait 1"),
+            Session.WithSettings(() => Run(new[] { "go 5760 38890", "leave", "key LeftControl+LeftAlt+M", "wait 1" }.Concat(arranging).Concat(new[] { "key LeftControl+LeftAlt+F", "wait 1" }).ToArray()),
                 ("Debug", "Enable debug hotkeys", true));
             // Restored on the first scan (5 s); the next (10 s) takes the spawners' wares into the shop. His boat
             // is then moved 40 m off, clear of the stall. The booth files go.
             Session.Logged(() => { GameHost.NewWorld(); Run("go 5760 38890", "leave", "wait 11"); });
             Session.WithSettings(() => Run("key LeftControl+LeftAlt+F"), ("Debug", "Enable debug hotkeys", true));
-            Vector3 off = GameHost.World.Boat.transform.position + Vector3.back * 40f;
+            Vector3 off = FloatingOriginManager.instance.ShiftingPosToRealPos(GameHost.World.Boat.transform.position + Vector3.back * 40f);
             Run(FormattableString.Invariant($"go {off.x} {off.z}"));
             foreach (string f in new[] { "dw_merchants.txt", "dw_merchants.txt.bak", "dw_booth_layout.txt" })
                 File.Delete(Path.Combine(Path.GetDirectoryName(typeof(DangerousWatersPlugin).Assembly.Location), f));
@@ -87,7 +88,7 @@ namespace Tests
         public static ShipItem OverTheSide(float @out)
         {
             ShipItem gun = Buy(OpenBooth(), "GunFalcon");
-            Vector3 b = GameHost.World.Boat.transform.position;
+            Vector3 b = FloatingOriginManager.instance.ShiftingPosToRealPos(GameHost.World.Boat.transform.position);
             Run("board", FormattableString.Invariant($"go {b.x + @out} {b.z}"), "leave", "key Mouse1");
             return gun;
         }
@@ -115,7 +116,7 @@ namespace Tests
         public static void Place(PirateShip pirate, float abeam)
         {
             Transform boat = GameHost.World.Boat.transform;
-            Vector3 at = boat.position + boat.right * abeam;
+            Vector3 at = FloatingOriginManager.instance.ShiftingPosToRealPos(boat.position + boat.right * abeam);
             Run(FormattableString.Invariant($"place {pirate.name} {at.x} {at.z} {boat.eulerAngles.y}"));
         }
     }

@@ -136,8 +136,7 @@ namespace Tests
                 Guns.Stow(area, "GunFalcon", Vector3.right);
                 Guns.Stow(area, "KegSmall", Vector3.left);
                 Guns.Stow(area, "Shot4", Vector3.back);
-                Vector3 shift = FloatingOriginManager.instance.ShiftingPosToRealPos(Vector3.zero);
-                string log = Guns.Run("board", FormattableString.Invariant($"go {13500f - shift.x} {25180f - shift.z}"), "wait 1", "key LeftAlt+K", "wait 1", "key LeftAlt+L", "wait 2");
+                string log = Guns.Run("board", "go 13500 25180", "wait 1", "key LeftAlt+K", "wait 1", "key LeftAlt+L", "wait 2");
                 Assert.Contains("Serve the guns: 1 of 1 served from the stores.", log);
                 Assert.Contains("FIRE 4/4: gun fired cleanly", log);
 

@@ -22,22 +22,15 @@ namespace Tests
         // next test's first entry into the grounds is announced as on a fresh start. The separate games' folders go too.
         public void Dispose()
         {
-            if (FloatingOriginManager.instance != null) Session.Logged(() => Do("board", GoReal(0f, 0f), "wait 4"));   // none after a separate game alone
+            if (FloatingOriginManager.instance != null) Session.Logged(() => Do("board", "go 0 0", "wait 4"));   // none after a separate game alone
             foreach (string root in _games) Directory.Delete(root, true);
         }
 
         private readonly System.Collections.Generic.List<string> _games = new System.Collections.Generic.List<string>();
 
         private const string Guid = "com.seafarer.dangerouswaters";
-        // A point of the Bone Isle grounds, outside the Fort Aestrin patrol, for a fresh world (no origin shift yet).
+        // A point of the Bone Isle grounds, outside the Fort Aestrin patrol.
         private const string BoneIsle = "go 13500 25180";
-
-        /// <summary>"go" to real coordinates: the host's "go" takes the shifting world's, which move with the origin.</summary>
-        private static string GoReal(float x, float z)
-        {
-            Vector3 shift = FloatingOriginManager.instance.ShiftingPosToRealPos(Vector3.zero);
-            return "go " + (x - shift.x).ToString(CultureInfo.InvariantCulture) + " " + (z - shift.z).ToString(CultureInfo.InvariantCulture);
-        }
 
         private static ConfigEntryBase Setting(string section, string key) => Session.Setting(Guid, section, key);
 
@@ -218,8 +211,8 @@ namespace Tests
             File.WriteAllText(Path.Combine(root, "BepInEx", "config", Guid + ".cfg"), "[Debug]\nEnable debug hotkeys = true\n[Gunnery]\nSwivel gun reload (seconds) = 5\n");
             RunHost(root, "go 5760 38890\nleave\nkey LeftControl+LeftAlt+M\nwait 1\nkey LeftControl+LeftAlt+F\nwait 1");
             static string Stow(string ware, string spot) => $"stand DW_SHOP_AREA\nstand DW_PREFAB_{ware}(Clone)\nclick\nlook DW_SHOP_AREA\nclick\nframes 2\nboard\nstand {spot}\nkey Mouse1\nwait 2\n";
-            string log = RunHost(root, "go 5760 38890\nleave\nwait 11\nkey LeftControl+LeftAlt+F\ngo 0 -40\n" + Stow("SwivelGun", "cleat stern")
-                + Stow("KegSmall", "cabin_hatch") + Stow("Canister", "cabin_hatch") + "time 12\nkey LeftAlt+P\nframes 2\nplace BOAT DW_PIRATE_SLOOP 20 -40 0\n"
+            string log = RunHost(root, "go 5760 38890\nleave\nwait 11\nkey LeftControl+LeftAlt+F\ngo 5760 38850\n" + Stow("SwivelGun", "cleat stern")
+                + Stow("KegSmall", "cabin_hatch") + Stow("Canister", "cabin_hatch") + "time 12\nkey LeftAlt+P\nframes 2\nplace BOAT DW_PIRATE_SLOOP 5780 38850 0\n"
                 + "stand swivel_yoke\nkey E\nlook BOAT DW_PIRATE_SLOOP\nclick\nwait 6\nclick\nwait 2");
             Assert.Contains("boat=BOAT NORVOTEC (sloop) parent=DW_SHOP_SwivelGun#0", log);
             Assert.Contains("auto-load done - one charge of powder and one canister spent from the stores.", log);
@@ -249,14 +242,14 @@ namespace Tests
         {
             Session.NewWorld();
             Do("time 12", "board", "wait 4");                               // at home, in patrolled waters
-            string entry = Session.Logged(() => Do(GoReal(13500f, 25180f), "wait 4"));
+            string entry = Session.Logged(() => Do(BoneIsle, "wait 4"));
             Assert.Contains("[Notification] Dangerous waters - the", entry);
             Assert.Contains("Player entered dangerous waters: 1.499, 38.800 - the Bone Isle grounds - DANGEROUS - daylight", entry);
-            string exit = Session.Logged(() => Do(GoReal(5760f, 38890f), "wait 4"));   // off Fort Aestrin
+            string exit = Session.Logged(() => Do("go 5760 38890", "wait 4"));   // off Fort Aestrin
             Assert.Contains("Player returned to patrolled waters.", exit);
             Assert.DoesNotContain("Dangerous waters -", exit);
             // A second trip in is announced again.
-            Assert.Contains("Player entered dangerous waters", Session.Logged(() => Do(GoReal(13500f, 25180f), "wait 4")));
+            Assert.Contains("Player entered dangerous waters", Session.Logged(() => Do(BoneIsle, "wait 4")));
         }
 
         [Fact]
@@ -411,7 +404,7 @@ namespace Tests
                 PirateShip pirate = SpawnPirate();
                 // On a calm sea he lies 30 m off her starboard side; she rolls her starboard side up, her low side away from him.
                 Do("swell 0");
-                Vector3 at = pirate.transform.position + pirate.transform.right * 30f;
+                Vector3 at = FloatingOriginManager.instance.ShiftingPosToRealPos(pirate.transform.position + pirate.transform.right * 30f);
                 GameHost.Command("go " + at.x.ToString(CultureInfo.InvariantCulture) + " " + at.z.ToString(CultureInfo.InvariantCulture));
                 Do("wait 4");
                 pirate.transform.rotation = pirate.transform.rotation * Quaternion.Euler(0f, 0f, 12f);

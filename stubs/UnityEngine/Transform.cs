@@ -12,7 +12,8 @@ namespace UnityEngine
         private Transform _parent;
 
         public Vector3 localPosition { get; set; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        private Quaternion _localRotation = Quaternion.identity;
+        public Quaternion localRotation { get => _localRotation; set => _localRotation = value.normalized; }
         public Vector3 localScale { get; set; } = Vector3.one;
 
         internal override void Attach(GameObject go) => base.Attach(go);
