@@ -59,7 +59,7 @@ namespace Tests
         public void AltKServesTheGunFromTheStoresAltLFiresHerAndAltJSaysWhenNoLarboardGunIsLoaded()
         {
             // The keg was turned by hand before the booth was frozen: her spot's turn comes back from the booth file's
-            // three decimals, and she still lies still on his deck until the guns are served.
+            // three decimals, and she stays put on his deck until the guns are served.
             ShopArea area = Guns.OpenBooth("stand DW_KegSmall", "click", "key R", "click");
             Guns.Stow(area, "GunFalcon", Vector3.right);
             string bare = Guns.Run("key LeftAlt+K");

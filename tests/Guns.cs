@@ -23,7 +23,7 @@ namespace Tests
         {
             Session.NewWorld();
             UnityEngine.Random.InitState(7);
-            Session.WithSettings(() => Run(new[] { "go 5760 38890", "leave", "key LeftControl+LeftAlt+M", "wait 1" }.Concat(arranging).Concat(new[] { "key LeftControl+LeftAlt+F", "wait 1" }).ToArray()),
+            Session.WithSettings(() => { Run("go 5760 38890", "leave", "key LeftControl+LeftAlt+M", "wait 1"); Run(arranging); Run("key LeftControl+LeftAlt+F", "wait 1"); },
                 ("Debug", "Enable debug hotkeys", true));
             // Restored on the first scan (5 s); the next (10 s) takes the spawners' wares into the shop. His boat
             // is then moved 40 m off, clear of the stall. The booth files go.
