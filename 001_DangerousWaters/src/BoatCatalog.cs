@@ -128,9 +128,9 @@ namespace DangerousWaters
                 entry.distance = playerBoat == null
                     ? -1f
                     : Vector3.Distance(refs.transform.position, playerBoat.position);
-                // Only the current boat is flagged here; lastBoat and lastOwnedBoat are checked
-                // only by IsPlayersOwnBoat.
-                entry.isPlayerBoat = IsPlayerVessel(refs.transform, playerBoat);
+                // The current boat, lastBoat and lastOwnedBoat are all flagged here via
+                // IsPlayersOwnBoat.
+                entry.isPlayerBoat = IsPlayersOwnBoat(refs.gameObject);
 
                 SaveableObject so = refs.GetComponent<SaveableObject>();
                 // The SaveableObject may sit on the hull itself or on a parent; with neither,
