@@ -101,7 +101,7 @@ namespace DangerousWaters
             try
             {
                 string path = PathForSlot();
-                if (path == null || !File.Exists(path)) return;
+                if (path == null) return;
                 // Loose items (sale price 0) are cleared first so a reload does not double them,
                 // while guns and shop stock stay.
                 foreach (DWItem old in UnityEngine.Object.FindObjectsOfType<DWItem>())
@@ -111,6 +111,7 @@ namespace DangerousWaters
                     if (old.salePrice == 0) UnityEngine.Object.Destroy(old.gameObject);
                 }
                 _pending.Clear();
+                if (!File.Exists(path)) return;
                 int onBoat = 0, onQuay = 0;
                 foreach (string line in File.ReadAllLines(path))
                 {
