@@ -104,7 +104,7 @@ namespace DangerousWaters
                     _hullHailed = true;
                     if (!hailOut) cause = "hull integrity " + hullPct.ToString("0") + "% at or below " + hullLine.ToString("0") + "%";
                 }
-                if (cause == null) return;
+                if (cause == null || Refused) return;
 
                 Hails++;
                 Offered = true;
