@@ -59,7 +59,7 @@ namespace DangerousWaters
                 if (!known)
                 {
                     string stripped = tname;
-                    foreach (var sfx in new[] { "collider", "_collider", "Col", "_col" })
+                    foreach (var sfx in new[] { "_collider", "collider", "_col", "Col" })
                         if (stripped.EndsWith(sfx, StringComparison.OrdinalIgnoreCase)) { stripped = stripped.Substring(0, stripped.Length - sfx.Length); break; }
                     // The length check makes sure a suffix was actually removed before the
                     // reference is consulted again.
