@@ -148,7 +148,7 @@ namespace DangerousWaters
                 part.transform.SetParent(shelter.transform, false);
                 // Each part keeps its offset and turn relative to the source, so the copy
                 // reproduces the stall's layout around the new root.
-                part.transform.localPosition = src.InverseTransformPoint(f.transform.position);
+                part.transform.localPosition = Quaternion.Inverse(src.rotation) * (f.transform.position - src.position);
                 part.transform.localRotation = Quaternion.Inverse(src.rotation) * f.transform.rotation;
                 // The root has unit scale, so the world scale is given as local. A skewed
                 // hierarchy would not carry over exactly.
