@@ -347,9 +347,10 @@ namespace DangerousWaters
         private Vector3 SurfaceNormal(Vector3 at)
         {
             float heightX, heightZ;
-            // Reuses the height SeaAt cached this frame, so this must run after SeaAt in the same
-            // frame.
-            float heightHere = _seaHere;
+            // Samples the height at the point itself, falling back to the height SeaAt cached
+            // this frame.
+            float heightHere;
+            if (!_ocean.TryGetHeight(at, out heightHere)) heightHere = _seaHere;
             // If either sample fails, the normal falls back to straight up.
             if (!_ocean.TryGetHeight(at + new Vector3(1.5f, 0f, 0f), out heightX)) return Vector3.up;
             if (!_ocean.TryGetHeight(at + new Vector3(0f, 0f, 1.5f), out heightZ)) return Vector3.up;
