@@ -132,10 +132,10 @@ namespace DangerousWaters
             clewL.y = yBase + 1.2f - yardTail.y;
 
             var mesh = new Mesh();
-            mesh.vertices = new Vector3[] { v0L, v1L, clewL };
+            mesh.vertices = new Vector3[] { v0L, v1L, clewL, v0L, v1L, clewL };
             // Both windings are listed so the sail shows from either side despite backface
             // culling.
-            mesh.triangles = new int[] { 0, 1, 2, 0, 2, 1 }; // front + back
+            mesh.triangles = new int[] { 0, 1, 2, 3, 5, 4 }; // front + back
             mesh.RecalculateNormals();
             mesh.RecalculateBounds();
 
@@ -162,6 +162,7 @@ namespace DangerousWaters
                 // At 0 the clew collapses onto the yard midpoint, giving a flat triangle; at 0.5
                 // it sits halfway.
                 verts[2] = Vector3.Lerp(yardPt, s.clew, amount);
+                if (verts.Length > 5) verts[5] = verts[2];
                 s.mesh.mesh.vertices = verts;
                 s.mesh.mesh.RecalculateNormals();
                 s.mesh.mesh.RecalculateBounds();
