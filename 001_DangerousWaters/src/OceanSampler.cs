@@ -92,9 +92,12 @@ namespace DangerousWaters {
                 if (_init != null && _sample != null) {
                     // Crest's own floating path - the game uses exactly this to float the boat.
                     object[] arg = { 0f };
-                    // Sample runs before Init on each call, so a reading answers the position
-                    // aimed at by the previous call, not worldPos; on a fresh helper the first
-                    // Sample runs with no Init yet.
+                    // Drift is the distance between consecutive re-aims: asking at (0,0,0) and
+                    // then at (3,0,4) gives 5.
+                    _drift = (worldPos - _asked).magnitude;
+                    _asked = worldPos;
+                    // Init runs before Sample on each call, so a reading answers worldPos.
+                    _init.Invoke(_helper2, new object[] { worldPos, MinLength, false, null });
                     bool ok = (bool)_sample.Invoke(_helper2, arg);
                     if (ok) {
                         _last = (float)arg[0]; _haveLast = true; _lastAt = Time.time; _ok++;
@@ -107,15 +110,8 @@ namespace DangerousWaters {
                         _cried = true;
                         DWLog.Warn("Ocean sampling: Crest has answered none of the last 200 queries. Every sea height this session is MISSING, not zero - do not read freeboard, draft or deck clearance out of this log.");
                     }
-                    // Drift is the distance between consecutive re-aims: asking at (0,0,0) and
-                    // then at (3,0,4) gives 5.
-                    _drift = (worldPos - _asked).magnitude;
-                    _asked = worldPos;
-                    // This re-aims the helper for the NEXT call.
-                    _init.Invoke(_helper2, new object[] { worldPos, MinLength, false, null });
-                    // A reading is returned only after at least one Sample succeeded, so the first
-                    // call on a helper can never return true.
-                    if (!_haveLast) return false;           // never one reading on which to condemn a boat
+                    // A reading is returned only when this call's Sample succeeded.
+                    if (!ok) return false;           // never one reading on which to condemn a boat
                     height = _last; return true;
                 }
                 // MinLength is passed only when the three-parameter overload was found.
