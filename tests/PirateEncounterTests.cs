@@ -148,24 +148,27 @@ namespace Tests
             }, ForceSpawn, Near, NoJitter, ("Pirate", "Last-stand window (s)", 2f), ("Pirate", "Plunder window (s)", 5f));
         }
 
-        [Fact]
-        public void SheTakesPlunderFromHisPurseThenFleesOutOfRange()
+        // With nothing of his to carry off, both halves take the bare hold's extra 5% with the 5%; coin alone takes the 5%.
+        [Theory]
+        [InlineData("Both", 500, "Nothing worth carrying -\nthey take 2000 coin.")]
+        [InlineData("GoldOnly", 250, "They take 1000 coin.")]
+        public void SheTakesPlunderFromHisPurseThenFleesOutOfRange(string mode, int taken, string said)
         {
             With(() =>
             {
                 PirateShip pirate = Spawn(out string spawn);
                 int gold = PlayerGold.currency[3];
                 string log = RunUntil(() => pirate == null, 150f);
-                Assert.Contains("Colours struck - plunder:", log);
-                Assert.Contains("Plunder: took 500 gold (had 5000).", log);
-                Assert.Equal(gold - 500, PlayerGold.currency[3]);
+                Assert.Contains("Colours struck - plunder: " + said, log);
+                Assert.Contains("Plunder: took " + taken + " gold (had 5000).", log);
+                Assert.Equal(gold - taken, PlayerGold.currency[3]);
                 Assert.Contains("THE PIRATES MADE OFF WITH:", log);
                 Assert.Contains("Boarding finished - pirate departs.", log);
                 Assert.Contains("Running:", log);
                 Assert.Contains("Fleeing pirate out of range - despawning.", log);
                 Assert.Empty(UnityEngine.Object.FindObjectsOfType<PirateShip>());
             }, ForceSpawn, Near, NoJitter, ("Pirate", "Last-stand window (s)", 2f), ("Pirate", "Plunder window (s)", 5f),
-               ("Pirate", "Despawn distance (m)", 40f));
+               ("Pirate", "Despawn distance (m)", 40f), ("Plunder", "What the pirates take", Enum.Parse(typeof(PlunderStyle), mode)));
         }
 
         [Fact]

@@ -38,9 +38,8 @@ namespace DangerousWaters
             int carried = cargoMode ? TakeCargo(DWConfig.PlunderItemsMax != null ? DWConfig.PlunderItemsMax.Value : 2) : 0;
 
             int goldPercent = DWConfig.PlunderGoldPercent.Value;
-            // This also fires in GoldOnly mode, where carried is always 0, so that mode always
-            // gets the bonus.
-            if (goldMode && carried == 0)
+            // Only fires when cargo was actually rolled, so GoldOnly mode never gets the bonus.
+            if (goldMode && cargoMode && carried == 0)
             {
                 // Nothing worth carrying, so the cash pays for the cargo you did not answer for.
                 int bonus = DWConfig.PlunderBareHoldBonus != null ? DWConfig.PlunderBareHoldBonus.Value : 5;
@@ -54,7 +53,7 @@ namespace DangerousWaters
             string haul = NameHaul(LastTaken);
             if (carried > 0 && gold > 0) return "They take " + haul + "\nand " + gold + " coin.";
             if (carried > 0) return "They take " + haul + ".";
-            if (gold > 0) return "Nothing worth carrying -\nthey take " + gold + " coin.";
+            if (gold > 0) return cargoMode ? "Nothing worth carrying -\nthey take " + gold + " coin." : "They take " + gold + " coin.";
             return "They find nothing.";
         }
 
@@ -199,9 +198,9 @@ namespace DangerousWaters
                 if (sp == null || sp.currentCrateId == 0) return; // loose cargo, or never crated
 
                 CrateInventory crate = null;
-                // FindObjectsOfType only returns active crates, so an item held by an inactive
-                // crate is left out of this withdrawal.
-                foreach (CrateInventory c in UnityEngine.Object.FindObjectsOfType<CrateInventory>())
+                // FindObjectsOfTypeAll also returns inactive crates, so an item held by a crate
+                // deactivated in the hold is still withdrawn.
+                foreach (CrateInventory c in Resources.FindObjectsOfTypeAll<CrateInventory>())
                 {
                     if (c == null || c.containedItems == null) { continue; }
                     if (c.containedItems.Contains(item))
