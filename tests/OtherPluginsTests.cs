@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using BepInEx.Configuration;
 using DangerousWaters;
 using Host;
@@ -36,6 +37,30 @@ namespace Tests
                 Assert.Equal(4, UnityEngine.Object.FindObjectsOfType<DWShipGun>().Length);
                 Assert.Contains("Loading larboard battery:", log);
                 Assert.Contains("BROADSIDE: 2 gun(s) to Left.", log);
+
+                // Her starboard pair, each toed toward the bank's mean: their balls' tracks cross to starboard, about
+                // the 200 m they converge at, not astern of the guns.
+                Transform requin = GameObject.Find("BOAT LE REQUIN").transform;
+                Rigidbody[] balls = null;
+                string starboard = Session.Logged(() =>
+                {
+                    GameHost.Command("key LeftAlt+O");
+                    GameHost.Command("wait 4");
+                    GameHost.Command("key LeftAlt+L");
+                    for (int i = 0; i < 100 && (balls == null || balls.Length < 2); i++)
+                    {
+                        GameHost.Command("frames 1");
+                        balls = UnityEngine.Object.FindObjectsOfType<Rigidbody>()
+                            .Where(b => b.name == "DW_CannonBall" && Vector3.Dot(b.velocity, requin.right) > 0f).ToArray();
+                    }
+                });
+                Assert.Contains("BROADSIDE: 2 gun(s) to Right.", starboard);
+                Assert.Equal(2, balls.Length);
+                Vector3 p1 = requin.InverseTransformPoint(balls[0].position), p2 = requin.InverseTransformPoint(balls[1].position);
+                Vector3 v1 = requin.InverseTransformDirection(balls[0].velocity), v2 = requin.InverseTransformDirection(balls[1].velocity);
+                float k1 = v1.z / v1.x, k2 = v2.z / v2.x;
+                float crossAt = (p2.z - p1.z + k1 * p1.x - k2 * p2.x) / (k1 - k2);
+                Assert.InRange(crossAt, 150f, 250f);
             }
             finally { debug.BoxedValue = false; }
         }

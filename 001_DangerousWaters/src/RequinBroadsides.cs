@@ -279,11 +279,11 @@ namespace DangerousWaters
                 if (UnityEngine.Mathf.Abs(off) < 0.05f) return dir;
 
                 // Example: 3 m forward of the mean at a 200 m range gives atan2(3, 200), about
-                // 0.86 degrees, before the sign is flipped.
+                // 0.86 degrees, before any sign flip.
                 float angle = UnityEngine.Mathf.Atan2(off, range) * UnityEngine.Mathf.Rad2Deg;
 
-                // Turn toward the mean, not away from it.
-                angle = -angle;
+                // Turn toward the mean, not away from it; the larboard side needs the sign flipped.
+                if (side == Side.Left) angle = -angle;
 
                 return UnityEngine.Quaternion.AngleAxis(angle, UnityEngine.Vector3.up) * dir;
             }
