@@ -12,9 +12,10 @@ namespace DangerousWaters
     internal static class ShipReferences
     {
         /// <summary>
-        /// Null until the first Load. After that the file is not read again this session.
+        /// Null until the first Load. After a successful read the file is not read again this session.
         /// </summary>
         private static Dictionary<string, HashSet<string>> _cache;
+        private static bool _cacheLoaded;
 
         /// <summary>
         /// Reading the path creates the plugin folder if it is missing.
@@ -51,12 +52,13 @@ namespace DangerousWaters
 
         private static void Load()
         {
-            if (_cache != null) return;
-            _cache = new Dictionary<string, HashSet<string>>();
+            if (_cacheLoaded) return;
+            if (_cache == null) _cache = new Dictionary<string, HashSet<string>>();
             try
             {
                 // A missing file leaves an empty cache, not null, so Load does not try again.
-                if (!File.Exists(FilePath)) return;
+                if (!File.Exists(FilePath)) { _cacheLoaded = true; return; }
+                var read = new Dictionary<string, HashSet<string>>();
                 foreach (string line in File.ReadAllLines(FilePath))
                 {
                     int bar = line.IndexOf('|');
@@ -66,8 +68,11 @@ namespace DangerousWaters
                     string keys = line.Substring(bar + 1);
                     // A later line with the same name replaces the earlier one. Nothing after the
                     // bar gives a set holding one empty string.
-                    _cache[name] = new HashSet<string>(keys.Split(','));
+                    read[name] = new HashSet<string>(keys.Split(','));
                 }
+                // Entries stored before the file could be read are newer and are kept.
+                foreach (var kv in read) if (!_cache.ContainsKey(kv.Key)) _cache[kv.Key] = kv.Value;
+                _cacheLoaded = true;
                 DWLog.Info("Ship references loaded: " + _cache.Count + " ship(s) on file.");
             }
             catch (Exception e) { DWLog.Warn("Ship references load: " + e.Message); }
@@ -84,6 +89,8 @@ namespace DangerousWaters
             // Names that clean to empty are never stored.
             if (name.Length == 0) return;
             _cache[name] = new HashSet<string>(parts);
+            // The file is only rewritten once it has been read.
+            if (!_cacheLoaded) return;
             try
             {
                 List<string> lines = new List<string>();
@@ -148,6 +155,7 @@ namespace DangerousWaters
         }
 
         private static Dictionary<string, List<SailSpec>> _sailCache;
+        private static bool _sailsLoaded;
 
         private static string SailFilePath
         {
@@ -161,11 +169,12 @@ namespace DangerousWaters
 
         private static void LoadSails()
         {
-            if (_sailCache != null) return;
-            _sailCache = new Dictionary<string, List<SailSpec>>();
+            if (_sailsLoaded) return;
+            if (_sailCache == null) _sailCache = new Dictionary<string, List<SailSpec>>();
             try
             {
-                if (!File.Exists(SailFilePath)) return;
+                if (!File.Exists(SailFilePath)) { _sailsLoaded = true; return; }
+                var read = new Dictionary<string, List<SailSpec>>();
                 foreach (string line in File.ReadAllLines(SailFilePath))
                 {
                     int bar = line.IndexOf('|');
@@ -187,8 +196,11 @@ namespace DangerousWaters
                         list.Add(s);
                     }
                     // A ship with no usable sails gets no entry, so SailsFor returns null for it.
-                    if (list.Count > 0) _sailCache[name] = list;
+                    if (list.Count > 0) read[name] = list;
                 }
+                // Plans stored before the file could be read are newer and are kept.
+                foreach (var kv in read) if (!_sailCache.ContainsKey(kv.Key)) _sailCache[kv.Key] = kv.Value;
+                _sailsLoaded = true;
                 DWLog.Info("Sail plans loaded: " + _sailCache.Count + " ship(s).");
             }
             catch (Exception e) { DWLog.Warn("Sail plans load: " + e.Message); }
@@ -201,6 +213,8 @@ namespace DangerousWaters
             if (name.Length == 0 || specs == null) return;
             // Keeps the caller's list itself, not a copy.
             _sailCache[name] = specs;
+            // The file is only rewritten once it has been read.
+            if (!_sailsLoaded) return;
             try
             {
                 List<string> lines = new List<string>();
