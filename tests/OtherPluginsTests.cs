@@ -19,7 +19,8 @@ namespace Tests
         [Fact]
         public void TheRequinsCannonsAreTakenOverAndItsBatteriesLoadAndFireByKey()
         {
-            Session.NewWorld();
+            // The first world's manager takes command as it starts, a later world's at its next scan.
+            string world = Session.NewWorld();
             ConfigEntryBase debug = Session.Setting(Guid, "Debug", "Enable debug hotkeys");
             debug.BoxedValue = true;
             try
@@ -33,7 +34,7 @@ namespace Tests
                     GameHost.Command("key LeftAlt+J");
                     GameHost.Command("wait 3");
                 });
-                Assert.Contains("took command of 4 Le Requin cannon(s)", log);
+                Assert.Contains("took command of 4 Le Requin cannon(s)", world + log);
                 Assert.Equal(4, UnityEngine.Object.FindObjectsOfType<DWShipGun>().Length);
                 Assert.Contains("Loading larboard battery:", log);
                 Assert.Contains("BROADSIDE: 2 gun(s) to Left.", log);
