@@ -232,13 +232,13 @@ namespace DangerousWaters
                     b.dampCoeff *= 2.2f;
                     bouyant++;
                 }
-                Rigidbody rb0 = Body();
-                if (rb0 != null)
+                Rigidbody rb = Body();
+                if (rb != null)
                 {
                     // Angular drag only rises, never falls, and the centre of mass drops 1.2 m to
                     // steady her roll.
-                    rb0.angularDrag = Mathf.Max(rb0.angularDrag, 2f);
-                    rb0.centerOfMass += Vector3.down * 1.2f;
+                    rb.angularDrag = Mathf.Max(rb.angularDrag, 2f);
+                    rb.centerOfMass += Vector3.down * 1.2f;
                 }
                 DWLog.Info("Xebec trim: buoyancy +60%, damping x2.2, CoM lowered 1.2m, angular drag 2.0 - steady ride, hull left structurally intact.");
                 if (bouyant > 0) DWLog.Info("Xebec ride height: buoyancy +60%, damping x2.2, hull stiffened on " + bouyant + " component(s) - she should ride with her deck clear now.");
