@@ -1640,22 +1640,22 @@ namespace DangerousWaters
                 if (bestMast == null) { DWLog.Info("Black flag: no mast found to fly her from."); return; }
 
                 // Parent first, then position.
-                GameObject pirate = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                pirate.name = "DW_BlackFlag";
-                Collider bc = pirate.GetComponent<Collider>();
+                GameObject flag = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                flag.name = "DW_BlackFlag";
+                Collider bc = flag.GetComponent<Collider>();
                 if (bc != null) UnityEngine.Object.Destroy(bc);
-                pirate.transform.localScale = new Vector3(0.05f, 2.2f, 3.4f);
+                flag.transform.localScale = new Vector3(0.05f, 2.2f, 3.4f);
                 // Parented with worldPositionStays false, so the flag's scale stays relative to
                 // the mast. Its world position is set afterwards.
-                pirate.transform.SetParent(bestMast, false);
+                flag.transform.SetParent(bestMast, false);
 
                 Vector3 away = -transform.forward; away.y = 0f; away.Normalize();
                 // This local shadows the target field and only places the flag: 1.6 m astern of
                 // the top and 1.4 m down. The next line lifts it 1.5 m, leaving it 0.1 m above the
                 // top.
                 Vector3 target = bestPoint + away * 1.6f + Vector3.down * 1.4f;
-                pirate.transform.position = target + Vector3.up * 1.5f;
-                pirate.transform.rotation = Quaternion.LookRotation(away, Vector3.up);
+                flag.transform.position = target + Vector3.up * 1.5f;
+                flag.transform.rotation = Quaternion.LookRotation(away, Vector3.up);
 
                 GameObject staff = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
                 staff.name = "DW_FlagStaff";
@@ -1675,7 +1675,7 @@ namespace DangerousWaters
                     sm.color = new Color(0.23f, 0.16f, 0.1f);
                     if (sm.HasProperty("_Glossiness")) sm.SetFloat("_Glossiness", 0.1f);
                 }
-                Renderer flagRenderer = pirate.GetComponent<Renderer>();
+                Renderer flagRenderer = flag.GetComponent<Renderer>();
                 if (flagRenderer != null)
                 {
                     Material m = flagRenderer.material;
