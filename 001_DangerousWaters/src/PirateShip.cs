@@ -1681,10 +1681,10 @@ namespace DangerousWaters
                     Material m = flagRenderer.material;
                     Texture2D tex = JollyRoger();
                     // White leaves the texture's own colours unchanged.
-                    Color fullGold = Color.white;
-                    m.color = fullGold;
-                    if (m.HasProperty("_Color")) m.SetColor("_Color", fullGold);
-                    if (m.HasProperty("_BaseColor")) m.SetColor("_BaseColor", fullGold);
+                    Color white = Color.white;
+                    m.color = white;
+                    if (m.HasProperty("_Color")) m.SetColor("_Color", white);
+                    if (m.HasProperty("_BaseColor")) m.SetColor("_BaseColor", white);
                     if (m.HasProperty("_MainTex")) m.SetTexture("_MainTex", tex);
                     if (m.HasProperty("_Glossiness")) m.SetFloat("_Glossiness", 0f);
                     if (m.HasProperty("_Metallic")) m.SetFloat("_Metallic", 0f);
