@@ -137,7 +137,7 @@ namespace DangerousWaters
                 // POSITIVE GAP RAISES THE MULTIPLIER TO LIFT HER.
                 float step = Mathf.Clamp(gap * 0.06f, -0.35f, 0.35f);
                 // SPAWNED AT 1.0, SHE IS HELD BETWEEN 0.5 AND 2.0.
-                float wantU = Mathf.Clamp(was + step, _mult0 * 0.5f, _mult0 * 2f);
+                float want = Mathf.Clamp(was + step, _mult0 * 0.5f, _mult0 * 2f);
 
                 // THREE READINGS IN A ROW WITHIN 0.15M LATCH THE TRIM; ONE OUTSIDE IT UNLATCHES.
                 if (Mathf.Abs(gap) < 0.15f) _settled++; else { _settled = 0; _latched = false; }
@@ -153,9 +153,9 @@ namespace DangerousWaters
                 // MEASURE-ONLY STILL COUNTS READINGS TOWARDS THE LATCH.
                 if (!go)
                     return "  MEASURE ONLY: her buoyancy is " + was.ToString("0.00") + " and this would move it to "
-                         + wantU.ToString("0.00") + ". Turn ON [Pirate hull (bundled)] Trim her to float at your draft to let it.";
-                mult.SetValue(c, wantU); _mult = wantU;
-                return "  Buoyancy " + was.ToString("0.00") + " -> " + wantU.ToString("0.00")
+                         + want.ToString("0.00") + ". Turn ON [Pirate hull (bundled)] Trim her to float at your draft to let it.";
+                mult.SetValue(c, want); _mult = want;
+                return "  Buoyancy " + was.ToString("0.00") + " -> " + want.ToString("0.00")
                      + " to bring her " + (gap > 0 ? "up" : "down") + " (" + (_mult / Mathf.Max(0.0001f, _mult0)).ToString("0.00") + " of what she spawned with).";
             }
             return "  (no BoatProbes on her - nothing to trim with)";
