@@ -35,18 +35,18 @@ namespace DangerousWaters
             PirateShip his = UnityEngine.Object.FindObjectOfType<PirateShip>();
             Transform hishull = his != null ? his.transform : null;
 
-            string hh = "", hhis = "";
-            float herKeel = KeelBelowSea(her, ref hh);
+            string herPiece = "", hisPiece = "";
+            float herKeel = KeelBelowSea(her, ref herPiece);
             if (float.IsNaN(herKeel)) return;                       // NO SEA READING YET - SAY NOTHING RATHER THAN SAY ZERO
 
             if (hishull == null)
             {
                 DWLog.Info("DRAFT: your '" + her.name + "' floats with her keel " + herKeel.ToString("0.00")
-                         + " m under the sea (lowest solid hull piece: '" + hh + "'). No pirate afloat to compare her with.");
+                         + " m under the sea (lowest solid hull piece: '" + herPiece + "'). No pirate afloat to compare her with.");
                 return;
             }
 
-            float hisKeel = KeelBelowSea(hishull, ref hhis);
+            float hisKeel = KeelBelowSea(hishull, ref hisPiece);
             if (float.IsNaN(hisKeel)) return;
             float diff = hisKeel - herKeel;                         // POSITIVE = THE PIRATE SITS DEEPER THAN YOUR BOAT
 
@@ -58,8 +58,8 @@ namespace DangerousWaters
 
             // CALLED EVEN WHEN THEY MATCH, BECAUSE MATCHING READINGS ARE WHAT BUILD UP THE LATCH.
             string act = Correct(hishull, diff);
-            DWLog.Info("DRAFT: your keel " + herKeel.ToString("0.00") + " m under ('" + hh + "'), hers "
-                     + hisKeel.ToString("0.00") + " m under ('" + hhis + "')." + verdict + act);
+            DWLog.Info("DRAFT: your keel " + herKeel.ToString("0.00") + " m under ('" + herPiece + "'), hers "
+                     + hisKeel.ToString("0.00") + " m under ('" + hisPiece + "')." + verdict + act);
         }
 
         // THE LOWEST SOLID HULL PIECE OF A BOAT, MEASURED TO THE SEA UNDER IT.
