@@ -195,7 +195,7 @@ namespace DangerousWaters
 
         // Angular velocity about her long axis in deg/s, signed by his side. It is logged as the
         // roll rate.
-        float yawRate = Vector3.Dot(rb.angularVelocity, transform.forward)
+        float rollRate = Vector3.Dot(rb.angularVelocity, transform.forward)
                       * Mathf.Rad2Deg * toward;
         float headWay = Vector3.Dot(rb.velocity, transform.forward);
         float rise = -Mathf.Asin(Mathf.Clamp(transform.forward.y, -1f, 1f))
@@ -216,7 +216,7 @@ namespace DangerousWaters
         DWLog.Info("HEEL PROBE: " + Mathf.Abs(trim).ToString("0.0") +
           " deg " + (certToward >= 0f ? "TOWARD" : "AWAY from") + " you at " +
           dist.ToString("0") + " m (" + phase + "), roll rate " +
-          yawRate.ToString("+0.0;-0.0") + " deg/s, her speed " +
+          rollRate.ToString("+0.0;-0.0") + " deg/s, her speed " +
           headWay.ToString("0.0") + " m/s, canvas " + sailSet.ToString("0.00") +
           " | " + pitchLine + " | " + wind + " | " + forces + " | " + joints +
           " | " + strike);
