@@ -83,21 +83,21 @@ namespace DangerousWaters
         float roll = Mathf.Clamp(transform.right.y, -1f, 1f);
         // right.y is the sine of the roll. A right.y of 0.1 gives 5.7 deg, below the 6 deg of
         // note. A right.y of 0.11 gives 6.3 deg.
-        float trim = Mathf.Asin(roll) * Mathf.Rad2Deg;        // + = her deck dipped to starboard
+        float heel = Mathf.Asin(roll) * Mathf.Rad2Deg;        // + = her deck dipped to starboard
         float toward = Mathf.Sign(Vector3.Dot(to, transform.right));
         if (toward == 0f) toward = 1f;
         // The heel sign combined with the side he is on. A value of zero or more logs as TOWARD.
-        float certToward = -trim * toward;
+        float heelToward = -heel * toward;
 
-        bool heeled = Mathf.Abs(trim) >= HeelOfNote;
+        bool heeled = Mathf.Abs(heel) >= HeelOfNote;
         if (!heeled)
         {
           // Say once when she comes back near level.
-          if (_wasHeeled && Mathf.Abs(trim) < 3f && Time.time >= _nextLine)
+          if (_wasHeeled && Mathf.Abs(heel) < 3f && Time.time >= _nextLine)
           {
             _wasHeeled = false;
             _nextLine = Time.time + Every;
-            DWLog.Info("HEEL PROBE: eased to " + Mathf.Abs(trim).ToString("0.0") +
+            DWLog.Info("HEEL PROBE: eased to " + Mathf.Abs(heel).ToString("0.0") +
               " deg at " + dist.ToString("0") + " m (" + phase +
               ", canvas " + sailSet.ToString("0.00") + ").");
             _contacts.Clear(); _impulse = 0f;
@@ -213,8 +213,8 @@ namespace DangerousWaters
           " to " + _pitchHigh.ToString("+0.0;-0.0") + ")";
         _pitchLow = 999f; _pitchHigh = -999f;
 
-        DWLog.Info("HEEL PROBE: " + Mathf.Abs(trim).ToString("0.0") +
-          " deg " + (certToward >= 0f ? "TOWARD" : "AWAY from") + " you at " +
+        DWLog.Info("HEEL PROBE: " + Mathf.Abs(heel).ToString("0.0") +
+          " deg " + (heelToward >= 0f ? "TOWARD" : "AWAY from") + " you at " +
           dist.ToString("0") + " m (" + phase + "), roll rate " +
           rollRate.ToString("+0.0;-0.0") + " deg/s, her speed " +
           headWay.ToString("0.0") + " m/s, canvas " + sailSet.ToString("0.00") +
