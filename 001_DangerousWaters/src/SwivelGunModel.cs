@@ -74,13 +74,13 @@ namespace DangerousWaters
                 if (mf.transform.IsChildOf(cam.transform)) continue;
                 string ln = mf.gameObject.name.ToLowerInvariant();
                 // Skip the player's hands, tools and triggers.
-                bool act = ln.Contains("grabber") || ln.Contains("hand")
+                bool skip = ln.Contains("grabber") || ln.Contains("hand")
                     || ln.Contains("telescope") || ln.Contains("spyglass")
                     || ln.Contains("compass") || ln.Contains("sextant")
                     || ln.Contains("capsule") || ln.Contains("dw_swivelgun")
                     || ln.Contains("embarktrigger") || ln.Contains("parchment")
                     || ln.Contains("coiled_rope");
-                if (act) continue;
+                if (skip) continue;
                 float dist = MeshDistance(mf, me);
                 // This pass uses 3m. The raw dump uses 5m and the carronade search 8m, so the log
                 // can list parts this pass rejects.
@@ -93,9 +93,9 @@ namespace DangerousWaters
                 // World size is the mesh bounds times lossyScale. A 0.5m mesh at scale 2 measures
                 // 1m and passes; the allowed range is 0.3m to 4m.
                 if (longest > 4f || longest < 0.3f) continue;
-                string name0 = mf.gameObject.name.ToLowerInvariant();
-                if (name0.Contains("hull") || name0.Contains("deck") || name0.Contains("water")
-                    || name0.Contains("sail") || name0.Contains("mast")) continue;
+                string lowerName = mf.gameObject.name.ToLowerInvariant();
+                if (lowerName.Contains("hull") || lowerName.Contains("deck") || lowerName.Contains("water")
+                    || lowerName.Contains("sail") || lowerName.Contains("mast")) continue;
                 // Only the first 30 names are logged, but n counts every candidate.
                 if (n < 30)
                 {
