@@ -502,7 +502,7 @@ namespace DangerousWaters
                 float bedHigh = sign > 0f ? bed.max[upAxis] : -bed.min[upAxis];
                 float bedLow = sign > 0f ? bed.min[upAxis] : -bed.max[upAxis];
                 int top = -1;
-                float topRise = -1f;
+                float topSize = -1f;
                 // The top is the largest timber body, other than the bed, whose centre is above
                 // the bed's top. With none, there is no upper carriage and the slide recoils
                 // whole.
@@ -510,8 +510,8 @@ namespace DangerousWaters
                 {
                     if (kv.Key == bedRoot || !timber.Contains(kv.Key)) continue;
                     if (high(kv.Value) <= bedHigh) continue;
-                    float rise = kv.Value.size.magnitude;
-                    if (rise > topRise) { topRise = rise; top = kv.Key; }
+                    float size = kv.Value.size.magnitude;
+                    if (size > topSize) { topSize = size; top = kv.Key; }
                 }
                 if (top < 0) return null;
                 Bounds col = boxes[top];
@@ -543,7 +543,7 @@ namespace DangerousWaters
                     bool raised = b_high < bedHigh && b_high > bedLow
                               && off <= half * 0.6f
                               && b.extents[sideAxis] <= half * 0.6f
-                              && b.size.magnitude >= topRise * 0.2f;
+                              && b.size.magnitude >= topSize * 0.2f;
                     if (raised && b.size.magnitude > barSize) { barSize = b.size.magnitude; bar = r; }
                 }
                 if (bar >= 0) set.Add(bar);
