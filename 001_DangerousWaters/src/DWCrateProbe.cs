@@ -160,8 +160,7 @@ namespace DangerousWaters
                 s += "  category=" + F(crate, typeof(ShipItem), "category");
                 s += "  name='" + F(crate, typeof(ShipItem), "name") + "'";
 
-                object prefabObj = Read(crate, typeof(ShipItemCrate), "containedPrefab");
-                GameObject contained = prefabObj as GameObject;
+                GameObject contained = Read(crate, typeof(ShipItemCrate), "containedPrefab") as GameObject;
                 if (contained != null)
                 {
                     s += "\n        contains '" + contained.name + "'";
