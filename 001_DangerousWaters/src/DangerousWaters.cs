@@ -265,9 +265,9 @@ namespace DangerousWaters
                             DWPirateNerve.OnHit(this, hitPirate, hitDist, dir, hitName,
                                 first.collider.transform, false);
                     }
-                    catch (Exception u23)
+                    catch (Exception e)
                     {
-                        DWLog.Warn("Pirate nerve: hit not counted - " + u23.Message);
+                        DWLog.Warn("Pirate nerve: hit not counted - " + e.Message);
                     }
                 }
             }
@@ -435,9 +435,9 @@ namespace DangerousWaters
                     DWPirateNerve.OnHit(this, hitP, Vector3.Distance(FiredFrom, h.point),
                         travel, nm, h.collider.transform, true);
             }
-            catch (Exception u23)
+            catch (Exception e)
             {
-                DWLog.Warn("Pirate nerve: canvas hit not counted - " + u23.Message);
+                DWLog.Warn("Pirate nerve: canvas hit not counted - " + e.Message);
             }
         }
 
