@@ -429,9 +429,9 @@ namespace DangerousWaters
             if (!pirate || own) return;
             try
             {
-                Transform o = DWGunSaves.BoatRootOf(ownBoat);
-                Transform p = GameState.currentBoat != null ? DWGunSaves.BoatRootOf(GameState.currentBoat) : null;
-                if (o != null && p != null && o == p)
+                Transform ours = DWGunSaves.BoatRootOf(ownBoat);
+                Transform theirs = GameState.currentBoat != null ? DWGunSaves.BoatRootOf(GameState.currentBoat) : null;
+                if (ours != null && theirs != null && ours == theirs)
                     DWPirateNerve.OnHit(this, hitP, Vector3.Distance(FiredFrom, h.point),
                         travel, nm, h.collider.transform, true);
             }
