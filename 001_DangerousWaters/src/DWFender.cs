@@ -81,7 +81,7 @@ namespace DangerousWaters
             Vector3 at = Vector3.zero, hisNormal = Vector3.zero;
             string where = null;
             float shove = 0f;
-            bool gentle;
+            bool isNew;
 
             for (int i = 0; i < Along.Length; i++)
             {
@@ -135,9 +135,9 @@ namespace DangerousWaters
 
             // REFRESHED ON EVERY FRAME OF CONTACT. A LONG GRIND THEREFORE COUNTS ONCE, UNTIL 3 S
             // PASS WITH NO POINT INSIDE.
-            gentle = Time.time - _contactAt > ClearAfter;
+            isNew = Time.time - _contactAt > ClearAfter;
             _contactAt = Time.time;
-            if (!gentle) return;
+            if (!isNew) return;
             _contacts++;
 
             // A NEW CONTACT: GIVE HIS HULL A SHARE OF THE PUSH, THE OTHER WAY, CAPPED AT TWICE HIS MASS.
