@@ -163,8 +163,8 @@ namespace DangerousWaters
                         if (spc == null) { Object.Destroy(crate); continue; }
                         // The reserved index is what the save stores for this object.
                         spc.prefabIndex = kv.Value;
-                        var cme = crate.GetComponent<DWItem>(); if (cme == null) cme = crate.AddComponent<DWItem>();
-                        cme.kind = kv.Key; cme.count = 1; cme.salePrice = 0;
+                        var crateItem = crate.GetComponent<DWItem>(); if (crateItem == null) crateItem = crate.AddComponent<DWItem>();
+                        crateItem.kind = kv.Key; crateItem.count = 1; crateItem.salePrice = 0;
                         _templates[kv.Key] = crate; built++;
                         continue;
                     }
@@ -181,9 +181,9 @@ namespace DangerousWaters
                     if (sp == null) sp = t.AddComponent<SaveablePrefab>();
                     if (sp == null) { Object.Destroy(t); continue; }
                     sp.prefabIndex = kv.Value;
-                    var x = t.GetComponent<DWItem>(); if (x == null) x = t.AddComponent<DWItem>();
+                    var item = t.GetComponent<DWItem>(); if (item == null) item = t.AddComponent<DWItem>();
                     // Kegs carry their charge count; every other kind carries a count of 1.
-                    x.kind = kv.Key; x.count = DWItem.IsKeg(kv.Key) ? DWItem.KegCharges(kv.Key) : 1; x.salePrice = 0;
+                    item.kind = kv.Key; item.count = DWItem.IsKeg(kv.Key) ? DWItem.KegCharges(kv.Key) : 1; item.salePrice = 0;
                     _templates[kv.Key] = t; built++;
                 }
                 catch (System.Exception e) { if (!_moaned) { _moaned = true; DWLog.Warn("Prefabs: template for " + kv.Key + " not ready yet - will keep trying. " + e); } }
