@@ -207,8 +207,8 @@ namespace DangerousWaters
             if (dir == null || dir.directory == null) return;
 
             // This is the length before any growth, kept only for the log line.
-            int want = dir.directory.Length;
-            int grown = 0, clash = 0;
+            int wasLength = dir.directory.Length;
+            int slotted = 0, clash = 0;
             foreach (var kv in _templates)
             {
                 int idx = IndexOf(kv.Key);
@@ -217,7 +217,7 @@ namespace DangerousWaters
                 if (dir.directory.Length <= idx) System.Array.Resize(ref dir.directory, idx + 1);
 
                 var existing = dir.directory[idx];
-                // A slot that already holds this same template counts as slotted, so grown is the
+                // A slot that already holds this same template counts as slotted, so slotted is the
                 // total in place, not just the new ones.
                 if (existing != null && existing != kv.Value)
                 {
@@ -225,16 +225,16 @@ namespace DangerousWaters
                     clash++; continue;
                 }
                 dir.directory[idx] = kv.Value;
-                grown++;
+                slotted++;
             }
             // The directory is repopulated only when the total in place has changed since last
             // time; a clash with no change in that total does not trigger it.
-            if ((grown > 0 || clash > 0) && grown != _injectedCount)
+            if ((slotted > 0 || clash > 0) && slotted != _injectedCount)
             {
                 // This is set before PopulateShipItems is invoked. That call runs the postfix
                 // again, which reaches Inject, sees the same count and stops instead of recursing.
-                _injectedCount = grown;
-                DWLog.Info("Prefabs: rack was " + want + " long, now " + dir.directory.Length + "; " + grown + " DW item(s) slotted in" + (clash > 0 ? ", " + clash + " CLASHED" : "") + ".");
+                _injectedCount = slotted;
+                DWLog.Info("Prefabs: rack was " + wasLength + " long, now " + dir.directory.Length + "; " + slotted + " DW item(s) slotted in" + (clash > 0 ? ", " + clash + " CLASHED" : "") + ".");
 
                 try
                 {
