@@ -326,8 +326,7 @@ namespace DangerousWaters
             // Probes 3 m from the muzzle. The mask ~4 skips only Unity's layer 2, Ignore Raycast.
             if (Physics.Raycast(barrel, dir, out ownHit, 3f, ~4))
             {
-                Transform hr = ownHit.collider.transform.root;
-                if (hr == transform.root)
+                if (ownHit.collider.transform.root == transform.root)
                     DWLog.Warn("Gun fired into own ship: '" + ownHit.collider.gameObject.name + "'");
             }
 
