@@ -114,8 +114,8 @@ namespace DangerousWaters
             {
                 if (gun == null) continue;
                 Transform gunRoot = gun.transform;
-                int g = 0;
-                while (gunRoot.parent != null && gunRoot.parent != origin && g++ < 20) gunRoot = gunRoot.parent;
+                int gunGuard = 0;
+                while (gunRoot.parent != null && gunRoot.parent != origin && gunGuard++ < 20) gunRoot = gunRoot.parent;
                 if (gunRoot == boatRoot) return true;
             }
             return false;
