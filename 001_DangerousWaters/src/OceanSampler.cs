@@ -18,7 +18,7 @@ namespace DangerousWaters {
         static int _failed, _ok;
         static bool _cried;
 
-        object _helper2; Vector3 _asked; float _last; bool _haveLast; float _lastAt; float _drift;
+        object _helper; Vector3 _asked; float _last; bool _haveLast; float _lastAt; float _drift;
 
         static void Resolve() {
             if (_resolved) return;
@@ -88,7 +88,7 @@ namespace DangerousWaters {
             }
 
             try {
-                if (_helper2 == null) _helper2 = System.Activator.CreateInstance(_helperType);
+                if (_helper == null) _helper = System.Activator.CreateInstance(_helperType);
                 if (_init != null && _sample != null) {
                     // Crest's own floating path - the game uses exactly this to float the boat.
                     object[] arg = { 0f };
@@ -97,8 +97,8 @@ namespace DangerousWaters {
                     _drift = (worldPos - _asked).magnitude;
                     _asked = worldPos;
                     // Init runs before Sample on each call, so a reading answers worldPos.
-                    _init.Invoke(_helper2, new object[] { worldPos, MinLength, false, null });
-                    bool ok = (bool)_sample.Invoke(_helper2, arg);
+                    _init.Invoke(_helper, new object[] { worldPos, MinLength, false, null });
+                    bool ok = (bool)_sample.Invoke(_helper, arg);
                     if (ok) {
                         _last = (float)arg[0]; _haveLast = true; _lastAt = Time.time; _ok++;
                     } else {
@@ -117,8 +117,8 @@ namespace DangerousWaters {
                 // MinLength is passed only when the three-parameter overload was found.
                 object r = _getHeight.Invoke(null,
                     _getHeight.GetParameters().Length == 3
-                        ? new object[] { _helper2, worldPos, MinLength }
-                        : new object[] { _helper2, worldPos });
+                        ? new object[] { _helper, worldPos, MinLength }
+                        : new object[] { _helper, worldPos });
                 height = (float)r;
                 return true;
             } catch (System.Exception ex) {
