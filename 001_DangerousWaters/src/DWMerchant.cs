@@ -211,11 +211,11 @@ namespace DangerousWaters
                     // remember the deletion, per port
                     stall._dropped.Add(target.kind + "#" + stall.DroppedOfKind(target.kind));
                     // a shop mirror is removed whole, holder and all
-                    Transform parent0 = target.transform.parent;
+                    Transform parent = target.transform.parent;
                     // When the ware sits in a DW_SHOP_ holder, the whole holder is destroyed with
                     // it.
-                    GameObject doomed = (parent0 != null && parent0.name.StartsWith("DW_SHOP_"))
-                        ? parent0.gameObject : target.gameObject;
+                    GameObject doomed = (parent != null && parent.name.StartsWith("DW_SHOP_"))
+                        ? parent.gameObject : target.gameObject;
                     // the item's separate rigidbody goes too
                     try
                     {
