@@ -72,11 +72,11 @@ namespace DangerousWaters
             // Cap to the two tallest masts
             while (masts.Count > 2)
             {
-                int tall = 0;
-                // Despite the name, this finds the shortest remaining mast, so each pass drops it
-                // and the two tallest stay in their original order.
-                for (int i = 1; i < masts.Count; i++) if (heights[i] < heights[tall]) tall = i;
-                masts.RemoveAt(tall); heights.RemoveAt(tall);
+                int shortest = 0;
+                // This finds the shortest remaining mast, so each pass drops it and the two
+                // tallest stay in their original order.
+                for (int i = 1; i < masts.Count; i++) if (heights[i] < heights[shortest]) shortest = i;
+                masts.RemoveAt(shortest); heights.RemoveAt(shortest);
             }
 
             Transform shipRoot = transform;
