@@ -144,22 +144,22 @@ namespace DangerousWaters
                 // Vertices on the centre line have no direction to move in.
                 if (rr < 0.000001f) continue;
 
-                float kk = rr;
+                float newR = rr;
                 if (d < tol)
                 {
                     // The face: out to the bore, scale there; past it, blend back to the unmoved rim.
-                    if (rr <= bore * 1.02f) kk = rr * k;
-                    else if (rr < outer) kk = rr + (k * bore - bore) * (outer - rr) / (outer - bore);
+                    if (rr <= bore * 1.02f) newR = rr * k;
+                    else if (rr < outer) newR = rr + (k * bore - bore) * (outer - rr) / (outer - bore);
                 }
                 else if (d < len * 0.15f && rr <= bore * 1.08f)
                 {
                     // Just inside the bore: scale along with the lip.
-                    kk = rr * k;
+                    newR = rr * k;
                 }
-                if (Mathf.Abs(kk - rr) < 0.0000001f) continue;
+                if (Mathf.Abs(newR - rr) < 0.0000001f) continue;
 
-                v[i][u] = cu + qu * kk / rr;
-                v[i][w] = cv + qv * kk / rr;
+                v[i][u] = cu + qu * newR / rr;
+                v[i][w] = cv + qv * newR / rr;
                 moved++;
             }
 
