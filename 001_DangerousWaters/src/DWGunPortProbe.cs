@@ -174,11 +174,11 @@ namespace DangerousWaters
             // HullPlayerCollider's hull clone counts as ship space too.
             try
             {
-                FieldInfo fies = AccessTools.Field(typeof(HullPlayerCollider), "hullCol");
+                FieldInfo fHull = AccessTools.Field(typeof(HullPlayerCollider), "hullCol");
                 foreach (HullPlayerCollider hc in root.GetComponentsInChildren<HullPlayerCollider>(true))
                 {
-                    if (hc == null || fies == null) continue;
-                    Transform h = fies.GetValue(hc) as Transform;
+                    if (hc == null || fHull == null) continue;
+                    Transform h = fHull.GetValue(hc) as Transform;
                     if (h == null) continue;
                     foreach (Collider c in h.GetComponentsInChildren<Collider>(true))
                         if (c != null && !c.isTrigger) s.shipParts.Add(c);
