@@ -282,8 +282,8 @@ namespace DangerousWaters
                     (k & 1) == 0 ? mb.min.x : mb.max.x,
                     (k & 2) == 0 ? mb.min.y : mb.max.y,
                     (k & 4) == 0 ? mb.min.z : mb.max.z);
-                Vector3 done = inSpace ? l : c.transform.TransformPoint(l);
-                Vector3 local = space.InverseTransformPoint(done);
+                Vector3 world = inSpace ? l : c.transform.TransformPoint(l);
+                Vector3 local = space.InverseTransformPoint(world);
                 // The first corner seeds the box. Starting from the default Bounds would pull the
                 // origin into every result.
                 if (!any) { result = new Bounds(local, Vector3.zero); any = true; }
