@@ -629,27 +629,27 @@ namespace DangerousWaters
         // where nothing is hit. Printed to a bounded height and width.
         private static void Map(Shell shell, Frame f, float z0, float z1, float bandLo, float bandHi, float xOut)
         {
-            float z = 0.25f;
-            while ((z1 - z0) / z > 150f) z *= 1.5f;
-            float y = 0.1f;
-            while ((bandHi - bandLo) / y > 60f) y *= 1.5f;
+            float zStep = 0.25f;
+            while ((z1 - z0) / zStep > 150f) zStep *= 1.5f;
+            float yStep = 0.1f;
+            while ((bandHi - bandLo) / yStep > 60f) yStep *= 1.5f;
 
-            int w = Mathf.Max(1, Mathf.CeilToInt((z1 - z0) / z));
-            int rows = Mathf.Max(1, Mathf.CeilToInt((bandHi - bandLo) / y));
+            int w = Mathf.Max(1, Mathf.CeilToInt((z1 - z0) / zStep));
+            int rows = Mathf.Max(1, Mathf.CeilToInt((bandHi - bandLo) / yStep));
 
             DWLog.Info("--- side elevation, starboard --------------------------");
             DWLog.Info("  '#' planking   ' ' open.   keel " + z0.ToString("F1") + " to " + z1.ToString("F1") +
-                       " left to right, step " + z.ToString("F2") + " m.  A gun port is a square bite out of the planking.");
+                       " left to right, step " + zStep.ToString("F2") + " m.  A gun port is a square bite out of the planking.");
 
             Collider[,] hit = new Collider[rows, w];
             for (int r = 0; r < rows; r++)
             {
-                float h = bandLo + r * y;
+                float h = bandLo + r * yStep;
                 for (int c = 0; c < w; c++)
                 {
                     Collider who;
                     // The side view is always cast from starboard toward the centre line.
-                    Nearest(shell, f.Point(xOut, h, z0 + c * z),
+                    Nearest(shell, f.Point(xOut, h, z0 + c * zStep),
                             Unit(f.beam) * -1f, xOut, null, out who);
                     hit[r, c] = who;
                 }
@@ -678,7 +678,7 @@ namespace DangerousWaters
                     Collider who = hit[r, c];
                     line[c] = who == null ? ' ' : letter[who];
                 }
-                DWLog.Info("  h=" + (bandLo + r * y).ToString("F2").PadLeft(6) + " |" + new string(line) + "|");
+                DWLog.Info("  h=" + (bandLo + r * yStep).ToString("F2").PadLeft(6) + " |" + new string(line) + "|");
             }
 
             DWLog.Info("  legend:");
