@@ -115,10 +115,10 @@ namespace DangerousWaters
                 // These are the longest, shortest and middle extents, the middle being the sum
                 // less the other two. Size (0.02, 0.5, 0.05) gives 0.5, 0.02 and 0.05, so that
                 // piece is dropped.
-                float y = Mathf.Max(sz.x, Mathf.Max(sz.y, sz.z));
+                float longest = Mathf.Max(sz.x, Mathf.Max(sz.y, sz.z));
                 float o1 = Mathf.Min(sz.x, Mathf.Min(sz.y, sz.z));
-                float o2 = sz.x + sz.y + sz.z - y - o1;
-                if (y > 0.3f && o1 < 0.07f && o2 < 0.07f)
+                float o2 = sz.x + sz.y + sz.z - longest - o1;
+                if (longest > 0.3f && o1 < 0.07f && o2 < 0.07f)
                     dropped.Add(i);
                 else
                     follows.Add(i);
