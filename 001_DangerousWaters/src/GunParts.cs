@@ -320,17 +320,17 @@ namespace DangerousWaters
 
             List<Piece> pieces = new List<Piece>();
             bool[] done = new bool[triCount];
-            Queue<int> q2 = new Queue<int>();
+            Queue<int> queue = new Queue<int>();
             for (int start = 0; start < triCount; start++)
             {
                 if (done[start]) continue;
                 Piece p = new Piece();
                 // Triangles are marked when queued, not when dequeued, so each enters the queue
                 // only once.
-                done[start] = true; q2.Enqueue(start);
-                while (q2.Count > 0)
+                done[start] = true; queue.Enqueue(start);
+                while (queue.Count > 0)
                 {
-                    int t = q2.Dequeue();
+                    int t = queue.Dequeue();
                     p.tris.Add(t);
                     for (int k = 0; k < 3; k++)
                     {
@@ -342,7 +342,7 @@ namespace DangerousWaters
                         {
                             if (done[near[m]]) continue;
                             done[near[m]] = true;
-                            q2.Enqueue(near[m]);
+                            queue.Enqueue(near[m]);
                         }
                     }
                 }
