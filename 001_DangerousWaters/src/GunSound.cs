@@ -313,9 +313,9 @@ namespace DangerousWaters
             for (int i = 0; i < n; i++)
             {
                 float t = i / (float)rate;
-                float n0 = (float)(rnd.NextDouble() * 2 - 1);
+                float white = (float)(rnd.NextDouble() * 2 - 1);
                 // Two one-pole low-pass stages in series turn the white noise into a dull rumble.
-                z1 += (n0 - z1) * 0.035f;
+                z1 += (white - z1) * 0.035f;
                 z2 += (z1 - z2) * 0.035f;
                 // Ramps up over the first 60 ms, then decays; by t = 1 s the envelope is
                 // exp(-2.6), about 0.074.
@@ -327,7 +327,7 @@ namespace DangerousWaters
                     if (dt < 0f || dt > 0.08f) continue;
                     // Each hit is an 80 ms burst of raw noise. Hit strengths fall 0.9, 0.78, 0.66,
                     // 0.54, 0.42.
-                    v += n0 * Mathf.Exp(-dt * 90f) * (0.9f - h * 0.12f);
+                    v += white * Mathf.Exp(-dt * 90f) * (0.9f - h * 0.12f);
                 }
                 // Soft clip: v / (1 + |0.7v|) stays below 1/0.7 in size, and 2 becomes 0.83. The
                 // clamp then bounds it to ±1.
