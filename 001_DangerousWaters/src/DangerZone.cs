@@ -173,12 +173,12 @@ namespace DangerousWaters
                     float lon, lat;
                     LonLatOf(real, out lon, out lat);
                     float dx = lon - CheckLonLat[2 * k], dz = lat - CheckLonLat[2 * k + 1];
-                    float miles = Mathf.Sqrt(dx * dx + dz * dz) * 8.995f;
+                    float km = Mathf.Sqrt(dx * dx + dz * dz) * 8.995f;
                     found++;
-                    if (miles < 1f) ok++;
+                    if (km < 1f) ok++;
                     report += "\n  " + name + " reads " + lon.ToString("0.000") + ", " + lat.ToString("0.000") +
                         " - drawn centre " + CheckLonLat[2 * k].ToString("0.000") + ", " + CheckLonLat[2 * k + 1].ToString("0.000") +
-                        " (" + miles.ToString("0.00") + " km off)";
+                        " (" + km.ToString("0.00") + " km off)";
                 }
             }
 
