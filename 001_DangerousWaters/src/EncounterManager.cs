@@ -302,13 +302,13 @@ namespace DangerousWaters
             DWLog.Info("\n===== REFERENCE SCAN =====");
             DWLog.Info("Boat: '" + root.name + "'  index " + sceneIndex + "  | visible part types: " + counts.Count);
             var line = new StringBuilder();
-            int n2 = 0, g2 = 0;
+            int listed = 0, group = 0;
             foreach (var kv in counts)
             {
                 line.Append(kv.Key).Append(kv.Value > 1 ? "x" + kv.Value : "").Append(" | ");
-                if (++n2 % 25 == 0) { DWLog.Info("  ref [" + g2++ + "]: " + line.ToString()); line.Length = 0; }
+                if (++listed % 25 == 0) { DWLog.Info("  ref [" + group++ + "]: " + line.ToString()); line.Length = 0; }
             }
-            if (line.Length > 0) DWLog.Info("  ref [" + g2 + "]: " + line.ToString());
+            if (line.Length > 0) DWLog.Info("  ref [" + group + "]: " + line.ToString());
             var keys = new string[counts.Count];
             counts.Keys.CopyTo(keys, 0);
             // This overwrites any earlier reference, so the last boat scanned is the one pirates
