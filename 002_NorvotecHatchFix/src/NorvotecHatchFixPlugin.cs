@@ -39,8 +39,8 @@ namespace NorvotecHatchFix
                 if (__instance == null || __instance.gameObject.name != "cabin_hatch") return;
                 // The private fields are read by reflection. A missing field or a non-Transform
                 // value gives null, so the patch does nothing.
-                FieldInfo afPath = AccessTools.Field(typeof(GPButtonTrapdoor), "importedActualBoat");
-                Transform ab = afPath != null ? afPath.GetValue(__instance) as Transform : null;
+                FieldInfo boatField = AccessTools.Field(typeof(GPButtonTrapdoor), "importedActualBoat");
+                Transform ab = boatField != null ? boatField.GetValue(__instance) as Transform : null;
                 // The boat name is matched case-insensitively as a substring, so any boat whose
                 // name contains "norvotec" qualifies.
                 if (ab == null || !ab.name.ToLowerInvariant().Contains("norvotec")) return;
