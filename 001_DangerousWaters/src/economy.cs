@@ -20,7 +20,7 @@ namespace DangerousWaters
         private static FieldInfo _fEconomy;
         private static FieldInfo _fPorts;
         private static FieldInfo _fPortIsland;
-        private static FieldInfo _fPortRegionF;
+        private static FieldInfo _fPortRegion;
 
         // The game's own port region for this merchant's stall (-1 = unknown).
         internal static int RegionOf(DWMerchant stall)
@@ -57,8 +57,8 @@ namespace DangerousWaters
                 if (portT == null) return -1;
                 if (_fPorts == null) _fPorts = AccessTools.Field(portT, "ports");
                 if (_fPortIsland == null) _fPortIsland = AccessTools.Field(portT, "island");
-                if (_fPortRegionF == null) _fPortRegionF = AccessTools.Field(portT, "region");
-                if (_fPorts == null || _fPortIsland == null || _fPortRegionF == null) return -1;
+                if (_fPortRegion == null) _fPortRegion = AccessTools.Field(portT, "region");
+                if (_fPorts == null || _fPortIsland == null || _fPortRegion == null) return -1;
                 Array ports = _fPorts.GetValue(null) as Array;
                 if (ports == null) return -1;
                 foreach (object p in ports)
@@ -66,7 +66,7 @@ namespace DangerousWaters
                     if (p == null) continue;
                     // Islands match only when they are the same object, not merely equal.
                     if (!ReferenceEquals(_fPortIsland.GetValue(p), island)) continue;
-                    object r = _fPortRegionF.GetValue(p);
+                    object r = _fPortRegion.GetValue(p);
                     if (r != null) return Convert.ToInt32(r);
                 }
             }
