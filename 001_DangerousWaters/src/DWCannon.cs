@@ -623,12 +623,12 @@ namespace DangerousWaters {
             foreach (DWItem it in stores) {
                 if (it == null) continue;
                 if (powder ? !DWItem.IsKeg(it.kind) : it.kind != ItemKind.Canister) continue;
-                bool dummy;
+                bool ate;
                 // A refused item is passed over and the next one tried.
-                if (!TryFeed(it, out dummy)) continue;
+                if (!TryFeed(it, out ate)) continue;
                 // The return follows at once, so the loop never carries on over the stores after
                 // Spend.
-                if (dummy) DWServeGun.Spend(it);
+                if (ate) DWServeGun.Spend(it);
                 return true;
             }
             return false;
