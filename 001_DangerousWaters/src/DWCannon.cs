@@ -783,7 +783,7 @@ namespace DangerousWaters {
         /// <summary>
         /// Same as DeckMountHeight. SpawnAt sets it before building, and AdoptItem measures it.
         /// </summary>
-        private float _mountHeight = 0.82f;
+        private float _mountHeight = DeckMountHeight;
         private float _postSink = DeckPostSink;
         private float _barrelLength = 1.4f;
     }
