@@ -410,7 +410,7 @@ namespace DangerousWaters {
                 Vector3 from = transform.position + Vector3.up * 0.6f;
                 // Cast down 3 m from 0.6 m above her origin, so it reaches 2.4 m below. Layer 2,
                 // Unity's Ignore Raycast layer, is masked out.
-                RaycastHit[] hits = Physics.RaycastAll(from, Vector3.down, 3f, ~(1 << 2));
+                RaycastHit[] hits = Physics.RaycastAll(from, Vector3.down, 3f, ~Physics.IgnoreRaycastLayer);
                 float nearest = float.MaxValue;
                 Transform hitTransform = null;
                 // RaycastAll returns hits in no set order, so the nearest is found by hand.
