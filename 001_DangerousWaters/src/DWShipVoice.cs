@@ -180,12 +180,12 @@ namespace DangerousWaters
 
             int total = 0;
             HashSet<string> clips = new HashSet<string>();
-            // The herSet built below starts from lists gathered across all buoys so far. A source
+            // The herSet built below starts from lists gathered across all pirates so far. A source
             // is never added to two lists, and never added twice.
-            foreach (Transform buoy in live)
+            foreach (Transform pirate in live)
             {
-                if (buoy == null) continue;
-                foreach (AudioSource src in buoy.GetComponentsInChildren<AudioSource>(true))
+                if (pirate == null) continue;
+                foreach (AudioSource src in pirate.GetComponentsInChildren<AudioSource>(true))
                 {
                     if (src == null) continue;
                     total++;
@@ -206,22 +206,22 @@ namespace DangerousWaters
                 // The sound components themselves, for sources whose clip names did not match.
                 HashSet<AudioSource> herSet = new HashSet<AudioSource>(_herWash);
                 herSet.UnionWith(_herWheel); herSet.UnionWith(_herSlam); herSet.UnionWith(_herCrest);
-                foreach (GPButtonSteeringWheel w in buoy.GetComponentsInChildren<GPButtonSteeringWheel>(true))
+                foreach (GPButtonSteeringWheel w in pirate.GetComponentsInChildren<GPButtonSteeringWheel>(true))
                 {
                     AudioSource a = w != null ? w.GetComponent<AudioSource>() : null;
                     if (a != null && herSet.Add(a)) _herWheel.Add(a);
                 }
-                foreach (HullSplash8 h in buoy.GetComponentsInChildren<HullSplash8>(true))
+                foreach (HullSplash8 h in pirate.GetComponentsInChildren<HullSplash8>(true))
                 {
                     AudioSource a = h != null ? h.GetComponent<AudioSource>() : null;
                     if (a != null && herSet.Add(a)) _herWash.Add(a);
                 }
-                foreach (AnimSplash r in buoy.GetComponentsInChildren<AnimSplash>(true))
+                foreach (AnimSplash r in pirate.GetComponentsInChildren<AnimSplash>(true))
                 {
                     AudioSource a = r != null ? r.GetComponent<AudioSource>() : null;
                     if (a != null && herSet.Add(a)) _herSlam.Add(a);
                 }
-                foreach (BoatSplashCrest c in buoy.GetComponentsInChildren<BoatSplashCrest>(true))
+                foreach (BoatSplashCrest c in pirate.GetComponentsInChildren<BoatSplashCrest>(true))
                 {
                     AudioSource a = c != null ? c.GetComponent<AudioSource>() : null;
                     if (a != null && herSet.Add(a)) _herCrest.Add(a);
