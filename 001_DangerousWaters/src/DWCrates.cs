@@ -46,7 +46,7 @@ namespace DangerousWaters
         }
 
         /// <summary>The empty crate's weight: 6 lb of boards, in kg.</summary>
-        internal static float EmptyMassKg(ItemKind kind) { return 6 * 0.4536f; }
+        internal static float EmptyMassKg(ItemKind kind) { return BoardsLb * 0.4536f; }
 
         /// <summary>
         /// What the crate is worth: the gold of its rounds, less the configured bulk saving (0-90 %).
