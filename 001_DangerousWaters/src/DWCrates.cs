@@ -136,7 +136,7 @@ namespace DangerousWaters
                 Write(crate, typeof(ShipItemCrate), "goodC", null);
                 Write(crate, typeof(ShipItem), "name", s.display);
                 // The price is stored as an int.
-                Write(crate, typeof(ShipItem), "value", (int)DWItem.PriceOf(kind));
+                Write(crate, typeof(ShipItem), "value", DWItem.PriceOf(kind));
                 Write(crate, typeof(ShipItem), "mass", EmptyMassKg(kind));
                 SetCategory(crate, "toolsAndSupplies");
 
