@@ -90,8 +90,8 @@ namespace DangerousWaters
                 if (shelter != null)
                 {
                     /* Keep the mesh the booth's shelter was built from. */
-                    DWShelterTag at = shelter.GetComponent<DWShelterTag>();
-                    if (at != null) carried = at.meshName;
+                    DWShelterTag tag = shelter.GetComponent<DWShelterTag>();
+                    if (tag != null) carried = tag.meshName;
                     // Destroy would wait until the end of the frame, so FindSource's scan in Raise
                     // would still meet the old copy's meshes.
                     UnityEngine.Object.DestroyImmediate(shelter.gameObject);
