@@ -236,10 +236,10 @@ namespace DangerousWaters
             {
                 // Inward from 40 m to the side, then outward from the centre.
                 Vector3 levelMark = new Vector3(b.center.x, mark.y, b.center.z);
-                Vector3 any = levelMark + right * Standoff;
+                Vector3 from = levelMark + right * Standoff;
                 // Collider.Raycast tests only this collider. The 80 m reach carries the ray from
                 // 40 m out, through the centre, to 40 m beyond.
-                bool ini = c.Raycast(new Ray(any, (levelMark - any).normalized), out RaycastHit rh, 80f);
+                bool ini = c.Raycast(new Ray(from, (levelMark - from).normalized), out RaycastHit rh, 80f);
                 bool outt = c.Raycast(new Ray(levelMark, right), out RaycastHit rh2, Standoff);
                 aimLine = " - " + (ini ? "IN: struck at " + rh.distance.ToString("F1") + "m" : "IN: missed")
                                + "; " + (outt ? "OUT: struck at " + rh2.distance.ToString("F1") + "m" : "OUT: missed");
