@@ -108,7 +108,7 @@ namespace DangerousWaters
             // The planking under your feet: the nearest solid collider of this boat below the eye.
             bool found = false;
             float nearest = float.MaxValue;
-            foreach (RaycastHit h in Physics.RaycastAll(cam.transform.position, Vector3.down, 10f, ~(1 << 2), QueryTriggerInteraction.Ignore))
+            foreach (RaycastHit h in Physics.RaycastAll(cam.transform.position, Vector3.down, 10f, ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore))
             {
                 if (h.collider == null || h.distance >= nearest) continue;
                 if (DWGunSaves.BoatRootOf(h.collider.transform) != root) continue;

@@ -44,7 +44,7 @@ namespace DangerousWaters
             hitPoint = Vector3.zero;
             if (cam == null) return null;
 
-            RaycastHit[] all = Physics.RaycastAll(cam.transform.position, cam.transform.forward, range, ~(1 << 2), QueryTriggerInteraction.Collide);
+            RaycastHit[] all = Physics.RaycastAll(cam.transform.position, cam.transform.forward, range, ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Collide);
             if (all == null || all.Length == 0) return null;
 
             // Nearest first, so the closest gun wins.

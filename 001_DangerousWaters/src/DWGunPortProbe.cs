@@ -98,7 +98,7 @@ namespace DangerousWaters
                 RaycastHit hit;
                 // everything but layers 2 and 4
                 if (!Physics.Raycast(cam.transform.position, cam.transform.forward, out hit,
-                    LookRange, ~((1 << 2) | (1 << 4)), QueryTriggerInteraction.Ignore))
+                    LookRange, ~(Physics.IgnoreRaycastLayer | (1 << 4)), QueryTriggerInteraction.Ignore))
                     return null;
                 if (hit.collider == null) return null;
 

@@ -115,7 +115,7 @@ namespace DangerousWaters
             float step = SinkSpeed * Time.deltaTime;
             // Anything solid just under her but her own parts is the bottom. Layer 2 is Unity's
             // Ignore Raycast layer.
-            foreach (RaycastHit h in Physics.RaycastAll(body.position, Vector3.down, step + 0.05f, ~(1 << 2), QueryTriggerInteraction.Ignore))
+            foreach (RaycastHit h in Physics.RaycastAll(body.position, Vector3.down, step + 0.05f, ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore))
                 if (h.collider != null && !h.collider.transform.IsChildOf(g.transform) && !h.collider.transform.IsChildOf(body)) return;
             body.position += Vector3.down * step;
         }

@@ -9,8 +9,8 @@ namespace DangerousWaters
     /// </summary>
     internal static class DWShotPath
     {
-        internal static readonly int NpcShotMask = ~(1 << 2);
-        internal static readonly int ShotMask = ~((1 << 2) | (1 << 12));
+        internal static readonly int NpcShotMask = ~UnityEngine.Physics.IgnoreRaycastLayer;
+        internal static readonly int ShotMask = ~(UnityEngine.Physics.IgnoreRaycastLayer | (1 << 12));
 
         /// <summary>
         /// Called every frame by EncounterManager. The masks are fixed layer sets, so the shot

@@ -323,8 +323,8 @@ namespace DangerousWaters
 
             // Warn, naming the collider, when the shot would go into the gun's own ship.
             RaycastHit ownHit;
-            // Probes 3 m from the muzzle. The mask ~4 skips only Unity's layer 2, Ignore Raycast.
-            if (Physics.Raycast(barrel, dir, out ownHit, 3f, ~4))
+            // Probes 3 m from the muzzle. The mask skips only Unity's layer 2, Ignore Raycast.
+            if (Physics.Raycast(barrel, dir, out ownHit, 3f, ~Physics.IgnoreRaycastLayer))
             {
                 if (ownHit.collider.transform.root == transform.root)
                     DWLog.Warn("Gun fired into own ship: '" + ownHit.collider.gameObject.name + "'");
