@@ -1,4 +1,4 @@
-// DW_Rigging.cs
+// GunParts.cs
 // Splits the iron barrel into parts and measures the pivot, so it can be aimed
 // like the stock gun instead of popping back to horizontal each shot.
 using System.Collections.Generic;
