@@ -108,7 +108,6 @@ namespace DangerousWaters
 
                 Hails++;
                 Offered = true;
-                Refused = false;
                 // This is the refusal baseline: only shots counted after this point decline the
                 // hail.
                 _shotsAtOffer = DWPirateBattery.PlayerShots;
