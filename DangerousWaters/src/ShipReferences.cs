@@ -56,7 +56,7 @@ namespace DangerousWaters
             if (_cache == null) _cache = new Dictionary<string, HashSet<string>>();
             try
             {
-                // A missing file leaves an empty cache, not null, so Load does not try again.
+                // A missing file counts as read: the empty cache stands and Load does not try again.
                 if (!File.Exists(FilePath)) { _cacheLoaded = true; return; }
                 var read = new Dictionary<string, HashSet<string>>();
                 foreach (string line in File.ReadAllLines(FilePath))
