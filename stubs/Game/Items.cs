@@ -220,7 +220,7 @@ public class ShipItem : PickupableItem
         Collider own = GetComponent<Collider>();
         Vector3 top = own != null && own.bounds.max.y > p.y ? new Vector3(p.x, own.bounds.max.y, p.z) : p;
         float rest = p.y;
-        foreach (RaycastHit h in Physics.RaycastAll(top, Vector3.down, 100f, ~(1 << 2), QueryTriggerInteraction.Ignore))
+        foreach (RaycastHit h in Physics.RaycastAll(top, Vector3.down, 100f, ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore))
             if (h.point.y > sea && !h.collider.transform.IsChildOf(transform) && (itemRigidbodyC == null || !h.collider.transform.IsChildOf(itemRigidbodyC.transform)))
             { landsOn = true; rest = Mathf.Max(rest, h.point.y); }
         if (!landsOn) transform.position = new Vector3(p.x, Mathf.Min(p.y, sea), p.z);

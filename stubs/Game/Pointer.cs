@@ -23,7 +23,7 @@ public class GoPointer : MonoBehaviour
     public PickupableItem heldItem;
     internal GoPointerButton pointedAt;
     private float reach = 4f;
-    private const int Mask = ~((1 << 2) | (1 << 13));
+    private const int Mask = ~(Physics.IgnoreRaycastLayer | (1 << 13));
 
     /// <summary>What the pointer shows on screen: the look text of what it points at.</summary>
     public string Shown => pointedAt != null ? pointedAt.lookText : "";
